@@ -1,0 +1,131 @@
+using System;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using App.Resources;
+using Texts = Resources2.Texts;
+
+namespace Agenda
+{
+	public sealed partial class MainForm : Form
+	{
+		/// <summary>
+		/// Only syncs when automatic sync is enabled and the calendar client is connected;
+		/// otherwise the fallback text is returned with no sync attempt.
+		/// </summary>
+		private async Task<string> BuildStatusTextAsync()
+		{
+			string text;
+			if (AgendaSettings.Load().SincronizzaAutomatico && GoogleCalendarClient.Collegato)
+			{
+				string text2 = Texts.mu();
+				try
+				{
+					// Runs without message boxes; a null result (sync already running or not
+					// connected) shows the fallback text instead of a count.
+					SyncResult result = await this.PickDossierAsync(false);
+					text2 = text2 + (result?.ToString() ?? Texts.mV());
+				}
+				catch (Exception ex)
+				{
+					ErrorReporter.ReportException(Texts.mv(), ex, false);
+					text2 = text2 + Texts.mW() + ex.Message + Texts.mw();
+				}
+				DateTime? scadenza = GoogleCalendarClient.Scadenza;
+				if (scadenza != null)
+				{
+					DateTime valueOrDefault = scadenza.GetValueOrDefault();
+					// Appends the expiry notice once less than a day remains, including when the
+					// expiry is already past.
+					if (valueOrDefault - DateTime.Now < TimeSpan.FromDays(1.0))
+					{
+						string text4 = text2;
+						DefaultInterpolatedStringHandler defaultInterpolatedStringHandler = new DefaultInterpolatedStringHandler(112, 1);
+						defaultInterpolatedStringHandler.AppendLiteral(Texts.mX());
+						defaultInterpolatedStringHandler.AppendFormatted<DateTime>(valueOrDefault, Texts.Eh());
+						defaultInterpolatedStringHandler.AppendLiteral(Texts.mx());
+						text2 = text4 + defaultInterpolatedStringHandler.ToStringAndClear();
+					}
+				}
+				text = text2;
+			}
+			else
+			{
+				text = Texts.E();
+			}
+			return text;
+		}
+
+		private async Task<SyncResult> PickDossierAsync(bool showMessages)
+		{
+			SyncResult e;
+			// IsPendingRefresh guards against overlapping syncs; a second call returns null
+			// instead of waiting.
+			if (this.IsPendingRefresh)
+			{
+				e = null;
+			}
+			else if (!GoogleCalendarClient.Collegato)
+			{
+				if (showMessages)
+				{
+					MessageBox.Show(this, Texts.mY(), base.Text);
+				}
+				e = null;
+			}
+			else
+			{
+				this.IsPendingRefresh = true;
+				this.StatusLabel.Text = Texts.my();
+				try
+				{
+					// Passes a snapshot list of the current dossiers so later changes to the view
+					// do not affect this sync.
+					SyncResult e2 = await this.SyncService.SyncEventsAsync(this.DocumentsView.Fascicoli.ToList(), AgendaSettings.Load());
+					ToolStripStatusLabel toolStripStatusLabel = this.StatusLabel;
+					string text = Texts.mZ();
+					SyncResult e3 = e2;
+					toolStripStatusLabel.Text = text + ((e3 != null) ? e3.ToString() : null);
+					if (showMessages)
+					{
+						MessageBox.Show(this, Texts.mZ() + ((e2 != null) ? e2.ToString() : null), base.Text);
+					}
+					e = e2;
+				}
+				catch (Exception ex)
+				{
+					ErrorReporter.ReportException(Texts.mz(), ex, false);
+					this.StatusLabel.Text = Texts.NA();
+					if (showMessages)
+					{
+						MessageBox.Show(this, Texts.Na() + ex.Message + Texts.NB(), base.Text);
+					}
+					// Rethrows after updating the UI, so callers must handle the exception.
+					throw;
+				}
+				finally
+				{
+					// Clears the busy flag and refreshes both views whether the sync succeeded or
+					// failed.
+					this.IsPendingRefresh = false;
+					this.CalendarView.B();
+					this.RecordsView.A();
+				}
+			}
+			return e;
+		}
+
+		private async Task RefreshSaveButtonTooltipAsync()
+		{
+			string text = this.License.Dati?.CodiceFiscale ?? Texts.E();
+			// An empty tax code disables saving without checking the licence or subscription; the
+			// subscription is only awaited when the local licence check fails.
+			bool flag = text != Texts.E() && (LicenseManager.IsLicensedTo(text) || (this.Subscription != null && await this.Subscription.D()));
+			this.CanSave = flag;
+			// The button stays disabled while hidden, even if saving is allowed.
+			this.SaveButton.Enabled = this.SaveButton.Visible && this.CanSave;
+			this.HintTooltip.SetToolTip(this.SaveButton, this.CanSave ? Texts.Nc() : (Texts.Nb() + text + Texts.NC()));
+		}
+	}
+}

@@ -1,0 +1,451 @@
+using System.Diagnostics;
+using App.Resources;
+using PttStile;
+
+namespace Agenda;
+
+/// <summary>Finestra principale dell'applicazione operatore.</summary>
+public sealed partial class MainForm : Form
+{
+    public bool UtenteAbilitato { get => isUserEnabled; private set => isUserEnabled = value; }
+
+    private readonly LicenseResult License;
+    private readonly WebSessionManager SessionController = new();
+    private readonly ToolStripStatusLabel StatusLabel = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
+    private readonly ToolStripStatusLabel SignalLabel = new()
+    {
+        Text = Resources2.Texts.bu(),
+        ForeColor = Theme.DangerText,
+        Margin = new Padding(12, 0, 16, 0),
+        ImageScaling = ToolStripItemImageScaling.None,
+    };
+    private readonly Label MessageLabel = new()
+    {
+        AutoSize = false,
+        Height = 40,
+        Padding = new Padding(12, 0, 12, 0),
+        TextAlign = ContentAlignment.MiddleLeft,
+        Dock = DockStyle.Top,
+    };
+    /// <summary>
+    /// 3000 ms = 3 seconds between ticks.
+    /// </summary>
+    private readonly System.Windows.Forms.Timer MessageTimer = new() { Interval = 3000 };
+    private readonly LoadingBarHost ProgressIndicator = new() { Visible = false, Width = 260 };
+    private readonly ToolStripStatusLabel FooterLabel = new() { Font = Theme.CreateFallbackFont(9.5f) };
+    private readonly CaseBrowserControl DocumentsView = new();
+    private readonly ScheduleView RecordsView = new();
+    private readonly DeadlineSyncPanel CalendarView = new();
+    private readonly GoogleCalendarClient SyncService = new();
+    private readonly GlyphButton UpdateButton, DocumentButton, DocumentsButton;
+    private bool IsPendingRefresh;
+
+    private readonly TabControl MainTabs = new() { Dock = DockStyle.Fill };
+    private string DefaultText = Resources2.Texts.E();
+    private TabPage SettingsTab = null!;
+    private TabPage HomeTab = null!;
+    private CancellationTokenSource? LoadCancellation;
+    private DateTime SessionExpiresAt;
+    private bool IsSessionOpen;
+    private bool isUserEnabled;
+    private bool IsConfigured;
+    private string ContactText = Resources2.Texts.E();
+    private string GreetingText = Resources2.Texts.bV();
+    private readonly DepositClient? Subscription;
+    /// <summary>
+    /// 21600000 ms = 6 hours.
+    /// </summary>
+    private readonly System.Windows.Forms.Timer DailyCheckTimer = new() { Interval = 21600000 };
+
+    private TabPage RecordsTab = null!;
+
+    private TabPage CalendarTab = null!;
+    private readonly g TabIconBar = new();
+    private readonly GlyphButton FolderButton, KeyButton, SettingsButton, SaveButton;
+    private bool IsSettingsMode = true;
+    private bool CanSave;
+    private readonly ToolTip HintTooltip = new();
+    public static bool IsOfflineMode;
+    /// <summary>
+    /// 300000 ms = 5 minutes.
+    /// </summary>
+    private readonly System.Windows.Forms.Timer IdleTimer = new() { Interval = 300000 };
+    private readonly Panel SummaryPanel = new() { Dock = DockStyle.Fill, BackColor = Theme.Background };
+    private readonly Panel BannerPanel = new() { Dock = DockStyle.Fill, BackColor = Theme.Background };
+    private readonly f LicenseBanner = new();
+    private GlyphButton CasaButton = null!;
+    private GlyphButton CartaButton = null!;
+    private bool IsBannerShown;
+    private string BannerKey = Resources2.Texts.bv();
+    private DateTime LastRefresh;
+    private readonly Label ExpiryLabel = new()
+    {
+        Dock = DockStyle.Fill,
+        Visible = false,
+        BackColor = Theme.Background,
+        TextAlign = ContentAlignment.MiddleCenter,
+        Text = Resources2.Texts.bW(),
+    };
+    /// <summary>
+    /// 20000 ms = 20 seconds, after which the expiry label hides itself.
+    /// </summary>
+    private readonly System.Windows.Forms.Timer BannerTimer = new() { Interval = 20000 };
+    private bool IsBusy;
+    private string StatusText = Resources2.Texts.E();
+    private bool IsLoadingPage;
+    private bool IsSyncing;
+    private List<CaseSummary> PendingDocuments = null!;
+    private readonly Dictionary<string, (DateTime Quando, List<CachedPage> Tentativi)> PageCacheByKey = [];
+    private bool HasPendingPage;
+
+    public MainForm(LicenseResult licenza, DepositClient? abbonamento = null)
+    {
+        License = licenza;
+        Subscription = abbonamento;
+        // This is a static hook, so the most recently constructed form receives every acceptance
+        // request.
+        AcceptanceGate.ChiediAccettazione = ConfirmTextDialog;
+        var dati = licenza.Dati;
+        Text = Resources2.Texts.bw() + dati.Nome + Resources2.Texts.bX() + dati.CodiceFiscale + Resources2.Texts.bx();
+        Theme.ApplyFormStyle(this);
+        Size = new Size(1440, 900);
+        StartPosition = FormStartPosition.CenterScreen;
+        // Offline mode keeps the 1440x900 centred window instead of maximizing.
+        if (!IsOfflineMode) WindowState = FormWindowState.Maximized;
+        var nav = new G { Text = Resources2.Texts.bY() + dati.Nome.ToUpper() };
+        UpdateButton = CreateButton(Resources2.Texts.by(), PttStile.Glifo.Aggiorna, OnLoadedAsync);
+        DocumentButton = CreateButton(Resources2.Texts.bZ(), PttStile.Glifo.Documento, OnShownAsync);
+        DocumentsButton = CreateButton(Resources2.Texts.bz(), PttStile.Glifo.Documenti, OnRefreshClickAsync);
+        FolderButton = CreateButton(Resources2.Texts.CA(), PttStile.Glifo.Cartella, OnReloadClicked);
+        SaveButton = CreateButton(Resources2.Texts.Ca(), PttStile.Glifo.Salva, OnRefreshClicked);
+        KeyButton = CreateButton(Resources2.Texts.CB(), PttStile.Glifo.Chiave, OnShowMainTabClicked);
+        SettingsButton = CreateButton(Resources2.Texts.Cb(), PttStile.Glifo.Impostazioni, OnShowHelpTabClicked);
+        nav.vp.Controls.AddRange([UpdateButton, DocumentButton, DocumentsButton, FolderButton, SaveButton, KeyButton, SettingsButton]);
+        var tab = MainTabs;
+        HomeTab = CreateTabPage(Resources2.Texts.CC(), DocumentsView);
+        RecordsTab = CreateTabPage(Resources2.Texts.Cc(), RecordsView);
+        SettingsTab = BuildNavigationTab();
+        CalendarTab = CreateTabPage(Resources2.Texts.CD(), CalendarView);
+        CalendarView.AddControlAtTop(BuildLicencePanel());
+        CalendarView.AddControlAtTop(BuildActivationPanel());
+        CalendarView.Fascicoli = GetDossiers;
+        CalendarView.CollegaGoogleRichiesto += OnExportAsync;
+        CalendarView.ScegliCalendarioRichiesto += OnSettingsAsync;
+        CalendarView.SincronizzaRichiesto += OnSearchAsync;
+        RecordsView.EsportaRichiesto += OnExportClicked;
+        DocumentsView.EsportaRichiesto += OnSaveClicked;
+        DocumentsView.AggiornaCorteRichiesto += OnPrintAsync;
+        DocumentsView.InterrompiRichiesto += OnCancelClicked;
+        DocumentsView.DocumentoDaEventoRichiesto += OnFilterChangedAsync;
+        DocumentsView.ScaricaFascicoloRichiesto += OnOpenDossierAsync;
+        DocumentsView.CartellaRichiesta += OnBusyChanged;
+        RecordsView.SincronizzaRichiesto += OnUpdateAsync;
+        DocumentsView.ConteggioCambiato += OnCountChanged;
+        RecordsView.FascicoloRichiesto += OnSearchRequested;
+        ApplyAccessMode(IsOfflineMode);
+
+        var status = new StatusStrip();
+        StatusStripStyling.StyleStatusStrip(status);
+        SignalLabel.Image = GlyphPainter.CreateGlyphBitmap(PttStile.Glifo.Segnale, 18, Theme.DangerText);
+        status.Items.Add(StatusLabel);
+        status.Items.Add(ProgressIndicator);
+        status.Items.Add(SignalLabel);
+        status.Items.Add(FooterLabel);
+
+        // Order matters here. WinForms docks from the last-added control inward, so the status
+        // strip and nav take the outer edges. The tab control, added first with Fill, gets
+        // whatever space is left.
+        Controls.Add(tab);
+        Controls.Add(TabIconBar);
+        Controls.Add(DocumentsView.LayoutPanel);
+        if (Subscription != null)
+        {
+            var esito = DepositClient.ParseStatus(Subscription.UltimoStato);
+            // With a subscription, a trial always gets a caption. A paid licence gets one only
+            // when the status message differs from the expected value.
+            if (dati.Prova)
+                Controls.Add(CreateCaptionLabel(esito.Messaggio + Resources2.Texts.Cd()));
+            else if (esito.Messaggio != Resources2.Texts.CE())
+                Controls.Add(CreateCaptionLabel(esito.Messaggio + Resources2.Texts.Ce()));
+        }
+        else if (dati.Prova)
+            Controls.Add(CreateCaptionLabel(Resources2.Texts.CF() + licenza.GiorniResidui + Resources2.Texts.Cf() + dati.DataScadenza.ToString(Resources2.Texts.CG()) + Resources2.Texts.Cg() + Resources2.Texts.CH() + Resources2.Texts.Ch() + Resources2.Texts.BT() + Resources2.Texts.CI()));
+        else if (licenza.GiorniResidui <= 30)
+            Controls.Add(CreateCaptionLabel(Resources2.Texts.Ci() + dati.DataScadenza.ToString(Resources2.Texts.CG()) + Resources2.Texts.CJ() + Resources2.Texts.Ch() + Resources2.Texts.Cj()));
+        Controls.Add(nav);
+        Controls.Add(status);
+        // Offline opens on the documents tab. Online opens on the portal tab, the only one present
+        // until access is granted.
+        MainTabs.SelectedTab = IsOfflineMode ? HomeTab : SettingsTab;
+        MessageTimer.Tick += OnLicenceChangedAsync;
+        IdleTimer.Tick += OnRefreshAsync;
+        Shown += OnActivateAsync;
+        DailyCheckTimer.Tick += OnDeactivateAsync;
+        // The six-hourly check runs only online.
+        if (!IsOfflineMode) DailyCheckTimer.Start();
+    }
+
+    private void ApplyAccessMode(bool aa)
+    {
+        // Skips a rebuild when the mode is unchanged. The tab-count check makes the first call
+        // always build the tabs, even though the field starts out true and the first call may pass
+        // true.
+        if (aa == IsSettingsMode && MainTabs.TabPages.Count > 0) return;
+        IsSettingsMode = aa;
+        MainTabs.TabPages.Clear();
+        if (aa)
+        {
+            MainTabs.TabPages.AddRange([HomeTab, RecordsTab, SettingsTab, CalendarTab]);
+            TabIconBar.vs = 2;
+            TabIconBar.A(MainTabs, new[] { PttStile.Glifo.Cartella, PttStile.Glifo.Calendario, PttStile.Glifo.Chiave, PttStile.Glifo.Impostazioni });
+            RefreshView();
+            CalendarView.RefreshStatus();
+        }
+        else
+        {
+            // Restricted mode keeps only the portal tab and clears the case and schedule data
+            // already shown.
+            MainTabs.TabPages.Add(SettingsTab);
+            TabIconBar.vs = 1;
+            TabIconBar.A(MainTabs, new[] { PttStile.Glifo.Chiave });
+            DocumentsView.ClearCases();
+            RecordsView.SetItems([]);
+            FooterLabel.Text = Resources2.Texts.E();
+            StatusLabel.Text = Resources2.Texts.CK();
+        }
+        DocumentsView.LayoutPanel.Visible = aa;
+        foreach (var x in new[] { UpdateButton, DocumentButton, DocumentsButton, FolderButton, SaveButton, KeyButton, SettingsButton })
+            { x.Enabled = aa; x.Visible = aa; }
+        // Runs after the loop so that Save stays disabled until CanSave is set, even in full
+        // access mode.
+        SaveButton.Enabled = aa && CanSave;
+    }
+
+    private static TabPage CreateTabPage(string titolo, Control contenuto)
+    {
+        var pagina = new TabPage(titolo) { BackColor = Theme.Background, Padding = new Padding(10, 8, 10, 6) };
+        pagina.Controls.Add(contenuto);
+        return pagina;
+    }
+
+    /// <summary>
+    /// Only the three loading buttons are toggled. The others keep their state during work.
+    /// </summary>
+    private void SetBusy(bool occupato)
+    {
+        DocumentsView.UpdateInterruptButtons(occupato);
+        UpdateButton.Enabled = !occupato;
+        DocumentButton.Enabled = !occupato;
+        DocumentsButton.Enabled = !occupato;
+    }
+
+    private static string FilePercorsoDeposito { get => Path.Combine(ProfileStore.CartellaBase, Resources2.Texts.Ck()); }
+
+    private string? LocateDepositFile()
+    {
+        var percorsi = new List<string>();
+        // A path saved in the profile file is tried before the default locations. Read errors are
+        // swallowed so that an unreadable file falls through to the defaults.
+        try { if (File.Exists(FilePercorsoDeposito)) percorsi.Add(File.ReadAllText(FilePercorsoDeposito).Trim()); } catch { }
+        percorsi.Add(Path.Combine(AppContext.BaseDirectory, Resources2.Texts.CL()));
+        percorsi.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Resources2.Texts.Cl(), Resources2.Texts.Ca(), Resources2.Texts.CL()));
+        percorsi.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Resources2.Texts.Ca(), Resources2.Texts.CL()));
+        percorsi.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Resources2.Texts.Cl(), Resources2.Texts.CM(), Resources2.Texts.CL()));
+        // The first existing path wins, so the order of the list above sets the priority.
+        var trovato = percorsi.FirstOrDefault(File.Exists);
+        if (trovato != null) return trovato;
+
+        MessageBox.Show(this, Resources2.Texts.Cm(), Text);
+        using var ofd = new OpenFileDialog { Filter = Resources2.Texts.CN(), Title = Resources2.Texts.Cn() };
+        if (ofd.ShowDialog(this) != DialogResult.OK) return null;
+        // Remembers the chosen file for next time. If the write fails, the selection is still
+        // returned for this run.
+        try { Directory.CreateDirectory(ProfileStore.CartellaBase); File.WriteAllText(FilePercorsoDeposito, ofd.FileName); } catch { }
+        return ofd.FileName;
+    }
+
+    private void ExportDocument(bool aa)
+    {
+        var sel = DocumentsView.GetSelectedCase(); if (sel == null) return;
+        string? percorso = DocumentDialog.A(this, sel, AgendaSettings.Load(), false, aa);
+        // The filter is refreshed even when the dialog returns no path.
+        DocumentsView.RefreshFilter();
+        if (percorso != null)
+            Process.Start(new ProcessStartInfo(Resources2.Texts.CO(), Resources2.Texts.Co() + percorso + Resources2.Texts.Co()) { UseShellExecute = true });
+    }
+
+    private void SetPanelMode(bool aa)
+    {
+        // Exactly one of the two panels is visible at any time. Both are docked Fill on the same
+        // page.
+        SummaryPanel.Visible = aa; BannerPanel.Visible = !aa;
+        if (aa) RefreshLicenseBanner();
+    }
+
+    private TabPage BuildNavigationTab()
+    {
+        var pagina = new TabPage(Resources2.Texts.CP()) { BackColor = Theme.Background, Padding = new Padding(10, 8, 10, 6) };
+
+        FlowLayoutPanel flussoPulsanti;
+
+        flussoPulsanti = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = Theme.Background };
+        // Each portal button clears the identity and cookies before opening, so a previous login
+        // is not reused. It also starts the same ten-minute session window as SetSessionState.
+        foreach (string chiave in TabKeys) { string etichetta = WebSessionManager.LabelMap[chiave]; var pulsante = new F(Resources2.Texts.Cp() + chiave, LoadResourceImage(chiave), chiave == Resources2.Texts.CQ() ? PttStile.Glifo.TiTrovo : PttStile.Glifo.Pulsante); pulsante.Click += (_, _) => { SessionController.ClearIdentity(); SessionController.ClearCookiesAndOpenAsync(etichetta); SessionExpiresAt = DateTime.Now.AddMinutes(10); IsSessionOpen = true; MessageTimer.Start(); StatusLabel.Text = Resources2.Texts.ca(); }; flussoPulsanti.Controls.Add(pulsante); }
+        flussoPulsanti.Controls.Add(LicenseBanner);
+        SummaryPanel.Controls.Add(flussoPulsanti);
+        // Centres the buttons horizontally. Math.Max clamps the offset to 0 when the panel is
+        // narrower than the buttons, so they never move off the left edge.
+        SummaryPanel.Resize += (_, _) => flussoPulsanti.Location = new Point(Math.Max(0, (SummaryPanel.ClientSize.Width - flussoPulsanti.PreferredSize.Width) / 2), 0);
+        // Re-centres when the content size changes, not only when the panel is resized.
+        flussoPulsanti.SizeChanged += (_, _) => flussoPulsanti.Location = new Point(Math.Max(0, (SummaryPanel.ClientSize.Width - flussoPulsanti.PreferredSize.Width) / 2), 0);
+        RefreshLicenseBanner();
+
+        var barra = new FlowLayoutPanel
+        {
+            Dock = DockStyle.Top,
+            AutoSize = true,
+            Padding = new Padding(0, 0, 0, 6),
+            BackColor = Theme.Background,
+        };
+        CasaButton = CreateButton(Resources2.Texts.Cq(), PttStile.Glifo.Casa, (_, _) => SetPanelMode(true));
+        CartaButton = CreateButton(Resources2.Texts.CR(), PttStile.Glifo.Carta, (_, _) =>
+        {
+            CartaButton.Visible = false;
+        });
+        barra.Controls.Add(CasaButton);
+        barra.Controls.Add(CartaButton);
+        barra.Controls.Add(CreateButton(Resources2.Texts.Cr(), PttStile.Glifo.Esci, (_, _) => Application.Exit()));
+        MessageLabel.Font = Theme.CreateFallbackFont(10);
+        ShowPageData(null);
+
+        var pagina2 = new EventSource { Dock = DockStyle.Fill };
+        ExpiryLabel.Font = Theme.CreateFallbackFont(12); ExpiryLabel.ForeColor = Theme.PrimaryDark; pagina2.Controls.Add(ExpiryLabel); pagina2.Controls.Add(SessionController.Vista); pagina2.Controls.Add(MessageLabel);
+        BannerTimer.Tick += (_, _) => { ExpiryLabel.Visible = false; BannerTimer.Stop(); }; BannerPanel.Controls.Add(pagina2); BannerPanel.Controls.Add(barra); pagina.Controls.Add(BannerPanel); pagina.Controls.Add(SummaryPanel);
+        SetPanelMode(true);
+        return pagina;
+    }
+
+    private static Image? LoadResourceImage(string name)
+    {
+        // Only two names have an embedded image. Any other name gets null.
+        string? res = name == Resources2.Texts.CS() ? Resources2.Texts.CT() : name == Resources2.Texts.Cs() ? Resources2.Texts.Ct() : (string?)null;
+        if (res == null) return null;
+        using var ds = typeof(MainForm).Assembly.GetManifestResourceStream(res);
+        // GDI+ needs the source stream alive for the lifetime of an image made by FromStream.
+        // Because the stream is disposed by the using, the image is copied into a separate Bitmap
+        // first.
+        return ds == null ? null : new System.Drawing.Bitmap(System.Drawing.Image.FromStream(ds));
+    }
+
+    private void SetBannerVisible(bool aa)
+    {
+        // Stopping first restarts the 20-second countdown on every call instead of letting an
+        // earlier one expire early.
+        BannerTimer.Stop(); ExpiryLabel.Visible = aa;
+        if (aa) { ExpiryLabel.BringToFront(); BannerTimer.Start(); }
+    }
+
+    /// <summary>
+    /// Accepts only absolute URLs whose host matches one of two exact values. The path must then
+    /// start with one of two prefixes and must not contain the excluded fragment. Path checks
+    /// ignore case. Anything else, including unparsable input, returns false.
+    /// </summary>
+    private static bool IsAllowedUrl(string u)
+    {
+        Uri? uri;
+        bool ok = Uri.TryCreate(u, UriKind.Absolute, out uri);
+        if (ok) { string h = uri!.Host; ok = h == Resources2.Texts.CU() || h == Resources2.Texts.Cu(); }
+        if (ok)
+        {
+            string p = uri!.AbsolutePath;
+            if ((p.StartsWith(Resources2.Texts.CV(), StringComparison.OrdinalIgnoreCase) || p.StartsWith(Resources2.Texts.Cv(), StringComparison.OrdinalIgnoreCase))
+                && !p.Contains(Resources2.Texts.CW(), StringComparison.OrdinalIgnoreCase)) return true;
+        }
+        return false;
+    }
+
+    private void RefreshLicenseBanner()
+    {
+        var dati = License.Dati;
+        string detenzione;
+        if (Subscription != null)
+        {
+            var esito = DepositClient.ParseStatus(Subscription.UltimoStato);
+            // For a subscription, a trial shows remaining days. Otherwise an allowed status shows
+            // the fixed text and a refused one shows the server message.
+            detenzione = dati.Prova ? Resources2.Texts.CX() + License.GiorniResidui + Resources2.Texts.Cx() : (esito.Consentito ? Resources2.Texts.Cw() : esito.Messaggio);
+        }
+        else
+        {
+            // An expiry year of 2099 or later is treated as a perpetual key and shows no date.
+            detenzione = dati.Prova ? Resources2.Texts.CZ() + dati.DataScadenza.ToString(Resources2.Texts.CG()) + Resources2.Texts.bX() + License.GiorniResidui + Resources2.Texts.Cz() : (dati.DataScadenza.Year < 2099 ? Resources2.Texts.CY() + dati.DataScadenza.ToString(Resources2.Texts.CG()) : Resources2.Texts.Cy()); // chiave perpetua
+        }
+        // Validity, the holding text and the holder line are passed together so the banner always
+        // reflects one licence state.
+        LicenseBanner.A(License.Valida, detenzione, dati.Nome + Resources2.Texts.cA() + dati.CodiceFiscale);
+    }
+
+    private void SetSessionState(string indirizzo, bool conCarta)
+    {
+        if (conCarta)
+        {
+            // Certificates are removed before anything else changes. On error the method returns
+            // with the panels, session flags and timers left as they were.
+            string? errore = WebSessionManager.RemoveUserCertificates(License.Dati?.CodiceFiscale ?? Resources2.Texts.E());
+            if (errore != null)
+            {
+                MessageBox.Show(this, errore, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+        }
+        // The card button is shown only for sessions opened with a certificate.
+        CartaButton.Visible = conCarta;
+        IsBusy = false;
+        // Only the certificate path marks a page as loading.
+        IsLoadingPage = conCarta;
+        SetPanelMode(false);
+        SessionController.ClearIdentity();
+        if (conCarta) SessionController.ClearCookiesAndOpenAsync(indirizzo);
+        else SessionController.NavigateOrDefer(indirizzo);
+        // The session deadline is always ten minutes from the moment of opening, whichever path
+        // opened it.
+        SessionExpiresAt = DateTime.Now.AddMinutes(10);
+        IsSessionOpen = true;
+        MessageTimer.Start();
+        StatusLabel.Text = Resources2.Texts.ca();
+    }
+
+    private void ShowPageData(AuthContext? pagina)
+    {
+        var dati = License.Dati;
+        if (pagina is null)
+        {
+            // With no page, the default message shows the licence holder and uses neutral colours.
+            MessageLabel.Text = Resources2.Texts.cB() + dati.Nome + Resources2.Texts.bX() + dati.CodiceFiscale + Resources2.Texts.cb();
+            MessageLabel.BackColor = Color.White;
+            MessageLabel.ForeColor = Theme.TextMuted;
+            return;
+        }
+        // The page text is matched against the licence holder's name to find the signed-in user
+        // and role.
+        var coppie = NameMatcher.ParseNamePairs(pagina.TestoPagina);
+        var (nome, ruolo) = NameMatcher.FindMatchingUser(dati.Nome, coppie);
+        // An empty match shows the fallback label. The role is appended in brackets only when it
+        // is non-empty.
+        string utente = nome == Resources2.Texts.E() ? Resources2.Texts.cC() : nome + (ruolo != Resources2.Texts.E() ? Resources2.Texts.bX() + ruolo + Resources2.Texts.bx() : Resources2.Texts.E());
+        StatusLabel.Text = Resources2.Texts.cc() + utente;
+        // The success and failure messages differ only in whether the user was enabled. Both
+        // update the status bar first.
+        if (UtenteAbilitato)
+        {
+            MessageLabel.Text = Resources2.Texts.cc() + utente + Resources2.Texts.cD() + ContactText + Resources2.Texts.cd();
+            MessageLabel.BackColor = Theme.SuccessBackground;
+            MessageLabel.ForeColor = Theme.SuccessText;
+            return;
+        }
+        MessageLabel.Text = Resources2.Texts.cE() + GreetingText + Resources2.Texts.ce() + dati.Nome + Resources2.Texts.cF() + dati.CodiceFiscale + Resources2.Texts.cf() + Resources2.Texts.cG();
+        MessageLabel.BackColor = Theme.DangerBackground;
+        MessageLabel.ForeColor = Theme.DangerText;
+    }
+}
