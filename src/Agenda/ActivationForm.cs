@@ -88,8 +88,8 @@ public sealed class ActivationForm : Form
             loginTab,
             licenseTab
         });
-        g strip = new();
-        strip.A(tabs, [
+        TabStrip strip = new();
+        strip.Attach(tabs, [
             Glifo.Licenza,
             Glifo.Chiave,
             Glifo.Calendario
@@ -124,8 +124,8 @@ public sealed class ActivationForm : Form
     }
     Control BuildRegistrationTab()
     {
-        LicenseSection section = new($"{Resources2.Texts.BB()}{15}{Resources2.Texts.Bb()}", Glifo.Licenza);
-        section.A.Controls.Add(CreateText(Resources2.Texts.BC(), 820));
+        SectionPanel section = new($"{Resources2.Texts.BB()}{15}{Resources2.Texts.Bb()}", Glifo.Licenza);
+        section.Body.Controls.Add(CreateText(Resources2.Texts.BC(), 820));
         TableLayoutPanel layout = new()
         {
             ColumnCount = 4,
@@ -151,7 +151,7 @@ public sealed class ActivationForm : Form
         postalCodeBox.MaxLength = 5;
         provinceBox.MaxLength = 2;
         provinceBox.CharacterCasing = CharacterCasing.Upper;
-        section.A.Controls.Add(layout);
+        section.Body.Controls.Add(layout);
         FlowLayoutPanel links = new()
         {
             AutoSize = true,
@@ -159,21 +159,21 @@ public sealed class ActivationForm : Form
         };
         links.Controls.Add(CreateLink(Resources2.Texts.Bi(), Resources2.Texts.BJ()));
         links.Controls.Add(CreateLink(Resources2.Texts.Bj(), Resources2.Texts.BK()));
-        section.A.Controls.Add(links);
-        section.A.Controls.Add(privacyCheck);
+        section.Body.Controls.Add(links);
+        section.Body.Controls.Add(privacyCheck);
         termsCheck.Margin = new Padding(3, 8, 3, 3);
-        section.A.Controls.Add(termsCheck);
+        section.Body.Controls.Add(termsCheck);
         Label note = CreateText(Resources2.Texts.Bk(), 800);
         note.Margin = new Padding(22, 0, 3, 4);
         note.ForeColor = Theme.TextMuted;
-        section.A.Controls.Add(note);
+        section.Body.Controls.Add(note);
         GlyphButton confirmButton = new(Resources2.Texts.BL(), Glifo.Letto)
         {
-            a = true,
+            IsPrimary = true,
             Margin = new Padding(3, 12, 3, 3)
         };
         confirmButton.Click += async (_, _) => await RegisterAsync(confirmButton);
-        section.A.Controls.Add(confirmButton);
+        section.Body.Controls.Add(confirmButton);
         return section;
     }
     async Task RegisterAsync(GlyphButton button)
@@ -272,8 +272,8 @@ public sealed class ActivationForm : Form
     }
     Control BuildLoginTab()
     {
-        LicenseSection section = new(Resources2.Texts.Bl(), Glifo.Chiave);
-        section.A.Controls.Add(CreateText(Resources2.Texts.BM(), 820));
+        SectionPanel section = new(Resources2.Texts.Bl(), Glifo.Chiave);
+        section.Body.Controls.Add(CreateText(Resources2.Texts.BM(), 820));
         TableLayoutPanel grid = new()
         {
             ColumnCount = 2,
@@ -284,10 +284,10 @@ public sealed class ActivationForm : Form
         grid.Controls.Add(loginFiscalCodeBox);
         grid.Controls.Add(CreateFieldLabel(Resources2.Texts.Bm()));
         grid.Controls.Add(loginPasswordBox);
-        section.A.Controls.Add(grid);
+        section.Body.Controls.Add(grid);
         GlyphButton loginButton = new(Resources2.Texts.BN(), Glifo.Chiave)
         {
-            a = true
+            IsPrimary = true
         };
         loginButton.Click += async (_, _) =>
         {
@@ -323,7 +323,7 @@ public sealed class ActivationForm : Form
                 UseWaitCursor = false;
             }
         };
-        section.A.Controls.Add(loginButton);
+        section.Body.Controls.Add(loginButton);
         LinkLabel forgotLink = new()
         {
             Text = Resources2.Texts.Bn(),
@@ -355,14 +355,14 @@ public sealed class ActivationForm : Form
                 UseWaitCursor = false;
             }
         };
-        section.A.Controls.Add(forgotLink);
-        section.A.Controls.Add(CreateText(Resources2.Texts.BO(), 820));
+        section.Body.Controls.Add(forgotLink);
+        section.Body.Controls.Add(CreateText(Resources2.Texts.BO(), 820));
         return section;
     }
     Control BuildLicenseTab()
     {
-        LicenseSection section = new(Resources2.Texts.Bo(), Glifo.Calendario);
-        section.A.Controls.Add(CreateText(Resources2.Texts.BP(), 820));
+        SectionPanel section = new(Resources2.Texts.Bo(), Glifo.Calendario);
+        section.Body.Controls.Add(CreateText(Resources2.Texts.BP(), 820));
         FlowLayoutPanel mainButtons = new()
         {
             AutoSize = true,
@@ -370,7 +370,7 @@ public sealed class ActivationForm : Form
         };
         GlyphButton renewButton = new(Resources2.Texts.Bp(), Glifo.Calendario)
         {
-            a = true
+            IsPrimary = true
         };
         renewButton.Click += OnRenewClick;
         GlyphButton activateButton = new(Resources2.Texts.BQ(), Glifo.Aggiorna);
@@ -383,7 +383,7 @@ public sealed class ActivationForm : Form
             renewButton,
             activateButton
         ]);
-        section.A.Controls.Add(mainButtons);
+        section.Body.Controls.Add(mainButtons);
         FlowLayoutPanel otherButtons = new()
         {
             AutoSize = true
@@ -392,7 +392,7 @@ public sealed class ActivationForm : Form
             helpButton,
             logoutButton
         ]);
-        section.A.Controls.Add(otherButtons);
+        section.Body.Controls.Add(otherButtons);
         return section;
     }
     async Task OpenActivationPageAsync(string key)

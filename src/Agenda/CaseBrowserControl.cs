@@ -63,7 +63,7 @@ public sealed class CaseBrowserControl : UserControl {
     filtroOrd.Margin = new Padding(4, 4, 18, 4);
     GlyphButton aggData = Btn(Texts.dU(), Glifo.Corte, (_, _) => AggiornaCorteRichiesto?.Invoke(this, EventArgs.Empty));
     GlyphButton rigenera = Btn(Texts.du(), Glifo.Stop, (_, _) => InterrompiRichiesto?.Invoke(this, EventArgs.Empty));
-    rigenera.Variante = true;
+    rigenera.Outlined = true;
     rigenera.Visible = false;
     LayoutPanel.Controls.AddRange(new Control[] {
       cerca, filtroStato, filtroOrd,

@@ -130,7 +130,7 @@ public sealed class ConfigurationDialog : Form
             Padding = new Padding(0, 6, 0, 0)
         }, 1, noteRow);
 
-        var saveButton = new GlyphButton(Resources2.Texts.aA(), Glifo.Salva) { a = true };
+        var saveButton = new GlyphButton(Resources2.Texts.aA(), Glifo.Salva) { IsPrimary = true };
 
         var cancelButton = new GlyphButton(Resources2.Texts.aa(), Glifo.Nessuno) { DialogResult = DialogResult.Cancel };
         var buttons = new FlowLayoutPanel

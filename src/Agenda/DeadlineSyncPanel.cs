@@ -382,7 +382,7 @@ public sealed class DeadlineSyncPanel : UserControl
             AutoSize = true,
             FlowDirection = FlowDirection.RightToLeft
         };
-        GlyphButton okButton = new GlyphButton(Texts.aA(), PttStile.Glifo.Salva) { a = true, DialogResult = DialogResult.OK };
+        GlyphButton okButton = new GlyphButton(Texts.aA(), PttStile.Glifo.Salva) { IsPrimary = true, DialogResult = DialogResult.OK };
         GlyphButton cancelButton = new GlyphButton(Texts.aa(), PttStile.Glifo.Nessuno) { DialogResult = DialogResult.Cancel };
         buttons.Controls.AddRange(new Control[] { cancelButton, okButton });
         // Escape closes the dialog as Cancel and nothing is saved.

@@ -54,7 +54,7 @@ namespace Agenda
                 Font = Theme.CreateFont(9.5f),
                 ForeColor = Theme.TextPrimary
             };
-            _spostaAllegato = new GlyphButton("Salva &in…", PttStile.Glifo.Scarica) { a = true };
+            _spostaAllegato = new GlyphButton("Salva &in…", PttStile.Glifo.Scarica) { IsPrimary = true };
             _apriCartella = new GlyphButton("Apri &cartella", PttStile.Glifo.Cartella);
             Theme.ApplyFormStyle(this);
             StartPosition = FormStartPosition.CenterParent;

@@ -116,7 +116,7 @@ public static class Ed25519Verifier
         var copia = b.ToArray();
         int segno = copia[31] >> 7;
         copia[31] &= 127;
-        BigInteger y = new(copia, isUnsigned: true, isBigEndian: false);
+        BigInteger y = new([.. copia, 0]);
         BigInteger? x = Recuperaquadrato(y, segno);
         if (x is null) return null;
         return (x.Value, y, 1, Mod(x.Value * y));
@@ -133,11 +133,11 @@ public static class Ed25519Verifier
         var rEst = DaByte(firma.AsSpan(0, 32));
         if (a is null || rEst is null) return false;
 
-        BigInteger s = new(firma.AsSpan(32, 32), isUnsigned: true, isBigEndian: false);
+        BigInteger s = new([.. firma.AsSpan(32, 32), 0]);
         // Rejecting s ≥ L stops the same signature being reused with s + L.
         if (s >= L) return false;             // s deve stare nell'intervallo canonico
         // h = SHA-512(R ‖ A ‖ M) read little-endian and reduced mod L.
-        BigInteger h = new BigInteger(SHA512.HashData(firma.AsSpan(0, 32).ToArray().Concat(chiavePubblica).Concat(messaggio).ToArray()), isUnsigned: true, isBigEndian: false) % L;
+        BigInteger h = new BigInteger([.. SHA512.HashData(firma.AsSpan(0, 32).ToArray().Concat(chiavePubblica).Concat(messaggio).ToArray()), 0]) % L;
 
         var sinistra = Moltiplica(s, Base);
         var destra = Aggiungi(rEst.Value, Moltiplica(h, a.Value));

@@ -15,7 +15,7 @@ public static class GlyphPainter
     public static void DrawGlyph(Graphics grafica, Glifo glifo, RectangleF rettangolo, Color colore)
     {
         // Returns before Save, so nothing needs restoring.
-        if (glifo == Glifo.Nessuna) return;
+        if (glifo == Glifo.Nessuno) return;
         // The caller's transform and smoothing are saved here and restored at the end, since the
         // translate and scale below would otherwise leak out.
         var stato = grafica.Save();

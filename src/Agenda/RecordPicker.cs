@@ -70,7 +70,7 @@ public static class RecordPicker
 		};
 		GlyphButton confirmButton = new GlyphButton(Resources2.Texts.dA(), PttStile.Glifo.Chiave)
 		{
-			a = true,
+			IsPrimary = true,
 			DialogResult = DialogResult.OK
 		};
 		GlyphButton cancelButton = new GlyphButton(Resources2.Texts.aa(), PttStile.Glifo.Nessuno)

@@ -79,7 +79,7 @@ public sealed class ScheduleView : UserControl
 		exportButton.Click += OnExportClick;
 		GlyphButton syncButton = new GlyphButton(Resources2.Texts.dG(), PttStile.Glifo.Google)
 		{
-			a = true,
+			IsPrimary = true,
 			Margin = new Padding(8, 4, 0, 0)
 		};
 		syncButton.Click += OnSyncClick;

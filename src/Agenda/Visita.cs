@@ -33,8 +33,8 @@ public static class CalendarPicker
         lista.SelectedIndex = Math.Max(0, iniziale);
 
         var pulsanti = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft };
-        var no = new IconButton(Resources2.Texts.aa(), Glifo.Nessuno) { DialogResult = DialogResult.Cancel };
-        var si = new IconButton(Resources2.Texts.Dp(), Glifo.Calendario) { DialogResult = DialogResult.OK, Outlined = true };
+        var no = new GlyphButton(Resources2.Texts.aa(), Glifo.Nessuno) { DialogResult = DialogResult.Cancel };
+        var si = new GlyphButton(Resources2.Texts.Dp(), Glifo.Calendario) { DialogResult = DialogResult.OK, Outlined = true };
         pulsanti.Controls.AddRange([no, si]);
 
         // Doppio clic su una riga = conferma.
@@ -193,9 +193,9 @@ public static class FolderPicker
             lista.SelectedIndex = 0;
 
             var pulsanti = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft };
-            var no = new IconButton(Resources2.Texts.aa(), Glifo.Nessuno) { DialogResult = DialogResult.Cancel };
-            var si = new IconButton(descrizioneNuova, Glifo.Cartella) { DialogResult = DialogResult.OK, Outlined = true };
-            var sfoglia = new IconButton(Resources2.Texts.Dw(), Glifo.Cerca) { DialogResult = DialogResult.Retry };
+            var no = new GlyphButton(Resources2.Texts.aa(), Glifo.Nessuno) { DialogResult = DialogResult.Cancel };
+            var si = new GlyphButton(descrizioneNuova, Glifo.Cartella) { DialogResult = DialogResult.OK, Outlined = true };
+            var sfoglia = new GlyphButton(Resources2.Texts.Dw(), Glifo.Cerca) { DialogResult = DialogResult.Retry };
             pulsanti.Controls.AddRange([no, si, sfoglia]);
 
             // Doppio clic sulla riga scelta = "Sì" (la normale conferma su elenco).

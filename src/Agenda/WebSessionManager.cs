@@ -150,7 +150,7 @@ public sealed class WebSessionManager
       foreach (var certificate in certificates) list.Items.Add(certificate.DisplayName + Texts.fm() + certificate.ValidTo.ToString(Texts.CG()) + Texts.bx());
       list.SelectedIndex = 0;
       var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8) };
-      var ok = new GlyphButton(Texts.fN(), PttStile.Glifo.Carta) { a = true, DialogResult = DialogResult.OK };
+      var ok = new GlyphButton(Texts.fN(), PttStile.Glifo.Carta) { IsPrimary = true, DialogResult = DialogResult.OK };
       var cancel = new GlyphButton(Texts.aa(), PttStile.Glifo.Nessuno) { DialogResult = DialogResult.Cancel };
       buttons.Controls.AddRange([ok, cancel]);
       form.Controls.Add(list); form.Controls.Add(buttons);

@@ -76,7 +76,7 @@ public sealed class HearingDocumentForm : Form
         FlowLayoutPanel pulsanti = new() { Dock = DockStyle.Bottom, AutoSize = true, WrapContents = true, Padding = new Padding(0, 8, 0, 0) };
         GlyphButton btCreaInvio = new(Labels.dL(), PttStile.Glifo.Documento)
         {
-            a = true
+            IsPrimary = true
         };
         btCreaInvio.Click += OnCreaInvioClick;
         GlyphButton btInviaPec = new(Labels.dl(), PttStile.Glifo.Carta);

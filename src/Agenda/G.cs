@@ -1,0 +1,43 @@
+namespace Agenda;
+
+/// <summary>
+/// Striscia d'intestazione: il testo a sinistra e, nel pannello vp, i pulsanti allineati a destra.
+/// </summary>
+public class G : Panel
+{
+    /// <summary>Pannello dei pulsanti, allineato a destra.</summary>
+    public readonly FlowLayoutPanel vp = new()
+    {
+        Dock = DockStyle.Right,
+        AutoSize = true,
+        AutoSizeMode = AutoSizeMode.GrowAndShrink,
+        WrapContents = false,
+        BackColor = Color.Transparent,
+        Padding = new Padding(0, 6, 8, 0)
+    };
+
+    public G()
+    {
+        Dock = DockStyle.Top;
+        Height = 56;
+        BackColor = Theme.PrimaryDark;
+        ForeColor = Theme.White;
+        Font = Theme.CreateFont(11f, FontStyle.Bold);
+        DoubleBuffered = true;
+        ResizeRedraw = true;
+        Controls.Add(vp);
+    }
+
+    protected override void OnTextChanged(EventArgs e)
+    {
+        base.OnTextChanged(e);
+        Invalidate();
+    }
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        base.OnPaint(e);
+        TextRenderer.DrawText(e.Graphics, Text, Font, new Rectangle(18, 0, Width - vp.Width - 18, Height), ForeColor,
+            TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.EndEllipsis);
+    }
+}
