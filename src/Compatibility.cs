@@ -96,3 +96,106 @@ internal static class ControlCompatibility
         public int DeviceDpi => 96;
     }
 }
+
+internal static class Sha1Compatibility
+{
+    extension(SHA1)
+    {
+        public static byte[] HashData(byte[] data)
+        {
+            using var hash = SHA1.Create();
+            return hash.ComputeHash(data);
+        }
+    }
+}
+
+internal static class EncodingCompatibility
+{
+    extension(System.Text.Encoding)
+    {
+        public static System.Text.Encoding Latin1 => System.Text.Encoding.GetEncoding(28591);
+    }
+}
+
+internal static class StringCompatibility
+{
+    extension(string text)
+    {
+        public string[] Split(string separator, StringSplitOptions options = StringSplitOptions.None) =>
+            text.Split(new[] { separator }, options);
+
+        public string[] Split(string separator, int count, StringSplitOptions options = StringSplitOptions.None) =>
+            text.Split(new[] { separator }, count, options);
+
+        public string[] Split(char separator, StringSplitOptions options) => text.Split(new[] { separator }, options);
+    }
+}
+
+internal static class DictionaryCompatibility
+{
+    extension<TKey, TValue>(Dictionary<TKey, TValue> dictionary)
+    {
+        public bool Remove(TKey key, out TValue value) => dictionary.TryGetValue(key, out value) && dictionary.Remove(key);
+    }
+
+    extension<TKey, TValue>(IReadOnlyDictionary<TKey, TValue> dictionary)
+    {
+        public TValue GetValueOrDefault(TKey key, TValue defaultValue = default) =>
+            dictionary.TryGetValue(key, out TValue value) ? value : defaultValue;
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>The builder of interpolated strings that net48 lacks (called by name in HearingTools).</summary>
+    public struct DefaultInterpolatedStringHandler
+    {
+        private Text.StringBuilder builder;
+        private readonly IFormatProvider provider;
+
+        public DefaultInterpolatedStringHandler(int literalLength, int formattedCount) : this(literalLength, formattedCount, null) { }
+
+        public DefaultInterpolatedStringHandler(int literalLength, int formattedCount, IFormatProvider provider)
+        {
+            builder = new Text.StringBuilder(literalLength + formattedCount * 11);
+            this.provider = provider;
+        }
+
+        public void AppendLiteral(string value) => builder.Append(value);
+
+        public void AppendFormatted<T>(T value) => AppendFormatted(value, 0, null);
+
+        public void AppendFormatted<T>(T value, string format) => AppendFormatted(value, 0, format);
+
+        public void AppendFormatted<T>(T value, int alignment) => AppendFormatted(value, alignment, null);
+
+        public void AppendFormatted<T>(T value, int alignment, string format)
+        {
+            string text = value is IFormattable formattable ? formattable.ToString(format, provider) : value?.ToString();
+            builder.Append(alignment < 0 ? (text ?? "").PadRight(-alignment) : (text ?? "").PadLeft(alignment));
+        }
+
+        public void AppendFormatted(string value) => builder.Append(value);
+
+        public override string ToString() => builder.ToString();
+
+        public string ToStringAndClear()
+        {
+            string text = builder.ToString();
+            builder = null;
+            return text;
+        }
+    }
+
+    /// <summary>Array slices (array[a..b]) in net48: the compiler calls this member by name.</summary>
+    internal static class RuntimeHelpers
+    {
+        public static T[] GetSubArray<T>(T[] array, Range range)
+        {
+            var (offset, length) = range.GetOffsetAndLength(array.Length);
+            T[] slice = new T[length];
+            Array.Copy(array, offset, slice, 0, length);
+            return slice;
+        }
+    }
+}

@@ -418,7 +418,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
                         // A stored case is reused without a detail fetch only in Nuovi mode, only
                         // when it is pending with nothing in the last 90 days, and only when it is
                         // not on its refresh slot. Its summary fields are still refreshed.
-                        if (mode == PttConsultazione.Ptt.ModoAggiornamento.Nuovi
+                        if (mode == PttConsultazione.Ptt.ModoAggiornamento.Automatico
                          && previousByKey.TryGetValue($"{court.Nome}{Resources2.Texts.fL()}{summary.Numero}{Resources2.Texts.IL()}{summary.Anno}", out var cached)
                          && IsStaleForNinetyDays(cached, DateTime.Today)
                          && !IsDueForRefresh(cached.Chiave, cached.Aggiornato))

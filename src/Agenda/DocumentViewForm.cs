@@ -18,7 +18,7 @@ namespace Agenda
     public sealed class DocumentViewForm : Form
     {
         private readonly Document _allegato;
-        private readonly M _seduta;
+        private readonly CaseFile _seduta;
         private readonly Func<IWin32Window, string> _destinazione;
         private readonly Action<string> _salvato;
         private readonly Label _intestazione;
@@ -34,7 +34,7 @@ namespace Agenda
 
         public DocumentViewForm(
             Document allegato,
-            M seduta,
+            CaseFile seduta,
             string file,
             bool giaInPratica,
             Func<IWin32Window, string> destinazione,
@@ -231,7 +231,7 @@ namespace Agenda
         }
 
         /// <summary>Visualizza un allegato dopo averlo eventualmente scaricato dalla pratica.</summary>
-        public static async Task ShowViewerAsync(IWin32Window owner, DocumentService browser, M seduta, Document allegato, Func<IWin32Window, string> destinazione, AgendaSettings modalita, Func<Task> installa, Action<string> salvato)
+        public static async Task ShowViewerAsync(IWin32Window owner, DocumentService browser, CaseFile seduta, Document allegato, Func<IWin32Window, string> destinazione, AgendaSettings modalita, Func<Task> installa, Action<string> salvato)
         {
             Dictionary<string, Dictionary<string, string>> scaricate = JsonStorage.LoadNestedMap();
             bool giaInPratica = false;

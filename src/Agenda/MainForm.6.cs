@@ -39,7 +39,7 @@ namespace Agenda
 
                 // A case whose key is missing from the loaded list throws here, and the catch
                 // below reports it.
-                var sessione = PendingDocuments.FirstOrDefault(o => o.Chiave == fascicolo.Chiave) ?? throw new InvalidOperationException(Resources2.Texts.mA() + fascicolo.Corte);
+                var sessione = PendingDocuments.FirstOrDefault(o => o.Nome == fascicolo.Corte) ?? throw new InvalidOperationException(Resources2.Texts.mA() + fascicolo.Corte);
                 if (!await progr.CheckCaseAccessAsync(fascicolo.Numero, fascicolo.Anno))
                 {
                     StatusLabel.Text = Resources2.Texts.ma() + fascicolo.Rg + Resources2.Texts.mB();

@@ -128,7 +128,7 @@ public sealed class ScheduleView : UserControl
 		DateTime today = DateTime.Today;
 		// Past hearings are dropped unless the checkbox is ticked; the order by date keeps the
 		// grid chronological because its columns are not sortable.
-		List<CaseHearing> list = [.. from hearing in files.SelectMany((CaseFile file) => file.A())
+		List<CaseHearing> list = [.. from hearing in files.SelectMany((CaseFile file) => file.Attivita())
 			where showPastCheckBox.Checked || hearing.Data >= today
 			orderby hearing.Data
 			select hearing];

@@ -27,7 +27,7 @@ public sealed class HearingDocumentForm : Form
         _impostazioni = imp;
         _deposita = deposita;
 
-        Text = Labels.dh() + ist.Fascicolo.RegisterNumber + Labels.Br() + ist.Fascicolo.CorteBreve;
+        Text = Labels.dh() + ist.Fascicolo.Rg + Labels.Br() + ist.Fascicolo.CorteBreve;
         Size = new Size(820, 640);
         MinimumSize = new Size(700, 560);
         StartPosition = FormStartPosition.CenterParent;
@@ -254,7 +254,7 @@ public sealed class HearingDocumentForm : Form
         }
 
         List<HearingNotice.TextRow> righe = _avviso.BuildSummaryRows();
-        string rg = Labels.dh() + _avviso.Fascicolo.RegisterNumber;
+        string rg = Labels.dh() + _avviso.Fascicolo.Rg;
         // Both documents are built from the same summary rows and register label.
         DocumentWriter.WriteZipArchive(PercorsoDocx, righe, rg);
         DocumentWriter.WritePdfDocument(PercorsoPdf, righe, rg);

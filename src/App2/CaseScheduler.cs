@@ -44,9 +44,9 @@ public static class CaseScheduler
     public static StudioDesk.Scadenze.DatiFascicolo BuildCaseData(CaseFile w)
     {
         List<StudioDesk.Scadenze.UdienzaRegistro> x = new List<StudioDesk.Scadenze.UdienzaRegistro>();
-        foreach (HearingEntry z in w.Eventi)
+        foreach (CaseEvent z in w.Eventi)
         {
-            Match aa = ScheduledHearing.HearingPattern.Match(z.Descrizione);
+            Match aa = CaseHearing.HearingPattern.Match(z.Descrizione);
             if (!aa.Success)
             {
                 continue;
@@ -147,7 +147,7 @@ public static class CaseScheduler
             [Resources.Labels.Kf()] = EntryFormatter.A(ab),
             [Resources.Labels.KG()] = EntryFormatter.A(ac),
             [Resources.Labels.Kg()] = w.NomeBreve,
-            [Resources.Labels.KH()] = x.RegisterNumber,
+            [Resources.Labels.KH()] = x.Rg,
             [Resources.Labels.Kh()] = w.Attivita,
             [Resources.Labels.KI()] = x.Corte
         };
@@ -174,7 +174,7 @@ public static class CaseScheduler
                 continue;
             }
 
-            string af = ad.Descrizione + Resources.Labels.aQ() + ae.Corte + Resources.Labels.aP() + ae.RegisterNumber + Resources.Labels.aP() + ae.Parti + Resources.Labels.Kj();
+            string af = ad.Descrizione + Resources.Labels.aQ() + ae.Corte + Resources.Labels.aP() + ae.Rg + Resources.Labels.aP() + ae.Parti + Resources.Labels.Kj();
             z.Add(new CalendarEntry(BuildEntryId(ad), BuildEntryTitle(ad, ae, y), ad.Data.ToDateTime(TimeOnly.MinValue), false, Resources.Labels.j(), ae.Corte, af, Resources.Labels.KK()));
         }
 

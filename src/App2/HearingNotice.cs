@@ -68,7 +68,7 @@ public sealed class HearingNotice
         doc.PecAvvocato = pec;
 
         // Prima udienza in calendario a partire dalla data indicata.
-        doc.Udienza = f.ScheduledHearings()
+        doc.Udienza = f.Attivita()
             .Where(e => e.Data.Date >= data.Date)
             .OrderBy(e => e.Data)
             .Select(e => (DateTime?)e.Data)

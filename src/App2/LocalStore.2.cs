@@ -8,8 +8,8 @@ public static partial class LocalStore
     /// Each loader returns its own new empty default when the file is absent or unreadable, so
     /// callers never get null.
     /// </summary>
-    public static List<CourtInfo> LoadItems() => LoadJson(Labels.NP(), new List<CourtInfo>());
-    public static void SaveItems(List<CourtInfo> items) => SaveJson(Labels.NP(), items);
+    public static List<CaseSummary> LoadItems() => LoadJson(Labels.NP(), new List<CaseSummary>());
+    public static void SaveItems(List<CaseSummary> items) => SaveJson(Labels.NP(), items);
 
     public static AppSettings LoadSettings() => LoadJson(Labels.Np(), new AppSettings());
     public static void SaveSettings(AppSettings settings) => SaveJson(Labels.Np(), settings);

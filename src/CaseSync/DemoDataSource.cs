@@ -44,11 +44,11 @@ public sealed class DemoDataSource(DateTime? oggi = null) : IDataSource
                 Stato = $"{Labels.uL()}{dto.Sezione}{Labels.ul()}{FormatDate(dto.Udienza.Giorni)}{Labels.uK()}{dto.Udienza.Ora}",
                 Dettaglio = new() { dto.Corte ?? Labels.j(), $"{dto.Registro}{Labels.X()}{dto.Numero}{Labels.kD()}{dto.Anno}", Labels.uM() + dto.Oggetto, Labels.um() + dto.Proponente, Labels.uN() + dto.Resistente, Labels.un() + dto.Valore, Labels.uO() },
                 Aggiornato = DateTime.Now.ToString(Labels.gI()),
-                Eventi = { new HearingEntry { Data = FormatDate(dto.Udienza.Giorni), Descrizione = Labels.GR() + FormatDate(dto.Udienza.Giorni) + Labels.uK() + dto.Udienza.Ora + Labels.uk() + dto.Sezione + Labels.Br() + dto.Udienza.Discussione } }
+                Eventi = { new CaseEvent { Data = FormatDate(dto.Udienza.Giorni), Descrizione = Labels.GR() + FormatDate(dto.Udienza.Giorni) + Labels.uK() + dto.Udienza.Ora + Labels.uk() + dto.Sezione + Labels.Br() + dto.Udienza.Discussione } }
             };
             // Eventi holds the hearing first, then the filings in resource order.
             foreach (Filing filing in dto.Depositi)
-                result.Eventi.Add(new HearingEntry { Data = FormatDate(filing.Giorni), Descrizione = Labels.hl() + filing.Atto + Labels.Br() + filing.Parte });
+                result.Eventi.Add(new CaseEvent { Data = FormatDate(filing.Giorni), Descrizione = Labels.hl() + filing.Atto + Labels.Br() + filing.Parte });
             return result;
         }).ToList();
     }

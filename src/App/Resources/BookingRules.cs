@@ -103,10 +103,10 @@ public static class BookingRules
     /// Eventi del calendario con, per quelli con l'esito previsto, le scadenze di deposito
     /// calcolate a ritroso escludendo agosto e i festivi.
     /// </summary>
-    public static List<CalendarEvent> ExpandEvents(IEnumerable<M> items, DateTime today, AgendaSettings settings)
+    public static List<CalendarEvent> ExpandEvents(IEnumerable<CaseFile> items, DateTime today, AgendaSettings settings)
     {
         List<CalendarEvent> result = new List<CalendarEvent>();
-        foreach (CalendarEvent ev in EventSource.A(items, today, settings.TitoloEvento, settings.SigleCorti))
+        foreach (CalendarEvent ev in HearingTools.ExtractEvents(items, today, settings.TitoloEvento, settings.SigleCorti))
         {
             result.Add(ev with { ConOra = ev.ConOra && settings.EventoConOrario });
             if (settings.TerminiDeposito && !(ev.Esito != Texts.E()))

@@ -13,19 +13,19 @@ public static class CaseDiffer
     /// <paramref name="attuale"/>. Sono segnalati i processi nuovi, quelli con stato cambiato o
     /// eventi nuovi e quelli non più presenti.
     /// </summary>
-    public static List<Novita> Diff(IEnumerable<ProcessoWatch> attesi, IEnumerable<ProcessoWatch> attuale)
+    public static List<CourtItem> Diff(IEnumerable<CaseFile> attesi, IEnumerable<CaseFile> attuale)
     {
         // With duplicate keys only the first case counts, and the rest are ignored.
-        Dictionary<string, ProcessoWatch> vecchi = attesi.GroupBy(p => p.Chiave).ToDictionary(g => g.Key, g => g.First());
-        List<Novita> novita = [];
-        foreach (ProcessoWatch nuovo in attuale)
+        Dictionary<string, CaseFile> vecchi = attesi.GroupBy(p => p.Chiave).ToDictionary(g => g.Key, g => g.First());
+        List<CourtItem> novita = [];
+        foreach (CaseFile nuovo in attuale)
         {
             // Remove rather than lookup, so whatever stays in vecchi is a case missing from the
             // current snapshot. A repeated key in attuale finds nothing the second time and is
             // reported as new.
-            if (!vecchi.Remove(nuovo.Chiave, out ProcessoWatch? vecchio))
+            if (!vecchi.Remove(nuovo.Chiave, out CaseFile? vecchio))
             {
-                novita.Add(new Novita(nuovo, Texts.Lr(), new List<string> { Texts.ct() + nuovo.Stato }));
+                novita.Add(new CourtItem(nuovo, Texts.Lr(), new List<string> { Texts.ct() + nuovo.Stato }));
                 continue;
             }
             List<string> testi = [];
@@ -39,11 +39,11 @@ public static class CaseDiffer
             testi.AddRange(nuovo.Eventi.Where(e => !giaVisti.Contains(e.Chiave)).Select(e => e.Data + Texts.ff() + e.Descrizione));
             if (testi.Count > 0)
             {
-                novita.Add(new Novita(nuovo, Texts.LT(), testi));
+                novita.Add(new CourtItem(nuovo, Texts.LT(), testi));
             }
         }
         // Chiave presente in attesi e assente dall'attuale.
-        novita.AddRange(vecchi.Values.Select(p => new Novita(p, Texts.pq(), new List<string>())));
+        novita.AddRange(vecchi.Values.Select(p => new CourtItem(p, Texts.pq(), new List<string>())));
         return novita;
     }
 
@@ -53,16 +53,16 @@ public static class CaseDiffer
     /// processi contenuti in <paramref name="visti"/> gli eventi sconosciuti e il cambio di stato
     /// non sono considerati novità.
     /// </summary>
-    public static void UpdateNews(IEnumerable<ProcessoWatch> attesi, IEnumerable<ProcessoWatch> attuale,
+    public static void UpdateNews(IEnumerable<CaseFile> attesi, IEnumerable<CaseFile> attuale,
         ISet<string> visti)
     {
-        Dictionary<string, ProcessoWatch> vecchi = attesi.GroupBy(p => p.Chiave).ToDictionary(g => g.Key, g => g.First());
+        Dictionary<string, CaseFile> vecchi = attesi.GroupBy(p => p.Chiave).ToDictionary(g => g.Key, g => g.First());
         // One timestamp for the whole pass, so every updated case and new event shares it.
         string ora = DateTime.Now.ToString(Texts.EW());
-        foreach (ProcessoWatch nuovo in attuale)
+        foreach (CaseFile nuovo in attuale)
         {
             // vecchio stays null for a case absent from the previous snapshot.
-            vecchi.TryGetValue(nuovo.Chiave, out ProcessoWatch? vecchio);
+            vecchi.TryGetValue(nuovo.Chiave, out CaseFile? vecchio);
             bool primaVista = visti.Contains(nuovo.Chiave);
             Dictionary<string, string> precedente = vecchio == null
                 ? new Dictionary<string, string>()
@@ -70,7 +70,7 @@ public static class CaseDiffer
             // A known case starts from its previous latest news. A new case listed in visti starts
             // empty, and any other new case starts at now.
             string massimo = vecchio != null ? vecchio.UltimaNovita ?? Texts.E() : primaVista ? Texts.E() : ora;
-            foreach (EventoWatch evento in nuovo.Eventi)
+            foreach (CaseEvent evento in nuovo.Eventi)
             {
                 // An event keeps its first-seen time from the previous snapshot. An unknown event
                 // gets now only on a known case not in visti, and is empty otherwise.
@@ -98,7 +98,7 @@ public static class CaseDiffer
     /// Corpo (senza oggetto) del report mail delle novità: intestazione, numero di novità e, per
     /// ciascuna, la riga del fascicolo seguita dai dettagli di cambiamento.
     /// </summary>
-    public static string BuildReport(List<Novita> novita, int rox, IEnumerable<string> intestazione)
+    public static string BuildReport(List<CourtItem> novita, int rox, IEnumerable<string> intestazione)
     {
         List<string> testo = [$"{Texts.Lt()}{DateTime.Now.ToString(Texts.Eh())}", $"{Texts.LU()}{rox}"];
         testo.AddRange(intestazione.Select(i => Texts.pR() + i));
@@ -111,7 +111,7 @@ public static class CaseDiffer
         else
         {
             testo.Add($"{Texts.LV()}{novita.Count}");
-            foreach (Novita n in novita)
+            foreach (CourtItem n in novita)
             {
                 testo.Add(Texts.E());
                 testo.Add($"{Texts.EI()}{n.Tipo}{Texts.fW()}{n.Fascicolo.Corte}{Texts.BT()}{n.Fascicolo.Rg}{Texts.BT()}{n.Fascicolo.Parti}");

@@ -359,7 +359,7 @@ public sealed class GoogleCalendarClient
     /// Invia (o aggiorna) tutti gli eventi del periodo, poi rimuove dal calendario quelli
     /// che non esistono più, da oggi in poi.
     /// </summary>
-    public async Task<SyncResult> SyncEventsAsync(IEnumerable<M> giorno, AgendaSettings opzioni)
+    public async Task<SyncResult> SyncEventsAsync(IEnumerable<CaseFile> giorno, AgendaSettings opzioni)
     {
         var nomeCal = await ResolveCalendarioAsync(opzioni.Calendario);
         var calId = Uri.EscapeDataString(nomeCal);

@@ -4,7 +4,7 @@ namespace App.Resources;
 
 public static class HearingMatcher
 {
-    public static bool IsHearingEvent(l entry)
+    public static bool IsHearingEvent(CaseEvent entry)
     {
         return entry.Descrizione.StartsWith(Resources2.Texts.kB()) || System.Text.RegularExpressions.Regex.IsMatch(entry.Descrizione, Resources2.Texts.kb());
     }
@@ -31,7 +31,7 @@ public static class HearingMatcher
         return words.Count((string p) => candidates.Any((string c) => p.StartsWith(c) || c.StartsWith(p)));
     }
 
-    public static List<Agenda.Document> FindMatchingEntries(IEnumerable<Agenda.Document> documents, l entry)
+    public static List<Agenda.Document> FindMatchingEntries(IEnumerable<Agenda.Document> documents, CaseEvent entry)
     {
         List<Agenda.Document> sameDay = documents.Where((Agenda.Document p) => p.Data == entry.Data).ToList();
         Match typeMatch = System.Text.RegularExpressions.Regex.Match(entry.Descrizione, Resources2.Texts.kc());
@@ -83,7 +83,7 @@ public static class HearingMatcher
         return new List<Agenda.Document>();
     }
 
-    private static List<Agenda.Document> FindNearestByType(IEnumerable<Agenda.Document> documents, l entry, string typeText)
+    private static List<Agenda.Document> FindNearestByType(IEnumerable<Agenda.Document> documents, CaseEvent entry, string typeText)
     {
         DateTime? day = entry.Giorno;
         if (!day.HasValue)
@@ -95,7 +95,7 @@ public static class HearingMatcher
         List<(Agenda.Document Entry, double Distance)> candidates = documents
             .Select((Agenda.Document p) =>
             {
-                DateTime? date = O.A(p.Data);
+                DateTime? date = DateParser.A(p.Data);
                 return (Entry: p, Distance: date.HasValue ? Math.Abs((date.GetValueOrDefault() - target).TotalDays) : double.MaxValue);
             })
             .Where((c) => c.Distance <= 90d && System.Text.RegularExpressions.Regex.IsMatch(c.Entry.Tipo, Resources2.Texts.pF()))

@@ -125,7 +125,7 @@ public static class HearingTools
     /// field order or the date format changes every id. SHA-1 gives 20 bytes, which is 40 lowercase
     /// hex characters after the prefix.
     /// </summary>
-    public static string BuildCaseId(M caseFile, System.DateTime start)
+    public static string BuildCaseId(CaseFile caseFile, System.DateTime start)
     {
         string prefix = Resources2.Texts.hQ();
         System.Text.Encoding encoding = System.Text.Encoding.UTF8;
@@ -166,14 +166,14 @@ public static class HearingTools
         return System.Text.RegularExpressions.Regex.Replace(result, Resources2.Texts.Io(), Resources2.Texts.bA()).Trim();
     }
 
-    public static List<CalendarEvent> ExtractEvents(IEnumerable<M> cases, System.DateTime from, string template, System.Collections.Generic.IReadOnlyDictionary<string, string> sigle = null)
+    public static List<CalendarEvent> ExtractEvents(IEnumerable<CaseFile> cases, System.DateTime from, string template, System.Collections.Generic.IReadOnlyDictionary<string, string> sigle = null)
     {
         List<CalendarEvent> events = new List<CalendarEvent>();
-        foreach (M caseFile in cases)
+        foreach (CaseFile caseFile in cases)
         {
-            foreach (l entry in caseFile.Eventi)
+            foreach (CaseEvent entry in caseFile.Eventi)
             {
-                Match match = m.bsj.Match(entry.Descrizione);
+                Match match = CaseHearing.HearingPattern.Match(entry.Descrizione);
                 if (!match.Success)
                 {
                     continue;
@@ -181,7 +181,7 @@ public static class HearingTools
                 // A parsed date carries no time of day when it is compared with from. If from is
                 // 10:00 on a given day, a hearing that same day at 11:00 compares as midnight,
                 // which is earlier than from, so it is skipped.
-                DateTime? parsed = O.A(match.Groups[1].Value);
+                DateTime? parsed = DateParser.A(match.Groups[1].Value);
                 if (!parsed.HasValue || parsed.GetValueOrDefault() < from)
                 {
                     continue;

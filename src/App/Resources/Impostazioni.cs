@@ -32,8 +32,8 @@ public static class JsonStorage
         File.WriteAllText(temporary, JsonSerializer.Serialize(value, SerializerOptions));
         File.Move(temporary, path, true);
     }
-    public static List<M> LoadEntries() => Load(Texts.Lb(), new List<M>());
-    public static void SaveEntries(List<M> entries)
+    public static List<CaseFile> LoadEntries() => Load(Texts.Lb(), new List<CaseFile>());
+    public static void SaveEntries(List<CaseFile> entries)
     {
         var path = PathOf(Texts.Lb());
         // The previous file is copied to a backup before each save, so only one older version is
@@ -41,12 +41,12 @@ public static class JsonStorage
         if (File.Exists(path)) File.Copy(path, PathOf(Texts.LC()), true);
         Save(Texts.Lb(), entries);
     }
-    public static List<N> LoadRecords() => Load(Texts.Lc(), new List<N>());
+    public static List<CaseSummary> LoadRecords() => Load(Texts.Lc(), new List<CaseSummary>());
     /// <summary>
     /// This overload saves the N list to a file separate from the M entries, despite the shared
     /// name.
     /// </summary>
-    public static void SaveEntries(List<N> records) => Save(Texts.Lc(), records);
+    public static void SaveEntries(List<CaseSummary> records) => Save(Texts.Lc(), records);
     public static CourtIndexState LoadCourtIndex() => Load(Texts.LD(), new CourtIndexState());
     public static void SaveCourtIndex(CourtIndexState state) => Save(Texts.LD(), state);
     /// <summary>

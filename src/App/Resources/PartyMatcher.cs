@@ -9,7 +9,7 @@ namespace App.Resources
         /// <summary>
         /// Sceglie la prima etichetta di parte utilizzabile tra Proponente, Resistente e le voci di Parti, in quest'ordine.
         /// </summary>
-        public static string? FirstPartyName(CourtRecord r)
+        public static string? FirstPartyName(CaseFile r)
         {
             // Proponente and Resistente are tried before the Parti entries, and blank or filtered
             // labels are skipped, so null means no usable label anywhere.
@@ -21,7 +21,7 @@ namespace App.Resources
         /// <summary>
         /// Cerca tra i candidati quello corrispondente alla parte e all'agenda del record.
         /// </summary>
-        public static MatchResult FindBestMatch(CourtRecord r, IReadOnlyList<string> allAgendas, string? agenda, bool hasRawAgenda)
+        public static SearchCriteria FindBestMatch(CaseFile r, IReadOnlyList<string> allAgendas, string? agenda, bool hasRawAgenda)
         {
             string? party = FirstPartyName(r);
             // Without a raw agenda the passed value is ignored and replaced with the fixed
@@ -29,7 +29,7 @@ namespace App.Resources
             agenda = hasRawAgenda ? agenda ?? Texts.E() : Texts.E();
 
             if (allAgendas.Count == 0)
-                return new MatchResult(null, new List<string>(), agenda);
+                return new SearchCriteria(null, new List<string>(), agenda);
 
             if (agenda.Length >= 3)
             {
@@ -59,11 +59,11 @@ namespace App.Resources
                 // A single surviving candidate is returned at once; otherwise matching falls
                 // through to the party-token search.
                 if (candidates.Count == 1)
-                    return new MatchResult(candidates[0], candidates, agenda);
+                    return new SearchCriteria(candidates[0], candidates, agenda);
             }
 
             if (party == null)
-                return new MatchResult(null, new List<string>(), agenda);
+                return new SearchCriteria(null, new List<string>(), agenda);
 
             var partyTokens = Regex.Replace(party, Texts.kj(), Texts.bA())
                 .Split(' ', StringSplitOptions.RemoveEmptyEntries)
@@ -72,7 +72,7 @@ namespace App.Resources
                 .ToList();
 
             if (partyTokens.Count == 0)
-                return new MatchResult(null, new List<string>(), agenda);
+                return new SearchCriteria(null, new List<string>(), agenda);
 
             var corteBreveTokens = Regex.Replace(r.CorteBreve, Texts.kK(), Texts.E())
                 .ToUpperInvariant()
@@ -114,7 +114,7 @@ namespace App.Resources
             var sortedCandidates = OrderCandidatesForUi(matchesParties, romanPattern, knownWord)
                 .Concat(OrderCandidatesForUi(matchesAny, romanPattern, knownWord));
             // Full matches come before partial matches, and the list is capped at 40 entries.
-            return new MatchResult(exact, sortedCandidates.Take(40).ToList(), agenda);
+            return new SearchCriteria(exact, sortedCandidates.Take(40).ToList(), agenda);
 
             static bool AllTokensIn(List<string> tokens, string upperName)
                 => tokens.All(tok => upperName.Contains(tok));
