@@ -128,6 +128,8 @@ internal static class StringCompatibility
             text.Split(new[] { separator }, count, options);
 
         public string[] Split(char separator, StringSplitOptions options) => text.Split(new[] { separator }, options);
+
+        public bool StartsWith(char value) => text.Length > 0 && text[0] == value;
     }
 }
 

@@ -12,7 +12,7 @@ public static partial class LocalStore
     /// when reading.
     /// </summary>
     private static readonly JsonSerializerOptions jsonOptions = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping, PropertyNameCaseInsensitive = true };
-    public static string Cartella => Path.Combine(AppFolders.CartellaDati, Labels.Fy());
+    public static string Cartella => Path.Combine(App.Resources.LicenseManager.CartellaDati, Labels.Fy());
 
     private static string FilePath(string name) => Path.Combine(Cartella, name);
 

@@ -4,10 +4,10 @@ namespace CaseSync {
     public sealed class CaseListStorage : App2.IDataSource {
         public bool Demo => false;
 
-        public System.Collections.Generic.List<CaseFile> LoadCases() =>
+        public System.Collections.Generic.List<CaseFile> GetCases() =>
             LocalStore.LoadJson(Resources.Labels.UG(), new System.Collections.Generic.List<CaseFile>());
 
-        public void SaveCases(System.Collections.Generic.List<CaseFile> fascicoli) {
+        public void SetCases(System.Collections.Generic.List<CaseFile> fascicoli) {
             // Prima di riscrivere l'elenco, copia il file corrente in quello di
             // riserva; una copia di riserva già esistente viene sovrascritta.
             string percorso = System.IO.Path.Combine(LocalStore.Cartella, Resources.Labels.UG());
