@@ -145,6 +145,26 @@ internal static class DictionaryCompatibility
     }
 }
 
+internal static class MathCompatibility
+{
+    extension(Math)
+    {
+        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
+    }
+}
+
+internal static class FolderBrowserDialogCompatibility
+{
+    extension(FolderBrowserDialog dialog)
+    {
+        /// <summary>Mono's dialog always shows its own title; the description stays in the dialog.</summary>
+        public bool UseDescriptionForTitle { get => false; set { } }
+
+        /// <summary>Mono's dialog opens on its selected path.</summary>
+        public string InitialDirectory { get => dialog.SelectedPath; set => dialog.SelectedPath = value; }
+    }
+}
+
 namespace System.Runtime.CompilerServices
 {
     /// <summary>The builder of interpolated strings that net48 lacks (called by name in HearingTools).</summary>

@@ -229,7 +229,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
     /// </summary>
     private async Task<int> ProcessPracticesAsync(
         IEnumerable<CaseFile> practices,
-        List<CaseSummary> courts, IProgress<ProgressUpdate> progress, List<string> warnings, CancellationToken token, bool force = false)
+        List<CaseSummary> courts, IProgress<DownloadProgress> progress, List<string> warnings, CancellationToken token, bool force = false)
     {
         var today = DateTime.Today;
         // Keeps only cases with a nearest-event distance of 40 or less and no "since" date, takes
@@ -264,7 +264,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
             }
 
             index++;
-            progress.Report(new ProgressUpdate(0, 0,
+            progress.Report(new DownloadProgress(0, 0,
                 $"{Resources2.Texts.NE()}{index}{Resources2.Texts.DI()}{selected.Count}{Resources2.Texts.bX()}{practice.Rg}{Resources2.Texts.bx()}"));
             try
             {
@@ -273,8 +273,8 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
                 var court = courts.FirstOrDefault(c => c.Nome == practice.Corte)
                     ?? throw new InvalidOperationException(Resources2.Texts.Ne() + practice.Corte);
                 await documentService.A(court.Regione, court.CodCom, practice.Numero, practice.Anno,
-                    message => progress.Report(new ProgressUpdate(0, 0, message)), token);
-                var documents = await documentService.b();
+                    message => progress.Report(new DownloadProgress(0, 0, message)), token);
+                var documents = await documentService.GetDocumentsAsync();
                 if (lastDate is { } since)
                 {
                     added += ImportTypedEventsSince(practice, documents, since);
@@ -311,10 +311,10 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
     public async Task<string> RunUpdateAsync(
         PttConsultazione.Ptt.ModoAggiornamento mode,
         string corteScelta,
-        IProgress<ProgressUpdate> progress,
+        IProgress<DownloadProgress> progress,
         CancellationToken token)
     {
-        progress.Report(new ProgressUpdate(0, 0, Resources2.Texts.NH()));
+        progress.Report(new DownloadProgress(0, 0, Resources2.Texts.NH()));
         if (!await client.WaitForSession())
         {
             throw new InvalidOperationException(Resources2.Texts.Ng());
@@ -325,7 +325,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
         if (courts.Count == 0)
         {
             courts = await client.SearchAll(
-                new Progress<string>(message => progress.Report(new ProgressUpdate(0, 0, message))), token);
+                new Progress<string>(message => progress.Report(new DownloadProgress(0, 0, message))), token);
             JsonStorage.SaveEntries(courts);
         }
 
@@ -384,7 +384,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
             }
 
             position++;
-            progress.Report(new ProgressUpdate(position - 1, selected.Count, court.Nome));
+            progress.Report(new DownloadProgress(position - 1, selected.Count, court.Nome));
             // Holds the message of the last failure, cut to its first line.
             string? lastError = Resources2.Texts.E();
             var done = false;
@@ -443,7 +443,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
                         offset += 2)
                     {
                         token.ThrowIfCancellationRequested();
-                        progress.Report(new ProgressUpdate(position - 1,
+                        progress.Report(new DownloadProgress(position - 1,
                             selected.Count,
                             $"{court.Nome}{Resources2.Texts.BT()}{Math.Min(offset + 2, toFetch.Count)}{Resources2.Texts.DI()}{toFetch.Count}"));
                         await Task.Delay(300, token);
@@ -530,7 +530,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
                 token);
         }
 
-        progress.Report(new ProgressUpdate(selected.Count, selected.Count, Resources2.Texts.NN()));
+        progress.Report(new DownloadProgress(selected.Count, selected.Count, Resources2.Texts.NN()));
         var previousOfCompleted = stored.Where(
             p => completedCourts.Contains(p.Corte)).ToList()
             ;
@@ -644,9 +644,9 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
     /// <summary>
     /// Refreshes one case and saves only that case, replacing every stored entry with its key.
     /// </summary>
-    public async Task<string> SyncPracticeAsync(CaseFile practice, IProgress<ProgressUpdate> progress, CancellationToken token)
+    public async Task<string> SyncPracticeAsync(CaseFile practice, IProgress<DownloadProgress> progress, CancellationToken token)
     {
-        progress.Report(new ProgressUpdate(0, 0, Resources2.Texts.NH()));
+        progress.Report(new DownloadProgress(0, 0, Resources2.Texts.NH()));
         var ready = await client.WaitForSession();
         if (!ready)
         {
@@ -657,7 +657,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
         var court = courts.FirstOrDefault(c => c.Nome == practice.Corte)
             ?? throw new InvalidOperationException(
                 $"{Resources2.Texts.mA()}{practice.Corte}");
-        progress.Report(new ProgressUpdate(0,
+        progress.Report(new DownloadProgress(0,
             0, $"{Resources2.Texts.Np()}{practice.Rg}{Resources2.Texts.mH()}"));
         var stored = JsonStorage.LoadEntries();
         var previous = stored.Where(p => p.Chiave ==
@@ -705,7 +705,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
     /// Returns the cached court list when there is one. A live search runs only when the cache is
     /// empty.
     /// </summary>
-    public async Task<List<CaseSummary>> LoadCourtsAsync(IProgress<ProgressUpdate> progress, CancellationToken token)
+    public async Task<List<CaseSummary>> LoadCourtsAsync(IProgress<DownloadProgress> progress, CancellationToken token)
     {
         var cached = JsonStorage.LoadRecords();
         if (cached.Count > 0)
@@ -719,7 +719,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
         }
 
         var courts = await client.SearchAll(
-            new Progress<string>(message => progress.Report(new ProgressUpdate(0, 0, message))), token);
+            new Progress<string>(message => progress.Report(new DownloadProgress(0, 0, message))), token);
         JsonStorage.SaveEntries(courts);
         return courts;
     }

@@ -252,17 +252,17 @@ namespace Agenda
                 // attachments cannot collide.
                 string cartella = Path.Combine(Path.GetTempPath(), Resources2.Texts.aq(), Guid.NewGuid().ToString("N"));
                 // A false result triggers installa before the download is attempted.
-                if (!await browser.A(seduta.Numero, seduta.Anno))
+                if (!await browser.CheckCaseAccessAsync(seduta.Numero, seduta.Anno))
                     await installa();
                 ConvertedDocument scaricato;
                 try
                 {
-                    scaricato = await browser.A(allegato, cartella, modalita.ModoNome);
+                    scaricato = await browser.DownloadAsync(allegato, cartella, modalita.ModoNome);
                 }
                 catch
                 {
                     await installa();
-                    scaricato = await browser.A(allegato, cartella, modalita.ModoNome);
+                    scaricato = await browser.DownloadAsync(allegato, cartella, modalita.ModoNome);
                 }
                 file = scaricato.Percorso;
                 PdfCanonici[seduta.Chiave + "|" + allegato.Id] = file;

@@ -565,7 +565,7 @@ namespace Agenda
 
         private string GetDocumentsFolder()
         {
-            return caseFolder == null ? null : PathResolver.ResolveDocumentsFolder(caseFolder, settings);
+            return caseFolder == null ? null : FolderPicker.CombineSubfolder(caseFolder, settings);
         }
 
         /// <summary>
@@ -828,7 +828,7 @@ namespace Agenda
                             throw new InvalidOperationException(Texts.ln());
                         }
 
-                        if (!await documentService.IsCaseOpenAsync(caseFile.Numero, caseFile.Anno).ConfigureAwait(true))
+                        if (!await documentService.CheckCaseAccessAsync(caseFile.Numero, caseFile.Anno).ConfigureAwait(true))
                         {
                             await reopenCase().ConfigureAwait(true);
                         }
@@ -840,7 +840,7 @@ namespace Agenda
                         // outer catch as a row error. A second failure also lands there.
                         try
                         {
-                            result = await documentService.DownloadDocumentAsync(documentsById[id], folder, settings.ModoNome).ConfigureAwait(true);
+                            result = await documentService.DownloadAsync(documentsById[id], folder, settings.ModoNome).ConfigureAwait(true);
                         }
                         // Rinunciare alla scelta del modo non e' un'anomalia: il ripiego
                         // automatico eseguirebbe proprio quell'azione, allungata da un
@@ -853,7 +853,7 @@ namespace Agenda
                         {
                             await reopenCase().ConfigureAwait(true);
 
-                            result = await documentService.DownloadDocumentAsync(documentsById[id], folder, settings.ModoNome).ConfigureAwait(true);
+                            result = await documentService.DownloadAsync(documentsById[id], folder, settings.ModoNome).ConfigureAwait(true);
                         }
 
                         // The map is reloaded before every save, so entries written for other

@@ -79,7 +79,7 @@ namespace Agenda {
             // Errors while signing out are ignored so the window always closes.
             try
             {
-                await SessionController.d();
+                await SessionController.SaveSessionAsync();
             }
             catch
             {
@@ -154,14 +154,14 @@ namespace Agenda {
 
             internal void OnSessionCommandClicked(object sender, EventArgs e)
             {
-                this.Owner.SessionController.C(Resources2.Texts.lS());
+                this.Owner.SessionController.NavigateOrDefer(Resources2.Texts.lS());
             }
 
             internal void OnSignOutClicked(object sender, EventArgs e)
             {
                 // Signing out resets the access flags and the default text and clears the shown
                 // page data before returning to panel mode.
-                this.Owner.SessionController.D();
+                this.Owner.SessionController.RestartSession();
                 this.Owner.UtenteAbilitato = false;
                 this.Owner.DefaultText = Resources2.Texts.E();
                 this.Owner.age = false;
@@ -295,7 +295,7 @@ namespace Agenda {
             /// A page counts as missing when it has no mapped path, or when its mapped file is no
             /// longer on disk.
             /// </summary>
-            internal bool IsMissing(CachedPage page)
+            internal bool IsMissing(Document page)
             {
                 string path;
                 return !this.PathsById.TryGetValue(page.Id, out path) || !File.Exists(path);

@@ -34,7 +34,7 @@ namespace Agenda
             {
                 // The Progress instance is created on the UI thread, so ShowStatus callbacks come
                 // back on that thread and can touch controls.
-                string report = await new CourtSynchronizer(this.SessionController).SyncPracticeAsync(caseFile, new Progress<ProgressUpdate>(this.ShowStatus), this.LoadCancellation.Token);
+                string report = await new CourtSynchronizer(this.SessionController).SyncPracticeAsync(caseFile, new Progress<DownloadProgress>(this.ShowStatus), this.LoadCancellation.Token);
                 // The view is refreshed before SelectCase, so the synced case is already in the
                 // list when it is selected by Chiave.
                 this.RefreshView();
@@ -79,7 +79,7 @@ namespace Agenda
                     this.StatusLabel.Text = Texts.lz();
                     // Passing CancellationToken.None means this load cannot be cancelled from the
                     // form.
-                    search.Courts = await new CourtSynchronizer(this.SessionController).LoadCourtsAsync(new Progress<ProgressUpdate>(search.ReportProgress), CancellationToken.None);
+                    search.Courts = await new CourtSynchronizer(this.SessionController).LoadCourtsAsync(new Progress<DownloadProgress>(search.ReportProgress), CancellationToken.None);
                 }
                 catch (Exception ex)
                 {

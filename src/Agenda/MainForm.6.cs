@@ -195,7 +195,7 @@ namespace Agenda
                     if (!await progr.CheckCaseAccessAsync(fascicolo.Numero, fascicolo.Anno))
                         await riconnetti();
 
-                    DownloadResult risultato;
+                    ConvertedDocument risultato;
                     // A failed download is retried once after reconnecting. A second failure goes
                     // to the outer catch and is recorded as an error for this document only.
                     try

@@ -95,7 +95,7 @@ public sealed partial class MainForm : Form
     private bool IsLoadingPage;
     private bool IsSyncing;
     private List<CaseSummary> PendingDocuments = null!;
-    private readonly Dictionary<string, (DateTime Quando, List<CachedPage> Tentativi)> PageCacheByKey = [];
+    private readonly Dictionary<string, (DateTime Quando, List<Document> Tentativi)> PageCacheByKey = [];
     private bool HasPendingPage;
 
     public MainForm(LicenseResult licenza, DepositClient? abbonamento = null)
@@ -416,7 +416,7 @@ public sealed partial class MainForm : Form
         StatusLabel.Text = Resources2.Texts.ca();
     }
 
-    private void ShowPageData(AuthContext? pagina)
+    private void ShowPageData(IdentityResult? pagina)
     {
         var dati = License.Dati;
         if (pagina is null)

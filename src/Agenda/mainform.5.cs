@@ -25,7 +25,7 @@ namespace Agenda
 	        if (await this.ConnectGoogleAsync())
 		        return;
 
-	        var x = await this.SessionController.c();
+	        var x = await this.SessionController.CheckSessionAsync();
 
             this.SignalLabel.Text = x.Collegato ? Resources2.Texts.MQ() : Resources2.Texts.bu();
             this.SignalLabel.ForeColor = x.Collegato ? Theme.SuccessText : Theme.DangerText;
@@ -67,14 +67,14 @@ namespace Agenda
 
                         if (usar)
                         {
-	                        var tup = await this.SessionController.a(this.License.Dati.CodiceFiscale,
+	                        var tup = await this.SessionController.ResolveIdentityAsync(this.License.Dati.CodiceFiscale,
 		                        Path.Combine(LicenseManager.CartellaDati, Resources2.Texts.HP()));
 	                        result = tup.Item1;
                             current = tup.Item3;
                         }
                         else
                         {
-	                        var tup = await this.SessionController.b(); // use cached
+	                        var tup = await this.SessionController.FetchIdentityAsync(); // use cached
 	                        result = tup.Item1;
 	                        current = tup.Item3;
                         }
@@ -119,7 +119,7 @@ namespace Agenda
                 // swallowed so the rest of the refresh still completes.
                 if (this.UtenteAbilitato && !prev)
                 {
-                    try { await this.SessionController.d(); } catch { /* no-op */ }
+                    try { await this.SessionController.SaveSessionAsync(); } catch { /* no-op */ }
                 }
 
                 // An open session is closed and the view returned to the home tab once the user
@@ -163,7 +163,7 @@ namespace Agenda
                     if (!this.IsBusy)
                     {
 	                    this.IsBusy = true;
-                        this.SessionController.C(Resources2.Texts.lS());
+                        this.SessionController.NavigateOrDefer(Resources2.Texts.lS());
                     }
                     this.StatusLabel.Text = Resources2.Texts.MS();
                     this.MessageLabel.Text = Resources2.Texts.Ms();

@@ -1,6 +1,7 @@
 // Stand-in for the Microsoft.Web.WebView2 package, used on machines without the WebView2 runtime.
 // It keeps the address and raises the navigation events, but every navigation fails with
-// CannotConnect, and DevTools protocol calls end in a NotSupportedException: no page is ever served.
+// CannotConnect (an address that is not absolute fails the same way and leaves the address as it
+// was), and DevTools protocol calls end in a NotSupportedException: no page is ever served.
 using System.Security.Cryptography.X509Certificates;
 
 namespace Microsoft.Web.WebView2.Core;
@@ -35,23 +36,22 @@ public sealed class CoreWebView2
 
     public void Navigate(string uri)
     {
-        if (!Uri.TryCreate(uri, UriKind.Absolute, out var target))
-            throw new ArgumentException("Not an absolute address: " + uri, nameof(uri));
+        Uri.TryCreate(uri, UriKind.Absolute, out var target);
         // Like the real control, the events come after Navigate returns when the window exists.
-        if (owner.IsHandleCreated) owner.BeginInvoke(new Action(() => RunNavigation(target)));
-        else RunNavigation(target);
+        if (owner.IsHandleCreated) owner.BeginInvoke(new Action(() => RunNavigation(uri, target)));
+        else RunNavigation(uri, target);
     }
 
-    private void RunNavigation(Uri target)
+    private void RunNavigation(string uri, Uri target)
     {
-        var starting = new CoreWebView2NavigationStartingEventArgs(target.AbsoluteUri);
+        var starting = new CoreWebView2NavigationStartingEventArgs(target?.AbsoluteUri ?? uri);
         NavigationStarting?.Invoke(this, starting);
         if (starting.Cancel)
         {
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(CoreWebView2WebErrorStatus.OperationCanceled));
             return;
         }
-        SourceUri = target;
+        if (target is not null) SourceUri = target;
         NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(CoreWebView2WebErrorStatus.CannotConnect));
     }
 
