@@ -145,6 +145,67 @@ internal static class DictionaryCompatibility
     }
 }
 
+internal static class MathCompatibility
+{
+    extension(Math)
+    {
+        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
+    }
+}
+
+internal static class TextBoxCompatibility
+{
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, string> placeholders = new();
+
+    extension(TextBox box)
+    {
+        /// <summary>The hint of an empty box: kept with the box (net48's TextBox has no cue text of its own).</summary>
+        public string PlaceholderText
+        {
+            get => placeholders.TryGetValue(box, out string text) ? text : "";
+            set { placeholders.Remove(box); placeholders.Add(box, value ?? ""); }
+        }
+    }
+}
+
+internal static class RandomNumberGeneratorCompatibility
+{
+    extension(RandomNumberGenerator)
+    {
+        public static byte[] GetBytes(int count)
+        {
+            byte[] bytes = new byte[count];
+            using var generator = RandomNumberGenerator.Create();
+            generator.GetBytes(bytes);
+            return bytes;
+        }
+    }
+}
+
+internal static class TcpListenerCompatibility
+{
+    extension(System.Net.Sockets.TcpListener listener)
+    {
+        /// <summary>Waits for a connection; cancelling stops the listener, which ends the wait.</summary>
+        public async Task<System.Net.Sockets.TcpClient> AcceptTcpClientAsync(CancellationToken token)
+        {
+            using (token.Register(listener.Stop))
+            {
+                try { return await listener.AcceptTcpClientAsync(); }
+                catch (Exception) when (token.IsCancellationRequested) { throw new OperationCanceledException(token); }
+            }
+        }
+    }
+}
+
+internal static class StreamCompatibility
+{
+    extension(Stream stream)
+    {
+        public void Write(byte[] buffer) => stream.Write(buffer, 0, buffer.Length);
+    }
+}
+
 namespace System.Runtime.CompilerServices
 {
     /// <summary>The builder of interpolated strings that net48 lacks (called by name in HearingTools).</summary>

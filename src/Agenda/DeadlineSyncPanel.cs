@@ -105,7 +105,7 @@ public sealed class DeadlineSyncPanel : UserControl
         colorCombo.Items.AddRange(Colors.Select(c => (object)c.Label).ToArray());
 
         // Sezione cartelle delle pratiche
-        (LicenseSection folderSection, FlowLayoutPanel folderBody) = CreateSection(Texts.eE(), PttStile.Glifo.Cartella);
+        (SectionPanel folderSection, FlowLayoutPanel folderBody) = CreateSection(Texts.eE(), PttStile.Glifo.Cartella);
         folderBody.Controls.Add(Row(CreateLabel(Texts.ee(), 150), folderTextBox, CreateButton(Texts.Dw(), PttStile.Glifo.Cartella, OnBrowseFolderClick)));
         folderBody.Controls.Add(rootRadio);
         folderBody.Controls.Add(Row(subfolderRadio, subfolderTextBox));
@@ -116,7 +116,7 @@ public sealed class DeadlineSyncPanel : UserControl
         folderBody.Controls.Add(Row(CreateButton(Texts.eG(), PttStile.Glifo.Salva, OnSaveFolderClick)));
 
         // Sezione Google Calendar
-        (LicenseSection googleSection, FlowLayoutPanel googleBody) = CreateSection(Texts.eg(), PttStile.Glifo.Google);
+        (SectionPanel googleSection, FlowLayoutPanel googleBody) = CreateSection(Texts.eg(), PttStile.Glifo.Google);
         googleBody.Controls.Add(statusLabel);
         googleBody.Controls.Add(CreateLabel(Texts.eH(), 900));
         // Wired before LoadSettings, so setting the stored title already refreshes the preview.
@@ -310,7 +310,7 @@ public sealed class DeadlineSyncPanel : UserControl
         };
         // The sample event is dated one month from today. If the call returns no event, the
         // preview is left blank rather than showing a stale title.
-        CalendarEvent? first = CardPanel.A(new[] { sample }, new DateTime(2000, 1, 1), titleTextBox.Text, AgendaSettings.Load().SigleCorti)
+        CalendarEvent? first = HearingTools.ExtractEvents(new[] { sample }, new DateTime(2000, 1, 1), titleTextBox.Text, AgendaSettings.Load().SigleCorti)
             .FirstOrDefault();
         previewLabel.Text = first is null ? Texts.E() : Texts.ex() + first.Titolo;
     }
@@ -366,7 +366,7 @@ public sealed class DeadlineSyncPanel : UserControl
         {
             // Cell order must match the column order above: name, computed default abbreviation,
             // saved custom abbreviation.
-            grid.Rows.Add(court, CardPanel.A(court, null), settings.SigleCorti.GetValueOrDefault(court) ?? Texts.E());
+            grid.Rows.Add(court, HearingTools.ResolvePersonName(court, null), settings.SigleCorti.GetValueOrDefault(court) ?? Texts.E());
         }
 
         Label hint = new Label
@@ -425,10 +425,10 @@ public sealed class DeadlineSyncPanel : UserControl
         Controls.SetChildIndex(control, 0);
     }
 
-    private static (LicenseSection Section, FlowLayoutPanel Body) CreateSection(string title, PttStile.Glifo glyph)
+    private static (SectionPanel Section, FlowLayoutPanel Body) CreateSection(string title, PttStile.Glifo glyph)
     {
-        LicenseSection section = new LicenseSection(title, glyph);
-        return (section, section.A);
+        SectionPanel section = new SectionPanel(title, glyph);
+        return (section, section.Body);
     }
 
     private static FlowLayoutPanel Row(params Control[] controls)

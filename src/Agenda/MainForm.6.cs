@@ -290,7 +290,7 @@ namespace Agenda
             conf.Save();
 
             if (cambio) StatusLabel.Text = Resources2.Texts.ms() + (scelta == Resources2.Texts.E() ? Resources2.Texts.mt() : Resources2.Texts.ep() + scelta + Resources2.Texts.mT()) + Resources2.Texts.mU();
-            CalendarView.Reload();
+            CalendarView.LoadSettings();
             return true;
         }
     }

@@ -109,7 +109,7 @@ namespace Agenda
 					// Clears the busy flag and refreshes both views whether the sync succeeded or
 					// failed.
 					this.IsPendingRefresh = false;
-					this.CalendarView.B();
+					this.CalendarView.RefreshStatus();
 					this.RecordsView.A();
 				}
 			}

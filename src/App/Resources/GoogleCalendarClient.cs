@@ -79,7 +79,8 @@ public sealed class GoogleCalendarClient
     private static string FileToken => Path.Combine(Cartella, Texts.HX());
 
     /// <summary>Le credenziali dell'app sono incorporate nel programma.</summary>
-    public static bool AppIncorporata => true;
+    // In questi sorgenti ci sono solo i segnaposto (vedi CaricaCredenziali): si usano quelle importate.
+    public static bool AppIncorporata => false;
 
     /// <summary>Vero se le credenziali sono incorporate o sono state importate.</summary>
     public static bool CredenzialiPresenti => AppIncorporata || File.Exists(FileClient);
