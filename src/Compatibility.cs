@@ -145,6 +145,26 @@ internal static class DictionaryCompatibility
     }
 }
 
+internal static class EnumerableCompatibility
+{
+    extension<T>(IEnumerable<T> source)
+    {
+        public IOrderedEnumerable<T> Order() => source.OrderBy(x => x);
+    }
+}
+
+internal static class FolderBrowserDialogCompatibility
+{
+    extension(FolderBrowserDialog dialog)
+    {
+        /// <summary>net48 shows the description inside the dialog, never as its title.</summary>
+        public bool UseDescriptionForTitle { get => false; set { } }
+
+        /// <summary>net48 opens the dialog at its SelectedPath.</summary>
+        public string InitialDirectory { get => dialog.SelectedPath; set => dialog.SelectedPath = value; }
+    }
+}
+
 namespace System.Runtime.CompilerServices
 {
     /// <summary>The builder of interpolated strings that net48 lacks (called by name in HearingTools).</summary>

@@ -25,9 +25,9 @@ public sealed class CaseBrowserControl : UserControl {
   private readonly DataTable tabella;
   private readonly DataView vista;
   private readonly DataGridView griglia;
-  private readonly MatchResult cerca;
-  private readonly DocumentFilters filtroStato, filtroOrd;
-  private readonly EventSource dettaglio;
+  private readonly SearchBox cerca;
+  private readonly StyledComboBox filtroStato, filtroOrd;
+  private readonly TitledPanel dettaglio;
   private readonly TextBox anagrafica;
   private readonly DataGridView eventi;
   private readonly GlyphButton aggiorna, interrompi;
@@ -55,9 +55,9 @@ public sealed class CaseBrowserControl : UserControl {
     vista = new DataView(tabella) { Sort = Texts.dR() };
 
     LayoutPanel.Padding = new Padding(12, 12, 12, 2);
-    cerca = new MatchResult(Texts.dj()) { Size = new Size(300, 36) };
-    filtroStato = new DocumentFilters { Width = 180 };
-    filtroOrd = new DocumentFilters { Width = 200 };
+    cerca = new SearchBox(Texts.dj()) { Size = new Size(300, 36) };
+    filtroStato = new StyledComboBox { Width = 180 };
+    filtroOrd = new StyledComboBox { Width = 200 };
     filtroOrd.Items.AddRange(new object[] { Texts.dr(), Texts.dS(), Texts.ds(), Texts.dT(), Texts.dt() });
     filtroOrd.SelectedIndex = 0;
     filtroOrd.Margin = new Padding(4, 4, 18, 4);
@@ -107,11 +107,11 @@ public sealed class CaseBrowserControl : UserControl {
     // rather than on the previous selection.
     griglia.CellMouseDown += (_, e) => { if (e.Button == MouseButtons.Right && e.RowIndex >= 0) griglia.CurrentCell = griglia.Rows[e.RowIndex].Cells[Texts.dl()]; };
 
-    EventSource boxGriglia = new EventSource { Dock = DockStyle.Fill };
+    TitledPanel boxGriglia = new TitledPanel { Dock = DockStyle.Fill };
     boxGriglia.Controls.Add(griglia);
 
     anagrafica = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, BackColor = Color.White, Font = Theme.CreateFont(9.5f), ForeColor = Theme.TextPrimary };
-    dettaglio = new EventSource(Texts.dK(), Glifo.Documento) { Dock = DockStyle.Fill };
+    dettaglio = new TitledPanel(Texts.dK(), Glifo.Documento) { Dock = DockStyle.Fill };
     dettaglio.Controls.Add(anagrafica);
 
     eventi = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false };
@@ -125,7 +125,7 @@ public sealed class CaseBrowserControl : UserControl {
     GridStyling.AddActionColumn(eventi, Texts.dz(), Texts.Ea());
     eventi.CellClick += (_, e) => { if (e.RowIndex >= 0 && eventi.Columns[e.ColumnIndex].Name == Texts.Ea() && eventi.Rows[e.RowIndex].Tag is CaseEvent link) DocumentoDaEventoRichiesto?.Invoke(this, link); };
     eventi.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0 && eventi.Rows[e.RowIndex].Tag is CaseEvent link) DocumentoDaEventoRichiesto?.Invoke(this, link); };
-    EventSource boxEventi = new EventSource(Texts.EB(), Glifo.Calendario) { Dock = DockStyle.Fill };
+    TitledPanel boxEventi = new TitledPanel(Texts.EB(), Glifo.Calendario) { Dock = DockStyle.Fill };
     boxEventi.Controls.Add(eventi);
 
     GlyphButton scarica = new GlyphButton(Texts.Eb(), Glifo.Scarica) { Anchor = AnchorStyles.Top | AnchorStyles.Right };
@@ -154,7 +154,7 @@ public sealed class CaseBrowserControl : UserControl {
       divisoreDettaglio.SplitterDistance = (int)(divisoreDettaglio.Width * 0.4);
     };
 
-    cerca.Testo.TextChanged += (_, _) => Conta();
+    cerca.Input.TextChanged += (_, _) => Conta();
     filtroStato.SelectedIndexChanged += (_, _) => Conta();
     filtroOrd.SelectedIndexChanged += (_, _) => Conta();
     Dettaglio();
@@ -290,7 +290,7 @@ public sealed class CaseBrowserControl : UserControl {
     List<string> parti = new();
     // Each space-separated token of the cleaned, uppercased search text becomes its own clause.
     // All clauses are joined into one RowFilter.
-    foreach (string t in cerca.Testo.Text.ToUpperInvariant().Replace(Texts.Bz(), Texts.E()).Replace(Texts.EI(), Texts.E()).Replace(Texts.Ei(), Texts.E()).Replace(Texts.Dd(), Texts.E()).Replace(Texts.EJ(), Texts.E()).Split(' ', StringSplitOptions.RemoveEmptyEntries))
+    foreach (string t in cerca.Input.Text.ToUpperInvariant().Replace(Texts.Bz(), Texts.E()).Replace(Texts.EI(), Texts.E()).Replace(Texts.Ei(), Texts.E()).Replace(Texts.Dd(), Texts.E()).Replace(Texts.EJ(), Texts.E()).Split(' ', StringSplitOptions.RemoveEmptyEntries))
       parti.Add(Texts.Ej() + t + Texts.EK());
     // Index 0 is the first entry added in ReloadCases, which applies no court clause.
     if (filtroStato.SelectedIndex > 0)
@@ -315,7 +315,7 @@ public sealed class CaseBrowserControl : UserControl {
   public CaseFile GetSelectedCase() => griglia.CurrentRow?.DataBoundItem is DataRowView drv && fascicoli.TryGetValue((string)drv[Texts.dk()], out CaseFile f) ? f : null;
 
   public void SelectCase(string c) {
-    cerca.Testo.Text = Texts.E();
+    cerca.Input.Text = Texts.E();
     // Filters are reset first so the target row is in the view. If the key is not found, nothing
     // is selected.
     filtroStato.SelectedIndex = filtroOrd.SelectedIndex = 0;

@@ -73,6 +73,7 @@ public static class GlyphPainter
                 grafica.DrawLines(penna, new[] { new PointF(4f, 15), new PointF(4f, 20f), new PointF(20f, 20f), new PointF(20f, 15f) });
                 break;
             case Glifo.Cerca:
+            case Glifo.TiTrovo:
                 grafica.DrawEllipse(penna, 4, 4, 12, 12);
                 grafica.DrawLine(penna, 14.6f, 14.6f, 20f, 20f);
                 break;
@@ -158,6 +159,10 @@ public static class GlyphPainter
                 using (var corpo = Theme.CreateRoundedRectPath(new RectangleF(3, 8f, 18, 9f), 2f)) grafica.DrawPath(penna, corpo);
                 grafica.DrawRectangle(penna, 7, 14f, 10, 7);
                 grafica.FillEllipse(pieno, 16.8f, 10.2f, 1.8f, 1.8f);
+                break;
+            case Glifo.Pulsante:
+                grafica.DrawLine(penna, 4, 12, 19, 12);
+                grafica.DrawLines(penna, new[] { new PointF(13f, 6f), new PointF(19f, 12f), new PointF(13f, 18f) });
                 break;
         }
         grafica.Restore(stato);

@@ -97,7 +97,7 @@ public sealed class ScheduleView : UserControl
 			exportButton,
 			syncButton
 		});
-		CardPanel card = new CardPanel
+		TitledPanel card = new TitledPanel
 		{
 			Dock = DockStyle.Fill
 		};

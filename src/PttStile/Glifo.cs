@@ -28,6 +28,8 @@ namespace PttStile
         Salva,
         Verifica,
         Carta,
-        Stampa
+        Stampa,
+        TiTrovo,
+        Pulsante
     }
 }
