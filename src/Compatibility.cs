@@ -155,6 +155,14 @@ internal static class MathCompatibility
     }
 }
 
+internal static class EnumerableCompatibility
+{
+    extension<T>(IEnumerable<T> source)
+    {
+        public IOrderedEnumerable<T> Order() => source.OrderBy(x => x);
+    }
+}
+
 internal static class FolderBrowserDialogCompatibility
 {
     extension(FolderBrowserDialog dialog)
