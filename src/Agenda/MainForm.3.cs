@@ -29,7 +29,7 @@ namespace Agenda {
 
         private async void OnOpenSubscriptionAsync(object sender, EventArgs e)
         {
-            await RunOperationAsync(new Func<Task<string>>(Subscription.F));
+            await RunOperationAsync(new Func<Task<string>>(Subscription.RequestNewTokenAsync));
         }
 
         private async void OnSettingsAsync(object sender, EventArgs e)
@@ -37,7 +37,7 @@ namespace Agenda {
             Dictionary<string, string> settings;
             try
             {
-                settings = await Subscription.e();
+                settings = await Subscription.FetchDictionaryAsync();
             }
             catch (Exception ex)
             {
@@ -49,7 +49,7 @@ namespace Agenda {
             }
             // The dialog saves its edited settings through Subscription.A; a confirmation is shown
             // only when it closes with OK.
-            using (ConfigurationDialog dialog = new ConfigurationDialog(Resources2.Texts.lq(), settings, new Func<Dictionary<string, string>, Task<string>>(Subscription.A)))
+            using (ConfigurationDialog dialog = new ConfigurationDialog(Resources2.Texts.lq(), settings, new Func<Dictionary<string, string>, Task<string>>(Subscription.SendFormAsync)))
             {
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                     MessageBox.Show(this, Resources2.Texts.lR(), this.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);

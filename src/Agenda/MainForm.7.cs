@@ -121,7 +121,7 @@ namespace Agenda
 			string text = this.License.Dati?.CodiceFiscale ?? Texts.E();
 			// An empty tax code disables saving without checking the licence or subscription; the
 			// subscription is only awaited when the local licence check fails.
-			bool flag = text != Texts.E() && (LicenseManager.IsLicensedTo(text) || (this.Subscription != null && await this.Subscription.D()));
+			bool flag = text != Texts.E() && (LicenseManager.IsLicensedTo(text) || (this.Subscription != null && await this.Subscription.CheckSubscriptionAsync()));
 			this.CanSave = flag;
 			// The button stays disabled while hidden, even if saving is allowed.
 			this.SaveButton.Enabled = this.SaveButton.Visible && this.CanSave;

@@ -11,6 +11,10 @@ internal static class Program
     private static void Main()
     {
         AppStartup.Initialize();
+        ErrorReporter.Install(ex => MessageBox.Show(Resources2.Texts.lQ() + ex.Message));
+        DepositClient client = new();
+        ErrorReporter.Configure(Resources2.Texts.F(), AppInfo.Versione, Resources2.Texts.f(), LicenseManager.CartellaDati, () => client.TokenSegnalazioni, () => client.Installazione);
+        _ = ErrorReporter.UploadPendingAsync();
         if (!WebViewPrerequisites.CheckPrerequisites()) return;
         LicenseResult licenza = LicenseManager.LoadLicense();
         if (licenza.Valida)
@@ -18,7 +22,6 @@ internal static class Program
             // MainForm(licenza) comes with the main window's issue.
             return;
         }
-        DepositClient client = new();
         LicenseStatus stato = Task.Run(client.GetStatusAsync).GetAwaiter().GetResult();
         if (stato.Consentito)
         {

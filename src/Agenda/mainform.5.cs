@@ -185,7 +185,7 @@ namespace Agenda
             if (this.Subscription == null)
                 return;
 
-            var info = await this.Subscription.B(AppInfo.Versione);
+            var info = await this.Subscription.FetchByIdAsync(AppInfo.Versione);
             if (info == null)
                 return;
 
@@ -211,7 +211,7 @@ namespace Agenda
             try
             {
                 this.StatusLabel.Text = Resources2.Texts.Mw();
-                string installer = await this.Subscription.A(info, Resources2.Texts.MX());
+                string installer = await this.Subscription.DownloadDocumentAsync(info, Resources2.Texts.MX());
 
                 MessageBox.Show(this, Resources2.Texts.Mx(), this.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
 
