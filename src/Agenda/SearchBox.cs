@@ -73,6 +73,8 @@ public class SearchBox : Panel {
     private void OnInputHandleCreated(object? sender, EventArgs e) {
         // 0x1501 is EM_SETCUEBANNER. A wParam of 1 keeps the placeholder visible while the box has
         // focus and is empty.
+        // The cue banner is a Windows edit-control message; off Windows (Mono) there is no user32 to send it to.
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
         SendMessage(Input.Handle, 0x1501, 1, placeholder);
     }
 
