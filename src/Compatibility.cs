@@ -145,6 +145,33 @@ internal static class DictionaryCompatibility
     }
 }
 
+internal static class TextBoxCompatibility
+{
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, string> Placeholders = new();
+
+    [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    private static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, string lParam);
+
+    extension(TextBox box)
+    {
+        /// <summary>The hint shown while the box is empty: on Windows the edit control's cue banner; Mono only keeps it.</summary>
+        public string PlaceholderText
+        {
+            get => Placeholders.TryGetValue(box, out string text) ? text : "";
+            set
+            {
+                Placeholders.Remove(box);
+                Placeholders.Add(box, value ?? "");
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
+                // EM_SETCUEBANNER, sent again whenever the control gets a new handle.
+                void Send(object sender, EventArgs e) => SendMessage(box.Handle, 0x1501, IntPtr.Zero, value ?? "");
+                if (box.IsHandleCreated) Send(box, EventArgs.Empty);
+                box.HandleCreated += Send;
+            }
+        }
+    }
+}
+
 namespace System.Runtime.CompilerServices
 {
     /// <summary>The builder of interpolated strings that net48 lacks (called by name in HearingTools).</summary>

@@ -14,7 +14,7 @@ namespace Agenda {
     {
         private async void OnCloseCheckAsync(object sender, EventArgs e)
         {
-            await CanCloseAsync();
+            await ChooseCalendarAsync();
         }
 
         private async void OnUpdateClickAsync(object sender, EventArgs e)
@@ -194,7 +194,7 @@ namespace Agenda {
         {
             public MainForm Owner;
             public CaseFile Fascicolo;
-            public AcceptanceGate Service;
+            public DocumentService Service;
             public AgendaSettings Context;
 
             internal void ShowProgress(DownloadProgress progress)
@@ -215,7 +215,7 @@ namespace Agenda {
             internal string Download(IWin32Window owner, bool bootstrap)
             {
                 string path = DocumentDialog.A(owner, this.Fascicolo, this.Context, true, bootstrap);
-                this.Owner.DocumentsView.A();
+                this.Owner.DocumentsView.RefreshFilter();
                 return path;
             }
 
@@ -479,7 +479,7 @@ namespace Agenda {
                 this.StatusLabel.Text = Resources2.Texts.lW();
                 // The text shown is the update report with this path appended. If either await
                 // throws, the catch shows the error instead and nothing is appended.
-                string path = await ReadPathAsync();
+                string path = await BuildStatusTextAsync();
                 ShowTextDialog(Resources2.Texts.lw(), report + path);
             }
             catch (Exception ex)

@@ -34,14 +34,14 @@ namespace Agenda
             {
                 // The Progress instance is created on the UI thread, so ShowStatus callbacks come
                 // back on that thread and can touch controls.
-                string report = await new CourtSynchronizer(this.SessionController).SyncPracticeAsync(caseFile, new Progress<ProgressUpdate>(this.ShowStatus), this.LoadCancellation.Token);
+                string report = await new CourtSynchronizer(this.SessionController).SyncPracticeAsync(caseFile, new Progress<DownloadProgress>(this.ShowStatus), this.LoadCancellation.Token);
                 // The view is refreshed before SelectCase, so the synced case is already in the
                 // list when it is selected by Chiave.
                 this.RefreshView();
                 this.DocumentsView.SelectCase(caseFile.Chiave);
 
                 this.StatusLabel.Text = caseFile.Rg + Texts.ly();
-                string path = await this.ReadPathAsync();
+                string path = await this.BuildStatusTextAsync();
                 this.ShowTextDialog(Texts.lw(), report + path);
             }
             catch (Exception ex)
@@ -79,7 +79,7 @@ namespace Agenda
                     this.StatusLabel.Text = Texts.lz();
                     // Passing CancellationToken.None means this load cannot be cancelled from the
                     // form.
-                    search.Courts = await new CourtSynchronizer(this.SessionController).LoadCourtsAsync(new Progress<ProgressUpdate>(search.ReportProgress), CancellationToken.None);
+                    search.Courts = await new CourtSynchronizer(this.SessionController).LoadCourtsAsync(new Progress<DownloadProgress>(search.ShowProgress), CancellationToken.None);
                 }
                 catch (Exception ex)
                 {
@@ -99,7 +99,7 @@ namespace Agenda
                 search.Dialog = form;
                 try
                 {
-                    search.SearchBox = new TextBox
+                    search.FilterBox = new TextBox
                     {
                         Dock = DockStyle.Top,
                         PlaceholderText = Texts.Mb()
@@ -107,9 +107,9 @@ namespace Agenda
                     ListBox listBox = new ListBox();
                     listBox.Dock = DockStyle.Fill;
                     listBox.IntegralHeight = false;
-                    search.ResultsList = listBox;
-                    search.SearchBox.TextChanged += search.OnSearchTextChanged;
-                    search.FillList();
+                    search.ResultsBox = listBox;
+                    search.FilterBox.TextChanged += search.OnFilterChanged;
+                    search.RefreshList();
                     Button btnOk = new Button
                     {
                         Text = Texts.MC(),
@@ -117,20 +117,20 @@ namespace Agenda
                         Height = 34,
                         DialogResult = DialogResult.OK
                     };
-                    search.ResultsList.DoubleClick += search.OnResultDoubleClick;
-                    search.Dialog.Controls.Add(search.ResultsList);
+                    search.ResultsBox.DoubleClick += search.OnConfirm;
+                    search.Dialog.Controls.Add(search.ResultsBox);
                     // With docking, the control added later docks outermost. Adding the list
                     // first, then the search box, then the button puts the box at the top and the
                     // button at the bottom, with the list filling the space left.
-                    search.Dialog.Controls.Add(search.SearchBox);
+                    search.Dialog.Controls.Add(search.FilterBox);
                     search.Dialog.Controls.Add(btnOk);
                     search.Dialog.AcceptButton = btnOk;
                     // A court is refreshed only when OK is chosen and an item is selected. A null
                     // SelectedItem fails the pattern match and does nothing.
                     if (search.Dialog.ShowDialog(this) == DialogResult.OK
-                        && search.ResultsList.SelectedItem is string court)
+                        && search.ResultsBox.SelectedItem is string court)
                     {
-                        await this.RefreshDossiersAsync(Ptt.ModoAggiornamento.UnaCorte, court);
+                        await this.RefreshDossiersAsync(PttConsultazione.Ptt.ModoAggiornamento.UnaCorte, court);
                     }
                 }
                 finally
@@ -266,7 +266,7 @@ namespace Agenda
                         }
                     }
                 }
-                await this.ReloadAsync();
+                await this.UpdateAsync(false);
             }
             catch (Exception ex)
             {
@@ -295,7 +295,7 @@ namespace Agenda
                     this.StatusLabel.Text = Texts.Mn();
                     if (!AgendaSettings.Load().CalendarioScelto)
                     {
-                        await this.CanCloseAsync();
+                        await this.ChooseCalendarAsync();
                     }
                     if (MessageBox.Show(this, Texts.MO(), this.Text, MessageBoxButtons.YesNo) == DialogResult.Yes)
                     {

@@ -15,7 +15,7 @@ namespace Agenda
         // -------------------- Download (in corso) + caricamento lista --------------------
         private async Task ApplyFilterAsync(CaseEvent? filter, bool useDialog)
         {
-            var fascicolo = DocumentsView.GetSelected();
+            var fascicolo = DocumentsView.GetSelectedCase();
             // A non-null LoadCancellation means a load is already running, so a second call
             // returns here instead of starting a parallel one.
             if (fascicolo == null || LoadCancellation != null || !await VerifyAsync())
@@ -137,7 +137,7 @@ namespace Agenda
             }
             catch (Exception ex)
             {
-                _ = ErrorReporter.ReportException(Resources2.Texts.mh(), ex, false);
+                ErrorReporter.ReportException(Resources2.Texts.mh(), ex, false);
                 MessageBox.Show(this, Resources2.Texts.mI() + ex.Message, Text);
             }
             finally
@@ -195,7 +195,7 @@ namespace Agenda
                     if (!await progr.CheckCaseAccessAsync(fascicolo.Numero, fascicolo.Anno))
                         await riconnetti();
 
-                    DownloadResult risultato;
+                    ConvertedDocument risultato;
                     // A failed download is retried once after reconnecting. A second failure goes
                     // to the outer catch and is recorded as an error for this document only.
                     try
@@ -216,7 +216,7 @@ namespace Agenda
                 }
                 catch (Exception ex)
                 {
-                    _ = ErrorReporter.ReportException(Resources2.Texts.fd(), ex, false);
+                    ErrorReporter.ReportException(Resources2.Texts.fd(), ex, false);
                     // Only the first line of the exception message is kept, which keeps the error
                     // summary short.
                     errori.Add($"{traccia.Tipo}{Resources2.Texts.bX()}{traccia.Data}{Resources2.Texts.cf()}{ex.Message.Split('\n')[0]}");
@@ -267,7 +267,7 @@ namespace Agenda
             }
             catch (Exception ex)
             {
-                _ = ErrorReporter.ReportException(Resources2.Texts.mq(), ex, false);
+                ErrorReporter.ReportException(Resources2.Texts.mq(), ex, false);
                 StatusLabel.Text = Resources2.Texts.mR();
                 MessageBox.Show(this, Resources2.Texts.mr() + ex.Message + Resources2.Texts.mS(),
                     Text);
@@ -290,7 +290,7 @@ namespace Agenda
             conf.Save();
 
             if (cambio) StatusLabel.Text = Resources2.Texts.ms() + (scelta == Resources2.Texts.E() ? Resources2.Texts.mt() : Resources2.Texts.ep() + scelta + Resources2.Texts.mT()) + Resources2.Texts.mU();
-            CalendarView.Reload();
+            CalendarView.LoadSettings();
             return true;
         }
     }

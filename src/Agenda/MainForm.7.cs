@@ -109,8 +109,8 @@ namespace Agenda
 					// Clears the busy flag and refreshes both views whether the sync succeeded or
 					// failed.
 					this.IsPendingRefresh = false;
-					this.CalendarView.B();
-					this.RecordsView.A();
+					this.CalendarView.RefreshStatus();
+					this.RecordsView.Refresh();
 				}
 			}
 			return e;

@@ -60,7 +60,7 @@ public sealed partial class MainForm : Form
     private TabPage RecordsTab = null!;
 
     private TabPage CalendarTab = null!;
-    private readonly g TabIconBar = new();
+    private readonly TabStrip TabIconBar = new();
     private readonly GlyphButton FolderButton, KeyButton, SettingsButton, SaveButton;
     private bool IsSettingsMode = true;
     private bool CanSave;
@@ -95,7 +95,7 @@ public sealed partial class MainForm : Form
     private bool IsLoadingPage;
     private bool IsSyncing;
     private List<CaseSummary> PendingDocuments = null!;
-    private readonly Dictionary<string, (DateTime Quando, List<CachedPage> Tentativi)> PageCacheByKey = [];
+    private readonly Dictionary<string, (DateTime Quando, List<Document> Tentativi)> PageCacheByKey = [];
     private bool HasPendingPage;
 
     public MainForm(LicenseResult licenza, DepositClient? abbonamento = null)
@@ -130,7 +130,7 @@ public sealed partial class MainForm : Form
         CalendarView.AddControlAtTop(BuildActivationPanel());
         CalendarView.Fascicoli = GetDossiers;
         CalendarView.CollegaGoogleRichiesto += OnExportAsync;
-        CalendarView.ScegliCalendarioRichiesto += OnSettingsAsync;
+        CalendarView.ScegliCalendarioRichiesto += OnCloseCheckAsync;
         CalendarView.SincronizzaRichiesto += OnSearchAsync;
         RecordsView.EsportaRichiesto += OnExportClicked;
         DocumentsView.EsportaRichiesto += OnSaveClicked;
@@ -196,8 +196,8 @@ public sealed partial class MainForm : Form
         if (aa)
         {
             MainTabs.TabPages.AddRange([HomeTab, RecordsTab, SettingsTab, CalendarTab]);
-            TabIconBar.vs = 2;
-            TabIconBar.A(MainTabs, new[] { PttStile.Glifo.Cartella, PttStile.Glifo.Calendario, PttStile.Glifo.Chiave, PttStile.Glifo.Impostazioni });
+            TabIconBar.MaxTabs = 2;
+            TabIconBar.Attach(MainTabs, new[] { PttStile.Glifo.Cartella, PttStile.Glifo.Calendario, PttStile.Glifo.Chiave, PttStile.Glifo.Impostazioni });
             RefreshView();
             CalendarView.RefreshStatus();
         }
@@ -206,8 +206,8 @@ public sealed partial class MainForm : Form
             // Restricted mode keeps only the portal tab and clears the case and schedule data
             // already shown.
             MainTabs.TabPages.Add(SettingsTab);
-            TabIconBar.vs = 1;
-            TabIconBar.A(MainTabs, new[] { PttStile.Glifo.Chiave });
+            TabIconBar.MaxTabs = 1;
+            TabIconBar.Attach(MainTabs, new[] { PttStile.Glifo.Chiave });
             DocumentsView.ClearCases();
             RecordsView.SetItems([]);
             FooterLabel.Text = Resources2.Texts.E();
@@ -448,4 +448,207 @@ public sealed partial class MainForm : Form
         MessageLabel.BackColor = Theme.DangerBackground;
         MessageLabel.ForeColor = Theme.DangerText;
     }
+
+    /// <summary>
+    /// Set with GreetingText by the code comparison in UpdateAsync: true when the user signed in on
+    /// the portal is the licence holder.
+    /// </summary>
+    private bool age;
+
+    /// <summary>The portal buttons of the navigation tab, one for each address of the label map.</summary>
+    private static IEnumerable<string> TabKeys => WebSessionManager.LabelMap.Keys;
+
+    private static GlyphButton CreateButton(string testo, Glifo glifo, EventHandler clic)
+    {
+        var pulsante = new GlyphButton(testo, glifo);
+        pulsante.Click += clic;
+        return pulsante;
+    }
+
+    /// <summary>The licence or subscription notice shown as a strip above the tabs.</summary>
+    private static Label CreateCaptionLabel(string testo) => new()
+    {
+        Text = testo,
+        AutoSize = false,
+        Height = 32,
+        Dock = DockStyle.Top,
+        Padding = new Padding(12, 0, 12, 0),
+        TextAlign = ContentAlignment.MiddleLeft,
+        BackColor = Theme.WarningBackground,
+        ForeColor = Theme.WarningText,
+        Font = Theme.CreateFallbackFont(9.5f),
+    };
+
+    /// <summary>
+    /// Licence section of the settings tab: the holder, the licence file to load and, with a
+    /// subscription, the account's commands.
+    /// </summary>
+    private Control BuildLicencePanel()
+    {
+        var sezione = new SectionPanel(Resources2.Texts.cg(), Glifo.Licenza);
+        sezione.Body.Controls.Add(new Label { AutoSize = true, Text = License.Dati.Nome + Resources2.Texts.cA() + License.Dati.CodiceFiscale });
+        var riga = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
+        riga.Controls.Add(CreateButton(Resources2.Texts.cH(), Glifo.Licenza, OnBrowseClick));
+        if (Subscription != null)
+            riga.Controls.AddRange([
+                CreateButton(Resources2.Texts.ch(), Glifo.Chiave, OnSettingsClick),
+                CreateButton(Resources2.Texts.cI(), Glifo.Impostazioni, OnSettingsAsync),
+                CreateButton(Resources2.Texts.ci(), Glifo.Documento, OnOpenSubscriptionAsync),
+                CreateButton(Resources2.Texts.cJ(), Glifo.Documenti, OnDownloadTextAsync),
+                CreateButton(Resources2.Texts.cj(), Glifo.Esci, OnExitClick)]);
+        sezione.Body.Controls.Add(riga);
+        return sezione;
+    }
+
+    /// <summary>Profiles section of the settings tab: the stored profiles and the commands that switch, leave or delete one.</summary>
+    private Control BuildActivationPanel()
+    {
+        var sezione = new SectionPanel(Resources2.Texts.cK(), Glifo.Chiave);
+        var profili = new ListEntriesHandler { Owner = this, Entries = new ListView { View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false, Size = new Size(760, 130) } };
+        profili.Entries.Columns.Add(Resources2.Texts.ck(), 300);
+        profili.Entries.Columns.Add(Resources2.Texts.cl(), 180);
+        profili.Entries.Columns.Add(Resources2.Texts.cM(), 260);
+        profili.Populate();
+        var riga = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
+        riga.Controls.AddRange([
+            CreateButton(Resources2.Texts.cm(), Glifo.Verifica, profili.OnActivate),
+            CreateButton(Resources2.Texts.cN(), Glifo.Chiave, profili.OnUseTemporary),
+            CreateButton(Resources2.Texts.cO(), Glifo.Stop, profili.OnDelete)]);
+        sezione.Body.Controls.Add(profili.Entries);
+        sezione.Body.Controls.Add(riga);
+        return sezione;
+    }
+
+    private IEnumerable<CaseFile> GetDossiers() => DocumentsView.Fascicoli;
+
+    /// <summary>Shows the stored cases and their hearings.</summary>
+    private void RefreshView()
+    {
+        DocumentsView.ReloadCases();
+        RecordsView.SetItems(DocumentsView.Fascicoli);
+    }
+
+    /// <summary>
+    /// A text in a window of its own: closed with OK, or, to confirm, accepted or refused; true
+    /// when accepted.
+    /// </summary>
+    private bool ShowTextDialog(string titolo, string testo, bool conferma = false)
+    {
+        using var finestra = new Form { Text = titolo, Size = new Size(760, 560), StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false };
+        Theme.ApplyFormStyle(finestra);
+        var casella = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, BackColor = Color.White, Text = testo };
+        var pulsanti = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8) };
+        var ok = new GlyphButton(conferma ? Resources2.Texts.cP() : Resources2.Texts.cp(), Glifo.Letto) { IsPrimary = true, DialogResult = DialogResult.OK };
+        var annulla = new GlyphButton(Resources2.Texts.aa(), Glifo.Nessuno) { DialogResult = DialogResult.Cancel, Visible = conferma };
+        pulsanti.Controls.AddRange([ok, annulla]);
+        finestra.Controls.Add(casella);
+        finestra.Controls.Add(pulsanti);
+        finestra.AcceptButton = ok;
+        finestra.CancelButton = conferma ? annulla : ok;
+        return finestra.ShowDialog(this) == DialogResult.OK;
+    }
+
+    private bool ConfirmTextDialog(string titolo, string testo) => ShowTextDialog(titolo, testo, true);
+
+    /// <summary>Writes the hearings of the stored cases, with their deadlines, to an iCalendar file.</summary>
+    private void ExportCalendar()
+    {
+        using var dialogo = new SaveFileDialog { Title = Resources2.Texts.cQ(), Filter = Resources2.Texts.cR(), FileName = Resources2.Texts.cS() };
+        if (dialogo.ShowDialog(this) != DialogResult.OK) return;
+        var (calendario, udienze) = CalendarExporter.BuildCalendar(DocumentsView.Fascicoli, AgendaSettings.Load());
+        CalendarExporter.SaveFile(dialogo.FileName, calendario);
+        StatusLabel.Text = Resources2.Texts.cs() + udienze + Resources2.Texts.cT() + dialogo.FileName;
+    }
+
+    /// <summary>Checks run at the start and every six hours: the right to file, then a new version.</summary>
+    private async Task RunStartupAsync()
+    {
+        await RefreshSaveButtonTooltipAsync();
+        await CheckForUpdatesAsync();
+    }
+
+    private string? ChooseDownloadFolder(IWin32Window proprietario, bool chiedi, CaseFile fascicolo, AgendaSettings impostazioni) =>
+        new ItemSelectionHandler { Owner = this, Fascicolo = fascicolo, Context = impostazioni }.Download(proprietario, chiedi);
+
+    private void RecordSavedDocument(CaseFile fascicolo, string percorso) =>
+        new ItemSelectionHandler { Owner = this, Fascicolo = fascicolo }.ShowSavedFile(percorso);
+
+    /// <summary>Opens the selected case again on the portal, in the court's session.</summary>
+    private Task ReconnectAsync(DocumentService servizio, CaseSummary corte) =>
+        new CancellableLoader { Selected = corte, Handler = new ItemSelectionHandler { Owner = this, Fascicolo = DocumentsView.GetSelectedCase(), Service = servizio } }.LoadAsync();
+
+    // ---- handlers: each joins a button, an event or a timer to the method that does its job ----
+
+    private async void OnLoadedAsync(object? sender, EventArgs e) => await RefreshDossiersAsync(PttConsultazione.Ptt.ModoAggiornamento.Automatico, null!);
+
+    private async void OnShownAsync(object? sender, EventArgs e)
+    {
+        if (DocumentsView.GetSelectedCase() is { } fascicolo) await OpenDossierAsync(fascicolo);
+    }
+
+    private async void OnRefreshClickAsync(object? sender, EventArgs e) => await ApplyFilterAsync(null, false);
+
+    private void OnReloadClicked(object? sender, EventArgs e) => ExportDocument(false);
+
+    private void OnRefreshClicked(object? sender, EventArgs e) => OpenReport();
+
+    private void OnShowMainTabClicked(object? sender, EventArgs e) => MainTabs.SelectedTab = SettingsTab;
+
+    private void OnShowHelpTabClicked(object? sender, EventArgs e) => MainTabs.SelectedTab = CalendarTab;
+
+    private async void OnExportAsync(object? sender, EventArgs e) => await ConnectGoogleAsync();
+
+    /// <summary>PickDossierAsync has already reported a failure when it rethrows it.</summary>
+    private async void OnSearchAsync(object? sender, EventArgs e)
+    {
+        try { await PickDossierAsync(true); } catch { }
+    }
+
+    private void OnExportClicked(object? sender, EventArgs e) => ExportCalendar();
+
+    private void OnSaveClicked(object? sender, EventArgs e) => ExportCalendar();
+
+    private async void OnPrintAsync(object? sender, EventArgs e) => await ShowCourtDialogAsync();
+
+    private void OnCancelClicked(object? sender, EventArgs e) => LoadCancellation?.Cancel();
+
+    private async void OnFilterChangedAsync(object? sender, CaseEvent evento) => await ApplyFilterAsync(evento, false);
+
+    private async void OnOpenDossierAsync(object? sender, EventArgs e) => await ApplyFilterAsync(null, true);
+
+    private void OnBusyChanged(object? sender, bool scegli) => ExportDocument(scegli);
+
+    private void OnUpdateAsync(object? sender, EventArgs e) => OnSearchAsync(sender, e);
+
+    private void OnCountChanged(object? sender, EventArgs e) => FooterLabel.Text = DocumentsView.Conteggio;
+
+    private void OnSearchRequested(object? sender, string chiave)
+    {
+        MainTabs.SelectedTab = HomeTab;
+        DocumentsView.SelectCase(chiave);
+    }
+
+    private async void OnLicenceChangedAsync(object? sender, EventArgs e) => await UpdateAsync(true);
+
+    private async void OnRefreshAsync(object? sender, EventArgs e) => await SessionController.PingSessionAsync();
+
+    private async void OnActivateAsync(object? sender, EventArgs e) => await InitializeAsync();
+
+    private async void OnDeactivateAsync(object? sender, EventArgs e) => await RunStartupAsync();
+
+    /// <summary>Once the user is enabled, pages outside the portal's allowed area are not opened; the banner over the page says so.</summary>
+    private void OnNavigationStarting(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs e)
+    {
+        if (!UtenteAbilitato || IsAllowedUrl(e.Uri)) return;
+        e.Cancel = true;
+        SetBannerVisible(true);
+    }
+
+    /// <summary>A page that has loaded lets UpdateAsync send the session request again.</summary>
+    private void OnNavigationCompleted(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs e)
+    {
+        if (e.IsSuccess) IsBusy = false;
+    }
+
+    private async void OnNavigationCompletedAsync(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs e) => await UpdateAsync(false);
 }

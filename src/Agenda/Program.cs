@@ -15,18 +15,18 @@ internal static class Program
         LicenseResult licenza = LicenseManager.LoadLicense();
         if (licenza.Valida)
         {
-            // MainForm(licenza) comes with the main window's issue.
+            Application.Run(new MainForm(licenza));
             return;
         }
         DepositClient client = new();
         LicenseStatus stato = Task.Run(client.GetStatusAsync).GetAwaiter().GetResult();
         if (stato.Consentito)
         {
-            // MainForm(new LicenseResult(true, "", client.BuildInvoice(stato)), client) comes with the main window's issue.
+            Application.Run(new MainForm(new LicenseResult(true, "", client.BuildInvoice(stato)), client));
             return;
         }
         using ActivationForm form = new(client, stato);
         if (form.ShowDialog() != DialogResult.OK) return;
-        // MainForm(form.Licenza, client) comes with the main window's issue.
+        Application.Run(new MainForm(form.Licenza, client));
     }
 }

@@ -22,7 +22,7 @@ namespace Agenda
             if (this.IsBannerShown)
                 return;
 
-	        if (await this.ConnectGoogleAsync())
+	        if (await this.VerifyNavigationAsync())
 		        return;
 
 	        var x = await this.SessionController.c();
