@@ -579,7 +579,7 @@ public sealed partial class MainForm : Form
 
     // ---- handlers: each joins a button, an event or a timer to the method that does its job ----
 
-    private async void OnLoadedAsync(object? sender, EventArgs e) => await RefreshDossiersAsync(PttConsultazione.Ptt.ModoAggiornamento.Automatico, null!);
+    private async void OnLoadedAsync(object? sender, EventArgs e) => await RefreshDossiersAsync(PttConsultazione.Ptt.ModoAggiornamento.Automatico, null);
 
     private async void OnShownAsync(object? sender, EventArgs e)
     {
