@@ -333,6 +333,8 @@ public sealed class CaseBrowserControl : UserControl {
   // ---------- dettaglio ----------
 
   private void Dettaglio() {
+    // Mono's grid raises SelectionChanged while the form is disposed, after the events grid lost its columns.
+    if (Disposing || IsDisposed || eventi.ColumnCount == 0) return;
     eventi.Rows.Clear();
     if (GetSelectedCase() is not { } fa) {
       dettaglio.Text = Texts.dK();

@@ -15,7 +15,7 @@ namespace Agenda
         // -------------------- Download (in corso) + caricamento lista --------------------
         private async Task ApplyFilterAsync(CaseEvent? filter, bool useDialog)
         {
-            var fascicolo = DocumentsView.GetSelected();
+            var fascicolo = DocumentsView.GetSelectedCase();
             // A non-null LoadCancellation means a load is already running, so a second call
             // returns here instead of starting a parallel one.
             if (fascicolo == null || LoadCancellation != null || !await VerifyAsync())
@@ -137,7 +137,7 @@ namespace Agenda
             }
             catch (Exception ex)
             {
-                _ = ErrorReporter.ReportException(Resources2.Texts.mh(), ex, false);
+                ErrorReporter.ReportException(Resources2.Texts.mh(), ex, false);
                 MessageBox.Show(this, Resources2.Texts.mI() + ex.Message, Text);
             }
             finally
@@ -216,7 +216,7 @@ namespace Agenda
                 }
                 catch (Exception ex)
                 {
-                    _ = ErrorReporter.ReportException(Resources2.Texts.fd(), ex, false);
+                    ErrorReporter.ReportException(Resources2.Texts.fd(), ex, false);
                     // Only the first line of the exception message is kept, which keeps the error
                     // summary short.
                     errori.Add($"{traccia.Tipo}{Resources2.Texts.bX()}{traccia.Data}{Resources2.Texts.cf()}{ex.Message.Split('\n')[0]}");
@@ -267,7 +267,7 @@ namespace Agenda
             }
             catch (Exception ex)
             {
-                _ = ErrorReporter.ReportException(Resources2.Texts.mq(), ex, false);
+                ErrorReporter.ReportException(Resources2.Texts.mq(), ex, false);
                 StatusLabel.Text = Resources2.Texts.mR();
                 MessageBox.Show(this, Resources2.Texts.mr() + ex.Message + Resources2.Texts.mS(),
                     Text);
@@ -276,7 +276,7 @@ namespace Agenda
 
             // The current setting is passed only so the picker can preselect it. A null result
             // means the user cancelled, and nothing is saved.
-            string? scelta = CalendarPicker.Choose(this, calendari, AgendaSettings.Load().Calendario);
+            string? scelta = CalendarPicker.PickCalendar(this, calendari, AgendaSettings.Load().Calendario);
             if (scelta == null) return false;
 
             // Settings are reloaded just before saving, so the write starts from the latest stored

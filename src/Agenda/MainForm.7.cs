@@ -110,7 +110,7 @@ namespace Agenda
 					// failed.
 					this.IsPendingRefresh = false;
 					this.CalendarView.RefreshStatus();
-					this.RecordsView.A();
+					this.RecordsView.Refresh();
 				}
 			}
 			return e;
