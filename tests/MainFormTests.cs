@@ -151,12 +151,12 @@ public class MainFormTests : IDisposable
         {
             OnDialog(dialog =>
             {
-                Ui.Find<ComboBox>(dialog, Texts.cS()).Text = file;
+                Ui.Find<ComboBox>(dialog, "udienze.ics").Text = file;
                 dialog.AcceptButton.PerformClick();
             });
             Ui.Find<GlyphButton>(Only<CaseBrowserControl>(form).LayoutPanel, Texts.df()).PerformClick();
             Assert.StartsWith("BEGIN:VCALENDAR", File.ReadAllText(file));
-            Assert.Equal(Texts.cs() + 0 + Texts.cT() + file, Only<StatusStrip>(form).Items[0].Text);
+            Assert.Equal("Udienze esportate: 0 in " + file, Only<StatusStrip>(form).Items[0].Text);
         });
     }
 

@@ -485,17 +485,17 @@ public sealed partial class MainForm : Form
     /// </summary>
     private Control BuildLicencePanel()
     {
-        var sezione = new SectionPanel(Resources2.Texts.cg(), Glifo.Licenza);
+        var sezione = new SectionPanel("Licenza", Glifo.Licenza);
         sezione.Body.Controls.Add(new Label { AutoSize = true, Text = License.Dati.Nome + Resources2.Texts.cA() + License.Dati.CodiceFiscale });
         var riga = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
-        riga.Controls.Add(CreateButton(Resources2.Texts.cH(), Glifo.Licenza, OnBrowseClick));
+        riga.Controls.Add(CreateButton("Carica il file di licenza…", Glifo.Licenza, OnBrowseClick));
         if (Subscription != null)
             riga.Controls.AddRange([
-                CreateButton(Resources2.Texts.ch(), Glifo.Chiave, OnSettingsClick),
-                CreateButton(Resources2.Texts.cI(), Glifo.Impostazioni, OnSettingsAsync),
-                CreateButton(Resources2.Texts.ci(), Glifo.Documento, OnOpenSubscriptionAsync),
-                CreateButton(Resources2.Texts.cJ(), Glifo.Documenti, OnDownloadTextAsync),
-                CreateButton(Resources2.Texts.cj(), Glifo.Esci, OnExitClick)]);
+                CreateButton("Cambia password", Glifo.Chiave, OnSettingsClick),
+                CreateButton("Dati dell'abbonamento", Glifo.Impostazioni, OnSettingsAsync),
+                CreateButton("Gestisci l'abbonamento", Glifo.Documento, OnOpenSubscriptionAsync),
+                CreateButton("Rinnova", Glifo.Documenti, OnDownloadTextAsync),
+                CreateButton("Esci dall'account", Glifo.Esci, OnExitClick)]);
         sezione.Body.Controls.Add(riga);
         return sezione;
     }
@@ -503,17 +503,17 @@ public sealed partial class MainForm : Form
     /// <summary>Profiles section of the settings tab: the stored profiles and the commands that switch, leave or delete one.</summary>
     private Control BuildActivationPanel()
     {
-        var sezione = new SectionPanel(Resources2.Texts.cK(), Glifo.Chiave);
+        var sezione = new SectionPanel("Profili", Glifo.Chiave);
         var profili = new ListEntriesHandler { Owner = this, Entries = new ListView { View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false, Size = new Size(760, 130) } };
-        profili.Entries.Columns.Add(Resources2.Texts.ck(), 300);
-        profili.Entries.Columns.Add(Resources2.Texts.cl(), 180);
-        profili.Entries.Columns.Add(Resources2.Texts.cM(), 260);
+        profili.Entries.Columns.Add("Nome", 300);
+        profili.Entries.Columns.Add("Codice fiscale", 180);
+        profili.Entries.Columns.Add("Stato", 260);
         profili.Populate();
         var riga = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
         riga.Controls.AddRange([
-            CreateButton(Resources2.Texts.cm(), Glifo.Verifica, profili.OnActivate),
-            CreateButton(Resources2.Texts.cN(), Glifo.Chiave, profili.OnUseTemporary),
-            CreateButton(Resources2.Texts.cO(), Glifo.Stop, profili.OnDelete)]);
+            CreateButton("Usa questo profilo", Glifo.Verifica, profili.OnActivate),
+            CreateButton("Senza profilo", Glifo.Chiave, profili.OnUseTemporary),
+            CreateButton("Elimina", Glifo.Stop, profili.OnDelete)]);
         sezione.Body.Controls.Add(profili.Entries);
         sezione.Body.Controls.Add(riga);
         return sezione;
@@ -538,7 +538,7 @@ public sealed partial class MainForm : Form
         Theme.ApplyFormStyle(finestra);
         var casella = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, BackColor = Color.White, Text = testo };
         var pulsanti = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8) };
-        var ok = new GlyphButton(conferma ? Resources2.Texts.cP() : Resources2.Texts.cp(), Glifo.Letto) { IsPrimary = true, DialogResult = DialogResult.OK };
+        var ok = new GlyphButton(conferma ? "Accetto" : "Chiudi", Glifo.Letto) { IsPrimary = true, DialogResult = DialogResult.OK };
         var annulla = new GlyphButton(Resources2.Texts.aa(), Glifo.Nessuno) { DialogResult = DialogResult.Cancel, Visible = conferma };
         pulsanti.Controls.AddRange([ok, annulla]);
         finestra.Controls.Add(casella);
@@ -553,11 +553,11 @@ public sealed partial class MainForm : Form
     /// <summary>Writes the hearings of the stored cases, with their deadlines, to an iCalendar file.</summary>
     private void ExportCalendar()
     {
-        using var dialogo = new SaveFileDialog { Title = Resources2.Texts.cQ(), Filter = Resources2.Texts.cR(), FileName = Resources2.Texts.cS() };
+        using var dialogo = new SaveFileDialog { Title = "Esporta le udienze", Filter = "Calendario (*.ics)|*.ics", FileName = "udienze.ics" };
         if (dialogo.ShowDialog(this) != DialogResult.OK) return;
         var (calendario, udienze) = CalendarExporter.BuildCalendar(DocumentsView.Fascicoli, AgendaSettings.Load());
         CalendarExporter.SaveFile(dialogo.FileName, calendario);
-        StatusLabel.Text = Resources2.Texts.cs() + udienze + Resources2.Texts.cT() + dialogo.FileName;
+        StatusLabel.Text = "Udienze esportate: " + udienze + " in " + dialogo.FileName;
     }
 
     /// <summary>Checks run at the start and every six hours: the right to file, then a new version.</summary>

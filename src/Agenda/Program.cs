@@ -12,6 +12,13 @@ internal static class Program
     {
         AppStartup.Initialize();
         ErrorReporter.Install(ex => MessageBox.Show(Resources2.Texts.lQ() + ex.Message));
+        // Without a profile on the command line, the stored profiles are offered first: their folder holds the data and the licence.
+        if (ProfileStore.DaScegliere && ProfileStore.ReadProfiles() is { Count: > 0 } profili)
+        {
+            string? scelto = RecordPicker.ShowPicker(null, profili, ProfileStore.Attivo);
+            if (scelto == null) return;
+            ProfileStore.WithTemporaryProfile(scelto);
+        }
         DepositClient client = new();
         ErrorReporter.Configure(Resources2.Texts.F(), AppInfo.Versione, Resources2.Texts.f(), LicenseManager.CartellaDati, () => client.TokenSegnalazioni, () => client.Installazione);
         _ = ErrorReporter.UploadPendingAsync();
