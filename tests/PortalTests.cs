@@ -103,11 +103,10 @@ public class PortalTests
         var docs = new[] { Doc("1", "05/03/2024", "x" + Texts.pe()), Doc("2", "05/03/2024", "memoria"), Doc("3", "06/03/2024", Texts.pe()) };
         var hearing = new CaseEvent { Data = "05/03/2024", Descrizione = Texts.@do() + " sez. 1" };
 
-        Assert.Equal(new[] { "1" }, DocumentFilter.FindMatches(docs, hearing).Select(d => d.Id));
-        Assert.Equal(new[] { "1" }, DocumentFilter.Apply(docs, hearing).Select(d => d.Id));
-        Assert.Empty(DocumentFilter.Apply(docs, new CaseEvent { Data = "05/03/2024", Descrizione = "altro" }));
-        Assert.True(DocumentFilter.A(new CaseEvent { Descrizione = Texts.kB() + " 1" }));
-        Assert.False(DocumentFilter.A(new CaseEvent { Descrizione = "altro" }));
+        Assert.Equal(new[] { "1" }, HearingMatcher.FindMatchingEntries(docs, hearing).Select(d => d.Id));
+        Assert.Empty(HearingMatcher.FindMatchingEntries(docs, new CaseEvent { Data = "05/03/2024", Descrizione = "altro" }));
+        Assert.True(HearingMatcher.IsHearingEvent(new CaseEvent { Descrizione = Texts.kB() + " 1" }));
+        Assert.False(HearingMatcher.IsHearingEvent(new CaseEvent { Descrizione = "altro" }));
     }
 
     [Fact]

@@ -368,7 +368,7 @@ public sealed class CaseBrowserControl : UserControl {
         a = Texts.@do();
         b = m.Groups[1].Value;
       } else { a = Texts.E(); b = ev.Descrizione; }
-      bool scaricabile = DocumentFilter.A(ev);
+      bool scaricabile = HearingMatcher.IsHearingEvent(ev);
       // Tag is set only on downloadable rows. Both click handlers require a CaseEvent Tag, so
       // other rows do nothing.
       DataGridViewRow r = eventi.Rows[eventi.Rows.Add(new object[] { nuovo ? Texts.Eu() : Texts.E(), ev.Data, a, depositante, b, scaricabile ? Texts.EV() : Texts.E() })];

@@ -200,7 +200,7 @@ namespace Agenda
 
             if (filtro != null)
             {
-                var trovati = DocumentFilter.FindMatches(documentsById.Values, filtro);
+                var trovati = HearingMatcher.FindMatchingEntries(documentsById.Values, filtro);
 
                 foreach (var r in trovati)
                 {

@@ -214,7 +214,7 @@ namespace Agenda {
 
             internal string Download(IWin32Window owner, bool bootstrap)
             {
-                string path = DocumentDialog.A(owner, this.Fascicolo, this.Context, true, bootstrap);
+                string path = FolderPicker.ChooseClientFolder(owner, this.Fascicolo, this.Context, true, bootstrap);
                 this.Owner.DocumentsView.RefreshFilter();
                 return path;
             }
@@ -223,12 +223,12 @@ namespace Agenda {
             {
                 // Without an owner window only the stored document is looked up, with no download.
                 // A null path at this point ends the lookup.
-                string path = owner == null ? DocumentDialog.A(this.Fascicolo) : this.Download(owner, false);
+                string path = owner == null ? FolderPicker.FindSavedFolder(this.Fascicolo) : this.Download(owner, false);
                 if (path == null)
                 {
                     return null;
                 }
-                return DocumentDialog.A(path, this.Context);
+                return FolderPicker.CombineSubfolder(path, this.Context);
             }
 
             internal void ShowSavedFile(string path)

@@ -22,7 +22,7 @@ namespace Agenda
                 return;
 
             var impostazioni = AgendaSettings.Load();
-            if (DocumentDialog.EnsureRootFolder(this, impostazioni) == null)
+            if (FolderPicker.ChoosePracticesFolder(this, impostazioni) == null)
                 return;
 
             LoadCancellation = new CancellationTokenSource();
@@ -70,7 +70,7 @@ namespace Agenda
                 // single document is opened.
                 ProgressIndicator.Visible = false;
 
-                string? percCalendario = useDialog ? ChooseDownloadFolder(this, false, fascicolo, impostazioni) : DocumentDialog.GetCaseFolder(fascicolo);
+                string? percCalendario = useDialog ? ChooseDownloadFolder(this, false, fascicolo, impostazioni) : FolderPicker.FindSavedFolder(fascicolo);
                 // When useDialog is set, a null folder means the user cancelled, so nothing is
                 // downloaded.
                 if (useDialog && percCalendario == null)
@@ -105,7 +105,7 @@ namespace Agenda
                 bool filtrato = false;
                 if (filter != null)
                 {
-                    var selezionati = DocumentFilter.Apply(tracce, filter);
+                    var selezionati = HearingMatcher.FindMatchingEntries(tracce, filter);
                     // A filter that matches nothing falls through and shows the full list
                     // unfiltered.
                     if (selezionati != null && selezionati.Count > 0)

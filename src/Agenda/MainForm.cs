@@ -267,7 +267,7 @@ public sealed partial class MainForm : Form
     private void ExportDocument(bool aa)
     {
         var sel = DocumentsView.GetSelectedCase(); if (sel == null) return;
-        string? percorso = DocumentDialog.A(this, sel, AgendaSettings.Load(), false, aa);
+        string? percorso = FolderPicker.ChooseClientFolder(this, sel, AgendaSettings.Load(), false, aa);
         // The filter is refreshed even when the dialog returns no path.
         DocumentsView.RefreshFilter();
         if (percorso != null)
