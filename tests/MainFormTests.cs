@@ -83,6 +83,32 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void OnlineAPortalButtonShowsThePageWithItsAddressAndTheBarSignsOut()
+    {
+        MainForm.IsOfflineMode = false;
+        WithWindow(form =>
+        {
+            Ui.WaitFor(() => Ui.Messages.Any(m => m.StartsWith(Texts.MM())));
+            var view = Only<Microsoft.Web.WebView2.WinForms.WebView2>(form);
+            var opened = new List<string>();
+            view.CoreWebView2.NavigationStarting += (_, e) => opened.Add(e.Uri);
+            var portal = Ui.Find<F>(form, Texts.Cp() + Texts.Cs());
+            portal.PerformClick();
+            Assert.True(view.Visible);
+            Assert.False(portal.Visible);
+            Ui.WaitFor(() => opened.Count > 0);
+            Assert.Equal(WebSessionManager.LabelMap[Texts.Cs()], opened[0]);
+
+            // Signed in as the holder (the portal's identity check is a hidden script here).
+            var session = (WebSessionManager)typeof(MainForm).GetField("SessionController", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(form);
+            typeof(WebSessionManager).GetProperty("CfIdentita").SetValue(session, Licence.Dati.CodiceFiscale);
+            typeof(MainForm).GetProperty("UtenteAbilitato").SetValue(form, true);
+            Ui.Find<GlyphButton>(form, Texts.Cr()).PerformClick();
+            Assert.Equal(("", false, true), (session.CfIdentita, form.UtenteAbilitato, portal.Visible));
+        });
+    }
+
+    [Fact]
     public void StoredCasesShowRowsDetailsEventsAndAreMarkedRead()
     {
         WithWindow(form =>

@@ -415,7 +415,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
                     var toFetch = new List<ControversySummary>();
                     foreach (var summary in found)
                     {
-                        // A stored case is reused without a detail fetch only in Nuovi mode, only
+                        // A stored case is reused without a detail fetch only in Automatico mode, only
                         // when it is pending with nothing in the last 90 days, and only when it is
                         // not on its refresh slot. Its summary fields are still refreshed.
                         if (mode == PttConsultazione.Ptt.ModoAggiornamento.Automatico

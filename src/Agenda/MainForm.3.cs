@@ -17,7 +17,7 @@ namespace Agenda {
             await ChooseCalendarAsync();
         }
 
-        private async void OnUpdateClickAsync(object sender, EventArgs e)
+        private async void OnNavigationCompletedAsync(object sender, EventArgs e)
         {
             await UpdateAsync(false);
         }

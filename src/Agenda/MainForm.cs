@@ -289,16 +289,16 @@ public sealed partial class MainForm : Form
         FlowLayoutPanel flussoPulsanti;
 
         flussoPulsanti = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = Theme.Background };
-        // Each portal button clears the identity and cookies before opening, so a previous login
-        // is not reused. It also starts the same ten-minute session window as SetSessionState.
-        foreach (string chiave in TabKeys) { string etichetta = WebSessionManager.LabelMap[chiave]; var pulsante = new F(Resources2.Texts.Cp() + chiave, LoadResourceImage(chiave), chiave == Resources2.Texts.CQ() ? PttStile.Glifo.TiTrovo : PttStile.Glifo.Pulsante); pulsante.Click += (_, _) => { SessionController.ClearIdentity(); SessionController.ClearCookiesAndOpenAsync(etichetta); SessionExpiresAt = DateTime.Now.AddMinutes(10); IsSessionOpen = true; MessageTimer.Start(); StatusLabel.Text = Resources2.Texts.ca(); }; flussoPulsanti.Controls.Add(pulsante); }
+        var layout = new LayoutHelper { Owner = this, Panel = flussoPulsanti };
+        // Each portal button opens its address through SetSessionState, which shows the page and
+        // starts the ten-minute session window.
+        foreach (string chiave in TabKeys) { string etichetta = WebSessionManager.LabelMap[chiave]; var pulsante = new F(Resources2.Texts.Cp() + chiave, LoadResourceImage(chiave), chiave == Resources2.Texts.CQ() ? PttStile.Glifo.TiTrovo : PttStile.Glifo.Pulsante); pulsante.Click += new FileSelectionHandler { ExpectedValue = chiave, FileName = etichetta, Layout = layout }.OnClick; flussoPulsanti.Controls.Add(pulsante); }
         flussoPulsanti.Controls.Add(LicenseBanner);
         SummaryPanel.Controls.Add(flussoPulsanti);
-        // Centres the buttons horizontally. Math.Max clamps the offset to 0 when the panel is
-        // narrower than the buttons, so they never move off the left edge.
-        SummaryPanel.Resize += (_, _) => flussoPulsanti.Location = new Point(Math.Max(0, (SummaryPanel.ClientSize.Width - flussoPulsanti.PreferredSize.Width) / 2), 0);
+        // Centres the buttons in the panel (LayoutHelper.CenterPanel).
+        SummaryPanel.Resize += layout.OnOwnerSizeChanged;
         // Re-centres when the content size changes, not only when the panel is resized.
-        flussoPulsanti.SizeChanged += (_, _) => flussoPulsanti.Location = new Point(Math.Max(0, (SummaryPanel.ClientSize.Width - flussoPulsanti.PreferredSize.Width) / 2), 0);
+        flussoPulsanti.SizeChanged += layout.OnPanelSizeChanged;
         RefreshLicenseBanner();
 
         var barra = new FlowLayoutPanel
@@ -308,20 +308,17 @@ public sealed partial class MainForm : Form
             Padding = new Padding(0, 0, 0, 6),
             BackColor = Theme.Background,
         };
-        CasaButton = CreateButton(Resources2.Texts.Cq(), PttStile.Glifo.Casa, (_, _) => SetPanelMode(true));
-        CartaButton = CreateButton(Resources2.Texts.CR(), PttStile.Glifo.Carta, (_, _) =>
-        {
-            CartaButton.Visible = false;
-        });
+        CasaButton = CreateButton(Resources2.Texts.Cq(), PttStile.Glifo.Casa, layout.OnShowPanelClicked);
+        CartaButton = CreateButton(Resources2.Texts.CR(), PttStile.Glifo.Carta, layout.OnSessionCommandClicked);
         barra.Controls.Add(CasaButton);
         barra.Controls.Add(CartaButton);
-        barra.Controls.Add(CreateButton(Resources2.Texts.Cr(), PttStile.Glifo.Esci, (_, _) => Application.Exit()));
+        barra.Controls.Add(CreateButton(Resources2.Texts.Cr(), PttStile.Glifo.Esci, layout.OnSignOutClicked));
         MessageLabel.Font = Theme.CreateFallbackFont(10);
         ShowPageData(null);
 
         var pagina2 = new TitledPanel { Dock = DockStyle.Fill };
         ExpiryLabel.Font = Theme.CreateFallbackFont(12); ExpiryLabel.ForeColor = Theme.PrimaryDark; pagina2.Controls.Add(ExpiryLabel); pagina2.Controls.Add(SessionController.Vista); pagina2.Controls.Add(MessageLabel);
-        BannerTimer.Tick += (_, _) => { ExpiryLabel.Visible = false; BannerTimer.Stop(); }; BannerPanel.Controls.Add(pagina2); BannerPanel.Controls.Add(barra); pagina.Controls.Add(BannerPanel); pagina.Controls.Add(SummaryPanel);
+        BannerTimer.Tick += layout.OnHideBannerClicked; BannerPanel.Controls.Add(pagina2); BannerPanel.Controls.Add(barra); pagina.Controls.Add(BannerPanel); pagina.Controls.Add(SummaryPanel);
         SetPanelMode(true);
         return pagina;
     }
@@ -649,6 +646,4 @@ public sealed partial class MainForm : Form
     {
         if (e.IsSuccess) IsBusy = false;
     }
-
-    private async void OnNavigationCompletedAsync(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs e) => await UpdateAsync(false);
 }
