@@ -203,6 +203,43 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void TheEventDocumentViewerNamesTheSavedCaseFolderWithoutAskingAndAsksToSaveWithoutOne()
+    {
+        string practices = Temp.Folder(), folder = Path.Combine(practices, "ROSSI MARIO"), file = Path.Combine(Temp.Folder(), "nota.txt");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(file, "x");
+        var settings = new AgendaSettings { CartellaPratiche = practices, Sottocartella = "Atti" };
+        WithWindow(form =>
+        {
+            JsonStorage.SaveSecondaryMap(new Dictionary<string, string> { [Firenze.Chiave] = folder });
+            var dialogs = new List<string>();
+            using var closer = new System.Windows.Forms.Timer { Interval = 50 };
+            closer.Tick += (_, _) => { foreach (var d in Application.OpenForms.Cast<Form>().Where(d => d.Visible && d.Modal).ToList()) { dialogs.Add(d.Text); d.Close(); } };
+            closer.Start();
+            // The folder function that ApplyFilterAsync hands to the viewer of an event's only document.
+            DocumentViewForm Viewer(CaseFile caso)
+            {
+                var handler = Activator.CreateInstance(typeof(MainForm).GetNestedType("ItemSelectionHandler", System.Reflection.BindingFlags.NonPublic));
+                foreach (var (name, value) in new (string, object)[] { ("Owner", form), ("Fascicolo", caso), ("Context", settings) }) handler.GetType().GetField(name).SetValue(handler, value);
+                var resolve = (Func<IWin32Window, string>)Delegate.CreateDelegate(typeof(Func<IWin32Window, string>), handler, "Resolve");
+                return new DocumentViewForm(new Document { Id = "d", Tipo = "Memoria", Data = "05/03/2024" }, caso, file, false, resolve, null, null);
+            }
+            using (var viewer = Viewer(Firenze))
+            {
+                Assert.Empty(dialogs);
+                Assert.Contains(Ui.All(viewer).OfType<Label>(), l => l.Text == Texts.aT() + "nota.txt" + Texts.aU() + Path.Combine(folder, "Atti"));
+            }
+            using (var viewer = Viewer(Prato))
+            {
+                viewer.Show();
+                Assert.Contains(Ui.All(viewer).OfType<Label>(), l => l.Text == Texts.aT() + "nota.txt" + Texts.at());
+                Ui.Find<GlyphButton>(viewer, "Salva &in…").PerformClick();
+                Assert.Single(dialogs);
+            }
+        });
+    }
+
+    [Fact]
     public void SettingsAreSavedAndShownAgainWithTheCourtAbbreviations()
     {
         string practices = Temp.Folder();

@@ -118,7 +118,7 @@ namespace Agenda
                             ProgressIndicator.Style = ProgressBarStyle.Marquee;
                             StatusLabel.Text = $"{Resources2.Texts.mg()}{selezionati[0].Tipo}{Resources2.Texts.ai()}{selezionati[0].Data}{Resources2.Texts.mH()}";
                             await DocumentViewForm.ShowViewerAsync(this, progr, fascicolo, selezionati[0],
-                                owner => ChooseDownloadFolder(owner, true, fascicolo, impostazioni), impostazioni,
+                                new ItemSelectionHandler { Owner = this, Fascicolo = fascicolo, Context = impostazioni }.Resolve, impostazioni,
                                 () => ReconnectAsync(progr, sessione), percorso => RecordSavedDocument(fascicolo, percorso));
                             return;
                         }
