@@ -272,6 +272,13 @@ public class MainFormTests : IDisposable
             Assert.Equal(practices, Ui.All(panel).OfType<TextBox>().First(b => b.Width == 560).Text);
             Assert.True(Ui.Find<RadioButton>(panel, Texts.eA()).Checked);
             Assert.Equal(1, Ui.All(panel).OfType<ComboBox>().First(c => c.Items.Contains(Texts.Fb())).SelectedIndex);
+
+            // Back to the practice folder itself: the subfolder option is unticked and none is saved.
+            Ui.Find<GlyphButton>(form, Texts.Cb()).PerformClick();
+            Ui.Find<RadioButton>(panel, Texts.Ez()).PerformClick();
+            Assert.False(Ui.Find<RadioButton>(panel, Texts.eA()).Checked);
+            Ui.Find<GlyphButton>(panel, Texts.eG()).PerformClick();
         });
+        Assert.Equal("", AgendaSettings.Load().Sottocartella);
     }
 }

@@ -109,6 +109,10 @@ public sealed class DeadlineSyncPanel : UserControl
         folderBody.Controls.Add(Row(CreateLabel(Texts.ee(), 150), folderTextBox, CreateButton(Texts.Dw(), PttStile.Glifo.Cartella, OnBrowseFolderClick)));
         folderBody.Controls.Add(rootRadio);
         folderBody.Controls.Add(Row(subfolderRadio, subfolderTextBox));
+        // The two options sit in different panels, so Windows Forms does not group them: each
+        // unticks the other.
+        rootRadio.CheckedChanged += (_, _) => subfolderRadio.Checked = !rootRadio.Checked;
+        subfolderRadio.CheckedChanged += (_, _) => rootRadio.Checked = !subfolderRadio.Checked;
         folderBody.Controls.Add(Row(CreateLabel(Texts.eF(), 150), namingModeCombo));
         folderBody.Controls.Add(confirmNoticeCheck);
         // Fixed explanatory text for the folder section, wrapped at 900 pixels.
