@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json.Nodes;
 using Resources2;
 
@@ -60,5 +62,25 @@ public class DepositClientTests
         Assert.Equal(Texts.gB(), trial.Messaggio);
         Assert.False(refused.Consentito);
         Assert.Equal(Texts.GW(), refused.Stato);
+    }
+
+    [Fact]
+    public async Task SignedUpdateIsSavedInTheDownloadsFolderWhateverItsIdentifierHolds()
+    {
+        byte[] file = Encoding.ASCII.GetBytes("installatore");
+        using var host = new FileHost(file);
+        string folder = Temp.Folder();
+        var client = new DepositClient(host.Url, folder, "");
+        var (publicKey, sign) = Ed25519Signer.Create();
+        string hash = BitConverter.ToString(SHA256.Create().ComputeHash(file)).Replace("-", "").ToLowerInvariant();
+        var update = new JsonObject
+        {
+            [Texts.oi()] = "/aggiornamento", [Texts.oQ()] = hash, [Texts.oD()] = Convert.ToBase64String(sign(Encoding.ASCII.GetBytes(hash))), [Texts.MU()] = "/../../../fuori"
+        };
+
+        string path = await client.DownloadDocumentAsync(update, Convert.ToBase64String(publicKey));
+
+        Assert.Equal(Path.Combine(folder, Texts.oR()), Path.GetDirectoryName(Path.GetFullPath(path)));
+        Assert.Equal(file, File.ReadAllBytes(path));
     }
 }

@@ -440,9 +440,10 @@ public sealed class DepositClient
         // The hash is compared in lowercase on both sides; a missing expected hash never matches.
         if (hash != document[Texts.oQ()]?.GetValue<string>()?.ToLowerInvariant()) throw new ServiceException(Texts.oq(), 0);
         // The signature covers the lowercase hex text of the hash as ASCII bytes, not the raw
-        // digest; the file is written only after both checks pass.
+        // digest; the file is written only after both checks pass. The identifier is covered by
+        // neither, so only its file name is kept and the file stays in the downloads folder.
         VerifySignature(hash, document[Texts.oD()]?.GetValue<string>() ?? Texts.E(), publicKey);
-        var path = Path.Combine(Path.GetDirectoryName(statePath)!, Texts.oR(), Texts.@or() + document[Texts.MU()] + Texts.oS());
+        var path = Path.Combine(Path.GetDirectoryName(statePath)!, Texts.oR(), Path.GetFileName(Texts.@or() + document[Texts.MU()] + Texts.oS()));
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         await File.WriteAllBytesAsync(path, bytes);
         return path;

@@ -42,7 +42,7 @@ internal sealed class RefusingServer : IDisposable
         }
     }
 
-    static int FreePort()
+    internal static int FreePort()
     {
         var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
         probe.Start();
