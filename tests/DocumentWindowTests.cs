@@ -45,6 +45,39 @@ public class DocumentWindowTests
         });
     }
 
+    [Fact]
+    public void DownloadsQueuedWhileADocumentIsOpeningStartWhenTheOpeningEnds()
+    {
+        Ui.Run(() =>
+        {
+            Ui.CloseMessageBoxes();
+            var caso = CaseTests.Case("10", "pendente");
+            string folder = Temp.Folder(), queued = null;
+            var docs = new[] { "1", "2" }.Select(id => new Document { Id = id, Tipo = "Memoria", Data = "05/03/2024", NomeFile = id + ".pdf" }).ToList();
+            DocumentsForm form = null;
+            string State() => (string)form.Controls.OfType<DataGridView>().Single().Rows[1].Cells[Texts.Bx()].Value;
+            // While the first document's case is being reopened for the viewer, the second one is queued.
+            Task Reopen()
+            {
+                if (queued != null) return Task.CompletedTask;
+                Ui.Find<GlyphButton>(form, Texts.bG()).PerformClick();
+                queued = State();
+                return Task.CompletedTask;
+            }
+            using (form = new DocumentsForm(new DocumentService(PortalTests.Session()), caso, docs, folder, "", new AgendaSettings(), null, Reopen, (owner, ask) => folder))
+            {
+                form.Show();
+                var preview = form.Controls.OfType<DataGridView>().Single().Columns[Texts.BY()].Index;
+                typeof(DataGridView).GetMethod("OnCellClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(form.Controls.OfType<DataGridView>().Single(), new object[] { new DataGridViewCellEventArgs(preview, 0) });
+
+                Assert.Equal(Texts.bP(), queued);
+                Ui.WaitFor(() => State() != Texts.bP() && State() != Texts.bp());
+                Assert.StartsWith(Texts.lm() + "The WebView2 stand-in", State());
+            }
+        });
+    }
+
     const string Pdf = "%PDF-1.4\n1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n2 0 obj << /Type /Pages /Kids [3 0 R 4 0 R] /Count 2 >> endobj\n"
         + "3 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 600 900] >> endobj\n4 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 900 600] >> endobj\n"
         + "trailer << /Root 1 0 R >>\n%%EOF";

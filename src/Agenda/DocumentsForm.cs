@@ -757,6 +757,12 @@ namespace Agenda
                 {
                     SetRowState(id, Texts.E(), Texts.E());
                 }
+
+                // Ids queued while the viewer was busy found the queue loop stopped: it starts now.
+                if (queue.Count > 0)
+                {
+                    _ = ProcessQueueAsync();
+                }
             }
         }
 
@@ -796,7 +802,8 @@ namespace Agenda
             }
 
             // Fire-and-forget. ProcessQueueAsync catches each download's exceptions itself. If it
-            // is already running, it returns at once and its loop picks up the new ids.
+            // is already running, it returns at once and its loop picks up the new ids; if the
+            // viewer holds busy, OpenDocumentAsync starts it when it ends.
             _ = ProcessQueueAsync();
         }
 
