@@ -281,4 +281,55 @@ public class MainFormTests : IDisposable
         });
         Assert.Equal("", AgendaSettings.Load().Sottocartella);
     }
+
+    [Fact]
+    public void ARefreshAskedForDuringAnotherRefreshsPromptDoesNotRunBesideIt()
+    {
+        JsonStorage.SaveEntries(new List<CaseFile>());
+        MainForm.IsOfflineMode = false;
+        Ui.Run(() =>
+        {
+            Ui.CloseMessageBoxes();
+            Ui.Messages.Clear();
+            using var form = new MainForm(Licence);
+            form.Show();
+            Ui.WaitFor(() => Ui.Messages.Any(m => m.StartsWith(Texts.MM())));
+            // The browser's window exists, so its navigations end after Navigate returns, as in the real control.
+            _ = Only<Microsoft.Web.WebView2.WinForms.WebView2>(form).Handle;
+            const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            // Enabled as the holder; the portal check is passed over (the portal's scripts are hidden strings).
+            typeof(MainForm).GetProperty("UtenteAbilitato").SetValue(form, true);
+            typeof(MainForm).GetField("IsBannerShown", Private).SetValue(form, true);
+            Task Refresh() => (Task)typeof(MainForm).GetMethod("RefreshDossiersAsync", Private).Invoke(form, new object[] { PttConsultazione.Ptt.ModoAggiornamento.Completo, null });
+            bool secondAsked = false;
+            Task second = null;
+            // The shared closer waits while a second refresh is asked for from the first one's prompt; then both prompts are answered, newest first.
+            var closer = (System.Windows.Forms.Timer)typeof(Ui).GetField("closer", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+            closer.Stop();
+            using var timer = new System.Windows.Forms.Timer { Interval = 30 };
+            timer.Tick += (_, _) =>
+            {
+                var open = Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Visible).ToList();
+                if (!secondAsked && open.Count == 1)
+                {
+                    secondAsked = true;
+                    form.BeginInvoke(new Action(() => second = Refresh()));
+                }
+                else if (open.Count == 2)
+                {
+                    timer.Stop();
+                    foreach (var prompt in Enumerable.Reverse(open)) { prompt.DialogResult = DialogResult.OK; prompt.Close(); }
+                    closer.Start();
+                }
+            };
+            timer.Start();
+
+            var first = Refresh();
+            try { Ui.WaitFor(() => first.IsCompleted && second?.IsCompleted == true, 60); }
+            finally { closer.Start(); }
+
+            Assert.Equal((TaskStatus.RanToCompletion, TaskStatus.RanToCompletion), (first.Status, second.Status));
+            Assert.Single(Ui.Messages, m => m.StartsWith(Texts.lY()));
+        });
+    }
 }

@@ -448,8 +448,9 @@ namespace Agenda {
         }
 
         /// <summary>
-        /// Only one refresh runs at a time. LoadCancellation doubles as the busy flag, so it must
-        /// be set before the first await that follows the checks and cleared only in finally.
+        /// Only one refresh runs at a time. LoadCancellation doubles as the busy flag, so it is
+        /// checked again after the awaited check and the prompt, set before the next await and
+        /// cleared only in finally.
         /// </summary>
         private async Task RefreshDossiersAsync(PttConsultazione.Ptt.ModoAggiornamento mode, string target)
         {
@@ -460,6 +461,11 @@ namespace Agenda {
             // With no stored cases and no specific target, a full refresh asks for confirmation
             // first; cancelling the prompt leaves everything untouched.
             if (!this.DocumentsView.Fascicoli.Any() && target == null && MessageBox.Show(this, Resources2.Texts.lV(), Resources2.Texts.lv(), MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK)
+            {
+                return;
+            }
+            // A load started while this one awaited its check or prompt holds the field now.
+            if (this.LoadCancellation != null)
             {
                 return;
             }

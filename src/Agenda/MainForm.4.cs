@@ -22,7 +22,8 @@ namespace Agenda
         private async Task OpenDossierAsync(CaseFile caseFile)
         {
             if (this.LoadCancellation != null) return;
-            if (!await this.VerifyAsync()) return;
+            // A load started while VerifyAsync was awaited holds LoadCancellation when it returns.
+            if (!await this.VerifyAsync() || this.LoadCancellation != null) return;
 
             // The token source is created only after VerifyAsync succeeds, so a failed check never
             // leaves the form marked busy.

@@ -22,7 +22,9 @@ namespace Agenda
                 return;
 
             var impostazioni = AgendaSettings.Load();
-            if (FolderPicker.ChoosePracticesFolder(this, impostazioni) == null)
+            // A load started while VerifyAsync or the folder dialog was awaited holds
+            // LoadCancellation by now.
+            if (FolderPicker.ChoosePracticesFolder(this, impostazioni) == null || LoadCancellation != null)
                 return;
 
             LoadCancellation = new CancellationTokenSource();
