@@ -87,9 +87,9 @@ namespace Agenda
                 {
                     var calendarioDub = JsonStorage.LoadNestedMap().GetValueOrDefault(fascicolo.Chiave) ?? new Dictionary<string, string>();
                     // This counts the case's documents that already have a saved path recorded.
-                    // When none do, the method shows a message and returns without downloading.
+                    // When all do, the method shows a message and returns without downloading.
                     int giaPresenti = tracce.Count(o => calendarioDub.ContainsKey(o.Id));
-                    if (giaPresenti == 0)
+                    if (giaPresenti == tracce.Count)
                     {
                         MessageBox.Show(this, $"{Resources2.Texts.mD()}{tracce.Count}{Resources2.Texts.md()}{fascicolo.Rg}{Resources2.Texts.mE()}",
                             Text);
