@@ -143,8 +143,8 @@ public sealed class HearingDocumentForm : Form
 
     private string? TrovaRicorsoDepositato()
     {
-        // Picks the most recently written file whose name starts with NomeBase, ignoring case.
-        // Returns null when there is none.
+        // Picks the most recently written file whose name starts with NomeBase, ignoring case,
+        // other than the summary documents. Returns null when there is none.
         return Directory.EnumerateFiles(_cartella, Labels.@do())
             .Where(IsRicorso)
             .OrderByDescending(File.GetLastWriteTime)
@@ -359,7 +359,10 @@ public sealed class HearingDocumentForm : Form
 
     private bool IsRicorso(string percorso)
     {
-        return Path.GetFileName(percorso).StartsWith(_avviso.NomeBase, StringComparison.OrdinalIgnoreCase);
+        // The summary documents written here share the base name but are not the filed appeal.
+        return Path.GetFileName(percorso).StartsWith(_avviso.NomeBase, StringComparison.OrdinalIgnoreCase)
+            && !string.Equals(percorso, PercorsoPdf, StringComparison.OrdinalIgnoreCase)
+            && !string.Equals(percorso, PercorsoDocx, StringComparison.OrdinalIgnoreCase);
     }
 
     private sealed record PartyItem(PartyInfo Parte, string Testo)
