@@ -78,5 +78,11 @@ public class CaseTests
         Assert.Equal("ROSSI MARIO", PartyMatcher.FirstPartyName(pratica));
         Assert.Equal("ROSSI MARIO - FIRENZE", piano.Unica);
         Assert.Equal(new[] { "ROSSI MARIO - FIRENZE", "ROSSI MARIO - PRATO", "ROSSI LUIGI" }, piano.Candidate);
+
+        // A party written in mixed case finds the same folders.
+        pratica.Resistente = "Rossi Mario";
+        var mixed = PartyMatcher.FindBestMatch(pratica, cartelle, null, false);
+        Assert.Equal(piano.Unica, mixed.Unica);
+        Assert.Equal(piano.Candidate, mixed.Candidate);
     }
 }

@@ -40,7 +40,7 @@ namespace App.Resources
 
                 if (party != null)
                 {
-                    string[] tokens = Regex.Replace(party, Texts.kj(), Texts.bA()).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    string[] tokens = Regex.Replace(party, Texts.kj(), Texts.bA()).ToUpperInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries);
                     string? firstToken = tokens.FirstOrDefault(t => t.Length > 1);
                     if (firstToken != null)
                     {
@@ -65,7 +65,9 @@ namespace App.Resources
             if (party == null)
                 return new SearchCriteria(null, new List<string>(), agenda);
 
+            // Tokens are uppercased like the names they are looked for in.
             var partyTokens = Regex.Replace(party, Texts.kj(), Texts.bA())
+                .ToUpperInvariant()
                 .Split(' ', StringSplitOptions.RemoveEmptyEntries)
                 .Where(t => t.Length > 1)
                 .Take(2)
