@@ -43,7 +43,7 @@ public class CaseTests
     }
 
     [Fact]
-    public void StoredCasesRoundTripAndMissingOrCorruptFilesGiveTheFallback()
+    public void StoredCasesRoundTripAndMissingOrCorruptFilesGiveTheFallbackKeepingTheCorruptOne()
     {
         string name = "prova-" + Guid.NewGuid().ToString("N") + ".json", path = Path.Combine(JsonStorage.Cartella, name);
         var saved = Case("7", "pendente", "A");
@@ -62,6 +62,10 @@ public class CaseTests
         var fallback = new List<CaseFile>();
         File.WriteAllText(path, "{ rotto");
         Assert.Same(fallback, JsonStorage.Load(name, fallback));
+        // The unreadable file is kept aside, so the next save does not overwrite what it held.
+        JsonStorage.Save(name, fallback);
+        Assert.Equal("{ rotto", File.ReadAllText(path + ".illeggibile"));
+        File.Delete(path + ".illeggibile");
         File.Delete(path);
         Assert.Same(fallback, JsonStorage.Load(name, fallback));
     }

@@ -10,15 +10,18 @@ public static class JsonStorage
     private static string PathOf(string fileName) => Path.Combine(Cartella, fileName);
     public static T Load<T>(string fileName, T fallback)
     {
+        var path = PathOf(fileName);
         try
         {
-            var path = PathOf(fileName);
             if (!File.Exists(path)) return fallback;
             // A JSON null is treated like a missing file and gives the fallback.
             return JsonSerializer.Deserialize<T>(File.ReadAllText(path), SerializerOptions) ?? fallback;
         }
         catch
         {
+            // An unreadable file is moved aside before the fallback is given, so no later save
+            // overwrites what it holds; one that cannot be moved either gives the error.
+            File.Move(path, path + ".illeggibile", true);
             return fallback;
         }
     }
