@@ -205,9 +205,11 @@ public static partial class DocumentWriter
                             // The last line of a paragraph is not stretched. Example: w = 425.19,
                             // largh = 400, 5 spaces gives about 5.04 pt per space.
                             float extra = !ultimo && spazi > 0 ? (w - largh) / spazi : 0f;
-                            if (r.Stile == "etich" && k == 0)
-                                pagine[^1].Append($"BT /F2 {N(CorpoBase)} Tf {N(78.87f)} {N(y - CorpoBase)} Td {PdfTesto(Labels.q())} Tj ET\n");
                             Stampa(pezzo, grassetto, x, extra);
+                            // The label follows the line, so it lands on the page Stampa chose, on
+                            // the line's baseline.
+                            if (r.Stile == "etich" && k == 0)
+                                pagine[^1].Append($"BT /F2 {N(CorpoBase)} Tf {N(78.87f)} {N(y + 6f)} Td {PdfTesto(Labels.q())} Tj ET\n");
                             break;
                         }
                     }
@@ -216,7 +218,7 @@ public static partial class DocumentWriter
             // Object numbers are fixed. 1 is the catalog, 2 is the page tree (filled in later), 3
             // and 4 are the F1/F2 fonts, and 5 is the info dictionary named by the trailer. Pages
             // start at 6.
-            var oggetto = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", "", "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>", "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold >>" };
+            var oggetto = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", "", "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>", "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>" };
             oggetto.Add($"{Labels.Ot()}{PdfTesto(titoloDoc)}{Labels.OU()}{DateTime.Now.ToString(Labels.Ou())}{Labels.OV()}");
             var figli = new List<string>();
             foreach (var pagina in pagine)
