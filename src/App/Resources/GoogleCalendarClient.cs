@@ -243,12 +243,15 @@ public sealed class GoogleCalendarClient
             using var cl = await listener.AcceptTcpClientAsync(stopCallback.Token);
             var s = cl.GetStream();
             // Only the HTTP request line is read, because the code and state are in its query
-            // string.
-            var riga = new StreamReader(s).ReadLine() ?? "";
+            // string. The same limit and cancellation close a connection that sends nothing.
+            string riga;
+            using (stopCallback.Token.Register(cl.Close))
+                riga = await new StreamReader(s).ReadLineAsync() ?? "";
             var m = Regex.Match(riga,
                 @"^GET\s+/\?.*?\bcode=([^&\s]+)");
+            // The state may come first or after other parameters.
             bool ok = m.Success &&
-                      riga.Contains("&state=" + state);
+                      Regex.IsMatch(riga, @"[?&]state=" + state);
             redirectCode = ok ? Uri.UnescapeDataString(m.Groups[1].Value) : "";
             var risposta = ok ? "Collegato a Google, puoi chiudere questa pagina."
                               : "Collegamento non riuscito, riprova dal Brivabex.";
