@@ -86,4 +86,30 @@ public class CourtSynchronizerRulesTests
         Assert.False(Due(otherDay, 6.9));
         Assert.True(Due(slotDay, 1));
     }
+
+    sealed class Reports : IProgress<DownloadProgress>
+    {
+        public readonly List<string> Seen = new();
+        public void Report(DownloadProgress value) => Seen.Add(value.Testo);
+    }
+
+    [Fact]
+    public void DocumentImportTakesNearCasesAndCasesWithASinceDateAndAForcedCaseWhateverItsDates()
+    {
+        CaseEvent Day(int days, string testo) => new() { Data = DateTime.Today.AddDays(days).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), Descrizione = testo };
+        CaseFile idle = Case(), since = Case(Day(-10, "a")), near = Case(Day(3, Texts.@do() + " udienza"));
+        since.Numero = "1"; near.Numero = "2";
+        int Import(bool force, params CaseFile[] practices)
+        {
+            var reports = new Reports();
+            var run = (Task<int>)typeof(CourtSynchronizer).GetMethod("ProcessPracticesAsync", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(new CourtSynchronizer(null), new object[] { practices, new List<CaseSummary>(), reports, new List<string>(), CancellationToken.None, force });
+            Assert.Equal(0, run.GetAwaiter().GetResult());
+            // Each selected case is announced before its court is looked up (no court is known here, so each one fails).
+            return reports.Seen.Count(t => t.StartsWith(Texts.NE()));
+        }
+
+        Assert.Equal(2, Import(false, idle, since, near));
+        Assert.Equal(1, Import(true, idle));
+    }
 }

@@ -232,12 +232,12 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
         List<CaseSummary> courts, IProgress<DownloadProgress> progress, List<string> warnings, CancellationToken token, bool force = false)
     {
         var today = DateTime.Today;
-        // Keeps only cases with a nearest-event distance of 40 or less and no "since" date, takes
-        // at most 40, nearest first.
+        // Keeps every case when forced, else cases with a nearest-event distance of 40 or less or
+        // a "since" date; takes at most 40, those with a "since" date first, then nearest first.
         var selected = practices.Select(p => (p, GetLatestValidEventDate(p, today), GetDaysToNearestEvent(p, today)))
             .Where(
-                x => x.Item3.HasValue
-                        && x.Item3.Value <= 40 && x.Item2 == null)
+                x => force || (x.Item3.HasValue
+                        && x.Item3.Value <= 40) || x.Item2 != null)
             .OrderBy(
                 x => x.Item2 == null ? 1 : 0)
             .ThenBy(
