@@ -39,9 +39,9 @@ namespace Agenda
             for (int i = 0; i < 15; i++)
             {
                 var risposta = await session.EvaluateScriptAsync(Resources2.Texts.nx(), 180);
-                // A null string result is replaced by a default before the prefix test, so a
-                // non-string reply counts as a failed attempt instead of throwing.
-                if ((risposta.GetString() ?? Resources2.Texts.E()).StartsWith(Resources2.Texts.OW())) return true;
+                // A non-string reply reads as the default before the prefix test, so it counts as a
+                // failed attempt instead of throwing.
+                if (((risposta.ValueKind == JsonValueKind.String ? risposta.GetString() : null) ?? Resources2.Texts.E()).StartsWith(Resources2.Texts.OW())) return true;
                 await Task.Delay(1000);
             }
             return false;  // login non completato: l'utente riprovera'

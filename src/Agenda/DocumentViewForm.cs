@@ -154,6 +154,8 @@ namespace Agenda
 
                 void aggiungiImmagine(Image immagine)
                 {
+                    // A page rendered after the close is disposed here, as the close handler ran.
+                    if (IsDisposed) { immagine.Dispose(); return; }
                     _pagine.Add(immagine);
                     // The PictureBox gets its size later, from aggiornaLarghezzaPagine. The Tag
                     // ratio is computed from the bitmap itself.

@@ -331,8 +331,10 @@ public sealed partial class MainForm : Form
         using var ds = typeof(MainForm).Assembly.GetManifestResourceStream(res);
         // GDI+ needs the source stream alive for the lifetime of an image made by FromStream.
         // Because the stream is disposed by the using, the image is copied into a separate Bitmap
-        // first.
-        return ds == null ? null : new System.Drawing.Bitmap(System.Drawing.Image.FromStream(ds));
+        // first, and the image read from the stream is disposed after the copy.
+        if (ds == null) return null;
+        using var origine = System.Drawing.Image.FromStream(ds);
+        return new System.Drawing.Bitmap(origine);
     }
 
     private void SetBannerVisible(bool aa)

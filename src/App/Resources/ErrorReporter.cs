@@ -133,7 +133,9 @@ public static class ErrorReporter
                         [Texts.po()] = Environment.OSVersion.VersionString +
                             (Environment.Is64BitOperatingSystem ? Texts.pP() : Texts.E()),
                         [Texts.GT()] = folderInfoProvider(),
-                        [Texts.pp()] = batch.Select(line => JsonSerializer.Deserialize<Dictionary<string, string?>>(line)).ToList(),
+                        // A line cut short by a crash is left out of the payload, and leaves the
+                        // queue with its batch.
+                        [Texts.pp()] = batch.Select(line => { try { return JsonSerializer.Deserialize<Dictionary<string, string?>>(line); } catch (JsonException) { return null; } }).Where(entry => entry != null).ToList(),
                     };
                     var request = new HttpRequestMessage(HttpMethod.Post, serviceUrl + Texts.pQ())
                     {
@@ -153,10 +155,11 @@ public static class ErrorReporter
                             var remaining = File.Exists(FileCoda)
                                 ? File.ReadAllLines(FileCoda).Where(line => line.Trim() != Texts.E()).ToList()
                                 : new();
-                            // The sent batch is assumed to still be at the head of the file, so
-                            // the first batch.Count non-blank lines are dropped; entries appended
-                            // during the request survive because they go at the end.
-                            File.WriteAllLines(FileCoda, remaining.Skip(batch.Count));
+                            // The sent lines are removed one by one, wherever they stand now: a
+                            // report written during the request may have trimmed the head, and
+                            // entries appended meanwhile survive.
+                            foreach (var line in batch) remaining.Remove(line);
+                            File.WriteAllLines(FileCoda, remaining);
                         }
                     }
                 }
