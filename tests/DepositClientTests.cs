@@ -72,7 +72,7 @@ public class DepositClientTests
         string folder = Temp.Folder();
         var client = new DepositClient(host.Url, folder, "");
         var (publicKey, sign) = Ed25519Signer.Create();
-        string hash = BitConverter.ToString(SHA256.Create().ComputeHash(file)).Replace("-", "").ToLowerInvariant();
+        string hash = Convert.ToHexString(SHA256.HashData(file)).ToLowerInvariant();
         var update = new JsonObject
         {
             [Texts.oi()] = "/aggiornamento", [Texts.oQ()] = hash, [Texts.oD()] = Convert.ToBase64String(sign(Encoding.ASCII.GetBytes(hash))), [Texts.MU()] = "/../../../fuori"

@@ -33,25 +33,16 @@ internal static class Ed25519Signer
         return encoded;
     }
 
-    static byte[] Random64()
-    {
-        var bytes = new byte[64];
-        using var random = RandomNumberGenerator.Create();
-        random.GetBytes(bytes);
-        return bytes;
-    }
-
     /// <summary>A new public key, and the function that signs a message with its secret.</summary>
     public static (byte[] PublicKey, Func<byte[], byte[]> Sign) Create()
     {
-        var secret = Scalar(Random64());
+        var secret = Scalar(RandomNumberGenerator.GetBytes(64));
         var publicKey = Point(secret);
         return (publicKey, message =>
         {
-            var r = Scalar(Random64());
+            var r = Scalar(RandomNumberGenerator.GetBytes(64));
             var encodedR = Point(r);
-            using var sha = SHA512.Create();
-            var h = Scalar(sha.ComputeHash(encodedR.Concat(publicKey).Concat(message).ToArray()));
+            var h = Scalar(SHA512.HashData(encodedR.Concat(publicKey).Concat(message).ToArray()));
             return encodedR.Concat(Bytes((r + h * secret) % L)).ToArray();
         });
     }
