@@ -67,7 +67,7 @@ public sealed class ActivationForm : Form
         StartPosition = FormStartPosition.CenterScreen;
         Size = new Size(940, 760);
         MinimizeBox = false;
-        G footer = new()
+        HeaderBar footer = new()
         {
             Text = Resources2.Texts.aw()
         };

@@ -6,13 +6,13 @@ namespace Agenda;
 /// Riquadro della licenza sotto i pulsanti del portale: verde se valida, rosso altrimenti,
 /// con la dicitura della licenza e la riga dell'intestatario.
 /// </summary>
-public class f : Panel
+public class LicenseBanner : Panel
 {
     private readonly Label dicitura = new() { Dock = DockStyle.Top, AutoSize = false, Height = 26, TextAlign = ContentAlignment.BottomLeft, Font = Theme.CreateFallbackFont(10f), BackColor = Color.Transparent };
     private readonly Label intestatario = new() { Dock = DockStyle.Top, AutoSize = false, Height = 24, TextAlign = ContentAlignment.TopLeft, Font = Theme.CreateFont(9.5f), ForeColor = Theme.TextMuted, BackColor = Color.Transparent };
     private bool valida;
 
-    public f()
+    public LicenseBanner()
     {
         DoubleBuffered = true;
         ResizeRedraw = true;
@@ -25,7 +25,7 @@ public class f : Panel
     }
 
     /// <summary>Mostra lo stato della licenza: validità, dicitura e intestatario.</summary>
-    public void A(bool valida, string testo, string titolare)
+    public void ShowStatus(bool valida, string testo, string titolare)
     {
         this.valida = valida;
         dicitura.Text = testo;

@@ -72,7 +72,7 @@ public sealed partial class MainForm : Form
     private readonly System.Windows.Forms.Timer IdleTimer = new() { Interval = 300000 };
     private readonly Panel SummaryPanel = new() { Dock = DockStyle.Fill, BackColor = Theme.Background };
     private readonly Panel BannerPanel = new() { Dock = DockStyle.Fill, BackColor = Theme.Background };
-    private readonly f LicenseBanner = new();
+    private readonly LicenseBanner LicenseBanner = new();
     private GlyphButton CasaButton = null!;
     private GlyphButton CartaButton = null!;
     private bool IsBannerShown;
@@ -112,7 +112,7 @@ public sealed partial class MainForm : Form
         StartPosition = FormStartPosition.CenterScreen;
         // Offline mode keeps the 1440x900 centred window instead of maximizing.
         if (!IsOfflineMode) WindowState = FormWindowState.Maximized;
-        var nav = new G { Text = Resources2.Texts.bY() + dati.Nome.ToUpper() };
+        var nav = new HeaderBar { Text = Resources2.Texts.bY() + dati.Nome.ToUpper() };
         UpdateButton = CreateButton(Resources2.Texts.by(), PttStile.Glifo.Aggiorna, OnLoadedAsync);
         DocumentButton = CreateButton(Resources2.Texts.bZ(), PttStile.Glifo.Documento, OnShownAsync);
         DocumentsButton = CreateButton(Resources2.Texts.bz(), PttStile.Glifo.Documenti, OnRefreshClickAsync);
@@ -120,7 +120,7 @@ public sealed partial class MainForm : Form
         SaveButton = CreateButton(Resources2.Texts.Ca(), PttStile.Glifo.Salva, OnRefreshClicked);
         KeyButton = CreateButton(Resources2.Texts.CB(), PttStile.Glifo.Chiave, OnShowMainTabClicked);
         SettingsButton = CreateButton(Resources2.Texts.Cb(), PttStile.Glifo.Impostazioni, OnShowHelpTabClicked);
-        nav.vp.Controls.AddRange([UpdateButton, DocumentButton, DocumentsButton, FolderButton, SaveButton, KeyButton, SettingsButton]);
+        nav.ButtonPanel.Controls.AddRange([UpdateButton, DocumentButton, DocumentsButton, FolderButton, SaveButton, KeyButton, SettingsButton]);
         var tab = MainTabs;
         HomeTab = CreateTabPage(Resources2.Texts.CC(), DocumentsView);
         RecordsTab = CreateTabPage(Resources2.Texts.Cc(), RecordsView);
@@ -292,7 +292,7 @@ public sealed partial class MainForm : Form
         var layout = new LayoutHelper { Owner = this, Panel = flussoPulsanti };
         // Each portal button opens its address through SetSessionState, which shows the page and
         // starts the ten-minute session window.
-        foreach (string chiave in TabKeys) { string etichetta = WebSessionManager.LabelMap[chiave]; var pulsante = new F(Resources2.Texts.Cp() + chiave, LoadResourceImage(chiave), chiave == Resources2.Texts.CQ() ? PttStile.Glifo.TiTrovo : PttStile.Glifo.Pulsante); pulsante.Click += new FileSelectionHandler { ExpectedValue = chiave, FileName = etichetta, Layout = layout }.OnClick; flussoPulsanti.Controls.Add(pulsante); }
+        foreach (string chiave in TabKeys) { string etichetta = WebSessionManager.LabelMap[chiave]; var pulsante = new PortalButton(Resources2.Texts.Cp() + chiave, LoadResourceImage(chiave), chiave == Resources2.Texts.CQ() ? PttStile.Glifo.TiTrovo : PttStile.Glifo.Pulsante); pulsante.Click += new FileSelectionHandler { ExpectedValue = chiave, FileName = etichetta, Layout = layout }.OnClick; flussoPulsanti.Controls.Add(pulsante); }
         flussoPulsanti.Controls.Add(LicenseBanner);
         SummaryPanel.Controls.Add(flussoPulsanti);
         // Centres the buttons in the panel (LayoutHelper.CenterPanel).
@@ -382,7 +382,7 @@ public sealed partial class MainForm : Form
         }
         // Validity, the holding text and the holder line are passed together so the banner always
         // reflects one licence state.
-        LicenseBanner.A(License.Valida, detenzione, dati.Nome + Resources2.Texts.cA() + dati.CodiceFiscale);
+        LicenseBanner.ShowStatus(License.Valida, detenzione, dati.Nome + Resources2.Texts.cA() + dati.CodiceFiscale);
     }
 
     private void SetSessionState(string indirizzo, bool conCarta)

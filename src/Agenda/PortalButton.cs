@@ -5,9 +5,9 @@ namespace Agenda;
 /// <summary>
 /// Pulsante del portale: largo e bordato, con l'immagine del servizio se c'è, altrimenti il glifo.
 /// </summary>
-public class F : GlyphButton
+public class PortalButton : GlyphButton
 {
-    public F(string testo, Image? immagine, Glifo glifo) : base(testo, glifo)
+    public PortalButton(string testo, Image? immagine, Glifo glifo) : base(testo, glifo)
     {
         Outlined = true;
         Font = Theme.CreateFallbackFont(11f);

@@ -1,12 +1,12 @@
 namespace Agenda;
 
 /// <summary>
-/// Striscia d'intestazione: il testo a sinistra e, nel pannello vp, i pulsanti allineati a destra.
+/// Striscia d'intestazione: il testo a sinistra e, nel pannello ButtonPanel, i pulsanti allineati a destra.
 /// </summary>
-public class G : Panel
+public class HeaderBar : Panel
 {
     /// <summary>Pannello dei pulsanti, allineato a destra.</summary>
-    public readonly FlowLayoutPanel vp = new()
+    public readonly FlowLayoutPanel ButtonPanel = new()
     {
         Dock = DockStyle.Right,
         AutoSize = true,
@@ -16,7 +16,7 @@ public class G : Panel
         Padding = new Padding(0, 6, 8, 0)
     };
 
-    public G()
+    public HeaderBar()
     {
         Dock = DockStyle.Top;
         Height = 56;
@@ -25,7 +25,7 @@ public class G : Panel
         Font = Theme.CreateFont(11f, FontStyle.Bold);
         DoubleBuffered = true;
         ResizeRedraw = true;
-        Controls.Add(vp);
+        Controls.Add(ButtonPanel);
     }
 
     protected override void OnTextChanged(EventArgs e)
@@ -37,7 +37,7 @@ public class G : Panel
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);
-        TextRenderer.DrawText(e.Graphics, Text, Font, new Rectangle(18, 0, Width - vp.Width - 18, Height), ForeColor,
+        TextRenderer.DrawText(e.Graphics, Text, Font, new Rectangle(18, 0, Width - ButtonPanel.Width - 18, Height), ForeColor,
             TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.EndEllipsis);
     }
 }
