@@ -65,7 +65,7 @@ public class MainFormTests : IDisposable
             foreach (var text in new[] { Texts.by(), Texts.bZ(), Texts.bz(), Texts.CA(), Texts.Ca(), Texts.CB(), Texts.Cb() })
                 Assert.True(Ui.Find<GlyphButton>(form, text).Visible);
             Assert.Equal(4, Only<StatusStrip>(form).Items.Count);
-            Assert.Single(Ui.All(form).OfType<f>());
+            Assert.Single(Ui.All(form).OfType<LicenseBanner>());
         });
     }
 
@@ -92,7 +92,7 @@ public class MainFormTests : IDisposable
             var view = Only<Microsoft.Web.WebView2.WinForms.WebView2>(form);
             var opened = new List<string>();
             view.CoreWebView2.NavigationStarting += (_, e) => opened.Add(e.Uri);
-            var portal = Ui.Find<F>(form, Texts.Cp() + Texts.Cs());
+            var portal = Ui.Find<PortalButton>(form, Texts.Cp() + Texts.Cs());
             portal.PerformClick();
             Assert.True(view.Visible);
             Assert.False(portal.Visible);
