@@ -243,7 +243,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
             .ThenBy(
                 x =>
                         x.Item3 ?? 999)
-            .Take(40)
+            .Take(MaxPracticesPerRun)
             .Select(x => (x.p, x.Item2))
             .ToList()
             ;
