@@ -647,8 +647,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
     public async Task<string> SyncPracticeAsync(CaseFile practice, IProgress<DownloadProgress> progress, CancellationToken token)
     {
         progress.Report(new DownloadProgress(0, 0, Resources2.Texts.NH()));
-        var ready = await client.WaitForSession();
-        if (!ready)
+        if (!await client.WaitForSession())
         {
             throw new InvalidOperationException(Resources2.Texts.Ng());
         }
@@ -678,12 +677,8 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
             CopyMissingManualEvents(updated, previous.FirstOrDefault()
                 )
                 ;
-            var updatedList = new[]
-            {
-                updated
-            };
             var refreshedCourts = await this.LoadCourtsAsync(progress, token);
-            await this.ProcessPracticesAsync(updatedList, refreshedCourts, progress, [], token, true);
+            await this.ProcessPracticesAsync(new[] { updated }, refreshedCourts, progress, [], token, true);
             news = CaseDiffer.Diff(previous, [ updated
                 ])
                 ;
