@@ -27,7 +27,7 @@ namespace Agenda
         }
 
         // JSON-encode per interpolazione in stringa JS.
-        private static string ToJson(object aa) => JsonSerializer.Serialize(aa);
+        private static string ToJson(object value) => JsonSerializer.Serialize(value);
 
         // L'utente ha fatto login nel riquadro: si attende la pagina e poi si riprova
         // finche' una richiesta via browser torna dati reali (15 tentativi).
@@ -132,11 +132,11 @@ namespace Agenda
         }
 
         // Esegue lo script nella pagina e legge il risultato JSON.
-        private async Task<T> FetchJson<T>(string path)
+        private async Task<T> FetchJson<T>(string script)
         {
             // The script is wrapped between fixed prefix and suffix fragments; callers pass only
             // the middle, already JSON-encoded where it embeds data.
-            var risposta = await session.EvaluateScriptAsync(Resources2.Texts.Ow() + path + Resources2.Texts.OX(), 180);
+            var risposta = await session.EvaluateScriptAsync(Resources2.Texts.Ow() + script + Resources2.Texts.OX(), 180);
             // Names are matched case-insensitively, so the script's capitalised keys still bind. A
             // JSON null result deserializes to null for reference types, which callers then
             // dereference.
