@@ -574,11 +574,11 @@ public sealed class WebSessionManager
       private struct KeyProvInfo {
         public string? ContainerName;
         public string? KeyProviderName;
-        public uint FlagsValue;
         public uint ProviderType;
-        public uint KeySpec;
-        public nint ProviderParamPtr;
         public uint Flags;
+        public uint ProviderParamCount;
+        public nint ProviderParams;
+        public uint KeySpec;
       }
     }
 }
