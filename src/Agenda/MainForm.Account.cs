@@ -47,7 +47,7 @@ public sealed partial class MainForm : Form
 		return Subscription.RequestOtpAsync(Resources2.Texts.Dj());
 	}
 
-	private void OnSettingsClick(object? sender, EventArgs e)
+	private void OnChangePasswordClick(object? sender, EventArgs e)
 	{
 		using ChangePasswordForm changePasswordForm = new ChangePasswordForm(Subscription.RequestResetAsync);
 

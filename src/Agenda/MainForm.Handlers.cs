@@ -12,7 +12,7 @@ using App.Resources;
 namespace Agenda {
     public sealed partial class MainForm : Form
     {
-        private async void OnCloseCheckAsync(object sender, EventArgs e)
+        private async void OnChooseCalendarAsync(object sender, EventArgs e)
         {
             await ChooseCalendarAsync();
         }

@@ -113,13 +113,13 @@ public sealed partial class MainForm : Form
         // Offline mode keeps the 1440x900 centred window instead of maximizing.
         if (!IsOfflineMode) WindowState = FormWindowState.Maximized;
         var nav = new HeaderBar { Text = Resources2.Texts.bY() + dati.Nome.ToUpper() };
-        UpdateButton = CreateButton(Resources2.Texts.by(), PttStile.Glifo.Aggiorna, OnLoadedAsync);
-        DocumentButton = CreateButton(Resources2.Texts.bZ(), PttStile.Glifo.Documento, OnShownAsync);
-        DocumentsButton = CreateButton(Resources2.Texts.bz(), PttStile.Glifo.Documenti, OnRefreshClickAsync);
-        FolderButton = CreateButton(Resources2.Texts.CA(), PttStile.Glifo.Cartella, OnReloadClicked);
-        SaveButton = CreateButton(Resources2.Texts.Ca(), PttStile.Glifo.Salva, OnRefreshClicked);
-        KeyButton = CreateButton(Resources2.Texts.CB(), PttStile.Glifo.Chiave, OnShowMainTabClicked);
-        SettingsButton = CreateButton(Resources2.Texts.Cb(), PttStile.Glifo.Impostazioni, OnShowHelpTabClicked);
+        UpdateButton = CreateButton(Resources2.Texts.by(), PttStile.Glifo.Aggiorna, OnUpdateClickAsync);
+        DocumentButton = CreateButton(Resources2.Texts.bZ(), PttStile.Glifo.Documento, OnDocumentClickAsync);
+        DocumentsButton = CreateButton(Resources2.Texts.bz(), PttStile.Glifo.Documenti, OnDocumentsClickAsync);
+        FolderButton = CreateButton(Resources2.Texts.CA(), PttStile.Glifo.Cartella, OnFolderClicked);
+        SaveButton = CreateButton(Resources2.Texts.Ca(), PttStile.Glifo.Salva, OnSaveClicked);
+        KeyButton = CreateButton(Resources2.Texts.CB(), PttStile.Glifo.Chiave, OnShowPortalTabClicked);
+        SettingsButton = CreateButton(Resources2.Texts.Cb(), PttStile.Glifo.Impostazioni, OnShowCalendarTabClicked);
         nav.ButtonPanel.Controls.AddRange([UpdateButton, DocumentButton, DocumentsButton, FolderButton, SaveButton, KeyButton, SettingsButton]);
         var tab = MainTabs;
         HomeTab = CreateTabPage(Resources2.Texts.CC(), DocumentsView);
@@ -129,19 +129,19 @@ public sealed partial class MainForm : Form
         CalendarView.AddControlAtTop(BuildLicencePanel());
         CalendarView.AddControlAtTop(BuildActivationPanel());
         CalendarView.Fascicoli = GetDossiers;
-        CalendarView.CollegaGoogleRichiesto += OnExportAsync;
-        CalendarView.ScegliCalendarioRichiesto += OnCloseCheckAsync;
-        CalendarView.SincronizzaRichiesto += OnSearchAsync;
+        CalendarView.CollegaGoogleRichiesto += OnConnectGoogleAsync;
+        CalendarView.ScegliCalendarioRichiesto += OnChooseCalendarAsync;
+        CalendarView.SincronizzaRichiesto += OnSyncCalendarAsync;
         RecordsView.EsportaRichiesto += OnExportClicked;
-        DocumentsView.EsportaRichiesto += OnSaveClicked;
-        DocumentsView.AggiornaCorteRichiesto += OnPrintAsync;
+        DocumentsView.EsportaRichiesto += OnCasesExportClicked;
+        DocumentsView.AggiornaCorteRichiesto += OnUpdateCourtAsync;
         DocumentsView.InterrompiRichiesto += OnCancelClicked;
-        DocumentsView.DocumentoDaEventoRichiesto += OnFilterChangedAsync;
-        DocumentsView.ScaricaFascicoloRichiesto += OnOpenDossierAsync;
-        DocumentsView.CartellaRichiesta += OnBusyChanged;
-        RecordsView.SincronizzaRichiesto += OnUpdateAsync;
+        DocumentsView.DocumentoDaEventoRichiesto += OnEventDocumentAsync;
+        DocumentsView.ScaricaFascicoloRichiesto += OnDownloadDossierAsync;
+        DocumentsView.CartellaRichiesta += OnFolderRequested;
+        RecordsView.SincronizzaRichiesto += OnSyncCalendarRequested;
         DocumentsView.ConteggioCambiato += OnCountChanged;
-        RecordsView.FascicoloRichiesto += OnSearchRequested;
+        RecordsView.FascicoloRichiesto += OnCaseRequested;
         ApplyAccessMode(IsOfflineMode);
 
         var status = new StatusStrip();
@@ -177,10 +177,10 @@ public sealed partial class MainForm : Form
         // Offline opens on the documents tab. Online opens on the portal tab, the only one present
         // until access is granted.
         MainTabs.SelectedTab = IsOfflineMode ? HomeTab : SettingsTab;
-        MessageTimer.Tick += OnLicenceChangedAsync;
-        IdleTimer.Tick += OnRefreshAsync;
-        Shown += OnActivateAsync;
-        DailyCheckTimer.Tick += OnDeactivateAsync;
+        MessageTimer.Tick += OnMessageTimerTickAsync;
+        IdleTimer.Tick += OnIdleTimerTickAsync;
+        Shown += OnShownAsync;
+        DailyCheckTimer.Tick += OnDailyCheckTimerTickAsync;
         // The six-hourly check runs only online.
         if (!IsOfflineMode) DailyCheckTimer.Start();
     }
@@ -490,7 +490,7 @@ public sealed partial class MainForm : Form
         riga.Controls.Add(CreateButton("Carica il file di licenza…", Glifo.Licenza, OnBrowseClick));
         if (Subscription != null)
             riga.Controls.AddRange([
-                CreateButton("Cambia password", Glifo.Chiave, OnSettingsClick),
+                CreateButton("Cambia password", Glifo.Chiave, OnChangePasswordClick),
                 CreateButton("Dati dell'abbonamento", Glifo.Impostazioni, OnSettingsAsync),
                 CreateButton("Gestisci l'abbonamento", Glifo.Documento, OnOpenSubscriptionAsync),
                 CreateButton("Rinnova", Glifo.Documenti, OnDownloadTextAsync),
@@ -578,62 +578,62 @@ public sealed partial class MainForm : Form
 
     // ---- handlers: each joins a button, an event or a timer to the method that does its job ----
 
-    private async void OnLoadedAsync(object? sender, EventArgs e) => await RefreshDossiersAsync(PttConsultazione.Ptt.ModoAggiornamento.Automatico, null);
+    private async void OnUpdateClickAsync(object? sender, EventArgs e) => await RefreshDossiersAsync(PttConsultazione.Ptt.ModoAggiornamento.Automatico, null);
 
-    private async void OnShownAsync(object? sender, EventArgs e)
+    private async void OnDocumentClickAsync(object? sender, EventArgs e)
     {
         if (DocumentsView.GetSelectedCase() is { } fascicolo) await OpenDossierAsync(fascicolo);
     }
 
-    private async void OnRefreshClickAsync(object? sender, EventArgs e) => await ApplyFilterAsync(null, false);
+    private async void OnDocumentsClickAsync(object? sender, EventArgs e) => await ApplyFilterAsync(null, false);
 
-    private void OnReloadClicked(object? sender, EventArgs e) => ExportDocument(false);
+    private void OnFolderClicked(object? sender, EventArgs e) => ExportDocument(false);
 
-    private void OnRefreshClicked(object? sender, EventArgs e) => OpenReport();
+    private void OnSaveClicked(object? sender, EventArgs e) => OpenReport();
 
-    private void OnShowMainTabClicked(object? sender, EventArgs e) => MainTabs.SelectedTab = SettingsTab;
+    private void OnShowPortalTabClicked(object? sender, EventArgs e) => MainTabs.SelectedTab = SettingsTab;
 
-    private void OnShowHelpTabClicked(object? sender, EventArgs e) => MainTabs.SelectedTab = CalendarTab;
+    private void OnShowCalendarTabClicked(object? sender, EventArgs e) => MainTabs.SelectedTab = CalendarTab;
 
-    private async void OnExportAsync(object? sender, EventArgs e) => await ConnectGoogleAsync();
+    private async void OnConnectGoogleAsync(object? sender, EventArgs e) => await ConnectGoogleAsync();
 
     /// <summary>PickDossierAsync has already reported a failure when it rethrows it.</summary>
-    private async void OnSearchAsync(object? sender, EventArgs e)
+    private async void OnSyncCalendarAsync(object? sender, EventArgs e)
     {
         try { await PickDossierAsync(true); } catch { }
     }
 
     private void OnExportClicked(object? sender, EventArgs e) => ExportCalendar();
 
-    private void OnSaveClicked(object? sender, EventArgs e) => ExportCalendar();
+    private void OnCasesExportClicked(object? sender, EventArgs e) => ExportCalendar();
 
-    private async void OnPrintAsync(object? sender, EventArgs e) => await ShowCourtDialogAsync();
+    private async void OnUpdateCourtAsync(object? sender, EventArgs e) => await ShowCourtDialogAsync();
 
     private void OnCancelClicked(object? sender, EventArgs e) => LoadCancellation?.Cancel();
 
-    private async void OnFilterChangedAsync(object? sender, CaseEvent evento) => await ApplyFilterAsync(evento, false);
+    private async void OnEventDocumentAsync(object? sender, CaseEvent evento) => await ApplyFilterAsync(evento, false);
 
-    private async void OnOpenDossierAsync(object? sender, EventArgs e) => await ApplyFilterAsync(null, true);
+    private async void OnDownloadDossierAsync(object? sender, EventArgs e) => await ApplyFilterAsync(null, true);
 
-    private void OnBusyChanged(object? sender, bool scegli) => ExportDocument(scegli);
+    private void OnFolderRequested(object? sender, bool scegli) => ExportDocument(scegli);
 
-    private void OnUpdateAsync(object? sender, EventArgs e) => OnSearchAsync(sender, e);
+    private void OnSyncCalendarRequested(object? sender, EventArgs e) => OnSyncCalendarAsync(sender, e);
 
     private void OnCountChanged(object? sender, EventArgs e) => FooterLabel.Text = DocumentsView.Conteggio;
 
-    private void OnSearchRequested(object? sender, string chiave)
+    private void OnCaseRequested(object? sender, string chiave)
     {
         MainTabs.SelectedTab = HomeTab;
         DocumentsView.SelectCase(chiave);
     }
 
-    private async void OnLicenceChangedAsync(object? sender, EventArgs e) => await UpdateAsync(true);
+    private async void OnMessageTimerTickAsync(object? sender, EventArgs e) => await UpdateAsync(true);
 
-    private async void OnRefreshAsync(object? sender, EventArgs e) => await SessionController.PingSessionAsync();
+    private async void OnIdleTimerTickAsync(object? sender, EventArgs e) => await SessionController.PingSessionAsync();
 
-    private async void OnActivateAsync(object? sender, EventArgs e) => await InitializeAsync();
+    private async void OnShownAsync(object? sender, EventArgs e) => await InitializeAsync();
 
-    private async void OnDeactivateAsync(object? sender, EventArgs e) => await RunStartupAsync();
+    private async void OnDailyCheckTimerTickAsync(object? sender, EventArgs e) => await RunStartupAsync();
 
     /// <summary>Once the user is enabled, pages outside the portal's allowed area are not opened; the banner over the page says so.</summary>
     private void OnNavigationStarting(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs e)
