@@ -216,7 +216,7 @@ public class MainFormTests : IDisposable
             using var closer = new System.Windows.Forms.Timer { Interval = 50 };
             closer.Tick += (_, _) => { foreach (var d in Application.OpenForms.Cast<Form>().Where(d => d.Visible && d.Modal).ToList()) { dialogs.Add(d.Text); d.Close(); } };
             closer.Start();
-            // The folder function that ApplyFilterAsync hands to the viewer of an event's only document.
+            // The folder function that ShowCaseDocumentsAsync hands to the viewer of an event's only document.
             DocumentViewForm Viewer(CaseFile caso)
             {
                 var handler = Activator.CreateInstance(typeof(MainForm).GetNestedType("ItemSelectionHandler", System.Reflection.BindingFlags.NonPublic));

@@ -24,7 +24,7 @@ namespace Agenda
 				{
 					// Runs without message boxes; a null result (sync already running or not
 					// connected) shows the fallback text instead of a count.
-					SyncResult result = await this.PickDossierAsync(false);
+					SyncResult result = await this.SyncCalendarAsync(false);
 					text2 = text2 + (result?.ToString() ?? Texts.mV());
 				}
 				catch (Exception ex)
@@ -57,7 +57,7 @@ namespace Agenda
 			return text;
 		}
 
-		private async Task<SyncResult> PickDossierAsync(bool showMessages)
+		private async Task<SyncResult> SyncCalendarAsync(bool showMessages)
 		{
 			SyncResult e;
 			// IsPendingRefresh guards against overlapping syncs; a second call returns null

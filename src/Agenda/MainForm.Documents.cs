@@ -13,7 +13,7 @@ namespace Agenda
     public sealed partial class MainForm : Form
     {
         // -------------------- Download (in corso) + caricamento lista --------------------
-        private async Task ApplyFilterAsync(CaseEvent? filter, bool useDialog)
+        private async Task ShowCaseDocumentsAsync(CaseEvent? filter, bool useDialog)
         {
             var fascicolo = DocumentsView.GetSelectedCase();
             // A non-null LoadCancellation means a load is already running, so a second call
@@ -31,21 +31,21 @@ namespace Agenda
             SetBusy(true);
             ProgressIndicator.Visible = true;
             ProgressIndicator.Style = ProgressBarStyle.Marquee;
-            var progr = new DocumentService(SessionController);
+            var servizio = new DocumentService(SessionController);
 
             try
             {
                 // The court list is loaded once and then reused by later calls until
                 // PendingDocuments is cleared elsewhere.
-                PendingDocuments ??= await new CourtSynchronizer(SessionController).LoadCourtsAsync(new Progress<DownloadProgress>(o => progr.ReportProgress(o)), LoadCancellation.Token);
+                PendingDocuments ??= await new CourtSynchronizer(SessionController).LoadCourtsAsync(new Progress<DownloadProgress>(o => servizio.ReportProgress(o)), LoadCancellation.Token);
 
                 // A case whose key is missing from the loaded list throws here, and the catch
                 // below reports it.
-                var sessione = PendingDocuments.FirstOrDefault(o => o.Nome == fascicolo.Corte) ?? throw new InvalidOperationException(Resources2.Texts.mA() + fascicolo.Corte);
-                if (!await progr.CheckCaseAccessAsync(fascicolo.Numero, fascicolo.Anno))
+                var corte = PendingDocuments.FirstOrDefault(o => o.Nome == fascicolo.Corte) ?? throw new InvalidOperationException(Resources2.Texts.mA() + fascicolo.Corte);
+                if (!await servizio.CheckCaseAccessAsync(fascicolo.Numero, fascicolo.Anno))
                 {
                     StatusLabel.Text = Resources2.Texts.ma() + fascicolo.Rg + Resources2.Texts.mB();
-                    await ReconnectAsync(progr, sessione);
+                    await ReconnectAsync(servizio, corte);
                     // The session was just reconnected, so a cached list may belong to the old
                     // session and is dropped to force a fresh fetch below.
                     PageCacheByKey.Remove(fascicolo.Chiave); // lista in cache ormai obsoleta
@@ -63,7 +63,7 @@ namespace Agenda
                 else
                 {
                     StatusLabel.Text = Resources2.Texts.mb();
-                    tracce = await progr.GetDocumentsAsync();
+                    tracce = await servizio.GetDocumentsAsync();
                     PageCacheByKey[fascicolo.Chiave] = (DateTime.Now, tracce);
                 }
 
@@ -72,10 +72,10 @@ namespace Agenda
                 // single document is opened.
                 ProgressIndicator.Visible = false;
 
-                string? percCalendario = useDialog ? ChooseDownloadFolder(this, false, fascicolo, impostazioni) : FolderPicker.FindSavedFolder(fascicolo);
+                string? cartellaPratica = useDialog ? ChooseDownloadFolder(this, false, fascicolo, impostazioni) : FolderPicker.FindSavedFolder(fascicolo);
                 // When useDialog is set, a null folder means the user cancelled, so nothing is
                 // downloaded.
-                if (useDialog && percCalendario == null)
+                if (useDialog && cartellaPratica == null)
                 {
                     // annullato: nessun download
                     MessageBox.Show(this, Resources2.Texts.mC(), Text);
@@ -85,22 +85,22 @@ namespace Agenda
                 StatusLabel.Text = $"{tracce.Count}{Resources2.Texts.mc()}{fascicolo.Rg}{Resources2.Texts.Cj()}";
                 if (useDialog)
                 {
-                    var calendarioDub = JsonStorage.LoadNestedMap().GetValueOrDefault(fascicolo.Chiave) ?? new Dictionary<string, string>();
+                    var percorsiSalvati = JsonStorage.LoadNestedMap().GetValueOrDefault(fascicolo.Chiave) ?? new Dictionary<string, string>();
                     // This counts the case's documents that already have a saved path recorded.
                     // When all do, the method shows a message and returns without downloading.
-                    int giaPresenti = tracce.Count(o => calendarioDub.ContainsKey(o.Id));
+                    int giaPresenti = tracce.Count(o => percorsiSalvati.ContainsKey(o.Id));
                     if (giaPresenti == tracce.Count)
                     {
                         MessageBox.Show(this, $"{Resources2.Texts.mD()}{tracce.Count}{Resources2.Texts.md()}{fascicolo.Rg}{Resources2.Texts.mE()}",
                             Text);
                         return;
                     }
-                    var esito = MessageBox.Show(this, $"{Resources2.Texts.me()}{fascicolo.Rg}{Resources2.Texts.Dx()}{giaPresenti}{Resources2.Texts.mF()}{tracce.Count}{Resources2.Texts.mf()}{percCalendario}{Resources2.Texts.mG()}",
+                    var esito = MessageBox.Show(this, $"{Resources2.Texts.me()}{fascicolo.Rg}{Resources2.Texts.Dx()}{giaPresenti}{Resources2.Texts.mF()}{tracce.Count}{Resources2.Texts.mf()}{cartellaPratica}{Resources2.Texts.mG()}",
                         Resources2.Texts.Eb(), MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                     if (esito != DialogResult.Yes) return;
-                    // percCalendario is non-null here because the null case with useDialog
+                    // cartellaPratica is non-null here because the null case with useDialog
                     // returned above.
-                    await RunOperationAsync(progr, fascicolo, tracce, percCalendario!, impostazioni, () => ReconnectAsync(progr, sessione));
+                    await DownloadDocumentsAsync(servizio, fascicolo, tracce, cartellaPratica!, impostazioni, () => ReconnectAsync(servizio, corte));
                     return;
                 }
 
@@ -119,9 +119,9 @@ namespace Agenda
                             ProgressIndicator.Visible = true;
                             ProgressIndicator.Style = ProgressBarStyle.Marquee;
                             StatusLabel.Text = $"{Resources2.Texts.mg()}{selezionati[0].Tipo}{Resources2.Texts.ai()}{selezionati[0].Data}{Resources2.Texts.mH()}";
-                            await DocumentViewForm.ShowViewerAsync(this, progr, fascicolo, selezionati[0],
+                            await DocumentViewForm.ShowViewerAsync(this, servizio, fascicolo, selezionati[0],
                                 new ItemSelectionHandler { Owner = this, Fascicolo = fascicolo, Context = impostazioni }.Resolve, impostazioni,
-                                () => ReconnectAsync(progr, sessione), percorso => RecordSavedDocument(fascicolo, percorso));
+                                () => ReconnectAsync(servizio, corte), percorso => RecordSavedDocument(fascicolo, percorso));
                             return;
                         }
                         tracce = selezionati;
@@ -131,8 +131,8 @@ namespace Agenda
 
                 // The filter goes to exactly one of the two parameters. When it was applied, it is
                 // passed as the applied filter, otherwise as the initial filter.
-                using (var finestra = new DocumentsForm(progr, fascicolo, tracce, percCalendario, nomeProvincia, impostazioni, filtrato ? null : filter,
-                    () => ReconnectAsync(progr, sessione), (owner, chiedi) => ChooseDownloadFolder(owner, chiedi, fascicolo, impostazioni), filtrato ? filter : null))
+                using (var finestra = new DocumentsForm(servizio, fascicolo, tracce, cartellaPratica, nomeProvincia, impostazioni, filtrato ? null : filter,
+                    () => ReconnectAsync(servizio, corte), (owner, chiedi) => ChooseDownloadFolder(owner, chiedi, fascicolo, impostazioni), filtrato ? filter : null))
                 {
                     finestra.ShowDialog(this);
                 }
@@ -160,12 +160,12 @@ namespace Agenda
             if (UtenteAbilitato) return true;
 
             MessageBox.Show(this, SignalLabel.Text == Resources2.Texts.MQ() ? Resources2.Texts.mJ() : Resources2.Texts.mi(), Text);
-            MainTabs.SelectedTab = SettingsTab;
+            MainTabs.SelectedTab = PortalTab;
 
             return false;
         }
 
-        private async Task RunOperationAsync(DocumentService progr, CaseFile fascicolo, List<Document> tracce, string cartellaRadice, AgendaSettings impostazioni, Func<Task> riconnetti)
+        private async Task DownloadDocumentsAsync(DocumentService servizio, CaseFile fascicolo, List<Document> tracce, string cartellaRadice, AgendaSettings impostazioni, Func<Task> riconnetti)
         {
             // The subfolder name is trimmed, and a blank or whitespace-only value means files go
             // straight into the root folder.
@@ -194,7 +194,7 @@ namespace Agenda
                 {
                     // Access is re-checked before every document, so a session that expires during
                     // a long batch is renewed mid-loop.
-                    if (!await progr.CheckCaseAccessAsync(fascicolo.Numero, fascicolo.Anno))
+                    if (!await servizio.CheckCaseAccessAsync(fascicolo.Numero, fascicolo.Anno))
                         await riconnetti();
 
                     ConvertedDocument risultato;
@@ -202,12 +202,12 @@ namespace Agenda
                     // to the outer catch and is recorded as an error for this document only.
                     try
                     {
-                        risultato = await progr.DownloadAsync(traccia, cartella, impostazioni.ModoNome);
+                        risultato = await servizio.DownloadAsync(traccia, cartella, impostazioni.ModoNome);
                     }
                     catch
                     {
                         await riconnetti();
-                        risultato = await progr.DownloadAsync(traccia, cartella, impostazioni.ModoNome);
+                        risultato = await servizio.DownloadAsync(traccia, cartella, impostazioni.ModoNome);
                     }
 
                     percorsi[traccia.Id] = risultato.Percorso;

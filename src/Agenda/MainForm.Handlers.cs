@@ -246,7 +246,7 @@ namespace Agenda {
             internal void ReportStatus(string text)
             {
                 this.Handler.Owner.StatusLabel.Text = text;
-                this.Handler.Owner.MainTabs.SelectedTab = this.Handler.Owner.SettingsTab;
+                this.Handler.Owner.MainTabs.SelectedTab = this.Handler.Owner.PortalTab;
                 // A visible modal form, whether owned by this window or any other open form except
                 // this one, aborts the load. Status reports keep switching tabs underneath a
                 // dialog, so the load gives way instead.

@@ -145,7 +145,7 @@ namespace Agenda
         /// Starts the external filing tool and passes it the selected case. This is async void, so
         /// an exception outside its try blocks is not seen by any caller.
         /// </summary>
-        private async void OpenReport()
+        private async void StartDepositTool()
         {
             if (!this.CanSave) return;
             string exePath = this.LocateDepositFile();
@@ -300,7 +300,7 @@ namespace Agenda
                     }
                     if (MessageBox.Show(this, Texts.MO(), this.Text, MessageBoxButtons.YesNo) == DialogResult.Yes)
                     {
-                        await this.PickDossierAsync(true);
+                        await this.SyncCalendarAsync(true);
                     }
                 }
                 catch (Exception ex)

@@ -42,7 +42,7 @@ public sealed partial class MainForm : Form
 
     private readonly TabControl MainTabs = new() { Dock = DockStyle.Fill };
     private string DefaultText = Resources2.Texts.E();
-    private TabPage SettingsTab = null!;
+    private TabPage PortalTab = null!;
     private TabPage HomeTab = null!;
     private CancellationTokenSource? LoadCancellation;
     private DateTime SessionExpiresAt;
@@ -124,7 +124,7 @@ public sealed partial class MainForm : Form
         var tab = MainTabs;
         HomeTab = CreateTabPage(Resources2.Texts.CC(), DocumentsView);
         RecordsTab = CreateTabPage(Resources2.Texts.Cc(), RecordsView);
-        SettingsTab = BuildNavigationTab();
+        PortalTab = BuildNavigationTab();
         CalendarTab = CreateTabPage(Resources2.Texts.CD(), CalendarView);
         CalendarView.AddControlAtTop(BuildLicencePanel());
         CalendarView.AddControlAtTop(BuildActivationPanel());
@@ -176,7 +176,7 @@ public sealed partial class MainForm : Form
         Controls.Add(status);
         // Offline opens on the documents tab. Online opens on the portal tab, the only one present
         // until access is granted.
-        MainTabs.SelectedTab = IsOfflineMode ? HomeTab : SettingsTab;
+        MainTabs.SelectedTab = IsOfflineMode ? HomeTab : PortalTab;
         MessageTimer.Tick += OnMessageTimerTickAsync;
         IdleTimer.Tick += OnIdleTimerTickAsync;
         Shown += OnShownAsync;
@@ -195,7 +195,7 @@ public sealed partial class MainForm : Form
         MainTabs.TabPages.Clear();
         if (aa)
         {
-            MainTabs.TabPages.AddRange([HomeTab, RecordsTab, SettingsTab, CalendarTab]);
+            MainTabs.TabPages.AddRange([HomeTab, RecordsTab, PortalTab, CalendarTab]);
             TabIconBar.MaxTabs = 2;
             TabIconBar.Attach(MainTabs, new[] { PttStile.Glifo.Cartella, PttStile.Glifo.Calendario, PttStile.Glifo.Chiave, PttStile.Glifo.Impostazioni });
             RefreshView();
@@ -205,7 +205,7 @@ public sealed partial class MainForm : Form
         {
             // Restricted mode keeps only the portal tab and clears the case and schedule data
             // already shown.
-            MainTabs.TabPages.Add(SettingsTab);
+            MainTabs.TabPages.Add(PortalTab);
             TabIconBar.MaxTabs = 1;
             TabIconBar.Attach(MainTabs, new[] { PttStile.Glifo.Chiave });
             DocumentsView.ClearCases();
@@ -264,7 +264,7 @@ public sealed partial class MainForm : Form
         return ofd.FileName;
     }
 
-    private void ExportDocument(bool aa)
+    private void OpenClientFolder(bool aa)
     {
         var sel = DocumentsView.GetSelectedCase(); if (sel == null) return;
         string? percorso = FolderPicker.ChooseClientFolder(this, sel, AgendaSettings.Load(), false, aa);
@@ -585,22 +585,22 @@ public sealed partial class MainForm : Form
         if (DocumentsView.GetSelectedCase() is { } fascicolo) await OpenDossierAsync(fascicolo);
     }
 
-    private async void OnDocumentsClickAsync(object? sender, EventArgs e) => await ApplyFilterAsync(null, false);
+    private async void OnDocumentsClickAsync(object? sender, EventArgs e) => await ShowCaseDocumentsAsync(null, false);
 
-    private void OnFolderClicked(object? sender, EventArgs e) => ExportDocument(false);
+    private void OnFolderClicked(object? sender, EventArgs e) => OpenClientFolder(false);
 
-    private void OnSaveClicked(object? sender, EventArgs e) => OpenReport();
+    private void OnSaveClicked(object? sender, EventArgs e) => StartDepositTool();
 
-    private void OnShowPortalTabClicked(object? sender, EventArgs e) => MainTabs.SelectedTab = SettingsTab;
+    private void OnShowPortalTabClicked(object? sender, EventArgs e) => MainTabs.SelectedTab = PortalTab;
 
     private void OnShowCalendarTabClicked(object? sender, EventArgs e) => MainTabs.SelectedTab = CalendarTab;
 
     private async void OnConnectGoogleAsync(object? sender, EventArgs e) => await ConnectGoogleAsync();
 
-    /// <summary>PickDossierAsync has already reported a failure when it rethrows it.</summary>
+    /// <summary>SyncCalendarAsync has already reported a failure when it rethrows it.</summary>
     private async void OnSyncCalendarAsync(object? sender, EventArgs e)
     {
-        try { await PickDossierAsync(true); } catch { }
+        try { await SyncCalendarAsync(true); } catch { }
     }
 
     private void OnExportClicked(object? sender, EventArgs e) => ExportCalendar();
@@ -611,11 +611,11 @@ public sealed partial class MainForm : Form
 
     private void OnCancelClicked(object? sender, EventArgs e) => LoadCancellation?.Cancel();
 
-    private async void OnEventDocumentAsync(object? sender, CaseEvent evento) => await ApplyFilterAsync(evento, false);
+    private async void OnEventDocumentAsync(object? sender, CaseEvent evento) => await ShowCaseDocumentsAsync(evento, false);
 
-    private async void OnDownloadDossierAsync(object? sender, EventArgs e) => await ApplyFilterAsync(null, true);
+    private async void OnDownloadDossierAsync(object? sender, EventArgs e) => await ShowCaseDocumentsAsync(null, true);
 
-    private void OnFolderRequested(object? sender, bool scegli) => ExportDocument(scegli);
+    private void OnFolderRequested(object? sender, bool scegli) => OpenClientFolder(scegli);
 
     private void OnSyncCalendarRequested(object? sender, EventArgs e) => OnSyncCalendarAsync(sender, e);
 
