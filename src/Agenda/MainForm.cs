@@ -62,7 +62,7 @@ public sealed partial class MainForm : Form
     private TabPage CalendarTab = null!;
     private readonly TabStrip TabIconBar = new();
     private readonly GlyphButton FolderButton, KeyButton, SettingsButton, SaveButton;
-    private bool IsSettingsMode = true;
+    private bool IsFullAccess = true;
     private bool CanSave;
     private readonly ToolTip HintTooltip = new();
     public static bool IsOfflineMode;
@@ -121,7 +121,6 @@ public sealed partial class MainForm : Form
         KeyButton = CreateButton(Resources2.Texts.CB(), PttStile.Glifo.Chiave, OnShowPortalTabClicked);
         SettingsButton = CreateButton(Resources2.Texts.Cb(), PttStile.Glifo.Impostazioni, OnShowCalendarTabClicked);
         nav.ButtonPanel.Controls.AddRange([UpdateButton, DocumentButton, DocumentsButton, FolderButton, SaveButton, KeyButton, SettingsButton]);
-        var tab = MainTabs;
         HomeTab = CreateTabPage(Resources2.Texts.CC(), DocumentsView);
         RecordsTab = CreateTabPage(Resources2.Texts.Cc(), RecordsView);
         PortalTab = BuildNavigationTab();
@@ -155,7 +154,7 @@ public sealed partial class MainForm : Form
         // Order matters here. WinForms docks from the last-added control inward, so the status
         // strip and nav take the outer edges. The tab control, added first with Fill, gets
         // whatever space is left.
-        Controls.Add(tab);
+        Controls.Add(MainTabs);
         Controls.Add(TabIconBar);
         Controls.Add(DocumentsView.LayoutPanel);
         if (Subscription != null)
@@ -185,15 +184,15 @@ public sealed partial class MainForm : Form
         if (!IsOfflineMode) DailyCheckTimer.Start();
     }
 
-    private void ApplyAccessMode(bool aa)
+    private void ApplyAccessMode(bool accessoCompleto)
     {
         // Skips a rebuild when the mode is unchanged. The tab-count check makes the first call
         // always build the tabs, even though the field starts out true and the first call may pass
         // true.
-        if (aa == IsSettingsMode && MainTabs.TabPages.Count > 0) return;
-        IsSettingsMode = aa;
+        if (accessoCompleto == IsFullAccess && MainTabs.TabPages.Count > 0) return;
+        IsFullAccess = accessoCompleto;
         MainTabs.TabPages.Clear();
-        if (aa)
+        if (accessoCompleto)
         {
             MainTabs.TabPages.AddRange([HomeTab, RecordsTab, PortalTab, CalendarTab]);
             TabIconBar.MaxTabs = 2;
@@ -213,12 +212,12 @@ public sealed partial class MainForm : Form
             FooterLabel.Text = Resources2.Texts.E();
             StatusLabel.Text = Resources2.Texts.CK();
         }
-        DocumentsView.LayoutPanel.Visible = aa;
+        DocumentsView.LayoutPanel.Visible = accessoCompleto;
         foreach (var x in new[] { UpdateButton, DocumentButton, DocumentsButton, FolderButton, SaveButton, KeyButton, SettingsButton })
-            { x.Enabled = aa; x.Visible = aa; }
+            { x.Enabled = accessoCompleto; x.Visible = accessoCompleto; }
         // Runs after the loop so that Save stays disabled until CanSave is set, even in full
         // access mode.
-        SaveButton.Enabled = aa && CanSave;
+        SaveButton.Enabled = accessoCompleto && CanSave;
     }
 
     private static TabPage CreateTabPage(string titolo, Control contenuto)
@@ -264,31 +263,29 @@ public sealed partial class MainForm : Form
         return ofd.FileName;
     }
 
-    private void OpenClientFolder(bool aa)
+    private void OpenClientFolder(bool scegli)
     {
         var sel = DocumentsView.GetSelectedCase(); if (sel == null) return;
-        string? percorso = FolderPicker.ChooseClientFolder(this, sel, AgendaSettings.Load(), false, aa);
+        string? percorso = FolderPicker.ChooseClientFolder(this, sel, AgendaSettings.Load(), false, scegli);
         // The filter is refreshed even when the dialog returns no path.
         DocumentsView.RefreshFilter();
         if (percorso != null)
             Process.Start(new ProcessStartInfo(Resources2.Texts.CO(), Resources2.Texts.Co() + percorso + Resources2.Texts.Co()) { UseShellExecute = true });
     }
 
-    private void SetPanelMode(bool aa)
+    private void SetPanelMode(bool mostraPulsanti)
     {
         // Exactly one of the two panels is visible at any time. Both are docked Fill on the same
         // page.
-        SummaryPanel.Visible = aa; BannerPanel.Visible = !aa;
-        if (aa) RefreshLicenseBanner();
+        SummaryPanel.Visible = mostraPulsanti; BannerPanel.Visible = !mostraPulsanti;
+        if (mostraPulsanti) RefreshLicenseBanner();
     }
 
     private TabPage BuildNavigationTab()
     {
         var pagina = new TabPage(Resources2.Texts.CP()) { BackColor = Theme.Background, Padding = new Padding(10, 8, 10, 6) };
 
-        FlowLayoutPanel flussoPulsanti;
-
-        flussoPulsanti = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = Theme.Background };
+        var flussoPulsanti = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = Theme.Background };
         var layout = new LayoutHelper { Owner = this, Panel = flussoPulsanti };
         // Each portal button opens its address through SetSessionState, which shows the page and
         // starts the ten-minute session window.
@@ -326,7 +323,7 @@ public sealed partial class MainForm : Form
     private static Image? LoadResourceImage(string name)
     {
         // Only two names have an embedded image. Any other name gets null.
-        string? res = name == Resources2.Texts.CS() ? Resources2.Texts.CT() : name == Resources2.Texts.Cs() ? Resources2.Texts.Ct() : (string?)null;
+        string? res = name == Resources2.Texts.CS() ? Resources2.Texts.CT() : name == Resources2.Texts.Cs() ? Resources2.Texts.Ct() : null;
         if (res == null) return null;
         using var ds = typeof(MainForm).Assembly.GetManifestResourceStream(res);
         // GDI+ needs the source stream alive for the lifetime of an image made by FromStream.
@@ -337,12 +334,12 @@ public sealed partial class MainForm : Form
         return new System.Drawing.Bitmap(origine);
     }
 
-    private void SetBannerVisible(bool aa)
+    private void SetBannerVisible(bool visibile)
     {
         // Stopping first restarts the 20-second countdown on every call instead of letting an
         // earlier one expire early.
-        BannerTimer.Stop(); ExpiryLabel.Visible = aa;
-        if (aa) { ExpiryLabel.BringToFront(); BannerTimer.Start(); }
+        BannerTimer.Stop(); ExpiryLabel.Visible = visibile;
+        if (visibile) { ExpiryLabel.BringToFront(); BannerTimer.Start(); }
     }
 
     /// <summary>
@@ -350,10 +347,10 @@ public sealed partial class MainForm : Form
     /// start with one of two prefixes and must not contain the excluded fragment. Path checks
     /// ignore case. Anything else, including unparsable input, returns false.
     /// </summary>
-    private static bool IsAllowedUrl(string u)
+    private static bool IsAllowedUrl(string url)
     {
         Uri? uri;
-        bool ok = Uri.TryCreate(u, UriKind.Absolute, out uri);
+        bool ok = Uri.TryCreate(url, UriKind.Absolute, out uri);
         if (ok) { string h = uri!.Host; ok = h == Resources2.Texts.CU() || h == Resources2.Texts.Cu(); }
         if (ok)
         {
