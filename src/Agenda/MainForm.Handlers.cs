@@ -47,7 +47,7 @@ namespace Agenda {
                 MessageBox.Show(this, ex is ServiceException ? ex.Message : Resources2.Texts.lQ() + ex.Message, this.Text);
                 return;
             }
-            // The dialog saves its edited settings through Subscription.A; a confirmation is shown
+            // The dialog saves its edited settings through SendFormAsync; a confirmation is shown
             // only when it closes with OK.
             using (ConfigurationDialog dialog = new ConfigurationDialog(Resources2.Texts.lq(), settings, new Func<Dictionary<string, string>, Task<string>>(Subscription.SendFormAsync)))
             {
@@ -137,7 +137,7 @@ namespace Agenda {
                     Math.Max(0, ((this.Owner.SummaryPanel.Height - this.Panel.Height) / 2) - 20));
             }
 
-            internal void OnOwnerSizeChanged(object sender, EventArgs e)
+            internal void OnSummaryPanelResize(object sender, EventArgs e)
             {
                 this.CenterPanel();
             }
@@ -170,23 +170,23 @@ namespace Agenda {
                 this.Owner.SetPanelMode(true);
             }
 
-            internal void OnHideBannerClicked(object sender, EventArgs e)
+            internal void OnBannerTimerTick(object sender, EventArgs e)
             {
                 this.Owner.SetBannerVisible(false);
             }
         }
 
-        private sealed class FileSelectionHandler
+        private sealed class PortalButtonHandler
         {
-            public string ExpectedValue;
-            public string FileName;
+            public string Key;
+            public string Address;
             public LayoutHelper Layout;
 
             internal void OnClick(object sender, EventArgs e)
             {
-                // The session state is set from FileName, together with whether ExpectedValue
+                // The session state is set from Address, together with whether Key
                 // matches the reference text.
-                this.Layout.Owner.SetSessionState(this.FileName, this.ExpectedValue == Resources2.Texts.CQ());
+                this.Layout.Owner.SetSessionState(this.Address, this.Key == Resources2.Texts.CQ());
             }
         }
 
@@ -212,9 +212,9 @@ namespace Agenda {
                 return form != this.Owner && form.Visible && form.Modal;
             }
 
-            internal string Download(IWin32Window owner, bool bootstrap)
+            internal string ChooseFolder(IWin32Window owner, bool forceChoice)
             {
-                string path = FolderPicker.ChooseClientFolder(owner, this.Fascicolo, this.Context, true, bootstrap);
+                string path = FolderPicker.ChooseClientFolder(owner, this.Fascicolo, this.Context, true, forceChoice);
                 this.Owner.DocumentsView.RefreshFilter();
                 return path;
             }
@@ -223,7 +223,7 @@ namespace Agenda {
             {
                 // Without an owner window only the stored document is looked up, with no download.
                 // A null path at this point ends the lookup.
-                string path = owner == null ? FolderPicker.FindSavedFolder(this.Fascicolo) : this.Download(owner, false);
+                string path = owner == null ? FolderPicker.FindSavedFolder(this.Fascicolo) : this.ChooseFolder(owner, false);
                 if (path == null)
                 {
                     return null;

@@ -289,11 +289,11 @@ public sealed partial class MainForm : Form
         var layout = new LayoutHelper { Owner = this, Panel = flussoPulsanti };
         // Each portal button opens its address through SetSessionState, which shows the page and
         // starts the ten-minute session window.
-        foreach (string chiave in TabKeys) { string etichetta = WebSessionManager.LabelMap[chiave]; var pulsante = new PortalButton(Resources2.Texts.Cp() + chiave, LoadResourceImage(chiave), chiave == Resources2.Texts.CQ() ? PttStile.Glifo.TiTrovo : PttStile.Glifo.Pulsante); pulsante.Click += new FileSelectionHandler { ExpectedValue = chiave, FileName = etichetta, Layout = layout }.OnClick; flussoPulsanti.Controls.Add(pulsante); }
+        foreach (string chiave in TabKeys) { string etichetta = WebSessionManager.LabelMap[chiave]; var pulsante = new PortalButton(Resources2.Texts.Cp() + chiave, LoadResourceImage(chiave), chiave == Resources2.Texts.CQ() ? PttStile.Glifo.TiTrovo : PttStile.Glifo.Pulsante); pulsante.Click += new PortalButtonHandler { Key = chiave, Address = etichetta, Layout = layout }.OnClick; flussoPulsanti.Controls.Add(pulsante); }
         flussoPulsanti.Controls.Add(LicenseBanner);
         SummaryPanel.Controls.Add(flussoPulsanti);
         // Centres the buttons in the panel (LayoutHelper.CenterPanel).
-        SummaryPanel.Resize += layout.OnOwnerSizeChanged;
+        SummaryPanel.Resize += layout.OnSummaryPanelResize;
         // Re-centres when the content size changes, not only when the panel is resized.
         flussoPulsanti.SizeChanged += layout.OnPanelSizeChanged;
         RefreshLicenseBanner();
@@ -315,7 +315,7 @@ public sealed partial class MainForm : Form
 
         var pagina2 = new TitledPanel { Dock = DockStyle.Fill };
         ExpiryLabel.Font = Theme.CreateFallbackFont(12); ExpiryLabel.ForeColor = Theme.PrimaryDark; pagina2.Controls.Add(ExpiryLabel); pagina2.Controls.Add(SessionController.Vista); pagina2.Controls.Add(MessageLabel);
-        BannerTimer.Tick += layout.OnHideBannerClicked; BannerPanel.Controls.Add(pagina2); BannerPanel.Controls.Add(barra); pagina.Controls.Add(BannerPanel); pagina.Controls.Add(SummaryPanel);
+        BannerTimer.Tick += layout.OnBannerTimerTick; BannerPanel.Controls.Add(pagina2); BannerPanel.Controls.Add(barra); pagina.Controls.Add(BannerPanel); pagina.Controls.Add(SummaryPanel);
         SetPanelMode(true);
         return pagina;
     }
@@ -564,7 +564,7 @@ public sealed partial class MainForm : Form
     }
 
     private string? ChooseDownloadFolder(IWin32Window proprietario, bool chiedi, CaseFile fascicolo, AgendaSettings impostazioni) =>
-        new ItemSelectionHandler { Owner = this, Fascicolo = fascicolo, Context = impostazioni }.Download(proprietario, chiedi);
+        new ItemSelectionHandler { Owner = this, Fascicolo = fascicolo, Context = impostazioni }.ChooseFolder(proprietario, chiedi);
 
     private void RecordSavedDocument(CaseFile fascicolo, string percorso) =>
         new ItemSelectionHandler { Owner = this, Fascicolo = fascicolo }.ShowSavedFile(percorso);
