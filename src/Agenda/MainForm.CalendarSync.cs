@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using App.Resources;
@@ -40,12 +39,7 @@ namespace Agenda
 					// expiry is already past.
 					if (valueOrDefault - DateTime.Now < TimeSpan.FromDays(1.0))
 					{
-						string text4 = text2;
-						DefaultInterpolatedStringHandler defaultInterpolatedStringHandler = new DefaultInterpolatedStringHandler(112, 1);
-						defaultInterpolatedStringHandler.AppendLiteral(Texts.mX());
-						defaultInterpolatedStringHandler.AppendFormatted<DateTime>(valueOrDefault, Texts.Eh());
-						defaultInterpolatedStringHandler.AppendLiteral(Texts.mx());
-						text2 = text4 + defaultInterpolatedStringHandler.ToStringAndClear();
+						text2 = text2 + Texts.mX() + valueOrDefault.ToString(Texts.Eh()) + Texts.mx();
 					}
 				}
 				text = text2;
@@ -83,10 +77,7 @@ namespace Agenda
 					// Passes a snapshot list of the current dossiers so later changes to the view
 					// do not affect this sync.
 					SyncResult e2 = await this.SyncService.SyncEventsAsync(this.DocumentsView.Fascicoli.ToList(), AgendaSettings.Load());
-					ToolStripStatusLabel toolStripStatusLabel = this.StatusLabel;
-					string text = Texts.mZ();
-					SyncResult e3 = e2;
-					toolStripStatusLabel.Text = text + ((e3 != null) ? e3.ToString() : null);
+					this.StatusLabel.Text = Texts.mZ() + ((e2 != null) ? e2.ToString() : null);
 					if (showMessages)
 					{
 						MessageBox.Show(this, Texts.mZ() + ((e2 != null) ? e2.ToString() : null), base.Text);
