@@ -36,12 +36,12 @@ namespace Agenda
             try
             {
                 // The court list is loaded once and then reused by later calls until
-                // PendingDocuments is cleared elsewhere.
-                PendingDocuments ??= await new CourtSynchronizer(SessionController).LoadCourtsAsync(new Progress<DownloadProgress>(o => servizio.ReportProgress(o)), LoadCancellation.Token);
+                // LoadedCourts is cleared elsewhere.
+                LoadedCourts ??= await new CourtSynchronizer(SessionController).LoadCourtsAsync(new Progress<DownloadProgress>(o => servizio.ReportProgress(o)), LoadCancellation.Token);
 
                 // A case whose key is missing from the loaded list throws here, and the catch
                 // below reports it.
-                var corte = PendingDocuments.FirstOrDefault(o => o.Nome == fascicolo.Corte) ?? throw new InvalidOperationException(Resources2.Texts.mA() + fascicolo.Corte);
+                var corte = LoadedCourts.FirstOrDefault(o => o.Nome == fascicolo.Corte) ?? throw new InvalidOperationException(Resources2.Texts.mA() + fascicolo.Corte);
                 if (!await servizio.CheckCaseAccessAsync(fascicolo.Numero, fascicolo.Anno))
                 {
                     StatusLabel.Text = Resources2.Texts.ma() + fascicolo.Rg + Resources2.Texts.mB();

@@ -173,9 +173,9 @@ namespace Agenda
                 string path = Path.GetTempPath();
                 // The Guid in the file name gives each launch its own temp file, so two launches
                 // never overwrite each other's case data.
-                string text = Path.Combine(path, Texts.MD() + Guid.NewGuid().ToString(Texts.l()) + Texts.Md());
-                File.WriteAllText(text, JsonSerializer.Serialize(selected));
-                arguments = arguments + Texts.ME() + text + Texts.Co();
+                string tempFile = Path.Combine(path, Texts.MD() + Guid.NewGuid().ToString(Texts.l()) + Texts.Md());
+                File.WriteAllText(tempFile, JsonSerializer.Serialize(selected));
+                arguments = arguments + Texts.ME() + tempFile + Texts.Co();
             }
             try
             {

@@ -158,7 +158,7 @@ namespace Agenda
                 }
                 else if (x.Testo.StartsWith(Resources2.Texts.MR()) && this.IsLoadingPage)
                 {
-                    // IsBusy keeps the SessionController.C request from being sent again on every
+                    // IsBusy keeps the NavigateOrDefer request from being sent again on every
                     // refresh while the page is still loading.
                     if (!this.IsBusy)
                     {

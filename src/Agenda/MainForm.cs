@@ -94,7 +94,7 @@ public sealed partial class MainForm : Form
     private string StatusText = Resources2.Texts.E();
     private bool IsLoadingPage;
     private bool IsSyncing;
-    private List<CaseSummary> PendingDocuments = null!;
+    private List<CaseSummary> LoadedCourts = null!;
     private readonly Dictionary<string, (DateTime Quando, List<Document> Tentativi)> PageCacheByKey = [];
     private bool HasPendingPage;
 
