@@ -130,7 +130,7 @@ public static class GlyphPainter
                 grafica.FillEllipse(pieno, 10.4f, 16.4f, 3.2f, 3.2f);
                 break;
             case Glifo.Google:
-                using (var okhttp = Theme.CreateRoundedRectPath(new RectangleF(3, 5, 18, 16), 2.5f)) grafica.DrawPath(penna, okhttp);
+                using (var calendario = Theme.CreateRoundedRectPath(new RectangleF(3, 5, 18, 16), 2.5f)) grafica.DrawPath(penna, calendario);
                 grafica.DrawLine(penna, 8, 3, 8, 7);
                 grafica.DrawLine(penna, 16, 3, 16, 7);
                 // The 270-degree arc leaves an opening between 315 and 45 degrees, where the
