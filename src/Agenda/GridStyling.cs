@@ -182,9 +182,8 @@ public static class GridStyling
             grafica.FillPath(pennello, percorso);
             grafica.DrawPath(penna, percorso);
         }
-        Color colore = testoColore;
-        GlyphPainter.DrawGlyph(grafica, glifo, new RectangleF(riquadro.X + 6 * scala, riquadro.Y + (altezza - lato) / 2f, lato, lato), colore);
-        TextRenderer.DrawText(grafica, testo, font, new Rectangle((int)(riquadro.X + 6 * scala + lato + 2 * scala), (int)riquadro.Y, (int)(riquadro.Width - lato - 10 * scala), altezza), colore,
+        GlyphPainter.DrawGlyph(grafica, glifo, new RectangleF(riquadro.X + 6 * scala, riquadro.Y + (altezza - lato) / 2f, lato, lato), testoColore);
+        TextRenderer.DrawText(grafica, testo, font, new Rectangle((int)(riquadro.X + 6 * scala + lato + 2 * scala), (int)riquadro.Y, (int)(riquadro.Width - lato - 10 * scala), altezza), testoColore,
             TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
     }
 }
