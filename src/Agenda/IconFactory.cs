@@ -13,53 +13,51 @@ namespace Agenda
 		public static readonly Bitmap EmptyIcon = new Bitmap(1, 1);
 
 		/// <summary>
-		/// Draws a tray-style icon on a num-by-num bitmap: a check mark when flag is true,
-		/// otherwise a down arrow. Coordinates are fractions of num, so num 20 puts the tray bottom
+		/// Draws a tray-style icon on a size-by-size bitmap: a check mark when checkMark is true,
+		/// otherwise a down arrow. Coordinates are fractions of size, so size 20 puts the tray bottom
 		/// at y 17.2.
 		/// </summary>
-		public static Bitmap CreateIcon(Color color, bool flag, int num = 20)
+		public static Bitmap CreateIcon(Color color, bool checkMark, int size = 20)
 		{
-			int val = num;
-			Bitmap bitmap = new Bitmap(val, val);
-			int num2 = val;
+			Bitmap bitmap = new Bitmap(size, size);
 			Graphics graphics = Graphics.FromImage(bitmap);
 			try
 			{
 				graphics.SmoothingMode = SmoothingMode.AntiAlias;
-				// Stroke width scales with size but never drops below 2 pixels, so num 40 gives 4
-				// and num 20 gives 2.
-				Pen pen = new Pen(color, Math.Max(2f, (float)num2 / 10f));
+				// Stroke width scales with size but never drops below 2 pixels, so size 40 gives 4
+				// and size 20 gives 2.
+				Pen pen = new Pen(color, Math.Max(2f, size / 10f));
 				pen.StartCap = LineCap.Round;
 				pen.EndCap = LineCap.Round;
 				pen.LineJoin = LineJoin.Round;
 				using (Pen pen2 = pen)
 				{
-					if (flag)
+					if (checkMark)
 					{
 						graphics.DrawLines(pen2, new PointF[]
 						{
-							new PointF(0.2f * (float)num2, 0.45f * (float)num2),
-							new PointF(0.42f * (float)num2, 0.66f * (float)num2),
-							new PointF(0.82f * (float)num2, 0.18f * (float)num2)
+							new PointF(0.2f * size, 0.45f * size),
+							new PointF(0.42f * size, 0.66f * size),
+							new PointF(0.82f * size, 0.18f * size)
 						});
 					}
 					else
 					{
-						graphics.DrawLine(pen2, new PointF(0.5f * (float)num2, 0.12f * (float)num2), new PointF(0.5f * (float)num2, 0.6f * (float)num2));
+						graphics.DrawLine(pen2, new PointF(0.5f * size, 0.12f * size), new PointF(0.5f * size, 0.6f * size));
 						graphics.DrawLines(pen2, new PointF[]
 						{
-							new PointF(0.28f * (float)num2, 0.4f * (float)num2),
-							new PointF(0.5f * (float)num2, 0.62f * (float)num2),
-							new PointF(0.72f * (float)num2, 0.4f * (float)num2)
+							new PointF(0.28f * size, 0.4f * size),
+							new PointF(0.5f * size, 0.62f * size),
+							new PointF(0.72f * size, 0.4f * size)
 						});
 					}
 					// The open tray outline is drawn under both symbols.
 					graphics.DrawLines(pen2, new PointF[]
 					{
-						new PointF(0.14f * (float)num2, 0.7f * (float)num2),
-						new PointF(0.14f * (float)num2, 0.86f * (float)num2),
-						new PointF(0.86f * (float)num2, 0.86f * (float)num2),
-						new PointF(0.86f * (float)num2, 0.7f * (float)num2)
+						new PointF(0.14f * size, 0.7f * size),
+						new PointF(0.14f * size, 0.86f * size),
+						new PointF(0.86f * size, 0.86f * size),
+						new PointF(0.86f * size, 0.7f * size)
 					});
 				}
 			}
