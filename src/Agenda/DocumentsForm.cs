@@ -181,7 +181,7 @@ namespace Agenda
 
             foreach (var doc in documentsById.Values)
             {
-                var row = grid.Rows[grid.Rows.Add(false, IconFactory.PlainIcon, Texts.E(), doc.Data, doc.Parte, doc.Tipo, doc.NomeFile, Texts.E())];
+                var row = grid.Rows[grid.Rows.Add(false, IconFactory.DownloadIcon, Texts.E(), doc.Data, doc.Parte, doc.Tipo, doc.NomeFile, Texts.E())];
                 row.Tag = doc.Id;
                 rowsById[doc.Id] = row;
 
@@ -636,7 +636,7 @@ namespace Agenda
                 // so that value must stay equal to this literal.
                 case "":
                     legato.Value = Texts.E();
-                    pragma.Value = IconFactory.PlainIcon;
+                    pragma.Value = IconFactory.DownloadIcon;
                     pragma.ToolTipText = Texts.bo();
                     r.DefaultCellStyle.ForeColor = System.Drawing.Color.Black;
                     break;
@@ -669,7 +669,7 @@ namespace Agenda
                 // Any state not listed above is shown as an error message in red.
                 default:
                     legato.Value = state;
-                    pragma.Value = IconFactory.PlainIcon;
+                    pragma.Value = IconFactory.DownloadIcon;
                     pragma.ToolTipText = Texts.br();
                     r.DefaultCellStyle.ForeColor = System.Drawing.Color.Firebrick;
                     break;

@@ -6,7 +6,7 @@ namespace Agenda
 {
 	public static class IconFactory
 	{
-		public static readonly Bitmap PlainIcon = IconFactory.CreateIcon(Theme.InfoText, false, 20);
+		public static readonly Bitmap DownloadIcon = IconFactory.CreateIcon(Theme.InfoText, false, 20);
 
 		public static readonly Bitmap CheckIcon = IconFactory.CreateIcon(Theme.SuccessText, true, 20);
 
