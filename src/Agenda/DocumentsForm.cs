@@ -623,54 +623,54 @@ namespace Agenda
                 return;
             }
 
-            var legato = r.Cells[Texts.Bx()];
+            var statusCell = r.Cells[Texts.Bx()];
             // The cell Tag holds the saved file path and the cell Value holds the status text.
             // Other code reads the Tag to find the file and the Value to decide eligibility.
-            legato.Tag = path;
+            statusCell.Tag = path;
 
-            var pragma = r.Cells[Texts.BU()];
+            var previewCell = r.Cells[Texts.BU()];
 
             switch (state)
             {
                 // Matches a literal empty string. Callers pass Texts.E() for the unlinked state,
                 // so that value must stay equal to this literal.
                 case "":
-                    legato.Value = Texts.E();
-                    pragma.Value = IconFactory.DownloadIcon;
-                    pragma.ToolTipText = Texts.bo();
+                    statusCell.Value = Texts.E();
+                    previewCell.Value = IconFactory.DownloadIcon;
+                    previewCell.ToolTipText = Texts.bo();
                     r.DefaultCellStyle.ForeColor = System.Drawing.Color.Black;
                     break;
 
                 case var queued when queued == Texts.bN():
-                    legato.Value = Texts.bP();
-                    pragma.Value = IconFactory.EmptyIcon;
+                    statusCell.Value = Texts.bP();
+                    previewCell.Value = IconFactory.EmptyIcon;
                     r.DefaultCellStyle.ForeColor = System.Drawing.Color.DimGray;
                     break;
 
                 case var running when running == Texts.bn():
-                    legato.Value = Texts.bp();
-                    pragma.Value = IconFactory.EmptyIcon;
+                    statusCell.Value = Texts.bp();
+                    previewCell.Value = IconFactory.EmptyIcon;
                     r.DefaultCellStyle.ForeColor = System.Drawing.Color.FromArgb(0, 90, 160);
                     break;
 
                 case var opening when opening == Texts.bO():
-                    legato.Value = Texts.bQ();
-                    pragma.Value = IconFactory.EmptyIcon;
+                    statusCell.Value = Texts.bQ();
+                    previewCell.Value = IconFactory.EmptyIcon;
                     r.DefaultCellStyle.ForeColor = System.Drawing.Color.FromArgb(0, 90, 160);
                     break;
 
                 case var linked when linked == Texts.BZ():
-                    legato.Value = Texts.bq() + Path.GetFileName(path);
-                    pragma.Value = IconFactory.CheckIcon;
-                    pragma.ToolTipText = Texts.bR();
+                    statusCell.Value = Texts.bq() + Path.GetFileName(path);
+                    previewCell.Value = IconFactory.CheckIcon;
+                    previewCell.ToolTipText = Texts.bR();
                     r.DefaultCellStyle.ForeColor = System.Drawing.Color.FromArgb(30, 120, 50);
                     break;
 
                 // Any state not listed above is shown as an error message in red.
                 default:
-                    legato.Value = state;
-                    pragma.Value = IconFactory.DownloadIcon;
-                    pragma.ToolTipText = Texts.br();
+                    statusCell.Value = state;
+                    previewCell.Value = IconFactory.DownloadIcon;
+                    previewCell.ToolTipText = Texts.br();
                     r.DefaultCellStyle.ForeColor = System.Drawing.Color.Firebrick;
                     break;
             }
