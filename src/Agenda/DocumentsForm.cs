@@ -210,13 +210,12 @@ namespace Agenda
 
                 var etichetta = Texts.Bz() + filtro.Data + Texts.bA() + filtro.Descrizione + Texts.Bz();
                 var count = trovati.Count;
-                var message = count switch
+                statusMessage = count switch
                 {
                     0 => Texts.ba() + etichetta + Texts.bB(),
                     1 => Texts.bb() + etichetta + Texts.bC(),
                     _ => count + Texts.bc() + etichetta + Texts.bD(),
                 };
-                statusMessage = message;
 
                 // With exactly one match, the download starts automatically, but only if a case
                 // folder exists and no saved copy is present. It is deferred to Shown so that the
@@ -328,7 +327,7 @@ namespace Agenda
                 }
 
                 caseFolder = v;
-                ((Control)folderButton).Text = Texts.bF();
+                folderButton.Text = Texts.bF();
                 UpdateStatus(this.agenda);
             };
 
