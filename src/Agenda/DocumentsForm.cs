@@ -63,20 +63,20 @@ namespace Agenda
         private readonly ToolTip toolTip = new ToolTip();
 
         public DocumentsForm(
-            DocumentService fp,
-            CaseFile f,
+            DocumentService servizio,
+            CaseFile fascicolo,
             List<Document> docs,
             string cartellaPratica,
             string agenda,
-            AgendaSettings imp,
+            AgendaSettings impostazioni,
             CaseEvent filtro,
             Func<Task> riapriFascicolo,
             Func<IWin32Window, bool, string> collega,
             CaseEvent soloRiga = null)
         {
-            this.documentService = fp;
-            this.caseFile = f;
-            this.settings = imp;
+            this.documentService = servizio;
+            this.caseFile = fascicolo;
+            this.settings = impostazioni;
             this.reopenCase = riapriFascicolo;
             this.caseFolder = cartellaPratica;
             this.linkFolder = collega;
@@ -86,7 +86,7 @@ namespace Agenda
             // rowsById and documentsById share one key set.
             documentsById = docs.GroupBy(v => v.Id).ToDictionary(v => v.Key, v => v.First());
 
-            Text = Texts.Bs() + f.Rg + Texts.BT() + f.CorteBreve;
+            Text = Texts.Bs() + fascicolo.Rg + Texts.BT() + fascicolo.CorteBreve;
             Size = new System.Drawing.Size(1180, 660);
             StartPosition = FormStartPosition.CenterParent;
 
@@ -177,7 +177,7 @@ namespace Agenda
 
             #endregion
 
-            var linkedPaths = JsonStorage.LoadNestedMap().GetValueOrDefault(f.Chiave) ?? new Dictionary<string, string>();
+            var linkedPaths = JsonStorage.LoadNestedMap().GetValueOrDefault(fascicolo.Chiave) ?? new Dictionary<string, string>();
 
             foreach (var doc in documentsById.Values)
             {
@@ -521,7 +521,7 @@ namespace Agenda
             {
                 // This runs after the filter block, so its title and status replace any text the
                 // filter set.
-                Text = Texts.bi() + soloRiga.Data + Texts.BT() + f.Rg;
+                Text = Texts.bi() + soloRiga.Data + Texts.BT() + fascicolo.Rg;
                 statusMessage = documentsById.Count + Texts.bJ() + soloRiga.Data + Texts.bA() + soloRiga.Descrizione + Texts.bj();
                 UpdateStatus(this.agenda);
             }
