@@ -233,47 +233,47 @@ namespace Agenda
         }
 
         /// <summary>Visualizza un allegato dopo averlo eventualmente scaricato dalla pratica.</summary>
-        public static async Task ShowViewerAsync(IWin32Window owner, DocumentService browser, CaseFile seduta, Document allegato, Func<IWin32Window, string> destinazione, AgendaSettings modalita, Func<Task> installa, Action<string> salvato)
+        public static async Task ShowViewerAsync(IWin32Window owner, DocumentService servizio, CaseFile fascicolo, Document allegato, Func<IWin32Window, string> destinazione, AgendaSettings impostazioni, Func<Task> riapriFascicolo, Action<string> salvato)
         {
             Dictionary<string, Dictionary<string, string>> scaricate = JsonStorage.LoadNestedMap();
             bool giaInPratica = false;
             string file;
             // This is checked in order: a copy saved in the case folder, then a file already
             // downloaded during this session, and only then a new download.
-            if (scaricate.TryGetValue(seduta.Chiave, out Dictionary<string, string> perSeduta) &&
-                perSeduta.TryGetValue(allegato.Id, out string giaScaricato) && File.Exists(giaScaricato))
+            if (scaricate.TryGetValue(fascicolo.Chiave, out Dictionary<string, string> perFascicolo) &&
+                perFascicolo.TryGetValue(allegato.Id, out string giaScaricato) && File.Exists(giaScaricato))
             {
                 file = giaScaricato;
                 giaInPratica = true;
             }
-            else if (PdfCanonici.TryGetValue(seduta.Chiave + "|" + allegato.Id, out string pdfUnico) && File.Exists(pdfUnico))
+            else if (PdfCanonici.TryGetValue(fascicolo.Chiave + "|" + allegato.Id, out string pdfUnico) && File.Exists(pdfUnico))
                 file = pdfUnico;
             else
             {
                 // Each download goes into its own temporary folder, so names from different
                 // attachments cannot collide.
                 string cartella = Path.Combine(Path.GetTempPath(), Resources2.Texts.aq(), Guid.NewGuid().ToString("N"));
-                // A false result triggers installa before the download is attempted.
-                if (!await browser.CheckCaseAccessAsync(seduta.Numero, seduta.Anno))
-                    await installa();
+                // A false result triggers riapriFascicolo before the download is attempted.
+                if (!await servizio.CheckCaseAccessAsync(fascicolo.Numero, fascicolo.Anno))
+                    await riapriFascicolo();
                 ConvertedDocument scaricato;
                 try
                 {
-                    scaricato = await browser.DownloadAsync(allegato, cartella, modalita.ModoNome);
+                    scaricato = await servizio.DownloadAsync(allegato, cartella, impostazioni.ModoNome);
                 }
                 catch
                 {
-                    await installa();
-                    scaricato = await browser.DownloadAsync(allegato, cartella, modalita.ModoNome);
+                    await riapriFascicolo();
+                    scaricato = await servizio.DownloadAsync(allegato, cartella, impostazioni.ModoNome);
                 }
                 file = scaricato.Percorso;
-                PdfCanonici[seduta.Chiave + "|" + allegato.Id] = file;
+                PdfCanonici[fascicolo.Chiave + "|" + allegato.Id] = file;
             }
 
             // The owner passed in may already be disposed, so the first live MainForm is used
             // instead, or no owner at all.
             owner = ResolveOwner(owner);
-            using (DocumentViewForm finestra = new(allegato, seduta, file, giaInPratica, destinazione, browser.Browser.Ambiente, salvato))
+            using (DocumentViewForm finestra = new(allegato, fascicolo, file, giaInPratica, destinazione, servizio.Browser.Ambiente, salvato))
             {
                 if (owner == null)
                     finestra.ShowDialog();
