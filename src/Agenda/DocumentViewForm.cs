@@ -18,7 +18,7 @@ namespace Agenda
     public sealed class DocumentViewForm : Form
     {
         private readonly Document _allegato;
-        private readonly CaseFile _seduta;
+        private readonly CaseFile _fascicolo;
         private readonly Func<IWin32Window, string> _destinazione;
         private readonly Action<string> _salvato;
         private readonly Label _intestazione;
@@ -34,7 +34,7 @@ namespace Agenda
 
         public DocumentViewForm(
             Document allegato,
-            CaseFile seduta,
+            CaseFile fascicolo,
             string file,
             bool giaInPratica,
             Func<IWin32Window, string> destinazione,
@@ -42,7 +42,7 @@ namespace Agenda
             Action<string> salvato)
         {
             _allegato = allegato;
-            _seduta = seduta;
+            _fascicolo = fascicolo;
             _file = file;
             _destinazione = destinazione;
             _salvato = salvato;
@@ -342,9 +342,9 @@ namespace Agenda
                 // _file and the header updated to point at the copy.
                 ConvertedDocument salvato = DocumentService.A(File.ReadAllBytes(_file), Path.GetFileName(_file), cartella);
                 Dictionary<string, Dictionary<string, string>> indice = JsonStorage.LoadNestedMap();
-                if (!indice.TryGetValue(_seduta.Chiave, out Dictionary<string, string> perSeduta))
-                    indice[_seduta.Chiave] = perSeduta = new Dictionary<string, string>();
-                perSeduta[_allegato.Id] = salvato.Percorso;
+                if (!indice.TryGetValue(_fascicolo.Chiave, out Dictionary<string, string> perFascicolo))
+                    indice[_fascicolo.Chiave] = perFascicolo = new Dictionary<string, string>();
+                perFascicolo[_allegato.Id] = salvato.Percorso;
                 JsonStorage.SaveNestedMap(indice);
                 _file = salvato.Percorso;
                 caricaStato(true);
