@@ -423,7 +423,7 @@ namespace Agenda
             documento.PrinterSettings.FromPage = 1;
             documento.PrinterSettings.ToPage = _pagine.Count;
             int pagina = 0, ultima = _pagine.Count;
-            documento.BeginPrint += (mittenet, bend) =>
+            documento.BeginPrint += (mittente, dati) =>
             {
                 // This runs after the print dialog closes, so it sees the range the user chose.
                 // Any choice other than SomePages prints every rendered page, and pagina becomes a
@@ -435,26 +435,26 @@ namespace Agenda
                 // prints pages 4 to 4; with To 99, it stops at page 10.
                 ultima = tutto ? _pagine.Count : Math.Clamp(documento.PrinterSettings.ToPage, pagina + 1, _pagine.Count);
             };
-            documento.QueryPageSettings += (mittenet, qend) =>
+            documento.QueryPageSettings += (mittente, dati) =>
             {
                 // QueryPageSettings comes before each PrintPage, so pagina still points at the
                 // page about to be drawn. Pages wider than tall are printed in landscape.
                 if (pagina < _pagine.Count)
-                    qend.PageSettings.Landscape = _pagine[pagina].Width > _pagine[pagina].Height;
+                    dati.PageSettings.Landscape = _pagine[pagina].Width > _pagine[pagina].Height;
             };
-            documento.PrintPage += (mittenet, pend) =>
+            documento.PrintPage += (mittente, dati) =>
             {
                 Image immagine = _pagine[pagina];
-                Rectangle dove = pend.MarginBounds;
+                Rectangle dove = dati.MarginBounds;
                 // The smaller of the two ratios fits the whole page inside the margins while
                 // keeping its aspect ratio. For example, a 1240×1754 page in an 800×1050 margin
                 // box uses about 0.599, giving about 742×1050, centred horizontally.
                 double scala = Math.Min((double)dove.Width / immagine.Width, (double)dove.Height / immagine.Height);
                 int larghezza = (int)(immagine.Width * scala), altezza = (int)(immagine.Height * scala);
-                pend.Graphics.DrawImage(immagine, dove.Left + (dove.Width - larghezza) / 2, dove.Top + (dove.Height - altezza) / 2, larghezza, altezza);
+                dati.Graphics.DrawImage(immagine, dove.Left + (dove.Width - larghezza) / 2, dove.Top + (dove.Height - altezza) / 2, larghezza, altezza);
                 // pagina moves forward here, after the page is drawn. Printing stops once it
                 // reaches ultima, which is exclusive.
-                pend.HasMorePages = ++pagina < ultima;
+                dati.HasMorePages = ++pagina < ultima;
             };
             System.Windows.Forms.PrintDialog finestra = new() { Document = documento, UseEXDialog = true, AllowSomePages = true };
             using (finestra)
