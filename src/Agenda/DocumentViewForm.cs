@@ -22,7 +22,7 @@ namespace Agenda
         private readonly Func<IWin32Window, string> _destinazione;
         private readonly Action<string> _salvato;
         private readonly Label _intestazione;
-        private readonly GlyphButton _spostaAllegato;
+        private readonly GlyphButton _salvaIn;
         private readonly GlyphButton _apriCartella;
         private string _file;
         private readonly List<Image> _pagine = new();
@@ -54,7 +54,7 @@ namespace Agenda
                 Font = Theme.CreateFont(9.5f),
                 ForeColor = Theme.TextPrimary
             };
-            _spostaAllegato = new GlyphButton("Salva &in…", PttStile.Glifo.Scarica) { IsPrimary = true };
+            _salvaIn = new GlyphButton("Salva &in…", PttStile.Glifo.Scarica) { IsPrimary = true };
             _apriCartella = new GlyphButton("Apri &cartella", PttStile.Glifo.Cartella);
             Theme.ApplyFormStyle(this);
             StartPosition = FormStartPosition.CenterParent;
@@ -86,7 +86,7 @@ namespace Agenda
                 BackColor = Theme.Background,
                 Padding = new Padding(12, 8, 12, 8)
             };
-            _spostaAllegato.Click += (mittente, dati) => SalvaIn();
+            _salvaIn.Click += (mittente, dati) => SalvaIn();
             GlyphButton apri = new("&Apri esterno", PttStile.Glifo.Documento);
             apri.Click += (mittente, dati) => ApriEsterno();
             // The /select switch opens Explorer with the current file highlighted. _file is read
@@ -96,7 +96,7 @@ namespace Agenda
             GlyphButton stampa = new("&Stampa", PttStile.Glifo.Stampa);
             stampa.Click += (mittente, dati) => Stampa();
             GlyphButton chiudi = new("C&hiudi", PttStile.Glifo.Nessuno) { DialogResult = DialogResult.Cancel };
-            barra.Controls.AddRange([_spostaAllegato, stampa, apri, _apriCartella, chiudi]);
+            barra.Controls.AddRange([_salvaIn, stampa, apri, _apriCartella, chiudi]);
             CancelButton = chiudi;
 
             Panel contenuto = new()
@@ -361,8 +361,8 @@ namespace Agenda
         {
             // Once saved, the button is disabled and the folder button appears, so the attachment
             // is not saved twice from this dialog.
-            _spostaAllegato.Text = salvato ? "Allegato nella cartella AI" : "Salva &in…";
-            _spostaAllegato.Enabled = !salvato;
+            _salvaIn.Text = salvato ? "Allegato nella cartella AI" : "Salva &in…";
+            _salvaIn.Enabled = !salvato;
             _apriCartella.Visible = salvato;
             // _destinazione is called with a null owner here, to find the default folder without
             // showing any UI.
