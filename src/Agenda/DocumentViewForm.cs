@@ -486,9 +486,9 @@ namespace Agenda
                 return null;
             // A unique name keeps viewers of different attachments from overwriting each other's
             // extracted PDF.
-            string originale = Path.Combine(Path.GetTempPath(), "PttConsultazione-PDF-" + Guid.NewGuid().ToString("N") + ".pdf");
-            File.WriteAllBytes(originale, interno);
-            return originale;
+            string estratto = Path.Combine(Path.GetTempPath(), "PttConsultazione-PDF-" + Guid.NewGuid().ToString("N") + ".pdf");
+            File.WriteAllBytes(estratto, interno);
+            return estratto;
         }
 
         private static void Etichetta(Control contenitore, string testo)
