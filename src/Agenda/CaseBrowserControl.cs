@@ -40,7 +40,7 @@ public sealed class CaseBrowserControl : UserControl {
 
   public string Riepilogo { get; private set; } = Texts.E();
 
-  private HashSet<string> conNovita = new();
+  private HashSet<string> conCartella = new();
 
   private readonly System.Windows.Forms.Timer notificaSel = new System.Windows.Forms.Timer { Interval = 3000 };
 
@@ -79,8 +79,8 @@ public sealed class CaseBrowserControl : UserControl {
     GridStyling.AddStatusColumn(griglia, Texts.dO(), Texts.dQ(), Texts.dL());
     griglia.Columns.Add(new DataGridViewTextBoxColumn { Name = Texts.dW(), HeaderText = Texts.dw(), SortMode = DataGridViewColumnSortMode.NotSortable, ToolTipText = Texts.dX() });
     // The predicate is evaluated per row with the key from the bound view row. Rows whose key is
-    // in conNovita return false.
-    GridStyling.AddButtonColumn(griglia, Texts.dW(), Glifo.Cartella, Texts.dx(), Texts.dY(), ha => griglia.Rows[ha].DataBoundItem is DataRowView drv && !conNovita.Contains((string)drv[Texts.dk()]));
+    // in conCartella return false.
+    GridStyling.AddButtonColumn(griglia, Texts.dW(), Glifo.Cartella, Texts.dx(), Texts.dY(), riga => griglia.Rows[riga].DataBoundItem is DataRowView drv && !conCartella.Contains((string)drv[Texts.dk()]));
     griglia.DataSource = vista;
     griglia.DataBindingComplete += (_, _) => Abbellisci();
     griglia.ColumnHeaderMouseClick += (_, e) => {
@@ -168,7 +168,7 @@ public sealed class CaseBrowserControl : UserControl {
   public void RefreshFilter() {
     // Only entries whose folder still exists on disk count. A key whose folder is gone gets the
     // folder button again.
-    conNovita = JsonStorage.LoadSecondaryMap().Where(kv => Directory.Exists(kv.Value)).Select(kv => kv.Key).ToHashSet();
+    conCartella = JsonStorage.LoadSecondaryMap().Where(kv => Directory.Exists(kv.Value)).Select(kv => kv.Key).ToHashSet();
     griglia.Invalidate();
   }
 
