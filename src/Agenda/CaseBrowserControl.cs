@@ -26,7 +26,7 @@ public sealed class CaseBrowserControl : UserControl {
   private readonly DataView vista;
   private readonly DataGridView griglia;
   private readonly SearchBox cerca;
-  private readonly StyledComboBox filtroStato, filtroOrd;
+  private readonly StyledComboBox filtroCorte, filtroOrd;
   private readonly TitledPanel dettaglio;
   private readonly TextBox anagrafica;
   private readonly DataGridView eventi;
@@ -56,7 +56,7 @@ public sealed class CaseBrowserControl : UserControl {
 
     LayoutPanel.Padding = new Padding(12, 12, 12, 2);
     cerca = new SearchBox(Texts.dj()) { Size = new Size(300, 36) };
-    filtroStato = new StyledComboBox { Width = 180 };
+    filtroCorte = new StyledComboBox { Width = 180 };
     filtroOrd = new StyledComboBox { Width = 200 };
     filtroOrd.Items.AddRange(new object[] { Texts.dr(), Texts.dS(), Texts.ds(), Texts.dT(), Texts.dt() });
     filtroOrd.SelectedIndex = 0;
@@ -66,7 +66,7 @@ public sealed class CaseBrowserControl : UserControl {
     rigenera.Outlined = true;
     rigenera.Visible = false;
     LayoutPanel.Controls.AddRange(new Control[] {
-      cerca, filtroStato, filtroOrd,
+      cerca, filtroCorte, filtroOrd,
       Btn(Texts.dV(), Glifo.Letto, (_, _) => SegnaLetti(GetSelectedCase() is { } sel ? new[] { sel } : Array.Empty<CaseFile>())),
       Btn(Texts.dv(), Glifo.TuttiLetti, (_, _) => SegnaLetti(vista.Cast<DataRowView>().Select(v => fascicoli[(string)v[Texts.dk()]]).ToArray())),
       Btn(Texts.df(), Glifo.Calendario, (_, _) => EsportaRichiesto?.Invoke(this, EventArgs.Empty)),
@@ -155,7 +155,7 @@ public sealed class CaseBrowserControl : UserControl {
     };
 
     cerca.Input.TextChanged += (_, _) => Conta();
-    filtroStato.SelectedIndexChanged += (_, _) => Conta();
+    filtroCorte.SelectedIndexChanged += (_, _) => Conta();
     filtroOrd.SelectedIndexChanged += (_, _) => Conta();
     Dettaglio();
   }
@@ -178,7 +178,7 @@ public sealed class CaseBrowserControl : UserControl {
     novitaViste = JsonStorage.LoadStringMap();
     // Duplicate keys keep only the first entry loaded.
     fascicoli = tutti.GroupBy(x => x.Chiave).ToDictionary(g => g.Key, g => g.First());
-    string sceltoStato = filtroStato.SelectedItem as string;
+    string sceltaCorte = filtroCorte.SelectedItem as string;
     // The grid is detached while the table is rebuilt, so it does not react to each cleared and
     // added row.
     griglia.DataSource = null;
@@ -227,12 +227,12 @@ public sealed class CaseBrowserControl : UserControl {
     tabella.EndLoadData();
     ricaricaInCorso = false;
     griglia.DataSource = vista;
-    filtroStato.Items.Clear();
-    filtroStato.Items.Add(Texts.ED());
-    filtroStato.Items.AddRange(fascicoli.Values.Select(x => x.CorteBreve).Distinct().Order().ToArray());
+    filtroCorte.Items.Clear();
+    filtroCorte.Items.Add(Texts.ED());
+    filtroCorte.Items.AddRange(fascicoli.Values.Select(x => x.CorteBreve).Distinct().Order().ToArray());
     // The previous court choice is restored only if that court still exists after the reload.
     // Otherwise the first (all) entry is selected.
-    filtroStato.SelectedItem = sceltoStato != null && filtroStato.Items.Contains(sceltoStato) ? sceltoStato : Texts.ED();
+    filtroCorte.SelectedItem = sceltaCorte != null && filtroCorte.Items.Contains(sceltaCorte) ? sceltaCorte : Texts.ED();
     Conta();
   }
 
@@ -241,7 +241,7 @@ public sealed class CaseBrowserControl : UserControl {
   public void ClearCases() {
     fascicoli = new Dictionary<string, CaseFile>();
     tabella.Rows.Clear();
-    filtroStato.Items.Clear();
+    filtroCorte.Items.Clear();
     eventi.Rows.Clear();
     Dettaglio();
     Conta();
@@ -293,8 +293,8 @@ public sealed class CaseBrowserControl : UserControl {
     foreach (string t in cerca.Input.Text.ToUpperInvariant().Replace(Texts.Bz(), Texts.E()).Replace(Texts.EI(), Texts.E()).Replace(Texts.Ei(), Texts.E()).Replace(Texts.Dd(), Texts.E()).Replace(Texts.EJ(), Texts.E()).Split(' ', StringSplitOptions.RemoveEmptyEntries))
       parti.Add(Texts.Ej() + t + Texts.EK());
     // Index 0 is the first entry added in ReloadCases, which applies no court clause.
-    if (filtroStato.SelectedIndex > 0)
-      parti.Add(Texts.Ek() + ((string)filtroStato.SelectedItem).Replace(Texts.Bz(), Texts.EL()) + Texts.Bz());
+    if (filtroCorte.SelectedIndex > 0)
+      parti.Add(Texts.Ek() + ((string)filtroCorte.SelectedItem).Replace(Texts.Bz(), Texts.EL()) + Texts.Bz());
     switch (filtroOrd.SelectedIndex) {
       case 1: parti.Add(Texts.El()); break;
       case 2: parti.Add(Texts.EM()); break;
@@ -318,7 +318,7 @@ public sealed class CaseBrowserControl : UserControl {
     cerca.Input.Text = Texts.E();
     // Filters are reset first so the target row is in the view. If the key is not found, nothing
     // is selected.
-    filtroStato.SelectedIndex = filtroOrd.SelectedIndex = 0;
+    filtroCorte.SelectedIndex = filtroOrd.SelectedIndex = 0;
     foreach (DataGridViewRow riga in griglia.Rows)
       if (riga.DataBoundItem is DataRowView d && (string)d[Texts.dk()] == c) {
         griglia.CurrentCell = riga.Cells[Texts.dl()];
