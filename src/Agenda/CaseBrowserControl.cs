@@ -61,18 +61,16 @@ public sealed class CaseBrowserControl : UserControl {
     filtroOrd.Items.AddRange(new object[] { Texts.dr(), Texts.dS(), Texts.ds(), Texts.dT(), Texts.dt() });
     filtroOrd.SelectedIndex = 0;
     filtroOrd.Margin = new Padding(4, 4, 18, 4);
-    GlyphButton aggData = Btn(Texts.dU(), Glifo.Corte, (_, _) => AggiornaCorteRichiesto?.Invoke(this, EventArgs.Empty));
-    GlyphButton rigenera = Btn(Texts.du(), Glifo.Stop, (_, _) => InterrompiRichiesto?.Invoke(this, EventArgs.Empty));
-    rigenera.Outlined = true;
-    rigenera.Visible = false;
+    aggiorna = Btn(Texts.dU(), Glifo.Corte, (_, _) => AggiornaCorteRichiesto?.Invoke(this, EventArgs.Empty));
+    interrompi = Btn(Texts.du(), Glifo.Stop, (_, _) => InterrompiRichiesto?.Invoke(this, EventArgs.Empty));
+    interrompi.Outlined = true;
+    interrompi.Visible = false;
     LayoutPanel.Controls.AddRange(new Control[] {
       cerca, filtroCorte, filtroOrd,
       Btn(Texts.dV(), Glifo.Letto, (_, _) => SegnaLetti(GetSelectedCase() is { } sel ? new[] { sel } : Array.Empty<CaseFile>())),
       Btn(Texts.dv(), Glifo.TuttiLetti, (_, _) => SegnaLetti(vista.Cast<DataRowView>().Select(v => fascicoli[(string)v[Texts.dk()]]).ToArray())),
       Btn(Texts.df(), Glifo.Calendario, (_, _) => EsportaRichiesto?.Invoke(this, EventArgs.Empty)),
-      aggData, rigenera });
-    aggiorna = aggData;
-    interrompi = rigenera;
+      aggiorna, interrompi });
 
     griglia = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
     GridStyling.StyleDataGridView(griglia);
