@@ -312,13 +312,13 @@ public sealed class CaseBrowserControl : UserControl {
 
   public CaseFile GetSelectedCase() => griglia.CurrentRow?.DataBoundItem is DataRowView drv && fascicoli.TryGetValue((string)drv[Texts.dk()], out CaseFile f) ? f : null;
 
-  public void SelectCase(string c) {
+  public void SelectCase(string chiave) {
     cerca.Input.Text = Texts.E();
     // Filters are reset first so the target row is in the view. If the key is not found, nothing
     // is selected.
     filtroCorte.SelectedIndex = filtroOrd.SelectedIndex = 0;
     foreach (DataGridViewRow riga in griglia.Rows)
-      if (riga.DataBoundItem is DataRowView d && (string)d[Texts.dk()] == c) {
+      if (riga.DataBoundItem is DataRowView d && (string)d[Texts.dk()] == chiave) {
         griglia.CurrentCell = riga.Cells[Texts.dl()];
         riga.Selected = true;
         Dettaglio();
