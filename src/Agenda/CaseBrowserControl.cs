@@ -202,19 +202,19 @@ public sealed class CaseBrowserControl : UserControl {
       // DBNull.
       var aggiornamenti = fa.Attivita().Where(x => x.Data >= oggi).OrderBy(x => x.Data).FirstOrDefault();
       if (aggiornamenti is not null) r[Texts.@do()] = aggiornamenti.Data;
-      DateTime? pv = null;
-      string quando = Texts.E();
+      DateTime? ultimoGiorno = null;
+      string titolo = Texts.E();
       // Events without a day are skipped. Because only strictly older days are skipped, a later
       // event in the list with the same day replaces an earlier one. For example, with days 3, 5,
       // 5, the title comes from the third event.
       foreach (CaseEvent ev in fa.Eventi) {
         if (ev.Giorno is not { } g) continue;
-        if (pv != null && g < pv.Value) continue;
-        pv = g;
-        quando = NormalizeTitle(ev.Descrizione);
+        if (ultimoGiorno != null && g < ultimoGiorno.Value) continue;
+        ultimoGiorno = g;
+        titolo = NormalizeTitle(ev.Descrizione);
       }
-      if (pv != null) r[Texts.dp()] = pv.Value;
-      r[Texts.dP()] = quando;
+      if (ultimoGiorno != null) r[Texts.dp()] = ultimoGiorno.Value;
+      r[Texts.dP()] = titolo;
       // An unparsable UltimaNovita leaves the cell DBNull instead of failing.
       if (DateTime.TryParse(fa.UltimaNovita, out DateTime u)) r[Texts.dQ()] = u;
       string testi = fa.CorteBreve + Texts.bA() + fa.Corte + Texts.bA() + fa.Rg + Texts.bA() + fa.Parti;
