@@ -46,7 +46,7 @@ public static class Theme
     /// Rounded to the nearest pixel: 10 at 1.25 scale gives 12.5, which becomes 12 because
     /// Math.Round rounds halves to even.
     /// </summary>
-    public static int ScaleForDpi(System.Windows.Forms.Control? controllo, float valore) => (int)Math.Round((double)(valore * GetDpiScale(controllo)));
+    public static int ScaleForDpi(System.Windows.Forms.Control? controllo, float valore) => (int)Math.Round(valore * GetDpiScale(controllo));
 
     /// <summary>
     /// The caller owns the returned path and must dispose it.
