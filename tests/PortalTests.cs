@@ -118,9 +118,9 @@ public class PortalTests
         Assert.Equal("2024-03-05 Memoria - Ricorrente.pdf", DocumentService.FileName(doc, "atto.pdf", Texts.FD()));
 
         string folder = Temp.Folder();
-        string first = DocumentService.A(new byte[] { 1 }, "a.pdf", folder).Percorso;
-        Assert.Equal(first, DocumentService.A(new byte[] { 1 }, "a.pdf", folder).Percorso);
-        string other = DocumentService.A(new byte[] { 2 }, "a.pdf", folder).Percorso;
+        string first = DocumentService.SalvaFile(new byte[] { 1 }, "a.pdf", folder).Percorso;
+        Assert.Equal(first, DocumentService.SalvaFile(new byte[] { 1 }, "a.pdf", folder).Percorso);
+        string other = DocumentService.SalvaFile(new byte[] { 2 }, "a.pdf", folder).Percorso;
         Assert.Equal(Path.Combine(folder, "a (2).pdf"), other);
         Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(first));
     }

@@ -7,7 +7,7 @@ namespace Agenda;
 /// </summary>
 internal static class AppIcons
 {
-    public static Icon a()
+    public static Icon CreateAppIcon()
     {
         using Bitmap immagine = GlyphPainter.CreateGlyphBitmap(Glifo.Corte, 32, Theme.PrimaryDark);
         return Icon.FromHandle(immagine.GetHicon());

@@ -272,7 +272,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
                 // and does not stop the loop.
                 var court = courts.FirstOrDefault(c => c.Nome == practice.Corte)
                     ?? throw new InvalidOperationException(Resources2.Texts.Ne() + practice.Corte);
-                await documentService.A(court.Regione, court.CodCom, practice.Numero, practice.Anno,
+                await documentService.ApriFascicoloAsync(court.Regione, court.CodCom, practice.Numero, practice.Anno,
                     message => progress.Report(new DownloadProgress(0, 0, message)), token);
                 var documents = await documentService.GetDocumentsAsync();
                 if (lastDate is { } since)

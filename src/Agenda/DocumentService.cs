@@ -28,7 +28,7 @@ public class AcceptanceGate(WebSessionManager browser)
         browser.EvaluateScriptAsync("(async () => {\n" + ControversyClient.PageScript + "\nconst INDIRIZZO = " + JsonSerializer.Serialize(url) + ";\n" + corpo + "\n})()", 180);
 
     /// <summary>Cerca il fascicolo fra le controversie della sua corte e ne apre la pagina degli allegati.</summary>
-    public async Task A(string regione, string codCom, string numero, string anno, Action<string> avanzamento, CancellationToken token)
+    public async Task ApriFascicoloAsync(string regione, string codCom, string numero, string anno, Action<string> avanzamento, CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
         var corte = JsonStorage.LoadRecords().FirstOrDefault(c => c.Regione == regione && c.CodCom == codCom)
@@ -57,7 +57,7 @@ public class AcceptanceGate(WebSessionManager browser)
 }
 
 /// <summary>
-/// I documenti del fascicolo aperto con A(...): l'elenco dalla pagina degli allegati e lo
+/// I documenti del fascicolo aperto con ApriFascicoloAsync(...): l'elenco dalla pagina degli allegati e lo
 /// scaricamento di ciascuno nella cartella della pratica.
 /// </summary>
 public sealed class DocumentService(WebSessionManager browser) : AcceptanceGate(browser)
@@ -85,7 +85,7 @@ public sealed class DocumentService(WebSessionManager browser) : AcceptanceGate(
     {
         var file = await EseguiAsync(ScaricaScript, documento.Url);
         string nomePortale = file.GetProperty("Nome").GetString() is { Length: > 0 } nome ? nome : documento.NomeFile;
-        return A(Convert.FromBase64String(file.GetProperty("Dati").GetString() ?? ""), FileName(documento, nomePortale, modoNome), cartella);
+        return SalvaFile(Convert.FromBase64String(file.GetProperty("Dati").GetString() ?? ""), FileName(documento, nomePortale, modoNome), cartella);
     }
 
     /// <summary>
@@ -108,7 +108,7 @@ public sealed class DocumentService(WebSessionManager browser) : AcceptanceGate(
     /// Salva i byte nella cartella col nome dato. Un file già presente con lo stesso contenuto è
     /// riusato; con un contenuto diverso il nuovo prende un numero: "nome (2).pdf".
     /// </summary>
-    public static ConvertedDocument A(byte[] dati, string nome, string cartella)
+    public static ConvertedDocument SalvaFile(byte[] dati, string nome, string cartella)
     {
         Directory.CreateDirectory(cartella);
         string percorso = Path.Combine(cartella, nome);

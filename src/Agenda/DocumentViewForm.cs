@@ -340,7 +340,7 @@ namespace Agenda
                     return;
                 // The attachment is copied into the chosen folder. Only afterwards are the index,
                 // _file and the header updated to point at the copy.
-                ConvertedDocument salvato = DocumentService.A(File.ReadAllBytes(_file), Path.GetFileName(_file), cartella);
+                ConvertedDocument salvato = DocumentService.SalvaFile(File.ReadAllBytes(_file), Path.GetFileName(_file), cartella);
                 Dictionary<string, Dictionary<string, string>> indice = JsonStorage.LoadNestedMap();
                 if (!indice.TryGetValue(_fascicolo.Chiave, out Dictionary<string, string> perFascicolo))
                     indice[_fascicolo.Chiave] = perFascicolo = new Dictionary<string, string>();

@@ -272,7 +272,7 @@ namespace Agenda {
                     {
                         try
                         {
-                            await this.Handler.Service.A(this.Selected.Regione, this.Selected.CodCom, this.Handler.Fascicolo.Numero, this.Handler.Fascicolo.Anno, new Action<string>(this.ReportStatus), cancellation.Token);
+                            await this.Handler.Service.ApriFascicoloAsync(this.Selected.Regione, this.Selected.CodCom, this.Handler.Fascicolo.Numero, this.Handler.Fascicolo.Anno, new Action<string>(this.ReportStatus), cancellation.Token);
                         }
                         catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
                         {

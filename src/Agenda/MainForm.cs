@@ -388,7 +388,7 @@ public sealed partial class MainForm : Form
         {
             // Certificates are removed before anything else changes. On error the method returns
             // with the panels, session flags and timers left as they were.
-            string? errore = WebSessionManager.RemoveUserCertificates(License.Dati?.CodiceFiscale ?? Resources2.Texts.E());
+            string? errore = WebSessionManager.ResetKeyProviders(License.Dati?.CodiceFiscale ?? Resources2.Texts.E());
             if (errore != null)
             {
                 MessageBox.Show(this, errore, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);

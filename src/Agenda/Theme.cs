@@ -133,7 +133,7 @@ public static class Theme
         // window from opening.
         try
         {
-            finestra.Icon = AppIcons.a();
+            finestra.Icon = AppIcons.CreateAppIcon();
         }
         catch
         {

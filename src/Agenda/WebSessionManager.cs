@@ -256,7 +256,7 @@ public sealed class WebSessionManager
     /// rewritten. The method returns a message when no valid client-authentication certificate with
     /// a private key exists, and null otherwise. The parameter is not read.
     /// </summary>
-    public static string? RemoveUserCertificates(string unused) {
+    public static string? ResetKeyProviders(string unused) {
       using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
       store.Open(OpenFlags.ReadOnly);
       // The store is opened read-only here just to list the certificates. Each thumbprint is then
