@@ -22,7 +22,7 @@ public sealed class GoogleCalendarClient
                                  "https://www.googleapis.com/auth/calendar.calendarlist.readonly";
 
     /// <summary>L'access token in memoria.</summary>
-    private string? tokenCifrato;
+    private string? tokenAccesso;
 
     /// <summary>Scadenza dell'access token in memoria.</summary>
     private DateTime tokenScadenza;
@@ -154,11 +154,11 @@ public sealed class GoogleCalendarClient
     }
 
     /// <summary>True se cifrando e poi decifrando il testo si riottiene lo stesso testo.</summary>
-    public static bool IsProtectionRoundTrip(string cifrato) =>
-        Encoding.UTF8.GetString(Conserva(Conserva(Encoding.UTF8.GetBytes(cifrato), true), false)) == cifrato;
+    public static bool IsProtectionRoundTrip(string testo) =>
+        Encoding.UTF8.GetString(Conserva(Conserva(Encoding.UTF8.GetBytes(testo), true), false)) == testo;
 
     /// <summary>Salva e rilegge il refresh token, cifrato con il DPAPI dell'utente.</summary>
-    private static void EsportaToken(string json)
+    private static void SalvaToken(string json)
     {
         Directory.CreateDirectory(Cartella);
         File.WriteAllBytes(FileToken, Conserva(Encoding.UTF8.GetBytes(json), true));
@@ -182,23 +182,23 @@ public sealed class GoogleCalendarClient
     {
         // The cached access token is reused until its expiry. Only after that is the refresh token
         // decrypted and exchanged.
-        if (tokenCifrato is not null && DateTime.Now < tokenScadenza)
-            return tokenCifrato;
+        if (tokenAccesso is not null && DateTime.Now < tokenScadenza)
+            return tokenAccesso;
 
         var grant = CaricaToken() ?? throw new InvalidOperationException("nessun token memorizzato");
-        var nome = CaricaCredenziali();
-        var risp = await ChiediIntermediario(new Dictionary<string, string>
+        var credenziali = CaricaCredenziali();
+        var risp = await ChiediToken(new Dictionary<string, string>
         {
             ["refresh_token"] = grant,
-            ["client_id"] = nome.id,
-            ["client_secret"] = nome.secret,
+            ["client_id"] = credenziali.id,
+            ["client_secret"] = credenziali.secret,
             ["grant_type"] = "refresh_token",
         });
-        tokenCifrato = (string)risp["access_token"]!;
+        tokenAccesso = (string)risp["access_token"]!;
         // The token expires 60 seconds early, so one that is about to lapse is not sent. For
         // example, expires_in 3600 keeps it for 3540 seconds.
         tokenScadenza = DateTime.Now.AddSeconds((int)risp["expires_in"]! - 60);
-        return tokenCifrato;
+        return tokenAccesso;
     }
 
     /// <summary>
@@ -207,7 +207,7 @@ public sealed class GoogleCalendarClient
     /// </summary>
     public async Task AuthorizeAsync(CancellationToken ct)
     {
-        var nome = CaricaCredenziali();
+        var credenziali = CaricaCredenziali();
         // Port 0 lets the system choose a free loopback port. That port then becomes part of the
         // redirect_uri, which must match exactly at the code exchange.
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -228,7 +228,7 @@ public sealed class GoogleCalendarClient
 
             {
                 var url = "https://accounts.google.com/o/oauth2/v2/auth?response_type=code"
-                        + "&client_id=" + Uri.EscapeDataString(nome.id)
+                        + "&client_id=" + Uri.EscapeDataString(credenziali.id)
                         + "&redirect_uri=" + Uri.EscapeDataString(redirect)
                         + $"&scope={Uri.EscapeDataString(scopo)}"
                         + "&code_challenge_method=S256&code_challenge=" + challenge
@@ -268,11 +268,11 @@ public sealed class GoogleCalendarClient
         }
         finally { listener.Stop(); }
 
-        var json = await ChiediIntermediario(new Dictionary<string, string>
+        var json = await ChiediToken(new Dictionary<string, string>
         {
             ["code"] = redirectCode,
-            ["client_id"] = nome.id,
-            ["client_secret"] = nome.secret,
+            ["client_id"] = credenziali.id,
+            ["client_secret"] = credenziali.secret,
             ["redirect_uri"] = redirect,
             ["grant_type"] = "authorization_code",
             ["code_verifier"] = verifier,
@@ -281,13 +281,13 @@ public sealed class GoogleCalendarClient
         // A refresh token is returned only because the request asked for access_type=offline and
         // prompt=consent. Without one, the link cannot be renewed later, so authorization fails.
         var grant = (string?)json["refresh_token"] ?? throw new InvalidOperationException("Google non ha restituito una chiave di collegamento");
-        EsportaToken(grant);
-        tokenCifrato = (string)json["access_token"]!;
+        SalvaToken(grant);
+        tokenAccesso = (string)json["access_token"]!;
         tokenScadenza = DateTime.Now.AddSeconds((int)json["expires_in"]! - 60);
     }
 
     /// <summary>Invia un modulo all'endpoint dei token di Google e restituisce la risposta JSON.</summary>
-    private static async Task<JsonNode> ChiediIntermediario(Dictionary<string, string> form)
+    private static async Task<JsonNode> ChiediToken(Dictionary<string, string> form)
     {
         var risp = await client.PostAsync("https://accounts.google.com/o/oauth2/token", new FormUrlEncodedContent(form));
         var testo = await risp.Content.ReadAsStringAsync();
@@ -307,9 +307,7 @@ public sealed class GoogleCalendarClient
     private async Task<(HttpStatusCode, JsonNode?)> ApiAsync(HttpMethod metodo, string percorso, JsonNode? corpo = null)
     {
         var request = new HttpRequestMessage(metodo, Texts.PB() + percorso);
-        var requestHeader = request.Headers;
-        var accessTokenString = await TokenAsync();
-        requestHeader.Authorization = new AuthenticationHeaderValue("Bearer", accessTokenString);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await TokenAsync());
 
         if (corpo is not null)
             request.Content = new StringContent(corpo.ToJsonString(), Encoding.UTF8, "application/json");
@@ -327,18 +325,16 @@ public sealed class GoogleCalendarClient
     }
 
     /// <summary>Restituisce la lista dei calendari per le voci del dropdown nella UI.</summary>
-    public async Task<List<(string Id, bool Primario)>> GetCalendarsAsync()
+    public async Task<List<(string Nome, bool Primario)>> GetCalendarsAsync()
     {
         var risp = await ApiAsync(HttpMethod.Get, "/users/me/calendarList?minAccessRole=writer&maxResults=250", null);
         // Entries with no summary are dropped. The primary calendar comes first, then the rest in
         // case-insensitive name order.
-        var elenco =
-            (risp.Item2?["items"]?.AsArray() ?? new JsonArray())
+        return (risp.Item2?["items"]?.AsArray() ?? new JsonArray())
             .Select(x => ((string?)x?["summary"] ?? "", (bool?)x?["primary"] ?? false))
             .Where(x => x.Item1 != "")
             .OrderByDescending(x => x.Item2).ThenBy(x => x.Item1, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
-        return elenco;
     }
 
     /// <summary>
@@ -363,24 +359,24 @@ public sealed class GoogleCalendarClient
     /// Invia (o aggiorna) tutti gli eventi del periodo, poi rimuove dal calendario quelli
     /// che non esistono più, da oggi in poi.
     /// </summary>
-    public async Task<SyncResult> SyncEventsAsync(IEnumerable<CaseFile> giorno, AgendaSettings opzioni)
+    public async Task<SyncResult> SyncEventsAsync(IEnumerable<CaseFile> fascicoli, AgendaSettings opzioni)
     {
-        var nomeCal = await ResolveCalendarioAsync(opzioni.Calendario);
-        var calId = Uri.EscapeDataString(nomeCal);
+        var idCalendario = await ResolveCalendarioAsync(opzioni.Calendario);
+        var calId = Uri.EscapeDataString(idCalendario);
 
         // Registro degli eventi già inviati: id evento &#8594; data dell'evento.
         var registro = JsonStorage.Load(Texts.dH(), new Dictionary<string, string>());
 
         // Id già presenti sul calendario da oggi in poi; non servono se si sincronizzano anche le passate.
-        var idIgnorati = opzioni.SincronizzaPassate ? new() : await AsyncIdCalendari(calId);
+        var idPresenti = opzioni.SincronizzaPassate ? new() : await IdEventiPresentiAsync(calId);
 
         // Events before today are included only when sync of past events is on, or when the event
         // is already known from the registry or the calendar. Earlier events are still updated but
         // are never newly created. The fixed start date of 2000-01-01 is passed as the lower bound
         // of the expansion.
-        var metti = BookingRules.ExpandEvents(giorno, new DateTime(2000, 1, 1), opzioni)
+        var metti = BookingRules.ExpandEvents(fascicoli, new DateTime(2000, 1, 1), opzioni)
             .Where(p => opzioni.SincronizzaPassate || p.Inizio >= DateTime.Today
-                        || registro.ContainsKey(p.Id) || idIgnorati.Contains(p.Id))
+                        || registro.ContainsKey(p.Id) || idPresenti.Contains(p.Id))
             .ToList();
 
         // The duration is never below 5 minutes; a setting of 0 or -10 gives 5.
@@ -517,7 +513,7 @@ public sealed class GoogleCalendarClient
             : new JsonObject { ["useDefault"] = true };
 
     /// <summary>Id degli eventi non cancellati già presenti sul calendario da oggi in poi.</summary>
-    private async Task<HashSet<string>> AsyncIdCalendari(string calId)
+    private async Task<HashSet<string>> IdEventiPresentiAsync(string calId)
     {
         var elenco = new HashSet<string>();
         string? prossima = null;
