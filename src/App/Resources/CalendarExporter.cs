@@ -15,7 +15,7 @@ public static class CalendarExporter
     private static string Escape(string text) => text.Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,").Replace("\r\n", "\\n").Replace("\n", "\\n");
 
     /// <summary>Genera il testo iCalendar dall'elenco delle udienze (per l'ICS esportabile).</summary>
-    public static (string Ics, int N) BuildCalendar(IEnumerable<CaseFile> items, AgendaSettings settings)
+    public static (string Ics, int Count) BuildCalendar(IEnumerable<CaseFile> items, AgendaSettings settings)
     {
         List<CalendarEvent> events = BookingRules.ExpandEvents(items, DateTime.Today, settings).Where(ev => ev.Esito == Texts.E()).OrderBy(ev => ev.Inizio).ToList();
         int duration = Math.Max(5, settings.DurataMinuti);

@@ -98,9 +98,9 @@ public static class CaseDiffer
     /// Corpo (senza oggetto) del report mail delle novità: intestazione, numero di novità e, per
     /// ciascuna, la riga del fascicolo seguita dai dettagli di cambiamento.
     /// </summary>
-    public static string BuildReport(List<CourtItem> novita, int rox, IEnumerable<string> intestazione)
+    public static string BuildReport(List<CourtItem> novita, int letti, IEnumerable<string> intestazione)
     {
-        List<string> testo = [$"{Texts.Lt()}{DateTime.Now.ToString(Texts.Eh())}", $"{Texts.LU()}{rox}"];
+        List<string> testo = [$"{Texts.Lt()}{DateTime.Now.ToString(Texts.Eh())}", $"{Texts.LU()}{letti}"];
         testo.AddRange(intestazione.Select(i => Texts.pR() + i));
         testo.Add(Texts.E());
         // An empty list still yields the header plus a no-news line.
