@@ -109,9 +109,9 @@ public static class BookingRules
         foreach (CalendarEvent ev in HearingTools.ExtractEvents(items, today, settings.TitoloEvento, settings.SigleCorti))
         {
             result.Add(ev with { ConOra = ev.ConOra && settings.EventoConOrario });
-            if (settings.TerminiDeposito && !(ev.Esito != Texts.E()))
+            if (settings.TerminiDeposito && ev.Esito == Texts.E())
             {
-                if (!(ev.Tipo == Texts.hq()) || settings.TerminiSospensiva)
+                if (ev.Tipo != Texts.hq() || settings.TerminiSospensiva)
                 {
                     (string, int, string)[] deadlines = new (string, int, string)[2]
                     {
@@ -121,7 +121,7 @@ public static class BookingRules
                     foreach (var (kind, days, label) in deadlines)
                     {
                         DateTime dueDate = ShiftBackSkippingAugust(ev.Inizio, days);
-                        if (!(dueDate < today.Date))
+                        if (dueDate >= today.Date)
                         {
                             string text = $"{Texts.hT()}{kind}{Texts.bX()}{days}{Texts.ht()}{ev.Inizio.ToString(Texts.CG())}{Texts.hU()}" + Texts.hu() + ev.Descrizione;
                             result.Add(new CalendarEvent(DerivedId(ev.Id, kind), $"{Texts.hV()}{label}{Texts.hv()}{ev.Inizio.ToString(Texts.CG())}{Texts.hW()}{ev.Titolo}", dueDate, ConOra: false, Texts.E(), ev.Luogo, text, Texts.hw()));
@@ -133,7 +133,7 @@ public static class BookingRules
         return result;
     }
 
-    public static List<int> ParseNumbers(string text, bool toSlots)
+    public static List<int> ParseNumbers(string text, bool allDay)
     {
         if (text == Texts.Fe())
         {
@@ -146,7 +146,7 @@ public static class BookingRules
         IEnumerable<int> numbers = from x in text.Split(new char[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
                                    where int.TryParse(x, out var _)
                                    select int.Parse(x);
-        if (toSlots)
+        if (allDay)
         {
             numbers = from n in numbers
                       select Math.Max(1, (n + 1439) / 1440) * 1440 - 540;
