@@ -127,8 +127,6 @@ public static class HearingTools
     /// </summary>
     public static string BuildCaseId(CaseFile caseFile, System.DateTime start)
     {
-        string prefix = Resources2.Texts.hQ();
-        System.Text.Encoding encoding = System.Text.Encoding.UTF8;
         // The constructor arguments are only size hints. ToStringAndClear returns the pooled
         // buffer, so the handler must not be used after that call.
         System.Runtime.CompilerServices.DefaultInterpolatedStringHandler key = new(4, 5);
@@ -141,7 +139,7 @@ public static class HearingTools
         key.AppendFormatted(caseFile.Anno);
         key.AppendLiteral(Resources2.Texts.fL());
         key.AppendFormatted(start, Resources2.Texts.Il());
-        return prefix + System.Convert.ToHexString(SHA1.HashData(encoding.GetBytes(key.ToStringAndClear()))).ToLowerInvariant();
+        return Resources2.Texts.hQ() + System.Convert.ToHexString(SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(key.ToStringAndClear()))).ToLowerInvariant();
     }
 
     public static string ApplyTemplate(string template, System.Collections.Generic.IDictionary<string, string> values)
