@@ -48,7 +48,7 @@ public static class PdfTextExtractor
             using MemoryStream ms = new();
             // The first OID occurrence whose content yields at least one byte wins; an occurrence
             // that fails to parse or is empty falls through to the next match.
-            if (Envelope(pdfData, ref p, ms, 0) && ms.Length > 0)
+            if (ReadOctetString(pdfData, ref p, ms, 0) && ms.Length > 0)
                 return ms.ToArray();
         }
         return null;
@@ -60,7 +60,7 @@ public static class PdfTextExtractor
         return (d[pos] & 0x80) != 0 ? 1 + (d[pos] & 0x7F) : 1;
     }
 
-    private static bool Envelope(byte[] d, ref int pos, MemoryStream os, int depth)
+    private static bool ReadOctetString(byte[] d, ref int pos, MemoryStream os, int depth)
     {
         // Recursion is capped at nine levels so nested constructed strings cannot recurse without
         // bound.
@@ -99,7 +99,7 @@ public static class PdfTextExtractor
         while (pos < end)
         {
             if (indef && pos + 1 < d.Length && d[pos] == 0 && d[pos + 1] == 0) { pos += 2; return true; }
-            if (!Envelope(d, ref pos, os, depth + 1)) return false;
+            if (!ReadOctetString(d, ref pos, os, depth + 1)) return false;
         }
         return true;
     }
@@ -120,7 +120,7 @@ public static class PdfTextExtractor
         return cms[start..stop];
     }
 
-    private static (int value, int width)? Tlv(byte[] b, int at)
+    private static (int value, int width)? ReadLength(byte[] b, int at)
     {
         if (at >= b.Length) return null;
         if (b[at] < 0x80) return (b[at], 1);
@@ -140,7 +140,7 @@ public static class PdfTextExtractor
         for (int g = from - 2; g >= Math.Max(0, from - 6); g--)
         {
             if (cms[g] != 0x04) continue;
-            (int len, int width)? h = Tlv(cms, g + 1);
+            (int len, int width)? h = ReadLength(cms, g + 1);
             if (h == null || g + 1 + h.Value.width != from) continue;
 
             using MemoryStream ms = new();
@@ -148,7 +148,7 @@ public static class PdfTextExtractor
             // stops the join at the chunks read so far.
             for (int c = g; c < cms.Length && cms[c] == 0x04; )
             {
-                (int len, int width)? h2 = Tlv(cms, c + 1);
+                (int len, int width)? h2 = ReadLength(cms, c + 1);
                 if (h2 == null || c + 1 + h2.Value.width + h2.Value.len > cms.Length) break;
                 ms.Write(cms, c + 1 + h2.Value.width, h2.Value.len);
                 c += 1 + h2.Value.width + h2.Value.len;
@@ -206,7 +206,7 @@ public static class PdfTextExtractor
         foreach (Match block in Regex.Matches(content, Texts.kp(), RegexOptions.Singleline))
         {
             foreach (Match m in Regex.Matches(block.Groups[1].Value, Texts.kQ()))
-                map[m.Groups[1].Value.ToUpperInvariant()] = Hex(m.Groups[2].Value);
+                map[m.Groups[1].Value.ToUpperInvariant()] = HexToText(m.Groups[2].Value);
         }
         foreach (Match run in Regex.Matches(content, Texts.kq(), RegexOptions.Singleline))
         {
@@ -225,7 +225,7 @@ public static class PdfTextExtractor
         return map;
     }
 
-    private static string Hex(string hex)
+    private static string HexToText(string hex)
     {
         StringBuilder sb = new();
         // Groups of four hex digits each become one UTF-16 unit; a trailing group of fewer than
