@@ -9,26 +9,26 @@ namespace App.Resources
         /// <summary>
         /// Sceglie la prima etichetta di parte utilizzabile tra Proponente, Resistente e le voci di Parti, in quest'ordine.
         /// </summary>
-        public static string? FirstPartyName(CaseFile r)
+        public static string? FirstPartyName(CaseFile caseFile)
         {
             // Proponente and Resistente are tried before the Parti entries, and blank or filtered
             // labels are skipped, so null means no usable label anywhere.
-            return new[] { r.Proponente, r.Resistente }
-                .Concat(r.Parti.Split(Texts.Iq(), StringSplitOptions.None))
+            return new[] { caseFile.Proponente, caseFile.Resistente }
+                .Concat(caseFile.Parti.Split(Texts.Iq(), StringSplitOptions.None))
                 .FirstOrDefault(s => !string.IsNullOrWhiteSpace(s) && !FilteredPartyPattern.IsMatch(s));
         }
 
         /// <summary>
         /// Cerca tra i candidati quello corrispondente alla parte e all'agenda del record.
         /// </summary>
-        public static SearchCriteria FindBestMatch(CaseFile r, IReadOnlyList<string> allAgendas, string? agenda, bool hasRawAgenda)
+        public static SearchCriteria FindBestMatch(CaseFile caseFile, IReadOnlyList<string> folderNames, string? agenda, bool hasRawAgenda)
         {
-            string? party = FirstPartyName(r);
+            string? party = FirstPartyName(caseFile);
             // Without a raw agenda the passed value is ignored and replaced with the fixed
             // default.
             agenda = hasRawAgenda ? agenda ?? Texts.E() : Texts.E();
 
-            if (allAgendas.Count == 0)
+            if (folderNames.Count == 0)
                 return new SearchCriteria(null, new List<string>(), agenda);
 
             if (agenda.Length >= 3)
@@ -36,7 +36,7 @@ namespace App.Resources
                 // The last three characters of the agenda serve as the year key for candidate
                 // selection.
                 string year = agenda[^3..];
-                List<string> candidates = allAgendas.Where(n => Regex.IsMatch(n, Texts.BT() + year + Texts.pf())).ToList();
+                List<string> candidates = folderNames.Where(n => Regex.IsMatch(n, Texts.BT() + year + Texts.pf())).ToList();
 
                 if (party != null)
                 {
@@ -76,7 +76,7 @@ namespace App.Resources
             if (partyTokens.Count == 0)
                 return new SearchCriteria(null, new List<string>(), agenda);
 
-            var corteBreveTokens = Regex.Replace(r.CorteBreve, Texts.kK(), Texts.E())
+            var corteBreveTokens = Regex.Replace(caseFile.CorteBreve, Texts.kK(), Texts.E())
                 .ToUpperInvariant()
                 .Split(' ', StringSplitOptions.RemoveEmptyEntries)
                 .Where(t => t.Length >= 4)
@@ -85,11 +85,11 @@ namespace App.Resources
             // with a fixed fallback when none exists.
             string knownWord = corteBreveTokens.Count > 0 ? corteBreveTokens[0] : Texts.kk();
 
-            Regex romanPattern = new(r.Registro == Texts.kL() ? Texts.kM() : Texts.kl());
+            Regex romanPattern = new(caseFile.Registro == Texts.kL() ? Texts.kM() : Texts.kl());
 
-            var matchesParties = allAgendas.Where(n => AllTokensIn(partyTokens, n.ToUpperInvariant())).ToList();
+            var matchesParties = folderNames.Where(n => AllTokensIn(partyTokens, n.ToUpperInvariant())).ToList();
             // Names already in the full-match list are excluded so no candidate is listed twice.
-            var matchesAny = allAgendas.Where(n => n.ToUpperInvariant().Contains(partyTokens[0]) && !matchesParties.Contains(n)).ToList();
+            var matchesAny = folderNames.Where(n => n.ToUpperInvariant().Contains(partyTokens[0]) && !matchesParties.Contains(n)).ToList();
 
             string? exact = null;
             // An exact pick needs two party tokens; a single token only yields ordered
