@@ -65,7 +65,7 @@ public sealed class CaseFile {
     /// </summary>
     [JsonIgnore] public string Chiave => $"{Corte}{Resources.Labels.hX()}{Registro}{Resources.Labels.hX()}{Numero}{Resources.Labels.kD()}{Anno}";
     [JsonIgnore] public string Rg => $"{Registro}{Resources.Labels.x()}{Numero}{Resources.Labels.kD()}{Anno}";
-    [JsonIgnore] public string CorteBreve => DateParser.a(Corte);
+    [JsonIgnore] public string CorteBreve => DateParser.CorteBreve(Corte);
 
     /// <summary>
     /// Group numbers 1 to 5 follow the pattern from Labels.NZ(), so reordering its groups would

@@ -32,7 +32,7 @@ public static class DateParser
     /// preposizione ("Corte di giustizia tributaria di primo grado di Firenze" dà "CGT I Firenze").
     /// Un nome che non ha sigla resta com'è.
     /// </summary>
-    public static string a(string corte)
+    public static string CorteBreve(string corte)
     {
         string nome = Regex.Replace(corte ?? "", @"\s+", " ").Trim();
         foreach (var (modello, sigla) in Sigle)
