@@ -150,7 +150,7 @@ public class GoogleCalendarTests : IDisposable
             Assert.Equal(4, events.Select(e => e.Id).Distinct().Count());
             // The synced key the hearings view looks up is the id the hearing is sent under.
             var hearing = timed.Attivita().Single();
-            Assert.Equal(events[0].Id, HearingTools.BuildCaseId(hearing.Fascicolo, hearing.Data));
+            Assert.Equal(events[0].Id, HearingTools.BuildEventId(hearing.Fascicolo, hearing.Data));
 
             settings.EventoConOrario = settings.TerminiDeposito = false;
             Assert.Equal(new[] { false, false }, BookingRules.ExpandEvents(new[] { timed, decided }, new DateTime(2000, 1, 1), settings).Select(e => e.ConOra));

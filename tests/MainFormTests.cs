@@ -198,7 +198,7 @@ public class MainFormTests : IDisposable
             OnDialog(dialog => dialog.AcceptButton.PerformClick());
             // The chosen folder is then shown by a program named in a hidden string, which does not start here.
             Record.Exception(() => Ui.Find<GlyphButton>(form, Texts.CA()).PerformClick());
-            Assert.Equal(folder, JsonStorage.LoadSecondaryMap()[Firenze.Chiave]);
+            Assert.Equal(folder, JsonStorage.LoadCaseFolders()[Firenze.Chiave]);
         });
     }
 
@@ -211,7 +211,7 @@ public class MainFormTests : IDisposable
         var settings = new AgendaSettings { CartellaPratiche = practices, Sottocartella = "Atti" };
         WithWindow(form =>
         {
-            JsonStorage.SaveSecondaryMap(new Dictionary<string, string> { [Firenze.Chiave] = folder });
+            JsonStorage.SaveCaseFolders(new Dictionary<string, string> { [Firenze.Chiave] = folder });
             var dialogs = new List<string>();
             using var closer = new System.Windows.Forms.Timer { Interval = 50 };
             closer.Tick += (_, _) => { foreach (var d in Application.OpenForms.Cast<Form>().Where(d => d.Visible && d.Modal).ToList()) { dialogs.Add(d.Text); d.Close(); } };

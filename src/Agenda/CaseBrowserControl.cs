@@ -166,7 +166,7 @@ public sealed class CaseBrowserControl : UserControl {
   public void RefreshFilter() {
     // Only entries whose folder still exists on disk count. A key whose folder is gone gets the
     // folder button again.
-    conCartella = JsonStorage.LoadSecondaryMap().Where(kv => Directory.Exists(kv.Value)).Select(kv => kv.Key).ToHashSet();
+    conCartella = JsonStorage.LoadCaseFolders().Where(kv => Directory.Exists(kv.Value)).Select(kv => kv.Key).ToHashSet();
     griglia.Invalidate();
   }
 
@@ -385,7 +385,7 @@ public sealed class CaseBrowserControl : UserControl {
   private void SegnaLetti(IEnumerable<CaseFile> fascicoliDaLeggere, bool timbraAggiornamento = false) {
     string adesso = DateTime.Now.ToString(Texts.EW());
     foreach (CaseFile fa in fascicoliDaLeggere) novitaViste[fa.Chiave] = adesso;
-    JsonStorage.SaveNestedMap(novitaViste);
+    JsonStorage.SaveStringMap(novitaViste);
     // si aggiorna la tabella in place
     foreach (DataRow r in tabella.Rows) {
       // Only rows whose state changed are written, which avoids extra change notifications.

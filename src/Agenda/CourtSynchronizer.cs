@@ -137,7 +137,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
             .Where(d => d <= DateTime.Today)
             .ToList()
             ;
-        if (DateParser.A(practice.Depositato) is { } deposited)
+        if (DateParser.ParseDay(practice.Depositato) is { } deposited)
         {
             dates.Add(deposited);
         }
@@ -153,7 +153,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
         {
             // Documents with unparseable dates are skipped, and so are those dated on or before
             // the cut-off.
-            if (DateParser.A(document.Data) is not { } documentDate || documentDate <= latest)
+            if (DateParser.ParseDay(document.Data) is not { } documentDate || documentDate <= latest)
             {
                 continue;
             }
@@ -194,7 +194,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
         var added = 0;
         foreach (var document in documents)
         {
-            if (DateParser.A(document.Data) is not { } documentDate || documentDate < since)
+            if (DateParser.ParseDay(document.Data) is not { } documentDate || documentDate < since)
             {
                 continue;
             }
@@ -326,7 +326,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
         {
             courts = await client.SearchAll(
                 new Progress<string>(message => progress.Report(new DownloadProgress(0, 0, message))), token);
-            JsonStorage.SaveEntries(courts);
+            JsonStorage.SaveRecords(courts);
         }
 
         var courtIndex = JsonStorage.LoadCourtIndex();
@@ -594,7 +594,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
         }
 
         var dates = practice.Eventi.Select(
-            e => e.Giorno).Append(DateParser.A(practice.Depositato)).OfType<DateTime>()
+            e => e.Giorno).Append(DateParser.ParseDay(practice.Depositato)).OfType<DateTime>()
             .ToList()
             ;
         if (dates.Count == 0 || dates.Any(
@@ -715,7 +715,7 @@ public sealed class CourtSynchronizer(WebSessionManager browser)
 
         var courts = await client.SearchAll(
             new Progress<string>(message => progress.Report(new DownloadProgress(0, 0, message))), token);
-        JsonStorage.SaveEntries(courts);
+        JsonStorage.SaveRecords(courts);
         return courts;
     }
 }

@@ -370,7 +370,7 @@ public sealed class DeadlineSyncPanel : UserControl
         {
             // Cell order must match the column order above: name, computed default abbreviation,
             // saved custom abbreviation.
-            grid.Rows.Add(court, HearingTools.ResolvePersonName(court, null), settings.SigleCorti.GetValueOrDefault(court) ?? Texts.E());
+            grid.Rows.Add(court, HearingTools.ResolveCourtAbbreviation(court, null), settings.SigleCorti.GetValueOrDefault(court) ?? Texts.E());
         }
 
         Label hint = new Label

@@ -97,7 +97,7 @@ public sealed class DocumentService(WebSessionManager browser) : AcceptanceGate(
         string nome = nomePortale;
         if (modoNome != Texts.FB())
         {
-            string data = DateParser.A(documento.Data)?.ToString("yyyy-MM-dd") ?? documento.Data;
+            string data = DateParser.ParseDay(documento.Data)?.ToString("yyyy-MM-dd") ?? documento.Data;
             nome = data + " " + documento.Tipo + (modoNome == Texts.FC() ? "" : " - " + documento.Parte) + Path.GetExtension(nomePortale);
         }
         foreach (char c in Path.GetInvalidFileNameChars()) nome = nome.Replace(c, '_');

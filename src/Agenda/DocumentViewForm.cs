@@ -109,7 +109,7 @@ namespace Agenda
             // PdfPerStampa returns the path unchanged for .pdf files, a temporary copy of an
             // embedded PDF otherwise, or null when the file contains no PDF.
             string filePdf = PdfPerStampa(file);
-            string[] estensioniImmagine = Strings.Values ??= new[] { ".png", ".jpg", ".jpeg", ".gif", ".webp" };
+            string[] estensioniImmagine = Strings.ImageExtensions ??= new[] { ".png", ".jpg", ".jpeg", ".gif", ".webp" };
             bool renderizzaImmagine = estensioniImmagine.Contains(Path.GetExtension(file).ToLowerInvariant());
             _filePdfDaStampare = filePdf;
             if (filePdf != null || renderizzaImmagine)

@@ -118,7 +118,7 @@ public static class FolderPicker
     public static string? FindSavedFolder(CaseFile pratica)
     {
         // A saved folder that no longer exists yields null; the stored map is left unchanged.
-        return JsonStorage.LoadSecondaryMap().TryGetValue(pratica.Chiave, out string? cartella) && Directory.Exists(cartella) ? cartella : null;
+        return JsonStorage.LoadCaseFolders().TryGetValue(pratica.Chiave, out string? cartella) && Directory.Exists(cartella) ? cartella : null;
     }
 
     /// <summary>Sottocartella delle pratiche sotto <paramref name="cartellaBase"/>.</summary>
@@ -142,7 +142,7 @@ public static class FolderPicker
             return null;
         }
 
-        Dictionary<string, string> salvate = JsonStorage.LoadSecondaryMap();
+        Dictionary<string, string> salvate = JsonStorage.LoadCaseFolders();
         string filtro = Resources2.Texts.E();
         // OfType drops any null names returned by GetFileName.
         var cartelleEsistenti = Directory.GetDirectories(base_).Select(Path.GetFileName).OfType<string>().ToList();
@@ -173,7 +173,7 @@ public static class FolderPicker
 
         // The choice is stored under the case key, replacing any earlier one.
         salvate[pratica.Chiave] = cartella;
-        JsonStorage.SaveSecondaryMap(salvate);
+        JsonStorage.SaveCaseFolders(salvate);
         return cartella;
     }
 

@@ -141,7 +141,7 @@ public sealed class ScheduleView : UserControl
 			CaseFile fascicolo = item.Fascicolo;
 			// A hearing counts as synced when the key built from its file and date is in the
 			// stored map.
-			string status = (synced.ContainsKey(HearingTools.BuildCaseId(fascicolo, item.Data)) ? Resources2.Texts.dh() : Resources2.Texts.E());
+			string status = (synced.ContainsKey(HearingTools.BuildEventId(fascicolo, item.Data)) ? Resources2.Texts.dh() : Resources2.Texts.E());
 			string time = item.ConOra ? item.Data.ToString(Resources2.Texts.di()) : Resources2.Texts.E();
 			// Values must follow the column order in columnNames; a change there needs the same
 			// change here and in the width array.

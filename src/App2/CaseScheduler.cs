@@ -52,7 +52,7 @@ public static class CaseScheduler
                 continue;
             }
 
-            DateTime? ab = DateParser.A(aa.Groups[1].Value);
+            DateTime? ab = DateParser.ParseDay(aa.Groups[1].Value);
             if (!ab.HasValue)
             {
                 continue;

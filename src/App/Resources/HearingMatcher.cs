@@ -95,7 +95,7 @@ public static class HearingMatcher
         List<(Agenda.Document Entry, double Distance)> candidates = documents
             .Select((Agenda.Document p) =>
             {
-                DateTime? date = DateParser.A(p.Data);
+                DateTime? date = DateParser.ParseDay(p.Data);
                 return (Entry: p, Distance: date.HasValue ? Math.Abs((date.GetValueOrDefault() - target).TotalDays) : double.MaxValue);
             })
             .Where((c) => c.Distance <= 90d && System.Text.RegularExpressions.Regex.IsMatch(c.Entry.Tipo, Resources2.Texts.pF()))

@@ -36,7 +36,7 @@ public static class HearingTools
         [Resources2.Texts.kA()] = Resources2.Texts.ka()
     };
 
-    public static string ResolvePersonName(string name, System.Collections.Generic.IReadOnlyDictionary<string, string> personali = null)
+    public static string ResolveCourtAbbreviation(string name, System.Collections.Generic.IReadOnlyDictionary<string, string> personali = null)
     {
         string custom;
         // A non-empty personal override wins over every pattern. One whose trimmed text equals E()
@@ -81,7 +81,7 @@ public static class HearingTools
             // Longer keys are replaced first, so a shorter key inside a longer one cannot split
             // it. Each pass runs over earlier expansions too, so an expansion that contains
             // another key is expanded again. Keys under 4 characters are applied only by
-            // ResolvePersonName.
+            // ResolveCourtAbbreviation.
             foreach (string key in AbbreviationMap.Keys.OrderByDescending((string x) => x.Length))
             {
                 if (key.Length >= 4)
@@ -125,7 +125,7 @@ public static class HearingTools
     /// field order or the date format changes every id. SHA-1 gives 20 bytes, which is 40 lowercase
     /// hex characters after the prefix.
     /// </summary>
-    public static string BuildCaseId(CaseFile caseFile, System.DateTime start)
+    public static string BuildEventId(CaseFile caseFile, System.DateTime start)
     {
         // The constructor arguments are only size hints. ToStringAndClear returns the pooled
         // buffer, so the handler must not be used after that call.
@@ -179,7 +179,7 @@ public static class HearingTools
                 // A parsed date carries no time of day when it is compared with from. If from is
                 // 10:00 on a given day, a hearing that same day at 11:00 compares as midnight,
                 // which is earlier than from, so it is skipped.
-                DateTime? parsed = DateParser.A(match.Groups[1].Value);
+                DateTime? parsed = DateParser.ParseDay(match.Groups[1].Value);
                 if (!parsed.HasValue || parsed.GetValueOrDefault() < from)
                 {
                     continue;
@@ -214,13 +214,13 @@ public static class HearingTools
                 string title = ApplyTemplate(template, new Dictionary<string, string>
                 {
                     [Resources2.Texts.Im()] = time,
-                    [Resources2.Texts.IR()] = ResolvePersonName(caseFile.Corte, sigle), [Resources2.Texts.Ir()] = section, [Resources2.Texts.IS()] = NormalizeText(applicant),
+                    [Resources2.Texts.IR()] = ResolveCourtAbbreviation(caseFile.Corte, sigle), [Resources2.Texts.Ir()] = section, [Resources2.Texts.IS()] = NormalizeText(applicant),
                     [Resources2.Texts.Is()] = NormalizeText(respondent), [Resources2.Texts.IT()] = ClassifyKind(kind), [Resources2.Texts.It()] = caseFile.Rg, [Resources2.Texts.IU()] = kind,
                     [Resources2.Texts.Iu()] = caseFile.Corte
                 });
                 // Nothing here removes duplicates. Two entries with the same case and start get
                 // the same id.
-                string id = BuildCaseId(caseFile, start);
+                string id = BuildEventId(caseFile, start);
                 string description = caseFile.Corte + Resources2.Texts.cL() + caseFile.Rg + Resources2.Texts.IV() + section + Resources2.Texts.cL() + caseFile.Parti + Resources2.Texts.Iv() + kind
                     + ((outcome != Resources2.Texts.E()) ? (Resources2.Texts.IW() + outcome) : Resources2.Texts.E()) + Resources2.Texts.Iw();
                 events.Add(new CalendarEvent(id, title, start, hasTime, outcome, caseFile.Corte, description, ClassifyKind(kind)));

@@ -45,11 +45,7 @@ public static class JsonStorage
         Save(Texts.Lb(), entries);
     }
     public static List<CaseSummary> LoadRecords() => Load(Texts.Lc(), new List<CaseSummary>());
-    /// <summary>
-    /// This overload saves the N list to a file separate from the M entries, despite the shared
-    /// name.
-    /// </summary>
-    public static void SaveEntries(List<CaseSummary> records) => Save(Texts.Lc(), records);
+    public static void SaveRecords(List<CaseSummary> records) => Save(Texts.Lc(), records);
     public static CourtIndexState LoadCourtIndex() => Load(Texts.LD(), new CourtIndexState());
     public static void SaveCourtIndex(CourtIndexState state) => Save(Texts.LD(), state);
     /// <summary>
@@ -64,13 +60,9 @@ public static class JsonStorage
         public string UltimaCompleta { get; set; } = Texts.E();
     }
     public static Dictionary<string, string> LoadStringMap() => Load(Texts.Ld(), new Dictionary<string, string>());
-    /// <summary>
-    /// Despite its name, this overload saves the flat string map; the nested map is saved by the
-    /// other overload.
-    /// </summary>
-    public static void SaveNestedMap(Dictionary<string, string> map) => Save(Texts.Ld(), map);
-    public static Dictionary<string, string> LoadSecondaryMap() => Load(Texts.LE(), new Dictionary<string, string>());
-    public static void SaveSecondaryMap(Dictionary<string, string> map) => Save(Texts.LE(), map);
+    public static void SaveStringMap(Dictionary<string, string> map) => Save(Texts.Ld(), map);
+    public static Dictionary<string, string> LoadCaseFolders() => Load(Texts.LE(), new Dictionary<string, string>());
+    public static void SaveCaseFolders(Dictionary<string, string> map) => Save(Texts.LE(), map);
     public static Dictionary<string, string> LoadTertiaryMap() => Load(Texts.Le(), new Dictionary<string, string>());
     public static void SaveTertiaryMap(Dictionary<string, string> map) => Save(Texts.Le(), map);
     public static Dictionary<string, Dictionary<string, string>> LoadNestedMap() => Load(Texts.LF(), new Dictionary<string, Dictionary<string, string>>());

@@ -5,6 +5,6 @@ namespace App.Resources
         /// <summary>
         /// Shared by all users; stays null until assigned, so reads before then fail.
         /// </summary>
-        internal static string[] Values;
+        internal static string[] ImageExtensions;
     }
 }

@@ -13,11 +13,11 @@ public sealed class CaseEvent {
     public string PrimaVista { get => _primaVista; set => _primaVista = value; }
 
     /// <summary>
-    /// Recomputed from Data on each read and not serialized. It is null when DateParser.A
+    /// Recomputed from Data on each read and not serialized. It is null when DateParser.ParseDay
     /// returns no value.
     /// </summary>
     [JsonIgnore]
-    public System.Nullable<System.DateTime> Giorno => DateParser.A(Data);
+    public System.Nullable<System.DateTime> Giorno => DateParser.ParseDay(Data);
     /// <summary>
     /// Entries with the same Data and Descrizione share a key.
     /// </summary>
@@ -79,7 +79,7 @@ public sealed class CaseFile {
             if (!corrispondenza.Success) {
                 continue;
             }
-            System.Nullable<System.DateTime> giorno = DateParser.A(corrispondenza.Groups[1].Value);
+            System.Nullable<System.DateTime> giorno = DateParser.ParseDay(corrispondenza.Groups[1].Value);
             if (!giorno.HasValue) {
                 continue;
             }

@@ -14,7 +14,7 @@ public static class DateParser
     /// Il giorno di un testo data: gg/mm/aaaa come lo scrive il portale, altrimenti una data nel
     /// formato locale; null se vuoto o non valido.
     /// </summary>
-    public static DateTime? A(string testo) =>
+    public static DateTime? ParseDay(string testo) =>
         DateTime.TryParseExact(testo?.Trim(), Formati, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime giorno)
         || DateTime.TryParse(testo?.Trim(), CultureInfo.CurrentCulture, DateTimeStyles.None, out giorno)
             ? giorno.Date : null;
