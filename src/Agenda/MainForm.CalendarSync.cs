@@ -53,12 +53,12 @@ namespace Agenda
 
 		private async Task<SyncResult> SyncCalendarAsync(bool showMessages)
 		{
-			SyncResult e;
+			SyncResult risultato;
 			// IsPendingRefresh guards against overlapping syncs; a second call returns null
 			// instead of waiting.
 			if (this.IsPendingRefresh)
 			{
-				e = null;
+				risultato = null;
 			}
 			else if (!GoogleCalendarClient.Collegato)
 			{
@@ -66,7 +66,7 @@ namespace Agenda
 				{
 					MessageBox.Show(this, Texts.mY(), base.Text);
 				}
-				e = null;
+				risultato = null;
 			}
 			else
 			{
@@ -76,13 +76,13 @@ namespace Agenda
 				{
 					// Passes a snapshot list of the current dossiers so later changes to the view
 					// do not affect this sync.
-					SyncResult e2 = await this.SyncService.SyncEventsAsync(this.DocumentsView.Fascicoli.ToList(), AgendaSettings.Load());
-					this.StatusLabel.Text = Texts.mZ() + ((e2 != null) ? e2.ToString() : null);
+					SyncResult esito = await this.SyncService.SyncEventsAsync(this.CaseBrowser.Fascicoli.ToList(), AgendaSettings.Load());
+					this.StatusLabel.Text = Texts.mZ() + ((esito != null) ? esito.ToString() : null);
 					if (showMessages)
 					{
-						MessageBox.Show(this, Texts.mZ() + ((e2 != null) ? e2.ToString() : null), base.Text);
+						MessageBox.Show(this, Texts.mZ() + ((esito != null) ? esito.ToString() : null), base.Text);
 					}
-					e = e2;
+					risultato = esito;
 				}
 				catch (Exception ex)
 				{
@@ -104,7 +104,7 @@ namespace Agenda
 					this.RecordsView.Refresh();
 				}
 			}
-			return e;
+			return risultato;
 		}
 
 		private async Task RefreshSaveButtonTooltipAsync()

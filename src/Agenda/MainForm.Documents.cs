@@ -15,7 +15,7 @@ namespace Agenda
         // -------------------- Download (in corso) + caricamento lista --------------------
         private async Task ShowCaseDocumentsAsync(CaseEvent? filter, bool useDialog)
         {
-            var fascicolo = DocumentsView.GetSelectedCase();
+            var fascicolo = CaseBrowser.GetSelectedCase();
             // A non-null LoadCancellation means a load is already running, so a second call
             // returns here instead of starting a parallel one.
             if (fascicolo == null || LoadCancellation != null || !await VerifyAsync())
@@ -53,18 +53,18 @@ namespace Agenda
 
                 MainTabs.SelectedTab = HomeTab;
 
-                List<Document> tracce;
+                List<Document> documenti;
                 // The cached list is reused for 10 minutes from when it was fetched. For example,
                 // a list fetched at 10:00 is reused until 10:10 and fetched again from then on.
                 if (PageCacheByKey.TryGetValue(fascicolo.Chiave, out var cache) && DateTime.Now - cache.Item1 < TimeSpan.FromMinutes(10))
                 {
-                    tracce = cache.Item2;
+                    documenti = cache.Item2;
                 }
                 else
                 {
                     StatusLabel.Text = Resources2.Texts.mb();
-                    tracce = await servizio.GetDocumentsAsync();
-                    PageCacheByKey[fascicolo.Chiave] = (DateTime.Now, tracce);
+                    documenti = await servizio.GetDocumentsAsync();
+                    PageCacheByKey[fascicolo.Chiave] = (DateTime.Now, documenti);
                 }
 
                 string nomeProvincia = Resources2.Texts.E();
@@ -82,32 +82,32 @@ namespace Agenda
                     return;
                 }
 
-                StatusLabel.Text = $"{tracce.Count}{Resources2.Texts.mc()}{fascicolo.Rg}{Resources2.Texts.Cj()}";
+                StatusLabel.Text = $"{documenti.Count}{Resources2.Texts.mc()}{fascicolo.Rg}{Resources2.Texts.Cj()}";
                 if (useDialog)
                 {
                     var percorsiSalvati = JsonStorage.LoadNestedMap().GetValueOrDefault(fascicolo.Chiave) ?? new Dictionary<string, string>();
                     // This counts the case's documents that already have a saved path recorded.
                     // When all do, the method shows a message and returns without downloading.
-                    int giaPresenti = tracce.Count(o => percorsiSalvati.ContainsKey(o.Id));
-                    if (giaPresenti == tracce.Count)
+                    int giaPresenti = documenti.Count(o => percorsiSalvati.ContainsKey(o.Id));
+                    if (giaPresenti == documenti.Count)
                     {
-                        MessageBox.Show(this, $"{Resources2.Texts.mD()}{tracce.Count}{Resources2.Texts.md()}{fascicolo.Rg}{Resources2.Texts.mE()}",
+                        MessageBox.Show(this, $"{Resources2.Texts.mD()}{documenti.Count}{Resources2.Texts.md()}{fascicolo.Rg}{Resources2.Texts.mE()}",
                             Text);
                         return;
                     }
-                    var esito = MessageBox.Show(this, $"{Resources2.Texts.me()}{fascicolo.Rg}{Resources2.Texts.Dx()}{giaPresenti}{Resources2.Texts.mF()}{tracce.Count}{Resources2.Texts.mf()}{cartellaPratica}{Resources2.Texts.mG()}",
+                    var esito = MessageBox.Show(this, $"{Resources2.Texts.me()}{fascicolo.Rg}{Resources2.Texts.Dx()}{giaPresenti}{Resources2.Texts.mF()}{documenti.Count}{Resources2.Texts.mf()}{cartellaPratica}{Resources2.Texts.mG()}",
                         Resources2.Texts.Eb(), MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                     if (esito != DialogResult.Yes) return;
                     // cartellaPratica is non-null here because the null case with useDialog
                     // returned above.
-                    await DownloadDocumentsAsync(servizio, fascicolo, tracce, cartellaPratica!, impostazioni, () => ReconnectAsync(servizio, corte));
+                    await DownloadDocumentsAsync(servizio, fascicolo, documenti, cartellaPratica!, impostazioni, () => ReconnectAsync(servizio, corte));
                     return;
                 }
 
                 bool filtrato = false;
                 if (filter != null)
                 {
-                    var selezionati = HearingMatcher.FindMatchingEntries(tracce, filter);
+                    var selezionati = HearingMatcher.FindMatchingEntries(documenti, filter);
                     // A filter that matches nothing falls through and shows the full list
                     // unfiltered.
                     if (selezionati != null && selezionati.Count > 0)
@@ -124,14 +124,14 @@ namespace Agenda
                                 () => ReconnectAsync(servizio, corte), percorso => RecordSavedDocument(fascicolo, percorso));
                             return;
                         }
-                        tracce = selezionati;
+                        documenti = selezionati;
                         filtrato = true;
                     }
                 }
 
                 // The filter goes to exactly one of the two parameters. When it was applied, it is
                 // passed as the applied filter, otherwise as the initial filter.
-                using (var finestra = new DocumentsForm(servizio, fascicolo, tracce, cartellaPratica, nomeProvincia, impostazioni, filtrato ? null : filter,
+                using (var finestra = new DocumentsForm(servizio, fascicolo, documenti, cartellaPratica, nomeProvincia, impostazioni, filtrato ? null : filter,
                     () => ReconnectAsync(servizio, corte), (owner, chiedi) => ChooseDownloadFolder(owner, chiedi, fascicolo, impostazioni), filtrato ? filter : null))
                 {
                     finestra.ShowDialog(this);
@@ -165,7 +165,7 @@ namespace Agenda
             return false;
         }
 
-        private async Task DownloadDocumentsAsync(DocumentService servizio, CaseFile fascicolo, List<Document> tracce, string cartellaRadice, AgendaSettings impostazioni, Func<Task> riconnetti)
+        private async Task DownloadDocumentsAsync(DocumentService servizio, CaseFile fascicolo, List<Document> documenti, string cartellaRadice, AgendaSettings impostazioni, Func<Task> riconnetti)
         {
             // The subfolder name is trimmed, and a blank or whitespace-only value means files go
             // straight into the root folder.
@@ -179,17 +179,17 @@ namespace Agenda
             ProgressIndicator.Visible = true;
             ProgressIndicator.Style = ProgressBarStyle.Marquee;
 
-            foreach (var traccia in tracce)
+            foreach (var documento in documenti)
             {
                 // A recorded path is reused only while its file still exists. A stale entry is
                 // downloaded again and overwritten.
-                if (percorsi.TryGetValue(traccia.Id, out var esistente) && File.Exists(esistente))
+                if (percorsi.TryGetValue(documento.Id, out var esistente) && File.Exists(esistente))
                 {
                     salvati.Add(esistente);
                     continue;
                 }
 
-                StatusLabel.Text = $"{Resources2.Texts.mj()}{traccia.Tipo}{Resources2.Texts.bX()}{traccia.Data}{Resources2.Texts.mK()}";
+                StatusLabel.Text = $"{Resources2.Texts.mj()}{documento.Tipo}{Resources2.Texts.bX()}{documento.Data}{Resources2.Texts.mK()}";
                 try
                 {
                     // Access is re-checked before every document, so a session that expires during
@@ -202,15 +202,15 @@ namespace Agenda
                     // to the outer catch and is recorded as an error for this document only.
                     try
                     {
-                        risultato = await servizio.DownloadAsync(traccia, cartella, impostazioni.ModoNome);
+                        risultato = await servizio.DownloadAsync(documento, cartella, impostazioni.ModoNome);
                     }
                     catch
                     {
                         await riconnetti();
-                        risultato = await servizio.DownloadAsync(traccia, cartella, impostazioni.ModoNome);
+                        risultato = await servizio.DownloadAsync(documento, cartella, impostazioni.ModoNome);
                     }
 
-                    percorsi[traccia.Id] = risultato.Percorso;
+                    percorsi[documento.Id] = risultato.Percorso;
                     // The map is saved after each success, so the documents already downloaded
                     // stay recorded even if a later one fails or the app closes.
                     JsonStorage.SaveNestedMap(percorsiPerFascicolo);
@@ -221,7 +221,7 @@ namespace Agenda
                     ErrorReporter.ReportException(Resources2.Texts.fd(), ex, false);
                     // Only the first line of the exception message is kept, which keeps the error
                     // summary short.
-                    errori.Add($"{traccia.Tipo}{Resources2.Texts.bX()}{traccia.Data}{Resources2.Texts.cf()}{ex.Message.Split('\n')[0]}");
+                    errori.Add($"{documento.Tipo}{Resources2.Texts.bX()}{documento.Data}{Resources2.Texts.cf()}{ex.Message.Split('\n')[0]}");
                 }
             }
 

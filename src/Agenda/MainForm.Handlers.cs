@@ -215,7 +215,7 @@ namespace Agenda {
             internal string ChooseFolder(IWin32Window owner, bool forceChoice)
             {
                 string path = FolderPicker.ChooseClientFolder(owner, this.Fascicolo, this.Context, true, forceChoice);
-                this.Owner.DocumentsView.RefreshFilter();
+                this.Owner.CaseBrowser.RefreshFilter();
                 return path;
             }
 
@@ -460,7 +460,7 @@ namespace Agenda {
             }
             // With no stored cases and no specific target, a full refresh asks for confirmation
             // first; cancelling the prompt leaves everything untouched.
-            if (!this.DocumentsView.Fascicoli.Any() && target == null && MessageBox.Show(this, Resources2.Texts.lV(), Resources2.Texts.lv(), MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK)
+            if (!this.CaseBrowser.Fascicoli.Any() && target == null && MessageBox.Show(this, Resources2.Texts.lV(), Resources2.Texts.lv(), MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK)
             {
                 return;
             }

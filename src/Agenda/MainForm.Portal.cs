@@ -39,7 +39,7 @@ namespace Agenda
                 // The view is refreshed before SelectCase, so the synced case is already in the
                 // list when it is selected by Chiave.
                 this.RefreshView();
-                this.DocumentsView.SelectCase(caseFile.Chiave);
+                this.CaseBrowser.SelectCase(caseFile.Chiave);
 
                 this.StatusLabel.Text = caseFile.Rg + Texts.ly();
                 string path = await this.BuildStatusTextAsync();
@@ -167,7 +167,7 @@ namespace Agenda
                 }
             }
 
-            CaseFile selected = this.DocumentsView.GetSelectedCase();
+            CaseFile selected = this.CaseBrowser.GetSelectedCase();
             if (selected != null)
             {
                 string path = Path.GetTempPath();

@@ -33,7 +33,7 @@ public sealed partial class MainForm : Form
     private readonly System.Windows.Forms.Timer MessageTimer = new() { Interval = 3000 };
     private readonly LoadingBarHost ProgressIndicator = new() { Visible = false, Width = 260 };
     private readonly ToolStripStatusLabel FooterLabel = new() { Font = Theme.CreateFallbackFont(9.5f) };
-    private readonly CaseBrowserControl DocumentsView = new();
+    private readonly CaseBrowserControl CaseBrowser = new();
     private readonly ScheduleView RecordsView = new();
     private readonly DeadlineSyncPanel CalendarView = new();
     private readonly GoogleCalendarClient SyncService = new();
@@ -121,7 +121,7 @@ public sealed partial class MainForm : Form
         KeyButton = CreateButton(Resources2.Texts.CB(), PttStile.Glifo.Chiave, OnShowPortalTabClicked);
         SettingsButton = CreateButton(Resources2.Texts.Cb(), PttStile.Glifo.Impostazioni, OnShowCalendarTabClicked);
         nav.ButtonPanel.Controls.AddRange([UpdateButton, DocumentButton, DocumentsButton, FolderButton, SaveButton, KeyButton, SettingsButton]);
-        HomeTab = CreateTabPage(Resources2.Texts.CC(), DocumentsView);
+        HomeTab = CreateTabPage(Resources2.Texts.CC(), CaseBrowser);
         RecordsTab = CreateTabPage(Resources2.Texts.Cc(), RecordsView);
         PortalTab = BuildNavigationTab();
         CalendarTab = CreateTabPage(Resources2.Texts.CD(), CalendarView);
@@ -132,14 +132,14 @@ public sealed partial class MainForm : Form
         CalendarView.ScegliCalendarioRichiesto += OnChooseCalendarAsync;
         CalendarView.SincronizzaRichiesto += OnSyncCalendarAsync;
         RecordsView.EsportaRichiesto += OnExportClicked;
-        DocumentsView.EsportaRichiesto += OnCasesExportClicked;
-        DocumentsView.AggiornaCorteRichiesto += OnUpdateCourtAsync;
-        DocumentsView.InterrompiRichiesto += OnCancelClicked;
-        DocumentsView.DocumentoDaEventoRichiesto += OnEventDocumentAsync;
-        DocumentsView.ScaricaFascicoloRichiesto += OnDownloadDossierAsync;
-        DocumentsView.CartellaRichiesta += OnFolderRequested;
+        CaseBrowser.EsportaRichiesto += OnCasesExportClicked;
+        CaseBrowser.AggiornaCorteRichiesto += OnUpdateCourtAsync;
+        CaseBrowser.InterrompiRichiesto += OnCancelClicked;
+        CaseBrowser.DocumentoDaEventoRichiesto += OnEventDocumentAsync;
+        CaseBrowser.ScaricaFascicoloRichiesto += OnDownloadDossierAsync;
+        CaseBrowser.CartellaRichiesta += OnFolderRequested;
         RecordsView.SincronizzaRichiesto += OnSyncCalendarRequested;
-        DocumentsView.ConteggioCambiato += OnCountChanged;
+        CaseBrowser.ConteggioCambiato += OnCountChanged;
         RecordsView.FascicoloRichiesto += OnCaseRequested;
         ApplyAccessMode(IsOfflineMode);
 
@@ -156,7 +156,7 @@ public sealed partial class MainForm : Form
         // whatever space is left.
         Controls.Add(MainTabs);
         Controls.Add(TabIconBar);
-        Controls.Add(DocumentsView.LayoutPanel);
+        Controls.Add(CaseBrowser.LayoutPanel);
         if (Subscription != null)
         {
             var esito = DepositClient.ParseStatus(Subscription.UltimoStato);
@@ -207,12 +207,12 @@ public sealed partial class MainForm : Form
             MainTabs.TabPages.Add(PortalTab);
             TabIconBar.MaxTabs = 1;
             TabIconBar.Attach(MainTabs, new[] { PttStile.Glifo.Chiave });
-            DocumentsView.ClearCases();
+            CaseBrowser.ClearCases();
             RecordsView.SetItems([]);
             FooterLabel.Text = Resources2.Texts.E();
             StatusLabel.Text = Resources2.Texts.CK();
         }
-        DocumentsView.LayoutPanel.Visible = accessoCompleto;
+        CaseBrowser.LayoutPanel.Visible = accessoCompleto;
         foreach (var x in new[] { UpdateButton, DocumentButton, DocumentsButton, FolderButton, SaveButton, KeyButton, SettingsButton })
             { x.Enabled = accessoCompleto; x.Visible = accessoCompleto; }
         // Runs after the loop so that Save stays disabled until CanSave is set, even in full
@@ -232,7 +232,7 @@ public sealed partial class MainForm : Form
     /// </summary>
     private void SetBusy(bool occupato)
     {
-        DocumentsView.UpdateInterruptButtons(occupato);
+        CaseBrowser.UpdateInterruptButtons(occupato);
         UpdateButton.Enabled = !occupato;
         DocumentButton.Enabled = !occupato;
         DocumentsButton.Enabled = !occupato;
@@ -265,10 +265,10 @@ public sealed partial class MainForm : Form
 
     private void OpenClientFolder(bool scegli)
     {
-        var sel = DocumentsView.GetSelectedCase(); if (sel == null) return;
+        var sel = CaseBrowser.GetSelectedCase(); if (sel == null) return;
         string? percorso = FolderPicker.ChooseClientFolder(this, sel, AgendaSettings.Load(), false, scegli);
         // The filter is refreshed even when the dialog returns no path.
-        DocumentsView.RefreshFilter();
+        CaseBrowser.RefreshFilter();
         if (percorso != null)
             Process.Start(new ProcessStartInfo(Resources2.Texts.CO(), Resources2.Texts.Co() + percorso + Resources2.Texts.Co()) { UseShellExecute = true });
     }
@@ -515,13 +515,13 @@ public sealed partial class MainForm : Form
         return sezione;
     }
 
-    private IEnumerable<CaseFile> GetDossiers() => DocumentsView.Fascicoli;
+    private IEnumerable<CaseFile> GetDossiers() => CaseBrowser.Fascicoli;
 
     /// <summary>Shows the stored cases and their hearings.</summary>
     private void RefreshView()
     {
-        DocumentsView.ReloadCases();
-        RecordsView.SetItems(DocumentsView.Fascicoli);
+        CaseBrowser.ReloadCases();
+        RecordsView.SetItems(CaseBrowser.Fascicoli);
     }
 
     /// <summary>
@@ -551,7 +551,7 @@ public sealed partial class MainForm : Form
     {
         using var dialogo = new SaveFileDialog { Title = "Esporta le udienze", Filter = "Calendario (*.ics)|*.ics", FileName = "udienze.ics" };
         if (dialogo.ShowDialog(this) != DialogResult.OK) return;
-        var (calendario, udienze) = CalendarExporter.BuildCalendar(DocumentsView.Fascicoli, AgendaSettings.Load());
+        var (calendario, udienze) = CalendarExporter.BuildCalendar(CaseBrowser.Fascicoli, AgendaSettings.Load());
         CalendarExporter.SaveFile(dialogo.FileName, calendario);
         StatusLabel.Text = "Udienze esportate: " + udienze + " in " + dialogo.FileName;
     }
@@ -571,7 +571,7 @@ public sealed partial class MainForm : Form
 
     /// <summary>Opens the selected case again on the portal, in the court's session.</summary>
     private Task ReconnectAsync(DocumentService servizio, CaseSummary corte) =>
-        new CancellableLoader { Selected = corte, Handler = new ItemSelectionHandler { Owner = this, Fascicolo = DocumentsView.GetSelectedCase(), Service = servizio } }.LoadAsync();
+        new CancellableLoader { Selected = corte, Handler = new ItemSelectionHandler { Owner = this, Fascicolo = CaseBrowser.GetSelectedCase(), Service = servizio } }.LoadAsync();
 
     // ---- handlers: each joins a button, an event or a timer to the method that does its job ----
 
@@ -579,7 +579,7 @@ public sealed partial class MainForm : Form
 
     private async void OnDocumentClickAsync(object? sender, EventArgs e)
     {
-        if (DocumentsView.GetSelectedCase() is { } fascicolo) await OpenDossierAsync(fascicolo);
+        if (CaseBrowser.GetSelectedCase() is { } fascicolo) await OpenDossierAsync(fascicolo);
     }
 
     private async void OnDocumentsClickAsync(object? sender, EventArgs e) => await ShowCaseDocumentsAsync(null, false);
@@ -616,12 +616,12 @@ public sealed partial class MainForm : Form
 
     private void OnSyncCalendarRequested(object? sender, EventArgs e) => OnSyncCalendarAsync(sender, e);
 
-    private void OnCountChanged(object? sender, EventArgs e) => FooterLabel.Text = DocumentsView.Conteggio;
+    private void OnCountChanged(object? sender, EventArgs e) => FooterLabel.Text = CaseBrowser.Conteggio;
 
     private void OnCaseRequested(object? sender, string chiave)
     {
         MainTabs.SelectedTab = HomeTab;
-        DocumentsView.SelectCase(chiave);
+        CaseBrowser.SelectCase(chiave);
     }
 
     private async void OnMessageTimerTickAsync(object? sender, EventArgs e) => await UpdateAsync(true);
