@@ -217,15 +217,15 @@ public sealed class HearingDocumentForm : Form
     private void SalvaDati()
     {
         _avviso.Udienza = _dataUdienza.Value.Date;
-        _avviso.Place = _luogo.Text.Trim();
+        _avviso.Luogo = _luogo.Text.Trim();
         _avviso.PecAvvocato = _pecAvvocato.Text.Trim();
         // The document date is reset to today on every save.
         _avviso.Data = DateTime.Today;
         // Settings are saved only when the place changed. The value becomes the default place the
         // next time the dialog opens.
-        if (_impostazioni.LuogoAtti != _avviso.Place)
+        if (_impostazioni.LuogoAtti != _avviso.Luogo)
         {
-            _impostazioni.LuogoAtti = _avviso.Place;
+            _impostazioni.LuogoAtti = _avviso.Luogo;
             _impostazioni.Save();
         }
     }
@@ -299,7 +299,7 @@ public sealed class HearingDocumentForm : Form
         List<PartyInfo> parti = _parti.CheckedItems.OfType<PartyItem>().Select(voce => voce.Parte).ToList();
         // Only the filed appeal is attached, not the attachments, and it is sent from the lawyer's
         // address.
-        string esito = PecSender.A(q, _avviso.OggettoPec, _avviso.A(parti), new string[1] { text }, _avviso.PecAvvocato, _cartella);
+        string esito = PecSender.A(q, _avviso.OggettoPec, _avviso.BuildPecText(parti), new string[1] { text }, _avviso.PecAvvocato, _cartella);
         // Only a result equal to Labels.EB() counts as success. Any other string is shown to the
         // user as the error text.
         MessageBox.Show(this, (esito == Labels.EB() ? Labels.EC() : Labels.Eb() + esito + Labels.ao()) + Labels.Ec(), Text);
