@@ -20,14 +20,14 @@ public sealed class HearingDocumentForm : Form
     private readonly TextBox _altriDestinatari;
     private readonly Label _esito;
 
-    public HearingDocumentForm(HearingNotice ist, string cartella, CalendarSettings imp, Action<IReadOnlyList<string>>? deposita)
+    public HearingDocumentForm(HearingNotice avviso, string cartella, CalendarSettings impostazioni, Action<IReadOnlyList<string>>? deposita)
     {
-        _avviso = ist;
+        _avviso = avviso;
         _cartella = cartella;
-        _impostazioni = imp;
+        _impostazioni = impostazioni;
         _deposita = deposita;
 
-        Text = Labels.dh() + ist.Fascicolo.Rg + Labels.Br() + ist.Fascicolo.CorteBreve;
+        Text = Labels.dh() + avviso.Fascicolo.Rg + Labels.Br() + avviso.Fascicolo.CorteBreve;
         Size = new Size(820, 640);
         MinimumSize = new Size(700, 560);
         StartPosition = FormStartPosition.CenterParent;
@@ -110,14 +110,14 @@ public sealed class HearingDocumentForm : Form
         sotto.BringToFront();
 
         // With no hearing set, the picker defaults to 30 days from today.
-        _dataUdienza.Value = ist.Udienza?.Date ?? DateTime.Today.AddDays(30);
+        _dataUdienza.Value = avviso.Udienza?.Date ?? DateTime.Today.AddDays(30);
         // The handler is attached after the initial value is set, so the day label is filled
         // explicitly further down.
         _dataUdienza.ValueChanged += OnDataUdienzaChanged;
-        _luogo.Text = imp.LuogoAtti;
-        _pecAvvocato.Text = ist.PecAvvocato;
+        _luogo.Text = impostazioni.LuogoAtti;
+        _pecAvvocato.Text = avviso.PecAvvocato;
 
-        foreach (PartyInfo parte in ist.AltreParti)
+        foreach (PartyInfo parte in avviso.AltreParti)
         {
             string testo = HearingNotice.ToTitleCase(parte.Nome)
                 + Labels.dm()
@@ -162,28 +162,28 @@ public sealed class HearingDocumentForm : Form
 
     private void AggiornaGiorniUdienza()
     {
-        DateTime day = HearingNotice.NoticeDate(_dataUdienza.Value);
+        DateTime dataAvviso = HearingNotice.NoticeDate(_dataUdienza.Value);
         // Whole days from today to the notice date. Negative means the date has passed, and 0 to 3
         // days gets the warning colour.
-        int n = (day - DateTime.Today).Days;
-        _giorniUdienza.Text = n switch
+        int giorni = (dataAvviso - DateTime.Today).Days;
+        _giorniUdienza.Text = giorni switch
         {
-            < 0 => Labels.dR() + day.ToString(Labels.aa()) + Labels.dr(),
-            0 => Labels.dq() + day.ToString(Labels.aa()),
-            _ => Labels.dp() + day.ToString(Labels.aa()) + Labels.p() + n + Labels.dQ()
+            < 0 => Labels.dR() + dataAvviso.ToString(Labels.aa()) + Labels.dr(),
+            0 => Labels.dq() + dataAvviso.ToString(Labels.aa()),
+            _ => Labels.dp() + dataAvviso.ToString(Labels.aa()) + Labels.p() + giorni + Labels.dQ()
         };
-        _giorniUdienza.ForeColor = n < 0 ? Theme.K : n <= 3 ? Theme.I : Theme.j;
+        _giorniUdienza.ForeColor = giorni < 0 ? Theme.K : giorni <= 3 ? Theme.I : Theme.j;
     }
 
     private void AggiornaEsito()
     {
-        List<string> q = new();
-        q.Add(File.Exists(PercorsoPdf)
+        List<string> righe = new();
+        righe.Add(File.Exists(PercorsoPdf)
             ? Labels.ds() + Path.GetFileName(PercorsoPdf) + Labels.dT()
             : Labels.dS());
 
         string? ricorso = TrovaRicorsoDepositato();
-        q.Add(ricorso != null
+        righe.Add(ricorso != null
             ? Labels.dU() + Path.GetFileName(ricorso)
             : Labels.dt());
 
@@ -192,10 +192,10 @@ public sealed class HearingDocumentForm : Form
             List<string> allegati = TrovaAllegati(ricorso);
             // Attachments are counted only when an appeal was found, because they are matched
             // against its write time.
-            q.Add(allegati.Count > 0 ? Labels.dV() + allegati.Count : Labels.du());
+            righe.Add(allegati.Count > 0 ? Labels.dV() + allegati.Count : Labels.du());
         }
 
-        _esito.Text = string.Join(Labels.ao(), q);
+        _esito.Text = string.Join(Labels.ao(), righe);
     }
 
     private void Esegui(Action azione)
@@ -264,17 +264,17 @@ public sealed class HearingDocumentForm : Form
 
     private List<string> Destinatari()
     {
-        List<string> q = _parti.CheckedItems.OfType<PartyItem>()
+        List<string> indirizzi = _parti.CheckedItems.OfType<PartyItem>()
             .Select(voce => voce.Parte.PecNotifica)
             .Where(pec => pec != Labels.j())
             .ToList();
         // Extra addresses may be separated by commas, semicolons or spaces. Tokens without '@' are
         // dropped without notice.
-        q.AddRange(_altriDestinatari.Text.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+        indirizzi.AddRange(_altriDestinatari.Text.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
             .Where(indirizzo => indirizzo.Contains('@')));
         // Duplicates are removed ignoring case, and the first occurrence wins, so party addresses
         // keep their place ahead of the extra ones.
-        return q.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        return indirizzi.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     private void InviaPec()
@@ -282,15 +282,15 @@ public sealed class HearingDocumentForm : Form
         // Saving first means the message body uses the lawyer address and hearing data currently
         // in the form.
         SalvaDati();
-        string? text = TrovaRicorsoDepositato();
-        if (text == null)
+        string? ricorso = TrovaRicorsoDepositato();
+        if (ricorso == null)
         {
             MessageBox.Show(this, Labels.dz() + _avviso.NomeBase + Labels.EA(), Text);
             return;
         }
 
-        List<string> q = Destinatari();
-        if (q.Count == 0)
+        List<string> destinatari = Destinatari();
+        if (destinatari.Count == 0)
         {
             MessageBox.Show(this, Labels.Ea(), Text);
             return;
@@ -299,7 +299,7 @@ public sealed class HearingDocumentForm : Form
         List<PartyInfo> parti = _parti.CheckedItems.OfType<PartyItem>().Select(voce => voce.Parte).ToList();
         // Only the filed appeal is attached, not the attachments, and it is sent from the lawyer's
         // address.
-        string esito = PecSender.A(q, _avviso.OggettoPec, _avviso.BuildPecText(parti), new string[1] { text }, _avviso.PecAvvocato, _cartella);
+        string esito = PecSender.A(destinatari, _avviso.OggettoPec, _avviso.BuildPecText(parti), new[] { ricorso }, _avviso.PecAvvocato, _cartella);
         // Only a result equal to Labels.EB() counts as success. Any other string is shown to the
         // user as the error text.
         MessageBox.Show(this, (esito == Labels.EB() ? Labels.EC() : Labels.Eb() + esito + Labels.ao()) + Labels.Ec(), Text);
@@ -321,17 +321,17 @@ public sealed class HearingDocumentForm : Form
             return;
         }
 
-        List<string> source = TrovaAllegati(ricorso);
+        List<string> allegati = TrovaAllegati(ricorso);
         // Filing with no attachments found needs confirmation.
-        if (source.Count == 0 && MessageBox.Show(this, Labels.Ed(), Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
+        if (allegati.Count == 0 && MessageBox.Show(this, Labels.Ed(), Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
         {
             return;
         }
 
         // The appeal always comes first, followed by the attachments in path order.
-        List<string> q = new() { ricorso };
-        q.AddRange(source);
-        _deposita(q);
+        List<string> documenti = new() { ricorso };
+        documenti.AddRange(allegati);
+        _deposita(documenti);
     }
 
     private void OnCreaInvioClick(object? sender, EventArgs e)
