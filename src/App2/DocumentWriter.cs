@@ -40,13 +40,13 @@ public static partial class DocumentWriter
             var sb = new StringBuilder(Labels.OC());
             // Index just after the last "pageBreak" row. With no break the default index -1 gives
             // 0, which disables keep-together. Example: breaks at rows 3 and 7 give 8.
-            int primoFinePagina = righe.Select((r, i) => (r, i)).LastOrDefault(x => x.r.Stile == "pageBreak", (null, -1)).i + 1;
+            int inizioBloccoFinale = righe.Select((r, i) => (r, i)).LastOrDefault(x => x.r.Stile == "pageBreak", (null, -1)).i + 1;
             for (int i = 0; i < righe.Count; i++)
             {
                 var riga = righe[i];
                 // Rows from that index onward, except the very last, are marked to stay with the
                 // next one, so the closing block moves as a unit.
-                string tieniInsieme = primoFinePagina > 0 && i >= primoFinePagina && i < righe.Count - 1 ? Labels.Oc() : "";
+                string tieniInsieme = inizioBloccoFinale > 0 && i >= inizioBloccoFinale && i < righe.Count - 1 ? Labels.Oc() : "";
                 var (allineamento, grassetto, extra) = riga.Stile switch
                 {
                     "title" => (Labels.OF(), true, ""),
@@ -122,16 +122,16 @@ public static partial class DocumentWriter
             return metriche;
             }
 
-        private static char CaratteriUnicode(byte tedesco)
+        private static char CaratteriUnicode(byte codice)
             {
             // Below 128 and from 160 to 255 the byte equals the Unicode code point. Otherwise the
             // reverse lookup yields '\0' when absent.
-            if (tedesco < 128 || tedesco >= 160) return (char)tedesco;
-            return MappaCaratteri.FirstOrDefault(voce => voce.Value == tedesco).Key;
+            if (codice < 128 || codice >= 160) return (char)codice;
+            return MappaCaratteri.FirstOrDefault(voce => voce.Value == codice).Key;
             }
 
         // Codifica WinAnsi di un carattere; '?' se non rappresentabile.
-        private static byte CaratteriTedeschi(char c)
+        private static byte CodificaWinAnsi(char c)
             {
             // Only 128–159 and characters above 255 need the table. Anything not in it becomes
             // '?'.
@@ -141,16 +141,15 @@ public static partial class DocumentWriter
             }
 
         // Stringa letterale PDF fra parentesi, con i caratteri speciali protetti.
-        private static string PdfTesto(string s)
+        private static string PdfTesto(string testo)
             {
             var sb = new StringBuilder("(");
-            foreach (char c in s)
+            foreach (char c in testo)
                 {
-                byte b = CaratteriTedeschi(c);
+                byte b = CodificaWinAnsi(c);
                 // Parentheses and backslash are escaped. Bytes from 128 up are written as three
                 // octal digits, e.g. '€' (128) becomes \200, so the stream stays ASCII.
-                bool nonStampaNerva = b == '(' || b == ')' || b == '\\';
-                if (nonStampaNerva) sb.Append('\\').Append((char)b);
+                if (b == '(' || b == ')' || b == '\\') sb.Append('\\').Append((char)b);
                 else if (b >= 128) sb.Append('\\').Append(Convert.ToString(b, 8).PadLeft(3, '0'));
                 else sb.Append((char)b);
                 }
@@ -158,7 +157,7 @@ public static partial class DocumentWriter
             }
 
         // Numero PDF con al più due decimali.
-        private static string N(float f) => f.ToString("0.##", CultureInfo.InvariantCulture);
+        private static string PdfNumero(float valore) => valore.ToString("0.##", CultureInfo.InvariantCulture);
 
         public static void WritePdfDocument(string percorsoPdf, IReadOnlyList<HearingNotice.TextRow> righe, string titoloDoc)
             {
@@ -166,15 +165,15 @@ public static partial class DocumentWriter
             float y = AltezzaPagina - Margine;
             float larghezzaTesto = LarghezzaPagina - 2 * Margine;
             // Same rule as the zip writer: 0 means there is no final block to protect.
-            int sportelli = righe.Select((r, i) => (r, i)).LastOrDefault(x => x.r.Stile == "pageBreak", (null, -1)).i + 1;
+            int inizioBloccoFinale = righe.Select((r, i) => (r, i)).LastOrDefault(x => x.r.Stile == "pageBreak", (null, -1)).i + 1;
             // This estimates the final block's height at full text width in regular weight, plus
             // one paragraph gap per row.
-            float residuo = righe.Skip(sportelli).Sum(MeasureRowHeight);
+            float residuo = righe.Skip(inizioBloccoFinale).Sum(MeasureRowHeight);
             for (int i = 0; i < righe.Count; i++)
                 {
                 var r = righe[i];
                 // Il blocco finale dopo l'ultima interruzione resta su una sola pagina.
-                if (i == sportelli && sportelli > 0 && y - residuo < Margine)
+                if (i == inizioBloccoFinale && inizioBloccoFinale > 0 && y - residuo < Margine)
                     {
                     pagine.Add(new StringBuilder());
                     y = AltezzaPagina - Margine;
@@ -188,8 +187,8 @@ public static partial class DocumentWriter
                     continue;
                     }
                 float x = Margine + (r.Stile == "etich" ? RientroNumeri : 0f);
-                float w = larghezzaTesto - (r.Stile == "etich" ? RientroNumeri : 0f);
-                var pezzi = WrapText(r.Testo, grassetto, w);
+                float larghezzaRiga = larghezzaTesto - (r.Stile == "etich" ? RientroNumeri : 0f);
+                var pezzi = WrapText(r.Testo, grassetto, larghezzaRiga);
                 for (int k = 0; k < pezzi.Count; k++)
                     {
                     string pezzo = pezzi[k];
@@ -202,14 +201,14 @@ public static partial class DocumentWriter
                         default:
                             int spazi = pezzo.Count(c => c == ' ');
                             // Justification spreads the leftover width over the spaces through Tw.
-                            // The last line of a paragraph is not stretched. Example: w = 425.19,
+                            // The last line of a paragraph is not stretched. Example: larghezzaRiga = 425.19,
                             // largh = 400, 5 spaces gives about 5.04 pt per space.
-                            float extra = !ultimo && spazi > 0 ? (w - largh) / spazi : 0f;
+                            float extra = !ultimo && spazi > 0 ? (larghezzaRiga - largh) / spazi : 0f;
                             Stampa(pezzo, grassetto, x, extra);
                             // The label follows the line, so it lands on the page Stampa chose, on
                             // the line's baseline.
                             if (r.Stile == "etich" && k == 0)
-                                pagine[^1].Append($"BT /F2 {N(CorpoBase)} Tf {N(78.87f)} {N(y + 6f)} Td {PdfTesto(Labels.q())} Tj ET\n");
+                                pagine[^1].Append($"BT /F2 {PdfNumero(CorpoBase)} Tf {PdfNumero(78.87f)} {PdfNumero(y + 6f)} Td {PdfTesto(Labels.q())} Tj ET\n");
                             break;
                         }
                     }
@@ -229,30 +228,30 @@ public static partial class DocumentWriter
                 int numeroPagina = oggetto.Count + 1;
                 figli.Add($"{numeroPagina} 0 R");
                 // Each page is object n and its content stream is n + 1.
-                oggetto.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {N(LarghezzaPagina)} {N(AltezzaPagina)}] /Resources << /Font << /F1 3 0 R /F2 4 0 R >> >> /Contents {numeroPagina + 1} 0 R >>");
+                oggetto.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {PdfNumero(LarghezzaPagina)} {PdfNumero(AltezzaPagina)}] /Resources << /Font << /F1 3 0 R /F2 4 0 R >> >> /Contents {numeroPagina + 1} 0 R >>");
                 oggetto.Add($"{Labels.Ox()}{Encoding.Latin1.GetByteCount(contenuto)}{Labels.OY()}{contenuto}{Labels.NC()}");
                 }
             // The kids list is only known after every page has been added.
             oggetto[1] = $"<< /Type /Pages /Kids [{string.Join(" ", figli)}] /Count {figli.Count} >>";
-            using var dataCaricamento = new MemoryStream();
+            using var flusso = new MemoryStream();
             ScriviBytes("%PDF-1.4\r\n");
             var offset = new List<long>();
-            for (int board = 0; board < oggetto.Count; board++)
+            for (int i = 0; i < oggetto.Count; i++)
                 {
                 // Each offset is taken before its "obj" header, because xref needs the byte
                 // position where the object begins.
-                offset.Add(dataCaricamento.Position);
-                ScriviBytes($"{board + 1} 0 obj\n{oggetto[board]}\nendobj\n");
+                offset.Add(flusso.Position);
+                ScriviBytes($"{i + 1} 0 obj\n{oggetto[i]}\nendobj\n");
                 }
             // Tabella xref con gli offset esatti di ogni oggetto.
-            long inizioXref = dataCaricamento.Position;
+            long inizioXref = flusso.Position;
             // Entry count is objects + 1 because object 0 is the mandatory free entry. Every entry
             // line is exactly 20 bytes.
             ScriviBytes($"xref\n0 {oggetto.Count + 1}\n0000000000 65535 f \n");
             foreach (long o in offset)
                 ScriviBytes($"{o:D10} 00000 n \n");
             ScriviBytes($"trailer\n<< /Size {oggetto.Count + 1} /Root 1 0 R /Info 5 0 R >>\nstartxref\n{inizioXref}\n%%EOF\n");
-            File.WriteAllBytes(percorsoPdf, dataCaricamento.ToArray());
+            File.WriteAllBytes(percorsoPdf, flusso.ToArray());
 
             // This uses the row text only. An empty row counts as zero lines plus one gap.
             float MeasureRowHeight(HearingNotice.TextRow riga) => WrapText(riga.Testo, false, larghezzaTesto).Count * AltezzaRiga + GapParagrafo;
@@ -269,13 +268,13 @@ public static partial class DocumentWriter
                 y -= AltezzaRiga;
                 // Tw is written on every line, so the spacing of a justified line never carries
                 // over to the next one.
-                pagine[^1].Append($"BT /{(neretto ? "F2" : "F1")} {N(CorpoBase)} Tf {N(spaziatura)} Tw {N(posX)} {N(y + 6f)} Td {PdfTesto(testo)} Tj ET\n");
+                pagine[^1].Append($"BT /{(neretto ? "F2" : "F1")} {PdfNumero(CorpoBase)} Tf {PdfNumero(spaziatura)} Tw {PdfNumero(posX)} {PdfNumero(y + 6f)} Td {PdfTesto(testo)} Tj ET\n");
                 }
 
             void ScriviBytes(string testo)
                 {
                 byte[] bytes = Encoding.Latin1.GetBytes(testo);
-                dataCaricamento.Write(bytes, 0, bytes.Length);
+                flusso.Write(bytes, 0, bytes.Length);
                 }
             }
 
