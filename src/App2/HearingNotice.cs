@@ -30,7 +30,7 @@ public sealed class HearingNotice
     public DateTime Data { get; set; } = DateTime.Today;
 
     /// <summary>Data dell'avviso: undici giorni prima della data indicata.</summary>
-    public static DateTime NoticeDate(DateTime d) => d.Date.AddDays(-11);
+    public static DateTime NoticeDate(DateTime data) => data.Date.AddDays(-11);
 
     public bool SecondoGrado =>
         Fascicolo.Registro == Labels.mY() ||
@@ -359,7 +359,7 @@ public sealed class HearingNotice
         var sezione = f.Sezione.Trim() != "" ? Labels.Pb() + f.Sezione.Trim().TrimStart('0') : "";
         List<string> costituite = AltreParti.Where(p => p.Costituita).Select(p => ToTitleCase(p.Nome)).ToList();
 
-        List<TextRow> righe = new()
+        return new List<TextRow>
         {
             new(Labels.OD(), corte),
             new(Labels.Od(), JoinList(new[] { sezione, $"{f.Registro}{Labels.oL()}{f.Numero}{Labels.kD()}{f.Anno}" }
@@ -389,7 +389,6 @@ public sealed class HearingNotice
             new(Labels.OE(), Labels.PR() + Avvocato),
             new(Labels.OE(), Labels.Pr()),
         };
-        return righe;
     }
 
     public string OggettoPec =>
