@@ -129,8 +129,8 @@ public static class HolidayCalendar
 
             var esito = new[]
             {
-                (Etichetta: Resources.Labels.KL(), Giorni: 20, Titolo: Resources.Labels.Kl()),
-                (Etichetta: Resources.Labels.KM(), Giorni: 10, Titolo: Resources.Labels.Km())
+                (Etichetta: Resources.Labels.KL(), Giorni: FirstReminderDays, Titolo: Resources.Labels.Kl()),
+                (Etichetta: Resources.Labels.KM(), Giorni: SecondReminderDays, Titolo: Resources.Labels.Km())
             };
             foreach (var item2 in esito)
             {
