@@ -26,11 +26,8 @@ public static class CalendarExport
         var y = HolidayCalendar.BuildReminders(w, DateTime.Today, x)
             .Where(e => e.Esito == Resources.Labels.j()).OrderBy(e => e.Inizio).ToList();
         var z = Math.Max(5, x.DurataMinuti);
-        string aa;
-        List<string> ab;
-        System.DateTime ac = System.DateTime.UtcNow;
-        aa = ac.ToString(Resources.Labels.jr());
-        ab = new List<string> { Resources.Labels.jS(), Resources.Labels.js(), Resources.Labels.jT(), Resources.Labels.jt() };
+        string aa = System.DateTime.UtcNow.ToString(Resources.Labels.jr());
+        List<string> ab = new List<string> { Resources.Labels.jS(), Resources.Labels.js(), Resources.Labels.jT(), Resources.Labels.jt() };
         foreach (var ae in y)
         {
             ab.Add(Resources.Labels.jU());
@@ -38,27 +35,13 @@ public static class CalendarExport
             ab.Add(Resources.Labels.jv() + aa);
             if (ae.ConOra)
             {
-                List<string> ak = ab;
-                string al = Resources.Labels.jW();
-                ac = ae.Inizio;
-                ak.Add(al + ac.ToString(Resources.Labels.jw()));
-                List<string> am = ab;
-                string an = Resources.Labels.jX();
-                ac = ae.Inizio;
-                ac = ac.AddMinutes((double)z);
-                am.Add(an + ac.ToString(Resources.Labels.jw()));
+                ab.Add(Resources.Labels.jW() + ae.Inizio.ToString(Resources.Labels.jw()));
+                ab.Add(Resources.Labels.jX() + ae.Inizio.AddMinutes(z).ToString(Resources.Labels.jw()));
             }
             else
             {
-                List<string> ao = ab;
-                string ap = Resources.Labels.jx();
-                ac = ae.Inizio;
-                ao.Add(ap + ac.ToString(Resources.Labels.jY()));
-                List<string> aq = ab;
-                string ar = Resources.Labels.jy();
-                ac = ae.Inizio;
-                ac = ac.AddDays(1d);
-                aq.Add(ar + ac.ToString(Resources.Labels.jY()));
+                ab.Add(Resources.Labels.jx() + ae.Inizio.ToString(Resources.Labels.jY()));
+                ab.Add(Resources.Labels.jy() + ae.Inizio.AddDays(1d).ToString(Resources.Labels.jY()));
             }
             ab.Add(Resources.Labels.jZ() + EscapeText(ae.Titolo));
             ab.Add(Resources.Labels.jz() + EscapeText(ae.Luogo));

@@ -18,7 +18,7 @@ public static class CaseScheduler
     public static StudioDesk.Scadenze.ServizioApp GetService(string w)
     {
         string x = LocalStore.Cartella;
-        if ((object)service == null || service.Cartella != x || service.Utente != w.Trim())
+        if (service == null || service.Cartella != x || service.Utente != w.Trim())
         {
             service = new StudioDesk.Scadenze.ServizioApp(x, Sistema.Pct, w);
         }
@@ -31,7 +31,7 @@ public static class CaseScheduler
     {
         get
         {
-            if ((object)service == null || !(service.Cartella == LocalStore.Cartella))
+            if (service == null || !(service.Cartella == LocalStore.Cartella))
             {
                 return null;
             }
@@ -62,9 +62,7 @@ public static class CaseScheduler
             TimeOnly? ad;
             if (!aa.Groups[2].Success)
             {
-                TimeOnly? ae;
-                ae = default(TimeOnly?);
-                ad = ae;
+                ad = null;
             }
             else
             {
@@ -128,17 +126,15 @@ public static class CaseScheduler
 
         string[] ah = x.Parti.Split(Resources.Labels.Kd(), 2, StringSplitOptions.None);
         ab = ((x.Proponente != Resources.Labels.j()) ? x.Proponente : ah[0]);
-        string al;
         if (!(x.Resistente != Resources.Labels.j()))
         {
-            al = ah.ElementAtOrDefault(1) ?? Resources.Labels.j();
+            ac = ah.ElementAtOrDefault(1) ?? Resources.Labels.j();
         }
         else
         {
-            al = x.Resistente;
+            ac = x.Resistente;
         }
 
-        ac = al;
         Dictionary<string, string> ai = new Dictionary<string, string>
         {
             [Resources.Labels.KE()] = Resources.Labels.j(),
@@ -160,7 +156,7 @@ public static class CaseScheduler
     {
         List<CalendarEntry> z = new List<CalendarEntry>();
         StudioDesk.Scadenze.ServizioApp aa = Attivo;
-        if ((object)aa == null)
+        if (aa == null)
         {
             return z;
         }
@@ -186,7 +182,7 @@ public static class CaseScheduler
     {
         HashSet<string> x = new HashSet<string>();
         StudioDesk.Scadenze.ServizioApp y = Attivo;
-        if ((object)y == null)
+        if (y == null)
         {
             return x;
         }
@@ -199,8 +195,7 @@ public static class CaseScheduler
             if (aa.HasValue && z.TryGetValue(ab.ChiaveFascicolo, out var ad))
             {
                 System.DateOnly ac = aa.GetValueOrDefault();
-                string item = EntryFormatter.A(ad, ac.ToDateTime(ab.OraUdienza ?? TimeOnly.MinValue)) + Resources.Labels.hX() + ab.Codice;
-                x.Add(item);
+                x.Add(EntryFormatter.A(ad, ac.ToDateTime(ab.OraUdienza ?? TimeOnly.MinValue)) + Resources.Labels.hX() + ab.Codice);
             }
         }
 

@@ -35,17 +35,7 @@ public static class HolidayCalendar
     public static bool IsHoliday(DateTime w)
     {
         DayOfWeek x = w.DayOfWeek;
-        bool y;
         if (x == DayOfWeek.Sunday || x == DayOfWeek.Saturday)
-        {
-            y = true;
-        }
-        else
-        {
-            y = false;
-        }
-
-        if (y)
         {
             return true;
         }
