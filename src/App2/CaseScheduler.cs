@@ -15,12 +15,12 @@ public static class CaseScheduler
     private static StudioDesk.Scadenze.ServizioApp service;
 
     /// <summary>Il servizio legato alla cartella corrente e all'utente indicato.</summary>
-    public static StudioDesk.Scadenze.ServizioApp GetService(string w)
+    public static StudioDesk.Scadenze.ServizioApp GetService(string utente)
     {
-        string x = LocalStore.Cartella;
-        if (service == null || service.Cartella != x || service.Utente != w.Trim())
+        string cartella = LocalStore.Cartella;
+        if (service == null || service.Cartella != cartella || service.Utente != utente.Trim())
         {
-            service = new StudioDesk.Scadenze.ServizioApp(x, Sistema.Pct, w);
+            service = new StudioDesk.Scadenze.ServizioApp(cartella, Sistema.Pct, utente);
         }
 
         return service;
@@ -41,164 +41,164 @@ public static class CaseScheduler
     }
 
     /// <summary>Dati del fascicolo per il core: le udienze si ricavano dagli eventi del registro.</summary>
-    public static StudioDesk.Scadenze.DatiFascicolo BuildCaseData(CaseFile w)
+    public static StudioDesk.Scadenze.DatiFascicolo BuildCaseData(CaseFile fascicolo)
     {
-        List<StudioDesk.Scadenze.UdienzaRegistro> x = new List<StudioDesk.Scadenze.UdienzaRegistro>();
-        foreach (CaseEvent z in w.Eventi)
+        List<StudioDesk.Scadenze.UdienzaRegistro> udienze = new List<StudioDesk.Scadenze.UdienzaRegistro>();
+        foreach (CaseEvent evento in fascicolo.Eventi)
         {
-            Match aa = CaseHearing.HearingPattern.Match(z.Descrizione);
-            if (!aa.Success)
+            Match corrispondenza = CaseHearing.HearingPattern.Match(evento.Descrizione);
+            if (!corrispondenza.Success)
             {
                 continue;
             }
 
-            DateTime? ab = DateParser.ParseDay(aa.Groups[1].Value);
-            if (!ab.HasValue)
+            DateTime? giorno = DateParser.ParseDay(corrispondenza.Groups[1].Value);
+            if (!giorno.HasValue)
             {
                 continue;
             }
 
-            DateTime ac = ab.GetValueOrDefault();
-            TimeOnly? ad;
-            if (!aa.Groups[2].Success)
+            DateTime data = giorno.GetValueOrDefault();
+            TimeOnly? ora;
+            if (!corrispondenza.Groups[2].Success)
             {
-                ad = null;
+                ora = null;
             }
             else
             {
-                ad = new TimeOnly(int.Parse(aa.Groups[2].Value), int.Parse(aa.Groups[3].Value));
+                ora = new TimeOnly(int.Parse(corrispondenza.Groups[2].Value), int.Parse(corrispondenza.Groups[3].Value));
             }
 
-            string[] af = aa.Groups[5].Value.Split(Resources.Labels.Br(), 2, StringSplitOptions.None);
-            x.Add(new StudioDesk.Scadenze.UdienzaRegistro(DateOnly.FromDateTime(ac), ad, z.Descrizione, EntryFormatter.a(af[0]), af.Length > 1 ? af[1].Trim() : Resources.Labels.j()));
+            string[] parti = corrispondenza.Groups[5].Value.Split(Resources.Labels.Br(), 2, StringSplitOptions.None);
+            udienze.Add(new StudioDesk.Scadenze.UdienzaRegistro(DateOnly.FromDateTime(data), ora, evento.Descrizione, EntryFormatter.a(parti[0]), parti.Length > 1 ? parti[1].Trim() : Resources.Labels.j()));
         }
 
-        return new StudioDesk.Scadenze.DatiFascicolo(Sistema.Pct, w.Corte, w.Registro, w.Numero, w.Anno, w.Parti, w.Depositato, x, null, null, Resources.Labels.j());
+        return new StudioDesk.Scadenze.DatiFascicolo(Sistema.Pct, fascicolo.Corte, fascicolo.Registro, fascicolo.Numero, fascicolo.Anno, fascicolo.Parti, fascicolo.Depositato, udienze, null, null, Resources.Labels.j());
     }
 
     /// <summary>Riconcilia con il core le udienze dei fascicoli in consultazione; gli errori vengono solo registrati.</summary>
-    public static void SyncHearings(IEnumerable<CaseFile> w, string x)
+    public static void SyncHearings(IEnumerable<CaseFile> fascicoli, string utente)
     {
         try
         {
-            System.DateOnly ae = System.DateOnly.FromDateTime(System.DateTime.Today);
-            GetService(x).AllineaUdienze(w.Select(BuildCaseData).ToList(), ae, Resources.Labels.eP());
+            System.DateOnly oggi = System.DateOnly.FromDateTime(System.DateTime.Today);
+            GetService(utente).AllineaUdienze(fascicoli.Select(BuildCaseData).ToList(), oggi, Resources.Labels.eP());
         }
-        catch (Exception y)
+        catch (Exception ex)
         {
-            ErrorLog.A(Resources.Labels.Kb(), y, false);
+            ErrorLog.A(Resources.Labels.Kb(), ex, false);
         }
     }
 
     /// <summary>Identificatore stabile della voce d'agenda, ricavato dalla sua chiave.</summary>
-    public static string BuildEntryId(StudioDesk.Scadenze.VoceAgenda w)
+    public static string BuildEntryId(StudioDesk.Scadenze.VoceAgenda voce)
     {
-        return Resources.Labels.KC() + Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(Resources.Labels.Kc() + w.Chiave))).ToLowerInvariant();
+        return Resources.Labels.KC() + Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(Resources.Labels.Kc() + voce.Chiave))).ToLowerInvariant();
     }
 
     /// <summary>Titolo sintetico della voce d'agenda: udienza di riferimento, attività e parti della causa.</summary>
-    public static string BuildEntryTitle(StudioDesk.Scadenze.VoceAgenda w, CaseFile x, CalendarSettings y)
+    public static string BuildEntryTitle(StudioDesk.Scadenze.VoceAgenda voce, CaseFile fascicolo, CalendarSettings impostazioni)
     {
-        System.DateOnly k = default(System.DateOnly);
-        string aa;
-        if (w.DaRivedere)
+        System.DateOnly giornoUdienza = default(System.DateOnly);
+        string prefisso;
+        if (voce.DaRivedere)
         {
-            aa = Resources.Labels.KD();
+            prefisso = Resources.Labels.KD();
         }
         else
         {
-            aa = Resources.Labels.j();
+            prefisso = Resources.Labels.j();
         }
 
-        string ab;
-        string ac;
-        string ad;
-        System.Nullable<System.DateOnly> af = w.Udienza;
-        if (af.HasValue)
+        string ricorrente;
+        string resistente;
+        string titolo;
+        System.Nullable<System.DateOnly> udienza = voce.Udienza;
+        if (udienza.HasValue)
         {
-            k = af.GetValueOrDefault();
-            CalendarEntry ag = Enumerable.FirstOrDefault(EntryFormatter.A(new CaseFile[1] { x }, k.ToDateTime(TimeOnly.MinValue), y.TitoloEvento, y.SigleCorti), (CalendarEntry l) => DateOnly.FromDateTime(l.Inizio) == k);
-            if (ag != null)
+            giornoUdienza = udienza.GetValueOrDefault();
+            CalendarEntry evento = Enumerable.FirstOrDefault(EntryFormatter.A(new CaseFile[1] { fascicolo }, giornoUdienza.ToDateTime(TimeOnly.MinValue), impostazioni.TitoloEvento, impostazioni.SigleCorti), (CalendarEntry l) => DateOnly.FromDateTime(l.Inizio) == giornoUdienza);
+            if (evento != null)
             {
-                return aa + Resources.Labels.fQ() + w.NomeBreve + Resources.Labels.fq() + k.ToString(Resources.Labels.aa()) + Resources.Labels.aE() + ag.Titolo;
+                return prefisso + Resources.Labels.fQ() + voce.NomeBreve + Resources.Labels.fq() + giornoUdienza.ToString(Resources.Labels.aa()) + Resources.Labels.aE() + evento.Titolo;
             }
         }
 
-        string[] ah = x.Parti.Split(Resources.Labels.Kd(), 2, StringSplitOptions.None);
-        ab = ((x.Proponente != Resources.Labels.j()) ? x.Proponente : ah[0]);
-        if (!(x.Resistente != Resources.Labels.j()))
+        string[] parti = fascicolo.Parti.Split(Resources.Labels.Kd(), 2, StringSplitOptions.None);
+        ricorrente = ((fascicolo.Proponente != Resources.Labels.j()) ? fascicolo.Proponente : parti[0]);
+        if (!(fascicolo.Resistente != Resources.Labels.j()))
         {
-            ac = ah.ElementAtOrDefault(1) ?? Resources.Labels.j();
+            resistente = parti.ElementAtOrDefault(1) ?? Resources.Labels.j();
         }
         else
         {
-            ac = x.Resistente;
+            resistente = fascicolo.Resistente;
         }
 
-        Dictionary<string, string> ai = new Dictionary<string, string>
+        Dictionary<string, string> valori = new Dictionary<string, string>
         {
             [Resources.Labels.KE()] = Resources.Labels.j(),
-            [Resources.Labels.Ke()] = EntryFormatter.A(x.Corte, y.SigleCorti),
+            [Resources.Labels.Ke()] = EntryFormatter.A(fascicolo.Corte, impostazioni.SigleCorti),
             [Resources.Labels.KF()] = Resources.Labels.j(),
-            [Resources.Labels.Kf()] = EntryFormatter.A(ab),
-            [Resources.Labels.KG()] = EntryFormatter.A(ac),
-            [Resources.Labels.Kg()] = w.NomeBreve,
-            [Resources.Labels.KH()] = x.Rg,
-            [Resources.Labels.Kh()] = w.Attivita,
-            [Resources.Labels.KI()] = x.Corte
+            [Resources.Labels.Kf()] = EntryFormatter.A(ricorrente),
+            [Resources.Labels.KG()] = EntryFormatter.A(resistente),
+            [Resources.Labels.Kg()] = voce.NomeBreve,
+            [Resources.Labels.KH()] = fascicolo.Rg,
+            [Resources.Labels.Kh()] = voce.Attivita,
+            [Resources.Labels.KI()] = fascicolo.Corte
         };
-        ad = Regex.Replace(EntryFormatter.A(y.TitoloEvento, ai), Resources.Labels.Ki(), Resources.Labels.j()).Trim();
-        return aa + Resources.Labels.fQ() + ((!af.HasValue) ? Resources.Labels.KJ() : w.NomeBreve + Resources.Labels.fq() + af.GetValueOrDefault().ToString(Resources.Labels.aa()) + Resources.Labels.aE()) + ad;
+        titolo = Regex.Replace(EntryFormatter.A(impostazioni.TitoloEvento, valori), Resources.Labels.Ki(), Resources.Labels.j()).Trim();
+        return prefisso + Resources.Labels.fQ() + ((!udienza.HasValue) ? Resources.Labels.KJ() : voce.NomeBreve + Resources.Labels.fq() + udienza.GetValueOrDefault().ToString(Resources.Labels.aa()) + Resources.Labels.aE()) + titolo;
     }
 
     /// <summary>Le voci d'agenda del core per i fascicoli in consultazione, dalla data indicata in poi.</summary>
-    public static List<CalendarEntry> BuildDeadlines(IEnumerable<CaseFile> w, System.DateTime x, CalendarSettings y)
+    public static List<CalendarEntry> BuildDeadlines(IEnumerable<CaseFile> fascicoli, System.DateTime dallaData, CalendarSettings impostazioni)
     {
-        List<CalendarEntry> z = new List<CalendarEntry>();
-        StudioDesk.Scadenze.ServizioApp aa = Attivo;
-        if (aa == null)
+        List<CalendarEntry> eventi = new List<CalendarEntry>();
+        StudioDesk.Scadenze.ServizioApp servizio = Attivo;
+        if (servizio == null)
         {
-            return z;
+            return eventi;
         }
 
-        Dictionary<string, CaseFile> ab = (from m in w
+        Dictionary<string, CaseFile> fascicoliPerChiave = (from m in fascicoli
             group m by m.Chiave).ToDictionary((IGrouping<string, CaseFile> m) => m.Key, (IGrouping<string, CaseFile> m) => m.First());
-        foreach (StudioDesk.Scadenze.VoceAgenda ad in aa.Voci())
+        foreach (StudioDesk.Scadenze.VoceAgenda voce in servizio.Voci())
         {
-            if (!ab.TryGetValue(ad.ChiaveFascicolo, out var ae) || ad.Data < System.DateOnly.FromDateTime(x))
+            if (!fascicoliPerChiave.TryGetValue(voce.ChiaveFascicolo, out var fascicolo) || voce.Data < System.DateOnly.FromDateTime(dallaData))
             {
                 continue;
             }
 
-            string af = ad.Descrizione + Resources.Labels.aQ() + ae.Corte + Resources.Labels.aP() + ae.Rg + Resources.Labels.aP() + ae.Parti + Resources.Labels.Kj();
-            z.Add(new CalendarEntry(BuildEntryId(ad), BuildEntryTitle(ad, ae, y), ad.Data.ToDateTime(TimeOnly.MinValue), false, Resources.Labels.j(), ae.Corte, af, Resources.Labels.KK()));
+            string descrizione = voce.Descrizione + Resources.Labels.aQ() + fascicolo.Corte + Resources.Labels.aP() + fascicolo.Rg + Resources.Labels.aP() + fascicolo.Parti + Resources.Labels.Kj();
+            eventi.Add(new CalendarEntry(BuildEntryId(voce), BuildEntryTitle(voce, fascicolo, impostazioni), voce.Data.ToDateTime(TimeOnly.MinValue), false, Resources.Labels.j(), fascicolo.Corte, descrizione, Resources.Labels.KK()));
         }
 
-        return z;
+        return eventi;
     }
 
     /// <summary>Le chiavi (udienza e codice) delle voci d'agenda del core legate a un'udienza.</summary>
-    public static HashSet<string> CollectHearingKeys(IEnumerable<CaseFile> w)
+    public static HashSet<string> CollectHearingKeys(IEnumerable<CaseFile> fascicoli)
     {
-        HashSet<string> x = new HashSet<string>();
-        StudioDesk.Scadenze.ServizioApp y = Attivo;
-        if (y == null)
+        HashSet<string> chiavi = new HashSet<string>();
+        StudioDesk.Scadenze.ServizioApp servizio = Attivo;
+        if (servizio == null)
         {
-            return x;
+            return chiavi;
         }
 
-        Dictionary<string, CaseFile> z = (from m in w
+        Dictionary<string, CaseFile> fascicoliPerChiave = (from m in fascicoli
             group m by m.Chiave).ToDictionary((IGrouping<string, CaseFile> m) => m.Key, (IGrouping<string, CaseFile> m) => m.First());
-        foreach (StudioDesk.Scadenze.VoceAgenda ab in y.Voci())
+        foreach (StudioDesk.Scadenze.VoceAgenda voce in servizio.Voci())
         {
-            System.Nullable<System.DateOnly> aa = ab.Udienza;
-            if (aa.HasValue && z.TryGetValue(ab.ChiaveFascicolo, out var ad))
+            System.Nullable<System.DateOnly> udienza = voce.Udienza;
+            if (udienza.HasValue && fascicoliPerChiave.TryGetValue(voce.ChiaveFascicolo, out var fascicolo))
             {
-                System.DateOnly ac = aa.GetValueOrDefault();
-                x.Add(EntryFormatter.A(ad, ac.ToDateTime(ab.OraUdienza ?? TimeOnly.MinValue)) + Resources.Labels.hX() + ab.Codice);
+                System.DateOnly giornoUdienza = udienza.GetValueOrDefault();
+                chiavi.Add(EntryFormatter.A(fascicolo, giornoUdienza.ToDateTime(voce.OraUdienza ?? TimeOnly.MinValue)) + Resources.Labels.hX() + voce.Codice);
             }
         }
 
-        return x;
+        return chiavi;
     }
 }
