@@ -12,49 +12,49 @@ public static class CalendarExport
     /// <summary>
     /// Prepara un testo per un valore iCalendar, sostituendo i caratteri speciali e gli a-capo.
     /// </summary>
-    private static string EscapeText(string w)
+    private static string EscapeText(string testo)
     {
-        return w.Replace(Resources.Labels.jo(), Resources.Labels.jP()).Replace(Resources.Labels.jp(), Resources.Labels.jQ()).Replace(Resources.Labels.hs(), Resources.Labels.jq()).Replace(Resources.Labels.ao(), Resources.Labels.jR()).Replace(Resources.Labels.aP(), Resources.Labels.jR());
+        return testo.Replace(Resources.Labels.jo(), Resources.Labels.jP()).Replace(Resources.Labels.jp(), Resources.Labels.jQ()).Replace(Resources.Labels.hs(), Resources.Labels.jq()).Replace(Resources.Labels.ao(), Resources.Labels.jR()).Replace(Resources.Labels.aP(), Resources.Labels.jR());
     }
 
     /// <summary>
     /// Serializza gli eventi senza esito come VCALENDAR/VEVENT iCalendar (RFC 5545), in ordine di inizio.
     /// DTSTAMP in UTC. Restituisce il contenuto e il numero di eventi esportati.
     /// </summary>
-    public static (string Contenuto, int Numero) BuildCalendar(IEnumerable<CaseFile> w, CalendarSettings x)
+    public static (string Contenuto, int Numero) BuildCalendar(IEnumerable<CaseFile> fascicoli, CalendarSettings impostazioni)
     {
-        var y = HolidayCalendar.BuildReminders(w, DateTime.Today, x)
+        var eventi = HolidayCalendar.BuildReminders(fascicoli, DateTime.Today, impostazioni)
             .Where(e => e.Esito == Resources.Labels.j()).OrderBy(e => e.Inizio).ToList();
-        var z = Math.Max(5, x.DurataMinuti);
-        string aa = System.DateTime.UtcNow.ToString(Resources.Labels.jr());
-        List<string> ab = new List<string> { Resources.Labels.jS(), Resources.Labels.js(), Resources.Labels.jT(), Resources.Labels.jt() };
-        foreach (var ae in y)
+        var durata = Math.Max(5, impostazioni.DurataMinuti);
+        string timbro = System.DateTime.UtcNow.ToString(Resources.Labels.jr());
+        List<string> righe = new List<string> { Resources.Labels.jS(), Resources.Labels.js(), Resources.Labels.jT(), Resources.Labels.jt() };
+        foreach (var evento in eventi)
         {
-            ab.Add(Resources.Labels.jU());
-            ab.Add(Resources.Labels.ju() + ae.Id + Resources.Labels.jV());
-            ab.Add(Resources.Labels.jv() + aa);
-            if (ae.ConOra)
+            righe.Add(Resources.Labels.jU());
+            righe.Add(Resources.Labels.ju() + evento.Id + Resources.Labels.jV());
+            righe.Add(Resources.Labels.jv() + timbro);
+            if (evento.ConOra)
             {
-                ab.Add(Resources.Labels.jW() + ae.Inizio.ToString(Resources.Labels.jw()));
-                ab.Add(Resources.Labels.jX() + ae.Inizio.AddMinutes(z).ToString(Resources.Labels.jw()));
+                righe.Add(Resources.Labels.jW() + evento.Inizio.ToString(Resources.Labels.jw()));
+                righe.Add(Resources.Labels.jX() + evento.Inizio.AddMinutes(durata).ToString(Resources.Labels.jw()));
             }
             else
             {
-                ab.Add(Resources.Labels.jx() + ae.Inizio.ToString(Resources.Labels.jY()));
-                ab.Add(Resources.Labels.jy() + ae.Inizio.AddDays(1d).ToString(Resources.Labels.jY()));
+                righe.Add(Resources.Labels.jx() + evento.Inizio.ToString(Resources.Labels.jY()));
+                righe.Add(Resources.Labels.jy() + evento.Inizio.AddDays(1d).ToString(Resources.Labels.jY()));
             }
-            ab.Add(Resources.Labels.jZ() + EscapeText(ae.Titolo));
-            ab.Add(Resources.Labels.jz() + EscapeText(ae.Luogo));
-            ab.Add(Resources.Labels.KA() + EscapeText(ae.Descrizione));
-            ab.Add(Resources.Labels.Ka());
+            righe.Add(Resources.Labels.jZ() + EscapeText(evento.Titolo));
+            righe.Add(Resources.Labels.jz() + EscapeText(evento.Luogo));
+            righe.Add(Resources.Labels.KA() + EscapeText(evento.Descrizione));
+            righe.Add(Resources.Labels.Ka());
         }
-        ab.Add(Resources.Labels.KB());
-        return (string.Join(Resources.Labels.ao(), ab) + Resources.Labels.ao(), y.Count);
+        righe.Add(Resources.Labels.KB());
+        return (string.Join(Resources.Labels.ao(), righe) + Resources.Labels.ao(), eventi.Count);
     }
 
     /// <summary>Scrive il contenuto in un file UTF-8 senza BOM.</summary>
-    public static void WriteFile(string w, string x)
+    public static void WriteFile(string percorso, string contenuto)
     {
-        File.WriteAllText(w, x, new UTF8Encoding(false));
+        File.WriteAllText(percorso, contenuto, new UTF8Encoding(false));
     }
 }
