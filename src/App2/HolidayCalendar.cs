@@ -95,34 +95,34 @@ public static class HolidayCalendar
     }
 
     /// <summary>Identificativo stabile del promemoria di un termine di deposito.</summary>
-    private static string BuildReminderId(string w, string x)
+    private static string BuildReminderId(string idEvento, string etichetta)
     {
-        return Resources.Labels.KC() + Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(w + Resources.Labels.hX() + x))).ToLowerInvariant();
+        return Resources.Labels.KC() + Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(idEvento + Resources.Labels.hX() + etichetta))).ToLowerInvariant();
     }
 
     /// <summary>
     /// Gli eventi del calendario: udienze dei fascicoli, promemoria dei termini di deposito
     /// e voci d'agenda del core.
     /// </summary>
-    public static List<CalendarEntry> BuildReminders(IEnumerable<CaseFile> w, System.DateTime x, CalendarSettings y)
+    public static List<CalendarEntry> BuildReminders(IEnumerable<CaseFile> fascicoli, System.DateTime dallaData, CalendarSettings impostazioni)
     {
         System.Collections.Generic.List<CalendarEntry> result = new System.Collections.Generic.List<CalendarEntry>();
-        System.Collections.Generic.HashSet<string> collection = CaseScheduler.CollectHearingKeys(w);
-        foreach (var evento in EntryFormatter.A(w, x, y.TitoloEvento, y.SigleCorti))
+        System.Collections.Generic.HashSet<string> collection = CaseScheduler.CollectHearingKeys(fascicoli);
+        foreach (var evento in EntryFormatter.A(fascicoli, dallaData, impostazioni.TitoloEvento, impostazioni.SigleCorti))
         {
-            var item = evento with { ConOra = evento.ConOra && y.EventoConOrario };
+            var item = evento with { ConOra = evento.ConOra && impostazioni.EventoConOrario };
             result.Add(item);
-            if (!y.TerminiDeposito || evento.Esito != Resources.Labels.j() || (evento.Tipo == Resources.Labels.Kk() && !y.TerminiSospensiva))
+            if (!impostazioni.TerminiDeposito || evento.Esito != Resources.Labels.j() || (evento.Tipo == Resources.Labels.Kk() && !impostazioni.TerminiSospensiva))
             {
                 continue;
             }
 
-            var esito = new[]
+            var termini = new[]
             {
                 (Etichetta: Resources.Labels.KL(), Giorni: FirstReminderDays, Titolo: Resources.Labels.Kl()),
                 (Etichetta: Resources.Labels.KM(), Giorni: SecondReminderDays, Titolo: Resources.Labels.Km())
             };
-            foreach (var item2 in esito)
+            foreach (var item2 in termini)
             {
                 var etichetta = item2.Etichetta;
                 var giorni = item2.Giorni;
@@ -130,7 +130,7 @@ public static class HolidayCalendar
                 if (!collection.Contains(evento.Id + Resources.Labels.hX() + etichetta))
                 {
                     var dateTime = SubtractBusinessDays(evento.Inizio, giorni);
-                    if (!(dateTime < x.Date))
+                    if (!(dateTime < dallaData.Date))
                     {
                         var eventoAppunti = Resources.Labels.KN() + etichetta + Resources.Labels.p() + giorni + Resources.Labels.Kn() + evento.Inizio.ToString(Resources.Labels.aa()) + Resources.Labels.KO() + Resources.Labels.Ko() + evento.Descrizione;
                         result.Add(new CalendarEntry(BuildReminderId(evento.Id, etichetta), Resources.Labels.fQ() + titolo + Resources.Labels.fq() + evento.Inizio.ToString(Resources.Labels.aa()) + Resources.Labels.aE() + evento.Titolo, dateTime, false, Resources.Labels.j(), evento.Luogo, eventoAppunti, Resources.Labels.KK()));
@@ -139,7 +139,7 @@ public static class HolidayCalendar
             }
         }
 
-        result.AddRange(CaseScheduler.BuildDeadlines(w, x, y));
+        result.AddRange(CaseScheduler.BuildDeadlines(fascicoli, dallaData, impostazioni));
         return result;
     }
 
