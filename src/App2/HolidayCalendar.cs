@@ -12,58 +12,58 @@ public static class HolidayCalendar
     public const int SecondReminderDays = 10;
 
     /// <summary>Domenica di Pasqua dell'anno indicato.</summary>
-    public static DateTime EasterSunday(int w)
+    public static DateTime EasterSunday(int anno)
     {
-        int x = w % 19;
-        int y = w / 100;
-        int ak = w % 100;
-        int z = y / 4;
-        int aa = y % 4;
-        int ab = (y + 8) / 25;
-        int ac = (y - ab + 1) / 3;
-        int ad = (19 * x + y - z - ac + 15) % 30;
-        int ae = ak / 4;
-        int af = ak % 4;
-        int ag = (32 + 2 * aa + 2 * ae - ad - af) % 7;
-        int ah = (x + 11 * ad + 22 * ag) / 451;
-        int ai = (ad + ag - 7 * ah + 114) / 31;
-        int aj = (ad + ag - 7 * ah + 114) % 31 + 1;
-        return new DateTime(w, ai, aj);
+        int aureo = anno % 19;
+        int secolo = anno / 100;
+        int annoDelSecolo = anno % 100;
+        int quartoSecolo = secolo / 4;
+        int restoSecolo = secolo % 4;
+        int correzione = (secolo + 8) / 25;
+        int correzioneLunare = (secolo - correzione + 1) / 3;
+        int epatta = (19 * aureo + secolo - quartoSecolo - correzioneLunare + 15) % 30;
+        int quartoAnno = annoDelSecolo / 4;
+        int restoAnno = annoDelSecolo % 4;
+        int giornoSettimana = (32 + 2 * restoSecolo + 2 * quartoAnno - epatta - restoAnno) % 7;
+        int spostamento = (aureo + 11 * epatta + 22 * giornoSettimana) / 451;
+        int mese = (epatta + giornoSettimana - 7 * spostamento + 114) / 31;
+        int giorno = (epatta + giornoSettimana - 7 * spostamento + 114) % 31 + 1;
+        return new DateTime(anno, mese, giorno);
     }
 
     /// <summary>Sabato, domenica e festività nazionali italiane, compreso il lunedì dopo Pasqua.</summary>
-    public static bool IsHoliday(DateTime w)
+    public static bool IsHoliday(DateTime data)
     {
-        DayOfWeek x = w.DayOfWeek;
-        if (x == DayOfWeek.Sunday || x == DayOfWeek.Saturday)
+        DayOfWeek giornoSettimana = data.DayOfWeek;
+        if (giornoSettimana == DayOfWeek.Sunday || giornoSettimana == DayOfWeek.Saturday)
         {
             return true;
         }
 
-        System.DateTime ac = w.Date;
-        System.DateTime z = EasterSunday(w.Year);
-        if (ac == z.AddDays(1d))
+        System.DateTime giorno = data.Date;
+        System.DateTime pasqua = EasterSunday(data.Year);
+        if (giorno == pasqua.AddDays(1d))
         {
             return true;
         }
 
-        int aa = w.Month;
-        int ab = w.Day;
-        switch (aa)
+        int mese = data.Month;
+        int giornoDelMese = data.Day;
+        switch (mese)
         {
             case 1:
-                return ab == 1 || ab == 6;
+                return giornoDelMese == 1 || giornoDelMese == 6;
             case 4:
-                return ab == 25;
+                return giornoDelMese == 25;
             case 5:
             case 11:
-                return ab == 1;
+                return giornoDelMese == 1;
             case 6:
-                return ab == 2;
+                return giornoDelMese == 2;
             case 8:
-                return ab == 15;
+                return giornoDelMese == 15;
             case 12:
-                return ab == 8 || ab == 25 || ab == 26;
+                return giornoDelMese == 8 || giornoDelMese == 25 || giornoDelMese == 26;
             default:
                 return false;
         }
@@ -73,21 +73,21 @@ public static class HolidayCalendar
     /// Conta a ritroso i giorni indicati senza contare quelli di agosto, poi arretra di un altro giorno
     /// e fino al primo giorno non festivo.
     /// </summary>
-    public static DateTime SubtractBusinessDays(DateTime w, int x)
+    public static DateTime SubtractBusinessDays(DateTime data, int giorni)
     {
-        System.DateTime y = w.Date;
-        int z = 0;
-        while (z < x)
+        System.DateTime giorno = data.Date;
+        int contati = 0;
+        while (contati < giorni)
         {
-            y = y.AddDays(-1d);
-            if (y.Month != 8)
+            giorno = giorno.AddDays(-1d);
+            if (giorno.Month != 8)
             {
-                z++;
+                contati++;
             }
         }
 
-        y = y.AddDays(-1d);
-        for (; IsHoliday(y); y = y.AddDays(-1d))
+        giorno = giorno.AddDays(-1d);
+        for (; IsHoliday(giorno); giorno = giorno.AddDays(-1d))
         {
         }
 
@@ -107,7 +107,7 @@ public static class HolidayCalendar
     public static List<CalendarEntry> BuildReminders(IEnumerable<CaseFile> fascicoli, System.DateTime dallaData, CalendarSettings impostazioni)
     {
         System.Collections.Generic.List<CalendarEntry> result = new System.Collections.Generic.List<CalendarEntry>();
-        System.Collections.Generic.HashSet<string> collection = CaseScheduler.CollectHearingKeys(fascicoli);
+        System.Collections.Generic.HashSet<string> chiaviUdienze = CaseScheduler.CollectHearingKeys(fascicoli);
         foreach (var evento in EntryFormatter.A(fascicoli, dallaData, impostazioni.TitoloEvento, impostazioni.SigleCorti))
         {
             var item = evento with { ConOra = evento.ConOra && impostazioni.EventoConOrario };
@@ -122,18 +122,18 @@ public static class HolidayCalendar
                 (Etichetta: Resources.Labels.KL(), Giorni: FirstReminderDays, Titolo: Resources.Labels.Kl()),
                 (Etichetta: Resources.Labels.KM(), Giorni: SecondReminderDays, Titolo: Resources.Labels.Km())
             };
-            foreach (var item2 in termini)
+            foreach (var termine in termini)
             {
-                var etichetta = item2.Etichetta;
-                var giorni = item2.Giorni;
-                string titolo = item2.Titolo;
-                if (!collection.Contains(evento.Id + Resources.Labels.hX() + etichetta))
+                var etichetta = termine.Etichetta;
+                var giorni = termine.Giorni;
+                string titolo = termine.Titolo;
+                if (!chiaviUdienze.Contains(evento.Id + Resources.Labels.hX() + etichetta))
                 {
-                    var dateTime = SubtractBusinessDays(evento.Inizio, giorni);
-                    if (!(dateTime < dallaData.Date))
+                    var scadenza = SubtractBusinessDays(evento.Inizio, giorni);
+                    if (!(scadenza < dallaData.Date))
                     {
                         var eventoAppunti = Resources.Labels.KN() + etichetta + Resources.Labels.p() + giorni + Resources.Labels.Kn() + evento.Inizio.ToString(Resources.Labels.aa()) + Resources.Labels.KO() + Resources.Labels.Ko() + evento.Descrizione;
-                        result.Add(new CalendarEntry(BuildReminderId(evento.Id, etichetta), Resources.Labels.fQ() + titolo + Resources.Labels.fq() + evento.Inizio.ToString(Resources.Labels.aa()) + Resources.Labels.aE() + evento.Titolo, dateTime, false, Resources.Labels.j(), evento.Luogo, eventoAppunti, Resources.Labels.KK()));
+                        result.Add(new CalendarEntry(BuildReminderId(evento.Id, etichetta), Resources.Labels.fQ() + titolo + Resources.Labels.fq() + evento.Inizio.ToString(Resources.Labels.aa()) + Resources.Labels.aE() + evento.Titolo, scadenza, false, Resources.Labels.j(), evento.Luogo, eventoAppunti, Resources.Labels.KK()));
                     }
                 }
             }
@@ -147,26 +147,26 @@ public static class HolidayCalendar
     /// Numeri separati da virgola, punto e virgola o spazio, senza ripetizioni e al massimo cinque;
     /// null se il testo è vuoto. Con la conversione ogni valore è arrotondato a giorni interi meno nove ore.
     /// </summary>
-    public static List<int>? ParseNumberList(string? w, bool x)
+    public static List<int>? ParseNumberList(string? testo, bool conversione)
     {
-        if (w == Resources.Labels.HR())
+        if (testo == Resources.Labels.HR())
         {
             return new List<int>();
         }
 
-        if (string.IsNullOrWhiteSpace(w))
+        if (string.IsNullOrWhiteSpace(testo))
         {
             return null;
         }
 
-        IEnumerable<int> y = from z in w.Split(new char[3] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+        IEnumerable<int> numeri = from z in testo.Split(new char[3] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
             where int.TryParse(z, out _)
             select int.Parse(z);
-        if (x)
+        if (conversione)
         {
-            y = Enumerable.Select(y, (int z) => Math.Max(1, (z + 1439) / 1440) * 1440 - 540);
+            numeri = Enumerable.Select(numeri, (int z) => Math.Max(1, (z + 1439) / 1440) * 1440 - 540);
         }
 
-        return y.Distinct().Take(5).ToList();
+        return numeri.Distinct().Take(5).ToList();
     }
 }
